@@ -1,0 +1,23 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using Seltevan.PdfEditor;
+using Microsoft.Maui.Controls;
+using PdfBatchEditor.Models;
+using PdfBatchEditor.Services;
+
+namespace PdfBatchEditor.Views;
+
+public partial class FindReplaceView : ContentView, INotifyPropertyChanged
+{
+    /// <summary>
+    /// Null until assigned by the host; a plain auto-property, so replacing it raises no change
+    /// notification.
+    /// </summary>
+    public ObservableCollection<FileItemModel>? Files { get; set; }
+
+    public FindReplaceView()
+    {
+        // Loads the XAML-declared controls; they are null until this call.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,8 @@
+using PdfBatchEditor.ViewModels;
+
+namespace PdfBatchEditor.Views;
+
+public partial class OptimizeView : ContentView
+{
+
+}

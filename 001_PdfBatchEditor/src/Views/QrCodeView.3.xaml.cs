@@ -1,0 +1,40 @@
+using System.Collections.Specialized;
+using PdfBatchEditor.Models;
+using PdfBatchEditor.ViewModels;
+
+namespace PdfBatchEditor.Views;
+
+public partial class QrCodeView : ContentView
+{
+    public QrCodeView()
+    {
+        InitializeComponent();
+        BindingContextChanged += (_, _) =>
+        {
+            if (BindingContext is QrCodeViewModel vm)
+                vm.Results.CollectionChanged += OnResultsChanged;
+        };
+    }
+
+    private void OnResultsChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        // Removals and resets carry no NewItems, so only newly added results get a PropertyChanged
+        // handler.
+        if (e.NewItems is null) return;
+        foreach (QrCodeFileResult item in e.NewItems)
+            item.PropertyChanged += (_, _) => GridPreview.Items = CloneItems();
+    }
+
+    /// <summary>
+    /// Copies each row into a new QrCodeFileResult so that GridPreview.Items is assigned a fresh
+    /// list of new objects whenever any result property changes.
+    /// </summary>
+    private List<QrCodeFileResult> CloneItems() =>
+        [.. GridPreview.Items.Select(f => new QrCodeFileResult
+        {
+            FileName     = f.FileName,
+            CodesDrawn   = f.CodesDrawn,
+            FirstContent = f.FirstContent,
+            Success      = f.Success,
+        })];
+}

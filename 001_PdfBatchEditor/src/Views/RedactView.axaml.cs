@@ -1,0 +1,7 @@
+using Microsoft.Maui.Controls;
+
+namespace PdfBatchEditor.Views;
+
+public partial class RedactView : ContentView
+{
+}

@@ -1,0 +1,5 @@
+namespace PdfBatchEditor.Views;
+
+public partial class WatermarkView : ContentView
+{
+}
