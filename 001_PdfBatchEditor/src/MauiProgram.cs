@@ -23,9 +23,11 @@ public static class MauiProgram
             // Use the native MenuPicker handler on Mac Catalyst.
             .ConfigureMauiHandlers(h =>
             {
-                // Controls.MenuPicker is mapped to a Mac Catalyst handler; on other platforms this
-                // line does not apply and would need its own handler.
+                // Controls.MenuPicker is mapped to a Mac Catalyst handler; elsewhere it keeps the
+                // Picker's own handler.
+#if MACCATALYST
                 h.AddHandler<Controls.MenuPicker, Platforms.MacCatalyst.MenuPickerHandler>();
+#endif
             });
 
         // DI

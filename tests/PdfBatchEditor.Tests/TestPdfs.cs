@@ -26,4 +26,66 @@ internal static class TestPdfs
         using var doc = password is null ? PdfDocument.Open(path) : PdfDocument.Open(path, new ParsingOptions { Password = password });
         return doc.GetPages().Select(p => p.Text).ToArray();
     }
+
+    /// <summary>A one-page PDF with an AcroForm text field per name (hand-written objects, real xref).</summary>
+    public static string CreateForm(string path, params string[] fieldNames)
+    {
+        var widgets = Enumerable.Range(0, fieldNames.Length).Select(i => $"{5 + i} 0 R").ToArray();
+        var objects = new List<string>
+        {
+            $"<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [{string.Join(" ", widgets)}] /DA (/Helv 0 Tf 0 g) /DR << /Font << /Helv 4 0 R >> >> >> >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Annots [{string.Join(" ", widgets)}] /Resources << /Font << /Helv 4 0 R >> >> >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+        };
+        objects.AddRange(fieldNames.Select((name, i) =>
+            $"<< /Type /Annot /Subtype /Widget /FT /Tx /T ({name}) /Rect [72 {700 - 40 * i} 320 {720 - 40 * i}] /P 3 0 R /F 4 /DA (/Helv 12 Tf 0 g) >>"));
+        var pdf = new System.Text.StringBuilder("%PDF-1.7\n");
+        var offsets = new List<int>();
+        for (int i = 0; i < objects.Count; i++)
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        int xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
+        foreach (var o in offsets) pdf.Append($"{o:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        File.WriteAllText(path, pdf.ToString(), System.Text.Encoding.ASCII);
+        return path;
+    }
+
+    /// <summary>The text values of a PDF's form fields, by field name.</summary>
+    public static Dictionary<string, string?> FieldValues(string path)
+    {
+        using var doc = PdfDocument.Open(path);
+        return doc.TryGetForm(out var form)
+            ? form.Fields.OfType<UglyToad.PdfPig.AcroForms.Fields.AcroTextField>()
+                .ToDictionary(f => f.Information.PartialName ?? string.Empty, f => f.Value)
+            : new();
+    }
+
+    /// <summary>Renders one page with pdftoppm (grey PGM) and decodes the QR code on it, or null.</summary>
+    public static string? DecodeQr(string path, int page = 1)
+    {
+        var prefix = Path.Combine(Dir(), "page");
+        using (var p = System.Diagnostics.Process.Start("pdftoppm", ["-gray", "-r", "150", "-f", $"{page}", "-l", $"{page}", "-singlefile", path, prefix]))
+            p.WaitForExit();
+        var pgm = File.ReadAllBytes(prefix + ".pgm");
+        // Binary PGM: "P5", width, height, max value, then one byte per pixel.
+        int pos = 0;
+        string Next()
+        {
+            while (char.IsWhiteSpace((char)pgm[pos])) pos++;
+            int start = pos;
+            while (!char.IsWhiteSpace((char)pgm[pos])) pos++;
+            return System.Text.Encoding.ASCII.GetString(pgm, start, pos - start);
+        }
+        Next();
+        int w = int.Parse(Next()), h = int.Parse(Next());
+        Next();
+        var pixels = pgm.AsSpan(pos + 1, w * h).ToArray();
+        var reader = new ZXing.BarcodeReaderGeneric { Options = { TryHarder = true, PossibleFormats = [ZXing.BarcodeFormat.QR_CODE] } };
+        return reader.Decode(new ZXing.RGBLuminanceSource(pixels, w, h, ZXing.RGBLuminanceSource.BitmapFormat.Gray8))?.Text;
+    }
 }

@@ -69,3 +69,37 @@ public class PipelineWatermarkConfig
     /// </summary>
     public string PageRange { get; set; } = string.Empty;
 }
+
+public class PipelineSignConfig
+{
+    public string CertificatePath { get; set; } = string.Empty;
+    public string CertificatePassword { get; set; } = string.Empty;
+    public SignatureType SignatureType { get; set; }
+    public string Reason { get; set; } = string.Empty;
+    public string Location { get; set; } = string.Empty;
+}
+
+public class PipelineSecurityConfig
+{
+    public SecurityMode Mode { get; set; }
+    public string UserPassword { get; set; } = string.Empty;
+    public string OwnerPassword { get; set; } = string.Empty;
+    public PdfPermissionFlags Permissions { get; set; }
+    public string DecryptPassword { get; set; } = string.Empty;
+}
+
+public class PipelineBatesConfig
+{
+    public string Prefix { get; set; } = string.Empty;
+    public string Suffix { get; set; } = string.Empty;
+    public int StartNumber { get; set; } = 1;
+    public int Digits { get; set; } = 6;
+    public BatesPosition Position { get; set; } = BatesPosition.BottomRight;
+    public int FontSize { get; set; } = 10;
+    public double MarginInches { get; set; } = 0.5;
+    public string ConfidentialityLabel { get; set; } = string.Empty;
+    public bool SkipFirstPage { get; set; }
+    public bool CounterAdvancesOnSkippedPages { get; set; }
+    public bool AllowSignedInput { get; set; }
+    public bool AddQrCode { get; set; }
+}

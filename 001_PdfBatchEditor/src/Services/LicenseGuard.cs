@@ -77,9 +77,9 @@ public class LicenseGuard
     {
         var status = _license.GetLicenseStatus();
 
-        // Unlicensed and Trial are both allowed to proceed (trial uses watermarked output;
+        // Licensed, Unlicensed and Trial are allowed to proceed (trial uses watermarked output;
         // unlicensed should never reach here but is treated the same as trial to be safe).
-        if (status == LicenseStatus.Unlicensed || status == LicenseStatus.Trial)
+        if (status == LicenseStatus.Licensed || status == LicenseStatus.Unlicensed || status == LicenseStatus.Trial)
             return true;
 
         // Only SDK states left are TrialExpired and LicenseExpired.

@@ -1,5 +1,21 @@
 namespace PdfBatchEditor.Services;
 
+public enum MessageSeverity { Info, Warning, Error }
+
+/// <summary>
+/// The app's message log: jobs post info, warnings and errors; Settings → Messages lists them.
+/// </summary>
+public interface IMessageService
+{
+    event EventHandler<AppMessage>? MessageAdded;
+    void AddInfo(string message);
+    void AddWarning(string message);
+    void AddError(string message);
+    IReadOnlyList<AppMessage> GetMessages();
+    void ClearMessages();
+    (int InfoCount, int WarningCount, int ErrorCount) GetMessageCounts();
+}
+
 public class AppMessage
 {
     public DateTime Timestamp { get; set; } = DateTime.Now;

@@ -354,7 +354,7 @@ public class OperationLogService
         writer.WriteLine($"Parameters,Operation,Split");
         writer.WriteLine($"Parameters,Date,{DateTime.Now:yyyy-MM-dd HH:mm:ss}");
         writer.WriteLine($"Parameters,Split Mode,{splitMode}");
-        // The page count is written only for EveryN mode. Ranges are listed only for ByRanges mode
+        // The page count is written only for EveryN mode. Ranges are listed only for Ranges mode
         // and only when there is at least one.
         if (splitMode == SplitMode.EveryN)
             writer.WriteLine($"Parameters,Every N Pages,{everyNPages}");
@@ -370,7 +370,7 @@ public class OperationLogService
         writer.WriteLine();
 
         // RANGES
-        if (splitMode == SplitMode.ByRanges && ranges.Count > 0)
+        if (splitMode == SplitMode.Ranges && ranges.Count > 0)
         {
             writer.WriteLine("Section,#,From,To,Label");
             for (int i = 0; i < ranges.Count; i++)

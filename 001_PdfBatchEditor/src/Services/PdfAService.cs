@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Seltevan.PdfEditor;
 using PdfBatchEditor.Models;
+using PdfALevel = PdfBatchEditor.Models.PdfALevel;
 
 namespace PdfBatchEditor.Services;
 

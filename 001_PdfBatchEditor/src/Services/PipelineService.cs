@@ -466,10 +466,10 @@ public class PipelineService
                         File.Copy(file.FullPath, outputPath, true);
                     }
 
-                    // In AppendSuffix mode the original file is deleted once the suffixed copy has
+                    // In AddSuffix mode the original file is deleted once the suffixed copy has
                     // been written. A failed delete only raises a warning; the file still counts
                     // as processed.
-                    if (outputMode == OutputMode.AppendSuffix && !string.Equals(outputPath, file.FullPath, StringComparison.OrdinalIgnoreCase))
+                    if (outputMode == OutputMode.AddSuffix && !string.Equals(outputPath, file.FullPath, StringComparison.OrdinalIgnoreCase))
                     {
                         if (File.Exists(file.FullPath))
                         {
@@ -671,7 +671,7 @@ public class PipelineService
         _ => type.ToString()
     };
 
-    private static Seltevan.PdfEditor.WatermarkPosition MapWatermarkPlacement(WatermarkPlacement placement) => placement switch
+    internal static Seltevan.PdfEditor.WatermarkPosition MapWatermarkPlacement(WatermarkPlacement placement) => placement switch
     {
         WatermarkPlacement.Top => Seltevan.PdfEditor.WatermarkPosition.Top,
         WatermarkPlacement.Bottom => Seltevan.PdfEditor.WatermarkPosition.Bottom,
@@ -684,7 +684,7 @@ public class PipelineService
     /// digits, falls back to light grey (0.75, 0.75, 0.75). For example, "#FF8000" gives (1.0,
     /// about 0.502, 0.0).
     /// </summary>
-    private static Seltevan.PdfEditor.PdfColor ParseHexColor(string hex)
+    internal static Seltevan.PdfEditor.PdfColor ParseHexColor(string hex)
     {
         if (string.IsNullOrWhiteSpace(hex)) return new Seltevan.PdfEditor.PdfColor(0.75, 0.75, 0.75);
         var value = hex.Trim();
@@ -709,7 +709,7 @@ public class PipelineService
     /// Returns null when nothing valid remains, and null is passed through as the watermark's
     /// PageRange.
     /// </summary>
-    private static int[] ParsePageRange(string range)
+    internal static int[] ParsePageRange(string range)
     {
         if (string.IsNullOrWhiteSpace(range)) return null;
         var pages = new HashSet<int>();
@@ -737,7 +737,7 @@ public class PipelineService
     /// KeepReplacementSize maps to AspectFill and ScaleToFit maps to AspectFit. Any other mode
     /// stretches the image.
     /// </summary>
-    private static Seltevan.PdfEditor.ImageScaleMode MapFitMode(ImageFitMode fitMode) => fitMode switch
+    internal static Seltevan.PdfEditor.ImageScaleMode MapFitMode(ImageFitMode fitMode) => fitMode switch
     {
         ImageFitMode.KeepReplacementSize => Seltevan.PdfEditor.ImageScaleMode.AspectFill,
         ImageFitMode.ScaleToFit => Seltevan.PdfEditor.ImageScaleMode.AspectFit,

@@ -81,11 +81,11 @@ public partial class MakeSearchableViewModel : ObservableObject
         }
 
         // Make Searchable always modifies bytes (text layer added on every run),
-        // so OverwriteOriginals MUST trigger a backup.
+        // so Overwrite MUST trigger a backup.
         string? backupDir = null;
         // The backup is taken before IsProcessing is set and outside the try, so an exception here
         // leaves the view untouched and nothing is processed.
-        if (OutputMode == OutputMode.OverwriteOriginals)
+        if (OutputMode == OutputMode.Overwrite)
             backupDir = _backupService.BackupFiles(files);
 
         IsProcessing = true;
@@ -194,11 +194,11 @@ public partial class MakeSearchableViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Keeps a stored OverwriteOriginals choice from outliving a license that no longer allows it.
+    /// Keeps a stored Overwrite choice from outliving a license that no longer allows it.
     /// </summary>
     public void EnforceLicenseConstraints()
     {
-        if (!_licenseGuard.CanOverwrite && OutputMode == OutputMode.OverwriteOriginals)
+        if (!_licenseGuard.CanOverwrite && OutputMode == OutputMode.Overwrite)
             OutputMode = OutputMode.AddSuffix;
     }
 
@@ -210,7 +210,7 @@ public partial class MakeSearchableViewModel : ObservableObject
 
     partial void OnOutputModeChanged(OutputMode value)
     {
-        if (value == OutputMode.OverwriteOriginals && !_licenseGuard.CanOverwrite)
+        if (value == OutputMode.Overwrite && !_licenseGuard.CanOverwrite)
         {
             var showDialog = _licenseGuard.IsInitialized;
             // The revert to AddSuffix is dispatched rather than assigned here, because setting the

@@ -11,7 +11,7 @@ using ClosedXML.Excel.Drawings;
 
 namespace PdfBatchEditor.Views
 {
-    public partial class BatesView : ContentView
+    public partial class BatesReorderView : ContentView
     {
         private void OnReorderDragOver(object? sender, System.EventArgs e)
         {

@@ -5,7 +5,7 @@ namespace PdfBatchEditor.Views;
 /// <summary>
 /// Exposes only a shared template; each row is built when the list creates it.
 /// </summary>
-public class BatesView : ContentView
+public partial class BatesView : ContentView
 {
     // Row layout for one stamped file in the results list
     internal static DataTemplate ResultItemTemplate { get; } = new(() =>

@@ -10,6 +10,7 @@ public partial class BatesView : ContentView
     {
         // Must run first so XAML-declared elements exist before any handler uses them.
         InitializeComponent();
+        ResultsList.ItemTemplate = ResultItemTemplate;
     }
 
     private void RefreshFiles_Clicked(object sender, EventArgs e)

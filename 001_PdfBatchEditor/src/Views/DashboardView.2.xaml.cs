@@ -18,12 +18,12 @@ public partial class DashboardView : ContentView
     {
         // Source selection
         var addFilesButton = new Button { Text = "Add Files" };
-        // Typed static lambdas let the compiler check the path against DashboardViewModel. A
-        // renamed member breaks the build instead of failing silently at runtime.
-        addFilesButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.AddFilesCommand);
+        // Commands bind by name: the generated IRelayCommand properties don't fit the typed
+        // binding's ICommand. Typed static lambdas below check the other paths at build time.
+        addFilesButton.SetBinding(Button.CommandProperty, "AddFilesCommand");
 
         var addFolderButton = new Button { Text = "Add Folder" };
-        addFolderButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.AddFolderCommand);
+        addFolderButton.SetBinding(Button.CommandProperty, "AddFolderCommand");
 
         var includeSubfoldersCheckBox = new CheckBox();
         // TwoWay so the checkbox writes IncludeSubfolders back to the view model, which the Add
@@ -52,7 +52,7 @@ public partial class DashboardView : ContentView
         loadStatusLabel.SetBinding(Label.TextProperty, static (DashboardViewModel vm) => vm.LoadStatusText);
 
         var cancelLoadButton = new Button { Text = "Cancel" };
-        cancelLoadButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.AddFolderCancelCommand);
+        cancelLoadButton.SetBinding(Button.CommandProperty, "AddFolderCancelCommand");
 
         var loadingIndicator = new ActivityIndicator();
         loadingIndicator.SetBinding(ActivityIndicator.IsRunningProperty, static (DashboardViewModel vm) => vm.IsLoading);
@@ -100,25 +100,25 @@ public partial class DashboardView : ContentView
         toolbarTotalLabel.SetBinding(Label.TextProperty, static (DashboardViewModel vm) => vm.TotalFileCount);
 
         var selectAllButton = new Button { Text = "Select All" };
-        selectAllButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.SelectAllCommand);
+        selectAllButton.SetBinding(Button.CommandProperty, "SelectAllCommand");
 
         var selectNoneButton = new Button { Text = "Select None" };
-        selectNoneButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.SelectNoneCommand);
+        selectNoneButton.SetBinding(Button.CommandProperty, "SelectNoneCommand");
 
         var exportCsvButton = new Button { Text = "Export CSV" };
-        exportCsvButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.ExportCsvCommand);
+        exportCsvButton.SetBinding(Button.CommandProperty, "ExportCsvCommand");
 
         var importCsvButton = new Button { Text = "Import CSV" };
-        importCsvButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.ImportCsvCommand);
+        importCsvButton.SetBinding(Button.CommandProperty, "ImportCsvCommand");
 
         var expandAllButton = new Button { Text = "Expand All" };
-        expandAllButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.ExpandAllCommand);
+        expandAllButton.SetBinding(Button.CommandProperty, "ExpandAllCommand");
 
         var collapseAllButton = new Button { Text = "Collapse All" };
-        collapseAllButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.CollapseAllCommand);
+        collapseAllButton.SetBinding(Button.CommandProperty, "CollapseAllCommand");
 
         var clearAllButton = new Button { Text = "Clear All" };
-        clearAllButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.ClearAllCommand);
+        clearAllButton.SetBinding(Button.CommandProperty, "ClearAllCommand");
 
         var toolbarRow = new HorizontalStackLayout
         {
@@ -144,6 +144,7 @@ public partial class DashboardView : ContentView
         // The tree is shown as a flat list, so expanding or collapsing works by changing
         // FlattenedNodes, not through nested views.
         fileList.SetBinding(ItemsView.ItemsSourceProperty, static (DashboardViewModel vm) => vm.FlattenedNodes);
+        fileList.ItemTemplate = CreateFileTreeItemTemplate();
 
         // Tools
         var toolsRow = new FlexLayout
@@ -151,23 +152,23 @@ public partial class DashboardView : ContentView
             Wrap = Microsoft.Maui.Layouts.FlexWrap.Wrap,
             Children =
             {
-                CreateNavigationButton("Metadata", "Metadata"),
+                CreateNavigationButton("Metadata", "metadata"),
                 CreateNavigationButton("Bookmarks", "Bookmarks"),
                 CreateNavigationButton("Pages", "Pages"),
-                CreateNavigationButton("Merge", "Merge"),
-                CreateNavigationButton("Split", "Split"),
-                CreateNavigationButton("Watermark", "Watermark"),
-                CreateNavigationButton("Redact", "Redact"),
-                CreateNavigationButton("OCR", "Ocr"),
-                CreateNavigationButton("Compress", "Compress"),
-                CreateNavigationButton("Security", "Security"),
+                CreateNavigationButton("Merge", "merge"),
+                CreateNavigationButton("Split", "split"),
+                CreateNavigationButton("Watermark", "watermark"),
+                CreateNavigationButton("Redact", "redact"),
+                CreateNavigationButton("OCR", "ocr"),
+                CreateNavigationButton("Compress", "optimize"),
+                CreateNavigationButton("Security", "security"),
                 CreateNavigationButton("Export", "Export")
             }
         };
 
         // Reset All sits outside the toolbar row, at the end of the scrolling content.
         var resetAllButton = new Button { Text = "Reset All" };
-        resetAllButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.ResetAllCommand);
+        resetAllButton.SetBinding(Button.CommandProperty, "ResetAllCommand");
 
         var mainContent = new ScrollView
         {
@@ -201,7 +202,7 @@ public partial class DashboardView : ContentView
         var overlayCancelButton = new Button { Text = "Cancel" };
         // Both Cancel buttons share AddFolderCancelCommand, so cancelling from the overlay or the
         // inline panel has the same effect.
-        overlayCancelButton.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.AddFolderCancelCommand);
+        overlayCancelButton.SetBinding(Button.CommandProperty, "AddFolderCancelCommand");
 
         overlay.Children.Add(new VerticalStackLayout
         {
@@ -212,12 +213,14 @@ public partial class DashboardView : ContentView
         });
 
         // CSV help panel
+        var csvClose = new Button { Text = "Close" };
+        csvClose.Clicked += CsvHelpClose_Clicked;
         var csvHelpPanel = new Border
         {
             Padding = 16,
             HorizontalOptions = LayoutOptions.Center,
             VerticalOptions = LayoutOptions.Center,
-            Content = new Label { Text = "CSV Help" }
+            Content = new VerticalStackLayout { Children = { new Label { Text = "CSV Help" }, csvClose } }
         };
         // TwoWay means a change to IsVisible made on the view side is written back to ShowCsvHelp,
         // keeping the flag and the panel in step.
@@ -252,14 +255,14 @@ public partial class DashboardView : ContentView
     }
 
     /// <summary>
-    /// The route, not the text, is passed to NavigateToCommand. For example, "OCR" sends "Ocr", so
-    /// a route must match its registration exactly, case included.
+    /// The route, not the text, is passed to NavigateToCommand. For example, "OCR" sends "ocr", so
+    /// a route must match its NavItem id exactly, case included.
     /// </summary>
     private static Button CreateNavigationButton(string text, string route)
     {
         var button = new Button { Text = text, CommandParameter = route };
         // Every tool button shares one command and differs only in CommandParameter.
-        button.SetBinding(Button.CommandProperty, static (DashboardViewModel vm) => vm.NavigateToCommand);
+        button.SetBinding(Button.CommandProperty, "NavigateToCommand");
         return button;
     }
 }

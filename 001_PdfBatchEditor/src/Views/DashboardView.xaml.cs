@@ -5,11 +5,6 @@ namespace PdfBatchEditor.Views;
 /// </summary>
 public partial class DashboardView : ContentView
 {
-    public DashboardView()
-    {
-        InitializeComponent();
-    }
-
     private void CsvHelpOverlay_Tapped(object sender, TappedEventArgs e)
     {
         // The cast yields null when the binding context is unset or of another type; the handler

@@ -13,11 +13,5 @@ public partial class FindReplaceView : ContentView, INotifyPropertyChanged
     /// Null until assigned by the host; a plain auto-property, so replacing it raises no change
     /// notification.
     /// </summary>
-    public ObservableCollection<FileItemModel>? Files { get; set; }
-
-    public FindReplaceView()
-    {
-        // Loads the XAML-declared controls; they are null until this call.
-        InitializeComponent();
-    }
+    public ObservableCollection<PdfFileItem>? Files { get; set; }
 }

@@ -1,4 +1,3 @@
-using PdfBatchEditor.Resources;
 using PdfBatchEditor.Services;
 
 namespace PdfBatchEditor.Views;

@@ -10,12 +10,12 @@ using PdfBatchEditor.ViewModels;
 namespace PdfBatchEditor.Views;
 
 /// <summary>View for inspecting and editing PDF document properties.</summary>
-public partial class MetadataView : ContentView
+public partial class MetadataInspectorView : ContentView
 {
     private readonly MetadataViewModel _vm;
     private readonly Dictionary<INotifyPropertyChanged, PropertyChangedEventHandler> _metadataObservers = [];
 
-    public MetadataView()
+    public MetadataInspectorView()
     {
         InitializeComponent();
         _vm = new MetadataViewModel(PdfTasks.GetMetadataAsync);

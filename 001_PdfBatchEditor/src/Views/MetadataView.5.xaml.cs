@@ -6,9 +6,9 @@ using PdfBatchEditor.ViewModels;
 
 namespace PdfBatchEditor.Views;
 
-public partial class MetadataView : ContentView
+public partial class MetadataFixerPage : ContentPage
 {
-    public MetadataView()
+    public MetadataFixerPage()
     {
         InitializeComponent();
     }

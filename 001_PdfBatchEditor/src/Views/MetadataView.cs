@@ -4,12 +4,12 @@ namespace PdfBatchEditor.Views
 {
     public partial class MetadataView : ContentView
     {
-        private sealed partial class CapturedState
+        public sealed partial class MetadataState
         {
             /// <summary>
             /// Parameterless constructor with an empty body, so it sets no state.
             /// </summary>
-            public CapturedState()
+            public MetadataState()
             {
             }
         }

@@ -8,6 +8,8 @@ namespace PdfBatchEditor.Views;
 
 public partial class PdfAView : ContentView
 {
+    public PdfAView() => InitializeComponent();
+
     /// <summary>
     /// Converters are registered first so later bindings and GetStaticResource lookups find them;
     /// layout is two rows: mode tabs, then main area.
@@ -36,7 +38,7 @@ public partial class PdfAView : ContentView
 
         var validateTab = new Frame { Padding = new Thickness(10), CornerRadius = 6, HasShadow = false };
         Grid.SetColumn(validateTab, 0);
-        validateTab.SetValue(Frame.BorderColorProperty, GetStaticResource("BorderColor"));
+        validateTab.SetValue(Microsoft.Maui.Controls.Frame.BorderColorProperty, GetStaticResource("BorderColor"));
         validateTab.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("CardColor"));
         var validateTap = new TapGestureRecognizer();
         validateTap.SetBinding(TapGestureRecognizer.CommandProperty, "SwitchToValidateCommand");
@@ -48,7 +50,7 @@ public partial class PdfAView : ContentView
             Setters =
             {
                 new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromArgb("#1a3a5c") },
-                new Setter { Property = Frame.BorderColorProperty, Value = GetStaticResource("AccentColor") }
+                new Setter { Property = Microsoft.Maui.Controls.Frame.BorderColorProperty, Value = GetStaticResource("AccentColor") }
             }
         });
         var validateLabel = new Label { Text = "Validate", HorizontalOptions = LayoutOptions.Center, FontAttributes = FontAttributes.Bold };
@@ -58,7 +60,7 @@ public partial class PdfAView : ContentView
 
         var convertTab = new Frame { Padding = new Thickness(10), CornerRadius = 6, HasShadow = false };
         Grid.SetColumn(convertTab, 1);
-        convertTab.SetValue(Frame.BorderColorProperty, GetStaticResource("BorderColor"));
+        convertTab.SetValue(Microsoft.Maui.Controls.Frame.BorderColorProperty, GetStaticResource("BorderColor"));
         convertTab.SetValue(VisualElement.BackgroundColorProperty, GetStaticResource("CardColor"));
         var convertTap = new TapGestureRecognizer();
         convertTap.SetBinding(TapGestureRecognizer.CommandProperty, "SwitchToConvertCommand");
@@ -70,7 +72,7 @@ public partial class PdfAView : ContentView
             Setters =
             {
                 new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromArgb("#1a3a5c") },
-                new Setter { Property = Frame.BorderColorProperty, Value = GetStaticResource("AccentColor") }
+                new Setter { Property = Microsoft.Maui.Controls.Frame.BorderColorProperty, Value = GetStaticResource("AccentColor") }
             }
         });
         var convertLabel = new Label { Text = "Convert", HorizontalOptions = LayoutOptions.Center, FontAttributes = FontAttributes.Bold };
@@ -322,6 +324,32 @@ public partial class PdfAView : ContentView
         rootGrid.Children.Add(mainGrid);
 
         Content = rootGrid;
+    }
+
+    /// <summary>One result row: file name, Pass/Fail/Error status and the detected level, under the list header.</summary>
+    private static object LoadResultItemTemplate()
+    {
+        var grid = new Grid { Padding = new Thickness(8, 4) };
+        grid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
+        grid.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(100)));
+        grid.ColumnDefinitions.Add(new ColumnDefinition(new GridLength(100)));
+        string[] paths = ["Name", "Status", "DetectedLevel"];
+        for (var i = 0; i < paths.Length; i++)
+        {
+            var label = new Label { FontSize = 12 };
+            Grid.SetColumn(label, i);
+            label.SetBinding(Label.TextProperty, paths[i]);
+            grid.Children.Add(label);
+        }
+        return grid;
+    }
+
+    /// <summary>One input row: the file name.</summary>
+    private static object LoadInputFileItemTemplate()
+    {
+        var label = new Label { FontSize = 12, Padding = new Thickness(8, 2) };
+        label.SetBinding(Label.TextProperty, "Name");
+        return label;
     }
 
     private object GetStaticResource(string key)

@@ -83,7 +83,7 @@ public partial class PipelineView : ContentView
             Padding = new Thickness(12, 6),
             FontSize = 12
         };
-        refreshButton.SetBinding(Button.CommandProperty, "RefreshDetectedStepsCommand");
+        refreshButton.Clicked += (_, _) => (BindingContext as ViewModels.PipelineViewModel)?.RefreshDetectedSteps();
         stepsHeader.Add(refreshButton, 1, 0);
         stepsStack.Add(stepsHeader);
 
@@ -259,7 +259,7 @@ public partial class PipelineView : ContentView
         progressStack.Add(progressRow);
         var progressBar = new ProgressBar();
         progressBar.SetBinding(ProgressBar.ProgressProperty, "Progress");
-        progressBar.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsProgressIndeterminate", converter: (IValueConverter)GetResource("InvertBoolConverter")));
+        progressBar.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsProgressIndeterminate", converter: (IValueConverter)GetResource("InverseBool")));
         progressStack.Add(progressBar);
         progressCard.Content = progressStack;
         root.Add(progressCard, 0, 3);
@@ -291,6 +291,8 @@ public partial class PipelineView : ContentView
 
         Content = new ScrollView { Content = root };
     }
+
+    private object CreateStepItem() => new dd { root = this }.LoadDataTemplate();
 
     /// <summary>
     /// Looks up the view's own resources first, then application-wide ones; a key found in neither

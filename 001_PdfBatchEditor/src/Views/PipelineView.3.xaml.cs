@@ -9,6 +9,8 @@ public partial class PipelineView : ContentView
 {
 	private sealed partial class dd
 	{
+		internal object root = null!;
+
 		/// <summary>
 		/// Builds a new element tree on every call, so each step gets its own card.
 		/// </summary>

@@ -22,15 +22,15 @@ public partial class QrCodeView : ContentView
         // handler.
         if (e.NewItems is null) return;
         foreach (QrCodeFileResult item in e.NewItems)
-            item.PropertyChanged += (_, _) => GridPreview.Items = CloneItems();
+            item.PropertyChanged += (_, _) => GridPreview.ItemsSource = CloneItems();
     }
 
     /// <summary>
-    /// Copies each row into a new QrCodeFileResult so that GridPreview.Items is assigned a fresh
-    /// list of new objects whenever any result property changes.
+    /// Copies each of the view model's results into a new QrCodeFileResult so that GridPreview is
+    /// given a fresh list of new objects whenever any result property changes.
     /// </summary>
     private List<QrCodeFileResult> CloneItems() =>
-        [.. GridPreview.Items.Select(f => new QrCodeFileResult
+        [.. ((QrCodeViewModel)BindingContext).Results.Select(f => new QrCodeFileResult
         {
             FileName     = f.FileName,
             CodesDrawn   = f.CodesDrawn,

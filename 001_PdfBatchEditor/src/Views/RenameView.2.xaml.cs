@@ -28,7 +28,6 @@ public partial class RenameView : ContentView
         NameScope.SetNameScope(this, nameScope);
         nameScope.RegisterName("ThisView", this);
         StyleId ??= "ThisView";
-        ThisView = this;
 
         Resources.Add("EqConv", equalityConverter);
         Resources.Add("BoolToColorConverter", boolToColorConverter);
@@ -67,8 +66,7 @@ public partial class RenameView : ContentView
 
         var patternsList = new CollectionView();
         patternsList.SetBinding(ItemsView.ItemsSourceProperty, "Patterns");
-        var patternTemplateLoader = new PatternItemTemplate { root = this };
-        patternsList.ItemTemplate = new DataTemplate(patternTemplateLoader.LoadDataTemplate);
+        patternsList.ItemTemplate = new DataTemplate(__BuildContent);
         leftStack.Children.Add(patternsList);
 
         var addPatternButton = new Button { Text = "+ Add Pattern" };
@@ -104,8 +102,7 @@ public partial class RenameView : ContentView
 
         var previewList = new CollectionView();
         previewList.SetBinding(ItemsView.ItemsSourceProperty, "Preview");
-        var previewTemplateLoader = new PreviewItemTemplate { root = this };
-        previewList.ItemTemplate = new DataTemplate(previewTemplateLoader.LoadDataTemplate);
+        previewList.ItemTemplate = CreateRenameItemTemplate();
         leftStack.Children.Add(previewList);
 
         leftScroll.Content = leftStack;

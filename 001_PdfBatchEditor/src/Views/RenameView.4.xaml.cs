@@ -6,12 +6,12 @@ using PdfBatchEditor.ViewModels;
 namespace PdfBatchEditor.Views;
 
 [XamlCompilation(XamlCompilationOptions.Compile)]
-public partial class RenameView : ContentView
+public partial class RenameTemplatePage : ContentPage
 {
     /// <summary>
     /// Builds the view with an empty pattern collection and subscribes to reset messages.
     /// </summary>
-    public RenameView()
+    public RenameTemplatePage()
     {
         InitializeComponent();
 

@@ -8,11 +8,6 @@ namespace PdfBatchEditor.Views;
 [XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class RenameView : ContentView
 {
-    public RenameView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the row template for the rename preview. The factory runs once per row, so each row
     /// gets its own frame, grid and labels.
@@ -94,19 +89,5 @@ public partial class RenameView : ContentView
             frame.Content = grid;
             return frame;
         });
-    }
-
-    /// <summary>
-    /// Looks in this view's resources first, so a key defined here overrides the app-wide one.
-    /// Returns null when neither has the key. The value is read once, so later changes to either
-    /// dictionary don't reach rows already built.
-    /// </summary>
-    private object? FindResource(string key)
-    {
-        if (Resources.TryGetValue(key, out var value))
-            return value;
-        if (Application.Current?.Resources.TryGetValue(key, out value) == true)
-            return value;
-        return null;
     }
 }

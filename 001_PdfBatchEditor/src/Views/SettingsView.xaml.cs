@@ -13,5 +13,6 @@ public partial class SettingsView : ContentView
     {
         // Loads the markup layout; named elements are unset before this call.
         InitializeComponent();
+        MessagesList.ItemTemplate = (DataTemplate)LoadDataTemplate();
     }
 }

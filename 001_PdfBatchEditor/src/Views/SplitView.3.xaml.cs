@@ -12,6 +12,7 @@ public partial class SplitView : ContentView
     public SplitView()
     {
         InitializeComponent();
+        RangesList.ItemTemplate = CreateRangeItemTemplate();
     }
 
     private static DataTemplate CreateRangeItemTemplate()
@@ -66,10 +67,10 @@ public partial class SplitView : ContentView
                 FontSize = 11
             };
             // The card's own BindingContext is the range item, so the command is read from the
-            // nearest ContentView ancestor's BindingContext instead.
+            // SplitView's BindingContext instead (the card Frame is itself a ContentView).
             removeButton.SetBinding(Button.CommandProperty, new Binding(
                 "BindingContext.RemoveRangeCommand",
-                source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestor, typeof(ContentView))));
+                source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestor, typeof(SplitView))));
             // "." passes the range item itself, which tells the command which range to remove.
             removeButton.SetBinding(Button.CommandParameterProperty, new Binding("."));
             layout.Children.Add(removeButton);

@@ -4,10 +4,10 @@ using Microsoft.Maui.Controls.Xaml;
 
 namespace PdfBatchEditor.Views;
 
-[XamlFilePath("Views/WatermarkView.xaml")]
 public partial class WatermarkView : ContentView {
 	public WatermarkView() {
 		// Builds the layout from markup; named elements are null before this call.
 		InitializeComponent();
+		ResultsList.ItemTemplate = CreateResultItemTemplate();
 	}
 }

@@ -1,0 +1,11 @@
+using System.Globalization;
+
+namespace PdfBatchEditor.Converters;
+
+/// <summary>Negates a bool both ways.</summary>
+public class InverseBoolConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
+}

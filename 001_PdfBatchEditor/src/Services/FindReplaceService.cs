@@ -1,0 +1,549 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using Seltevan.PdfEditor;
+using PdfBatchEditor.Models;
+
+namespace PdfBatchEditor.Services;
+
+/// <summary>
+/// Text and image find/replace over PDF files, the batch merge, and the output-path rules the other
+/// services share.
+/// </summary>
+public class FindReplaceService
+{
+    private readonly IMessageService _messages;
+
+    /// <summary>
+    /// A vector graphic to replace, matched by its drawing signature.
+    /// </summary>
+    public record VectorReplacementPlanItem(byte[] ReplacementData, string GraphicSignature, ImageScaleMode FitMode);
+
+    public FindReplaceService(IMessageService messages)
+    {
+        _messages = messages;
+    }
+
+    /// <summary>
+    /// Overwrite writes over the input, AddSuffix writes name+suffix next to it, SaveToFolder writes
+    /// the same name into the folder (below the file's folder relative to sourceRoot when subfolders
+    /// are preserved).
+    /// </summary>
+    public static string ResolveOutputPath(string inputPath, OutputMode mode, string suffix, string folder, bool preserveSubfolders, string sourceRoot)
+    {
+        switch (mode)
+        {
+            case OutputMode.Overwrite:
+                return inputPath;
+            case OutputMode.SaveToFolder:
+                var dir = folder;
+                if (preserveSubfolders && !string.IsNullOrEmpty(sourceRoot))
+                {
+                    var rel = Path.GetRelativePath(sourceRoot, Path.GetDirectoryName(inputPath) ?? string.Empty);
+                    if (rel != "." && !rel.StartsWith("..") && !Path.IsPathRooted(rel))
+                        dir = Path.Combine(folder, rel);
+                }
+                return Path.Combine(dir, Path.GetFileName(inputPath));
+            default:
+                return Path.Combine(Path.GetDirectoryName(inputPath) ?? string.Empty,
+                    Path.GetFileNameWithoutExtension(inputPath) + suffix + Path.GetExtension(inputPath));
+        }
+    }
+
+    public static int[]? ParsePageRange(string? range) => QrCodeSettings.ParsePageRange(range);
+
+    public async Task<FindReplaceResult?> ExecuteAsync(
+        List<PdfFileItem> files,
+        List<FindReplacePair> validPairs,
+        OutputMode outputMode,
+        string outputSuffix,
+        string outputFolder,
+        bool preserveSubfolders,
+        bool requiresWatermark,
+        string watermarkText,
+        IProgress<FindReplaceProgress> progress,
+        CancellationToken ct,
+        bool includeOutlined = false)
+    {
+        var sw = Stopwatch.StartNew();
+        var result = new FindReplaceResult();
+
+        var (probeOk, _, _) = WriteAccessProbe.ProbeOutputDirs(
+            files, outputMode, outputSuffix, outputFolder, preserveSubfolders, _messages, "Find & Replace");
+        if (!probeOk)
+        {
+            result.FilesFailed = files.Count;
+            result.Elapsed = sw.Elapsed;
+            return result;
+        }
+
+        var rules = validPairs.Select(ToRule).ToList();
+        for (int i = 0; i < files.Count; i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var file = files[i];
+            progress.Report(new FindReplaceProgress
+            {
+                CurrentFileIndex = i,
+                TotalFiles = files.Count,
+                CurrentFileName = file.Name,
+                StatusMessage = $"Replacing in {file.Name} ({i + 1}/{files.Count})"
+            });
+
+            var fileResult = new FileReplaceResult { FileName = file.Name, InputPath = file.FullPath };
+            result.FileResults.Add(fileResult);
+            try
+            {
+                var source = await File.ReadAllBytesAsync(file.FullPath, ct);
+                var replaced = await Task.Run(() => PdfTextReplacer.Replace(source, rules), ct);
+                fileResult.Replacements = replaced.Counts.Sum();
+                fileResult.PagesModified = replaced.PagesModified;
+
+                // A file without a single match is left unwritten when a pair asks for that.
+                if (fileResult.Replacements == 0 && validPairs.Any(p => p.SkipIfNoMatch))
+                {
+                    fileResult.Skipped = true;
+                    fileResult.Success = true;
+                    result.FilesSkipped++;
+                    continue;
+                }
+
+                var outputPath = ResolveOutputPath(file.FullPath, outputMode, outputSuffix, outputFolder, preserveSubfolders, file.SourceRoot);
+                var dir = Path.GetDirectoryName(outputPath);
+                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+                    Directory.CreateDirectory(dir);
+                await File.WriteAllBytesAsync(outputPath, replaced.Data, ct);
+                if (requiresWatermark && !string.IsNullOrEmpty(watermarkText))
+                    await ApplyWatermarkAsync(outputPath, watermarkText);
+
+                fileResult.OutputPath = outputPath;
+                fileResult.Success = true;
+                result.FilesProcessed++;
+                result.TotalReplacements += fileResult.Replacements;
+                result.TotalPagesModified += fileResult.PagesModified;
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                fileResult.Error = ExceptionFormatting.FormatShort(ex);
+                result.FilesFailed++;
+                _messages.AddError(ExceptionFormatting.FormatFileError(file.Name, ex));
+            }
+        }
+
+        sw.Stop();
+        result.Elapsed = sw.Elapsed;
+        progress.Report(new FindReplaceProgress { CurrentFileIndex = files.Count, TotalFiles = files.Count, StatusMessage = "Done" });
+        return result;
+    }
+
+    /// <summary>
+    /// Counts the matches of every pair in every file without writing anything.
+    /// </summary>
+    public async Task<PreviewResult> PreviewAsync(
+        List<PdfFileItem> files,
+        List<FindReplacePair> pairs,
+        IProgress<FindReplaceProgress> progress,
+        CancellationToken ct,
+        bool includeOutlined = false)
+    {
+        var result = new PreviewResult();
+        var rules = pairs.Select(ToRule).ToList();
+        for (int i = 0; i < files.Count; i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var file = files[i];
+            progress.Report(new FindReplaceProgress
+            {
+                CurrentFileIndex = i,
+                TotalFiles = files.Count,
+                CurrentFileName = file.Name,
+                StatusMessage = $"Scanning {file.Name} ({i + 1}/{files.Count})"
+            });
+            try
+            {
+                var source = await File.ReadAllBytesAsync(file.FullPath, ct);
+                var counted = await Task.Run(() => PdfTextReplacer.Replace(source, rules, countOnly: true), ct);
+                var preview = new FilePreview { FileName = file.Name, TotalMatches = counted.Counts.Sum() };
+                for (int p = 0; p < pairs.Count; p++)
+                    preview.PairMatches.Add(new PairMatchCount { FindText = pairs[p].FindText, MatchCount = counted.Counts[p] });
+                result.FileResults.Add(preview);
+                result.TotalMatches += preview.TotalMatches;
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                _messages.AddError(ExceptionFormatting.FormatFileError(file.Name, ex));
+            }
+        }
+        progress.Report(new FindReplaceProgress { CurrentFileIndex = files.Count, TotalFiles = files.Count, StatusMessage = "Done" });
+        return result;
+    }
+
+    /// <summary>
+    /// Pipeline step: the text pairs applied to one file.
+    /// </summary>
+    public async Task ExecuteTextOnFileAsync(string currentInput, string tempOutput, IReadOnlyList<FindReplacePair> textPairs, CancellationToken ct, IProgress<FindReplaceProgress> progress)
+    {
+        progress.Report(new FindReplaceProgress { TotalFiles = 1, CurrentFileName = Path.GetFileName(currentInput), StatusMessage = "Replacing text..." });
+        var source = await File.ReadAllBytesAsync(currentInput, ct);
+        var replaced = await Task.Run(() => PdfTextReplacer.Replace(source, textPairs.Select(ToRule).ToList()), ct);
+        await File.WriteAllBytesAsync(tempOutput, replaced.Data, ct);
+    }
+
+    /// <summary>
+    /// Pipeline step: the image replacements (image bytes, occurrence indices, fit) applied to one
+    /// file. Vector graphics are not found by the scan, so a vector plan has nothing to replace.
+    /// </summary>
+    public async Task ExecuteImageOnFileAsync(string currentInput, string tempOutput, List<(byte[] bytes, int[] pages, ImageScaleMode fitMode)> replacements, CancellationToken ct, List<VectorReplacementPlanItem>? vectorPlan)
+    {
+        var source = await File.ReadAllBytesAsync(currentInput, ct);
+        var replaced = await Task.Run(() => PdfImages.Replace(source, replacements), ct);
+        await File.WriteAllBytesAsync(tempOutput, replaced, ct);
+    }
+
+    /// <summary>
+    /// The unique images across the files (equal stored streams are one image), with the files,
+    /// occurrence indices and pages each appears at.
+    /// </summary>
+    public async Task<List<ImageFindItem>> ScanImagesAsync(
+        List<PdfFileItem> files,
+        IProgress<FindReplaceProgress> progress,
+        CancellationToken ct,
+        bool includeVector,
+        bool logosOnly)
+    {
+        var byHash = new Dictionary<string, ImageFindItem>();
+        for (int i = 0; i < files.Count; i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var file = files[i];
+            progress.Report(new FindReplaceProgress
+            {
+                CurrentFileIndex = i,
+                TotalFiles = files.Count,
+                CurrentFileName = file.Name,
+                StatusMessage = $"Scanning {file.Name} ({i + 1}/{files.Count})"
+            });
+            try
+            {
+                var source = await File.ReadAllBytesAsync(file.FullPath, ct);
+                var images = await Task.Run(() => PdfImages.List(source), ct);
+                foreach (var group in images.GroupBy(img => img.Hash))
+                {
+                    var first = group.First();
+                    if (!byHash.TryGetValue(group.Key, out var item))
+                    {
+                        item = new ImageFindItem
+                        {
+                            Id = byHash.Count + 1,
+                            Width = first.Width,
+                            Height = first.Height,
+                            BitsPerComponent = first.BitsPerComponent,
+                            SizeKb = (first.Length + 1023) / 1024,
+                            Format = first.Filter,
+                            ColorSpace = first.ColorSpace,
+                            ThumbnailData = first.Data,
+                        };
+                        item.Label = item.AutoLabel;
+                        byHash[group.Key] = item;
+                    }
+                    item.TotalOccurrences += group.Count();
+                    item.FoundInFiles.Add(file.Name);
+                    item.FileImageIndices[file.FullPath] = group.Select(img => img.Index).ToArray();
+                    item.FilePages[file.FullPath] = group.Select(img => img.Page).ToArray();
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                _messages.AddError(ExceptionFormatting.FormatFileError(file.Name, ex));
+            }
+        }
+        progress.Report(new FindReplaceProgress { CurrentFileIndex = files.Count, TotalFiles = files.Count, StatusMessage = "Done" });
+        return byHash.Values.ToList();
+    }
+
+    /// <summary>
+    /// Writes each file with its queued image replacements. A file the text stage already wrote
+    /// (textOutputMap: input → output) is worked on in that output.
+    /// </summary>
+    public async Task<ImageReplaceResult?> ReplaceImagesAsync(
+        List<ImageFindItem> imageQueue,
+        OutputMode outputMode,
+        string outputSuffix,
+        string outputFolder,
+        bool preserveSubfolders,
+        bool requiresWatermark,
+        string watermarkText,
+        IProgress<FindReplaceProgress> progress,
+        CancellationToken ct,
+        Dictionary<string, string>? textOutputMap,
+        string? manifestRoot)
+    {
+        var sw = Stopwatch.StartNew();
+        var result = new ImageReplaceResult();
+        var plan = new Dictionary<string, List<(byte[] bytes, int[] pages, ImageScaleMode fitMode)>>(StringComparer.OrdinalIgnoreCase);
+        foreach (var item in imageQueue.Where(i => !i.IsVector && !string.IsNullOrEmpty(i.ReplacementImagePath)))
+        {
+            var bytes = await File.ReadAllBytesAsync(item.ReplacementImagePath!, ct);
+            foreach (var (path, indices) in item.FileImageIndices)
+            {
+                if (!plan.TryGetValue(path, out var list))
+                    plan[path] = list = [];
+                list.Add((bytes, indices, PipelineService.MapFitMode(item.FitMode)));
+            }
+        }
+
+        int index = 0;
+        foreach (var (path, replacements) in plan)
+        {
+            ct.ThrowIfCancellationRequested();
+            progress.Report(new FindReplaceProgress
+            {
+                CurrentFileIndex = index,
+                TotalFiles = plan.Count,
+                CurrentFileName = Path.GetFileName(path),
+                StatusMessage = $"Replacing images in {Path.GetFileName(path)} ({index + 1}/{plan.Count})"
+            });
+            index++;
+            try
+            {
+                // The text stage's output already carries the trial watermark.
+                bool fromText = textOutputMap != null && textOutputMap.ContainsKey(path);
+                var input = fromText ? textOutputMap![path] : path;
+                var outputPath = fromText ? input : ResolveOutputPath(path, outputMode, outputSuffix, outputFolder, preserveSubfolders, manifestRoot ?? string.Empty);
+                var dir = Path.GetDirectoryName(outputPath);
+                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+                    Directory.CreateDirectory(dir);
+
+                var source = await File.ReadAllBytesAsync(input, ct);
+                var replaced = await Task.Run(() => PdfImages.Replace(source, replacements), ct);
+                await File.WriteAllBytesAsync(outputPath, replaced, ct);
+                if (!fromText && requiresWatermark && !string.IsNullOrEmpty(watermarkText))
+                    await ApplyWatermarkAsync(outputPath, watermarkText);
+
+                result.FilesProcessed++;
+                result.TotalReplacements += replacements.Sum(r => r.pages.Length);
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                result.FilesFailed++;
+                _messages.AddError(ExceptionFormatting.FormatFileError(Path.GetFileName(path), ex));
+            }
+        }
+
+        sw.Stop();
+        result.Elapsed = sw.Elapsed;
+        progress.Report(new FindReplaceProgress { CurrentFileIndex = plan.Count, TotalFiles = plan.Count, StatusMessage = "Done" });
+        return result;
+    }
+
+    /// <summary>
+    /// Writes every image of the files that is stored as JPEG or 8-bit Flate (as PNG) into the
+    /// folder, named after the file, page and occurrence; returns how many were written.
+    /// </summary>
+    public async Task<int> ExtractImagesAsync(List<PdfFileItem> files, string folder, IProgress<FindReplaceProgress> progress, CancellationToken ct)
+    {
+        int written = 0;
+        for (int i = 0; i < files.Count; i++)
+        {
+            var file = files[i];
+            progress.Report(new FindReplaceProgress
+            {
+                CurrentFileIndex = i,
+                TotalFiles = files.Count,
+                CurrentFileName = file.Name,
+                StatusMessage = $"Extracting from {file.Name} ({i + 1}/{files.Count})"
+            });
+            var source = await File.ReadAllBytesAsync(file.FullPath, ct);
+            foreach (var img in await Task.Run(() => PdfImages.List(source), ct))
+            {
+                if (img.Data is null) continue;
+                var name = $"{Path.GetFileNameWithoutExtension(file.Name)}_p{img.Page}_{img.Index + 1}{img.Extension}";
+                await File.WriteAllBytesAsync(Path.Combine(folder, name), img.Data, ct);
+                written++;
+            }
+        }
+        progress.Report(new FindReplaceProgress { CurrentFileIndex = files.Count, TotalFiles = files.Count, StatusMessage = "Done" });
+        return written;
+    }
+
+    /// <summary>
+    /// Mail merge: one PDF per data row of the CSV/XLSX, made from the template with every "{Column}"
+    /// in the pairs taken from that row. Files are named by the pattern, else by the name column,
+    /// else by row number.
+    /// </summary>
+    public async Task<FindReplaceResult?> ExecuteBatchMergeAsync(
+        PdfFileItem template,
+        string mergeDataPath,
+        List<FindReplacePair> validPairs,
+        string outputFolder,
+        string? nameColumn,
+        string mergeFileNamePattern,
+        bool requiresWatermark,
+        string watermarkText,
+        IProgress<FindReplaceProgress> progress,
+        CancellationToken ct)
+    {
+        var sw = Stopwatch.StartNew();
+        var result = new FindReplaceResult();
+
+        // Comment rows (first cell starting with '#') and blank rows are skipped; the first other
+        // row is the header, as the view model reads the file.
+        var rows = (await TabularDataReader.ReadRowsAsync(mergeDataPath, ct))
+            .Where(r => r.Length > 0 && !r[0].TrimStart().StartsWith('#') && !r.All(string.IsNullOrWhiteSpace))
+            .ToList();
+        if (rows.Count == 0)
+            return result;
+        var headers = rows[0].Select(h => h.Trim()).ToArray();
+        var dataRows = rows.Skip(1).ToList();
+
+        List<OutputNaming.NameSegment>? namePlan = null;
+        if (!string.IsNullOrWhiteSpace(mergeFileNamePattern))
+        {
+            namePlan = OutputNaming.BuildNamePlan(mergeFileNamePattern, headers, out var unknown);
+            if (unknown.Count > 0)
+                _messages.AddWarning($"File name pattern: no column named {string.Join(", ", unknown)}.");
+        }
+        int nameIndex = nameColumn is null ? -1 : Array.FindIndex(headers, h => h.Equals(nameColumn, StringComparison.OrdinalIgnoreCase));
+
+        Directory.CreateDirectory(outputFolder);
+        var templateBytes = await File.ReadAllBytesAsync(template.FullPath, ct);
+        var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        for (int i = 0; i < dataRows.Count; i++)
+        {
+            ct.ThrowIfCancellationRequested();
+            var cols = dataRows[i];
+            int rowNumber = i + 1;
+            progress.Report(new FindReplaceProgress
+            {
+                CurrentFileIndex = i,
+                TotalFiles = dataRows.Count,
+                CurrentFileName = template.Name,
+                StatusMessage = $"Generating document {rowNumber}/{dataRows.Count}"
+            });
+
+            string name = namePlan is not null && OutputNaming.BuildNameFromPlan(namePlan, cols, rowNumber) is (var planned, true)
+                ? planned
+                : nameIndex >= 0 && nameIndex < cols.Length && !string.IsNullOrWhiteSpace(cols[nameIndex])
+                    ? cols[nameIndex]
+                    : $"{Path.GetFileNameWithoutExtension(template.Name)}_{rowNumber}";
+            name = OutputNaming.SanitizeFileName(name);
+            var unique = name;
+            for (int n = 2; !usedNames.Add(unique); n++)
+                unique = $"{name}_{n}";
+            var outputPath = Path.Combine(outputFolder, unique + ".pdf");
+
+            var fileResult = new FileReplaceResult { FileName = unique + ".pdf", InputPath = template.FullPath };
+            result.FileResults.Add(fileResult);
+            try
+            {
+                var rowPairs = validPairs.Select(p => new FindReplacePair
+                {
+                    FindText = FillColumns(p.FindText, headers, cols),
+                    ReplaceText = FillColumns(p.ReplaceText, headers, cols),
+                    IsRegex = p.IsRegex,
+                    IsReplaceRegex = p.IsReplaceRegex,
+                    IsCaseSensitive = p.IsCaseSensitive,
+                    IsWholeWord = p.IsWholeWord,
+                    TextFitting = p.TextFitting,
+                    PageRange = p.PageRange,
+                }).ToList();
+                var replaced = await Task.Run(() => PdfTextReplacer.Replace(templateBytes, rowPairs.Select(ToRule).ToList()), ct);
+                fileResult.Replacements = replaced.Counts.Sum();
+                fileResult.PagesModified = replaced.PagesModified;
+                if (fileResult.Replacements == 0 && validPairs.Any(p => p.SkipIfNoMatch))
+                {
+                    fileResult.Skipped = true;
+                    fileResult.Success = true;
+                    result.FilesSkipped++;
+                    continue;
+                }
+
+                await File.WriteAllBytesAsync(outputPath, replaced.Data, ct);
+                if (requiresWatermark && !string.IsNullOrEmpty(watermarkText))
+                    await ApplyWatermarkAsync(outputPath, watermarkText);
+
+                fileResult.OutputPath = outputPath;
+                fileResult.Success = true;
+                result.FilesProcessed++;
+                result.TotalReplacements += fileResult.Replacements;
+                result.TotalPagesModified += fileResult.PagesModified;
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                fileResult.Error = ExceptionFormatting.FormatShort(ex);
+                result.FilesFailed++;
+                _messages.AddError(ExceptionFormatting.FormatFileError(fileResult.FileName, ex));
+            }
+        }
+
+        sw.Stop();
+        result.Elapsed = sw.Elapsed;
+        progress.Report(new FindReplaceProgress { CurrentFileIndex = dataRows.Count, TotalFiles = dataRows.Count, StatusMessage = "Done" });
+        return result;
+    }
+
+    // "{Column}" becomes the row's value of that column (header names match case-insensitively);
+    // an unknown column is left as written.
+    private static string FillColumns(string text, string[] headers, string[] cols) =>
+        Regex.Replace(text, @"\{([^{}]+)\}", m =>
+        {
+            int idx = Array.FindIndex(headers, h => h.Equals(m.Groups[1].Value.Trim(), StringComparison.OrdinalIgnoreCase));
+            return idx < 0 ? m.Value : idx < cols.Length ? cols[idx].Trim() : string.Empty;
+        });
+
+    private static PdfTextReplacement ToRule(FindReplacePair pair)
+    {
+        var pattern = pair.IsRegex ? pair.FindText : Regex.Escape(pair.FindText);
+        if (pair.IsWholeWord)
+            pattern = $@"(?<!\w)(?:{pattern})(?!\w)";
+        return new PdfTextReplacement
+        {
+            Find = new Regex(pattern, pair.IsCaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase),
+            Replacement = pair.ReplaceText,
+            ReplacementIsPattern = pair.IsReplaceRegex,
+            Fit = pair.TextFitting switch
+            {
+                TextFitting.PreserveWidth => PdfTextFit.PreserveWidth,
+                TextFitting.FitToPage => PdfTextFit.FitToPage,
+                TextFitting.None => PdfTextFit.None,
+                _ => PdfTextFit.Adaptive,
+            },
+            Pages = ParsePageRange(pair.PageRange),
+        };
+    }
+
+    // The stamp is a second pass onto a temp file, then copied over the output.
+    private static async Task ApplyWatermarkAsync(string filePath, string watermarkText)
+    {
+        string temp = Path.Combine(Path.GetTempPath(), $"pbe_wm_{Guid.NewGuid():N}.pdf");
+        try
+        {
+            await PdfWatermark.AddTextAsync(filePath, temp, watermarkText, TrialWatermark.Options(), CancellationToken.None);
+            File.Copy(temp, filePath, overwrite: true);
+        }
+        finally
+        {
+            if (File.Exists(temp))
+                File.Delete(temp);
+        }
+    }
+}

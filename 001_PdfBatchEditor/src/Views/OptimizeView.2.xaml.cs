@@ -1,8 +1,0 @@
-using PdfBatchEditor.ViewModels;
-
-namespace PdfBatchEditor.Views;
-
-public partial class OptimizeView : ContentView
-{
-
-}

@@ -1,7 +1,0 @@
-using Microsoft.Maui.Controls;
-
-namespace PdfBatchEditor.Views;
-
-public partial class RedactView : ContentView
-{
-}

@@ -1,5 +1,0 @@
-namespace PdfBatchEditor.Views;
-
-public partial class WatermarkView : ContentView
-{
-}

@@ -1,0 +1,196 @@
+// Replacement of the PDF SDK Seltevan.PdfEditor: listing, extracting and replacing the image XObjects of
+// the pages (PDFsharp). An occurrence is one image entry in a page's /XObject resources, numbered from 0
+// in page order. JPEG images come out as they are stored, 8-bit Gray/RGB Flate images as PNG.
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
+
+namespace Seltevan.PdfEditor;
+
+/// <summary>How a replacement image is placed in the box of the image it replaces.</summary>
+public enum ImageScaleMode { AspectFill, AspectFit, Stretch }
+
+public sealed class PdfImageInfo
+{
+    public int Index { get; init; }
+    /// <summary>1-based page.</summary>
+    public int Page { get; init; }
+    public int Width { get; init; }
+    public int Height { get; init; }
+    public int BitsPerComponent { get; init; }
+    /// <summary>Filter name without the slash, e.g. "DCTDecode"; empty when unfiltered.</summary>
+    public string Filter { get; init; } = string.Empty;
+    public string ColorSpace { get; init; } = string.Empty;
+    /// <summary>Stored stream length in bytes.</summary>
+    public int Length { get; init; }
+    /// <summary>SHA-256 of the stored stream, equal for equal images.</summary>
+    public string Hash { get; init; } = string.Empty;
+    /// <summary>The image as a file (JPEG or PNG), null when its encoding is not one of those.</summary>
+    public byte[]? Data { get; init; }
+    public string Extension { get; init; } = string.Empty;
+}
+
+public static class PdfImages
+{
+    public static List<PdfImageInfo> List(byte[] pdf)
+    {
+        using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
+        var list = new List<PdfImageInfo>();
+        foreach (var (page, _, _, image) in Occurrences(doc))
+        {
+            var raw = image.Stream.Value;
+            string filter = image.Elements["/Filter"] is PdfArray fa ? fa.Elements.GetName(0) : image.Elements.GetName("/Filter");
+            var cs = image.Elements["/ColorSpace"] switch
+            {
+                PdfName n => n.Value,
+                PdfArray a => a.Elements.GetName(0),
+                PdfReference { Value: PdfArray a } => a.Elements.GetName(0),
+                _ => string.Empty,
+            };
+            int w = image.Elements.GetInteger("/Width"), h = image.Elements.GetInteger("/Height");
+            int bpc = image.Elements.GetInteger("/BitsPerComponent");
+            byte[]? data = null;
+            string ext = string.Empty;
+            if (filter == "/DCTDecode")
+                (data, ext) = (raw, ".jpg");
+            else if (bpc == 8 && filter is "" or "/FlateDecode" && Channels(image, cs) is int ch and (1 or 3)
+                     && image.Stream.UnfilteredValue is { } pixels && pixels.Length == w * h * ch)
+                (data, ext) = (Png(pixels, w, h, ch), ".png");
+            list.Add(new PdfImageInfo
+            {
+                Index = list.Count, Page = page, Width = w, Height = h, BitsPerComponent = bpc,
+                Filter = filter.TrimStart('/'), ColorSpace = cs.TrimStart('/'), Length = raw.Length,
+                Hash = Convert.ToHexString(SHA256.HashData(raw)), Data = data, Extension = ext,
+            });
+        }
+        return list;
+    }
+
+    /// <summary>Puts each image (PNG, JPEG or BMP bytes) in place of the occurrences given by their indices.</summary>
+    public static byte[] Replace(byte[] pdf, IEnumerable<(byte[] image, int[] indices, ImageScaleMode mode)> items)
+    {
+        using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
+        var occurrences = Occurrences(doc).ToList();
+        foreach (var (bytes, indices, mode) in items)
+        {
+            // PDFsharp makes the image XObject when the image is drawn; a scratch page is drawn on and dropped.
+            var scratch = doc.AddPage();
+            var ximage = XImage.FromStream(new MemoryStream(bytes));
+            using (var gfx = XGraphics.FromPdfPage(scratch))
+                gfx.DrawImage(ximage, 0, 0, 1, 1);
+            var xobjects = scratch.Resources.Elements.GetDictionary("/XObject")!;
+            var newImage = xobjects.Elements[xobjects.Elements.Keys.First()]!;
+            doc.Pages.Remove(scratch);
+
+            foreach (var index in indices)
+            {
+                if (index < 0 || index >= occurrences.Count) continue;
+                var (_, resources, name, old) = occurrences[index];
+                resources.Elements[name] = mode == ImageScaleMode.Stretch ? newImage
+                    : FitForm(doc, newImage, (double)old.Elements.GetInteger("/Width") / old.Elements.GetInteger("/Height"),
+                        (double)ximage.PixelWidth / ximage.PixelHeight, mode);
+            }
+        }
+        var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
+    }
+
+    /// <summary>A form XObject over the unit square (where the old image was drawn) that shows the image
+    /// with its own aspect ratio, inside the box (fit) or covering it, clipped (fill).</summary>
+    private static PdfReference FitForm(PdfDocument doc, PdfItem image, double boxAspect, double imageAspect, ImageScaleMode mode)
+    {
+        double ratio = imageAspect / boxAspect;
+        bool wider = mode == ImageScaleMode.AspectFit ? ratio > 1 : ratio < 1;
+        double sx = wider ? 1 : ratio, sy = wider ? 1 / ratio : 1;
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        string content = string.Format(inv, "q 0 0 1 1 re W n {0:0.#####} 0 0 {1:0.#####} {2:0.#####} {3:0.#####} cm /I0 Do Q",
+            sx, sy, (1 - sx) / 2, (1 - sy) / 2);
+        var form = new PdfDictionary(doc);
+        form.Elements["/Type"] = new PdfName("/XObject");
+        form.Elements["/Subtype"] = new PdfName("/Form");
+        form.Elements["/BBox"] = new PdfArray(doc, new PdfInteger(0), new PdfInteger(0), new PdfInteger(1), new PdfInteger(1));
+        var xobjects = new PdfDictionary(doc);
+        xobjects.Elements["/I0"] = image;
+        var resources = new PdfDictionary(doc);
+        resources.Elements["/XObject"] = xobjects;
+        form.Elements["/Resources"] = resources;
+        form.CreateStream(Encoding.ASCII.GetBytes(content));
+        doc.Internals.AddObject(form);
+        return form.Reference!;
+    }
+
+    private static IEnumerable<(int Page, PdfDictionary Resources, string Name, PdfDictionary Image)> Occurrences(PdfDocument doc)
+    {
+        for (int p = 0; p < doc.PageCount; p++)
+            foreach (var occurrence in Occurrences(p + 1, doc.Pages[p].Resources, []))
+                yield return occurrence;
+    }
+
+    // Images of a resource dictionary, and of the form XObjects it holds (each form once).
+    private static IEnumerable<(int Page, PdfDictionary Resources, string Name, PdfDictionary Image)> Occurrences(int page, PdfDictionary? resources, HashSet<PdfDictionary> seen)
+    {
+        if (resources?.Elements.GetDictionary("/XObject") is not { } xobjects) yield break;
+        foreach (var name in xobjects.Elements.Keys.ToList())
+        {
+            if (xobjects.Elements.GetDictionary(name) is not { } x) continue;
+            if (x.Elements.GetName("/Subtype") == "/Image")
+                yield return (page, xobjects, name, x);
+            else if (seen.Add(x))
+                foreach (var inner in Occurrences(page, x.Elements.GetDictionary("/Resources"), seen))
+                    yield return inner;
+        }
+    }
+
+    private static int Channels(PdfDictionary image, string colorSpace) => colorSpace switch
+    {
+        "/DeviceGray" => 1,
+        "/DeviceRGB" => 3,
+        "/ICCBased" => (image.Elements["/ColorSpace"] as PdfArray ?? (image.Elements["/ColorSpace"] as PdfReference)?.Value as PdfArray)
+            ?.Elements.GetDictionary(1)?.Elements.GetInteger("/N") ?? 0,
+        _ => 0,
+    };
+
+    private static byte[] Png(byte[] pixels, int width, int height, int channels)
+    {
+        var png = new MemoryStream();
+        png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
+        var header = new byte[13];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+        header[8] = 8;
+        header[9] = (byte)(channels == 3 ? 2 : 0);
+        Chunk(png, "IHDR", header);
+        var zlib = new MemoryStream();
+        using (var z = new ZLibStream(zlib, CompressionLevel.Optimal, leaveOpen: true))
+            for (int y = 0; y < height; y++)
+            {
+                z.WriteByte(0);
+                z.Write(pixels, y * width * channels, width * channels);
+            }
+        Chunk(png, "IDAT", zlib.ToArray());
+        Chunk(png, "IEND", []);
+        return png.ToArray();
+    }
+
+    private static void Chunk(Stream s, string type, byte[] data)
+    {
+        var buf = new byte[4];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf, data.Length);
+        s.Write(buf);
+        var body = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+        s.Write(body);
+        uint crc = 0xFFFFFFFF;
+        foreach (var b in body)
+        {
+            crc ^= b;
+            for (int k = 0; k < 8; k++) crc = (crc >> 1) ^ (0xEDB88320 & (0 - (crc & 1)));
+        }
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(buf, ~crc);
+        s.Write(buf);
+    }
+}

@@ -1,0 +1,443 @@
+// Replacement of the PDF SDK Seltevan.PdfEditor: text find/replace in the page content streams (PDFsharp
+// ContentReader). The text shown by Tj/TJ/'/" is decoded per font (simple fonts through WinAnsi or their
+// ToUnicode map, Type0 fonts through ToUnicode), matched with a regex and rewritten in place, so text
+// extraction of the output shows the new text. Text inside form XObjects is not touched.
+using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Content;
+using PdfSharp.Pdf.Content.Objects;
+using PdfSharp.Pdf.IO;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+
+namespace Seltevan.PdfEditor;
+
+/// <summary>How replaced text is fitted into the space of the text it replaces.</summary>
+public enum PdfTextFit { Adaptive, PreserveWidth, FitToPage, None }
+
+/// <summary>One rule: every match of <see cref="Find"/> on the pages in <see cref="Pages"/> (1-based, null = all)
+/// becomes <see cref="Replacement"/> (a regex substitution when <see cref="ReplacementIsPattern"/>).
+/// <see cref="KeepGap"/> leaves the space of removed text empty instead of closing it up.</summary>
+public sealed class PdfTextReplacement
+{
+    public required Regex Find { get; init; }
+    public string Replacement { get; init; } = string.Empty;
+    public bool ReplacementIsPattern { get; init; }
+    public PdfTextFit Fit { get; init; }
+    public int[]? Pages { get; init; }
+    public bool KeepGap { get; init; }
+}
+
+public sealed class PdfTextReplaceResult
+{
+    public byte[] Data { get; init; } = [];
+    /// <summary>Matches per rule, in rule order.</summary>
+    public int[] Counts { get; init; } = [];
+    public int PagesModified { get; init; }
+}
+
+public static class PdfTextReplacer
+{
+    /// <summary>Applies the rules in order to every page; with <paramref name="countOnly"/> it only counts
+    /// (Data is then the input).</summary>
+    public static PdfTextReplaceResult Replace(byte[] pdf, IReadOnlyList<PdfTextReplacement> rules, bool countOnly = false)
+    {
+        using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
+        var counts = new int[rules.Count];
+        int pagesModified = 0;
+        for (int p = 0; p < doc.PageCount; p++)
+        {
+            var page = doc.Pages[p];
+            ContentText? text = null;
+            for (int r = 0; r < rules.Count; r++)
+            {
+                if (rules[r].Pages is { } pages && !pages.Contains(p + 1)) continue;
+                text ??= new ContentText(page);
+                counts[r] += text.Apply(rules[r], countOnly);
+            }
+            if (text is { Changed: true })
+            {
+                page.Contents.ReplaceContent(new CSequence()).Stream.Value = text.Build();
+                pagesModified++;
+            }
+        }
+        if (countOnly || pagesModified == 0)
+            return new PdfTextReplaceResult { Data = pdf, Counts = counts };
+        var ms = new MemoryStream();
+        doc.Save(ms);
+        return new PdfTextReplaceResult { Data = ms.ToArray(), Counts = counts, PagesModified = pagesModified };
+    }
+
+    /// <summary>The text-showing operators of one page as editable parts, and the page text over them.</summary>
+    private sealed class ContentText
+    {
+        private readonly List<CObject> _seq;
+        private readonly List<Show> _shows = [];
+        private readonly double _pageRight;
+        private Dictionary<string, FontCodec>? _fonts;
+        public bool Changed { get; private set; }
+
+        public ContentText(PdfPage page)
+        {
+            _seq = [.. ContentReader.ReadContent(page)];
+            // Inline images are not written back faithfully here: such pages are left as they are.
+            if (_seq.OfType<COperator>().Any(op => op.OpCode.Name == "BI")) _seq = [];
+            _pageRight = page.MediaBox.X2;
+            var fontDict = page.Resources.Elements.GetDictionary("/Font");
+            FontCodec? font = null;
+            double size = 12, tz = 100, lineX = 0, x = 0, leading = 0;
+            for (int i = 0; i < _seq.Count; i++)
+            {
+                if (_seq[i] is not COperator op) continue;
+                var o = op.Operands;
+                switch (op.OpCode.Name)
+                {
+                    case "Tf":
+                        size = Num(o[1]);
+                        font = Font(fontDict, ((CName)o[0]).Name);
+                        break;
+                    case "Tz": tz = Num(o[0]); break;
+                    case "TL": leading = Num(o[0]); break;
+                    case "BT": lineX = x = 0; break;
+                    case "Td" or "TD": lineX = x = lineX + Num(o[0]); if (op.OpCode.Name == "TD") leading = -Num(o[1]); break;
+                    case "Tm": lineX = x = Num(o[4]); break;
+                    case "T*": x = lineX; break;
+                    case "Tj" or "'" or "\"" or "TJ":
+                        if (op.OpCode.Name is "'" or "\"") x = lineX;
+                        if (font is null) break;
+                        var show = new Show(i, op, font, size, tz, x);
+                        foreach (var item in op.OpCode.Name == "TJ" ? ((CArray)o[0]).Cast<CObject>() : [o[^1]])
+                            show.Parts.Add(item is CString s ? new Part(s.Value) : new Part(null, Num(item)));
+                        _shows.Add(show);
+                        x += show.Parts.Sum(pt => pt.Raw is null ? -pt.Num / 1000 * size * tz / 100 : font.Width(pt.Raw) / 1000 * size * tz / 100);
+                        break;
+                }
+            }
+        }
+
+        private FontCodec? Font(PdfDictionary? fonts, string name)
+        {
+            _fonts ??= [];
+            if (!_fonts.TryGetValue(name, out var codec) && fonts?.Elements.GetDictionary(name) is { } dict)
+                _fonts[name] = codec = new FontCodec(dict);
+            return codec;
+        }
+
+        /// <summary>Replaces every match of the rule in the current page text; returns the number of matches.</summary>
+        public int Apply(PdfTextReplacement rule, bool countOnly)
+        {
+            // Page text: the decoded code units in content order, a line break between text lines.
+            var units = new List<Unit>();
+            var sb = new StringBuilder();
+            double? lastX = null;
+            foreach (var show in _shows)
+            {
+                if (lastX is { } lx && show.StartX <= lx && units.Count > 0) sb.Append('\n');
+                lastX = show.StartX;
+                for (int pi = 0; pi < show.Parts.Count; pi++)
+                {
+                    var raw = show.Parts[pi].Raw;
+                    if (raw is null) continue;
+                    int step = show.Font.TwoByte ? 2 : 1;
+                    for (int k = 0; k + step <= raw.Length; k += step)
+                    {
+                        string t = show.Font.Decode(raw.Substring(k, step));
+                        units.Add(new Unit(show, pi, k, step, sb.Length, t.Length));
+                        sb.Append(t);
+                    }
+                }
+            }
+            int count = 0;
+            var edits = new List<(int First, int Last, string Raw)>();
+            foreach (Match m in rule.Find.Matches(sb.ToString()))
+            {
+                if (m.Length == 0) continue;
+                int first = units.FindIndex(u => u.TextStart + u.TextLength > m.Index);
+                int last = units.FindLastIndex(u => u.TextStart < m.Index + m.Length);
+                if (first < 0 || last < first) continue;
+                string replacement = rule.ReplacementIsPattern ? m.Result(rule.Replacement) : rule.Replacement;
+                if (units[first].Show.Font.Encode(replacement) is not { } raw) continue;
+                count++;
+                edits.Add((first, last, raw));
+            }
+            if (countOnly || edits.Count == 0) return count;
+
+            // Each matched unit is dropped; the first one carries the replacement (or the gap).
+            var drop = new HashSet<Unit>();
+            var insert = new Dictionary<Unit, Part>();
+            foreach (var (first, last, raw) in edits)
+            {
+                var u0 = units[first];
+                double oldWidth = 0;
+                for (int k = first; k <= last; k++)
+                {
+                    drop.Add(units[k]);
+                    var u = units[k];
+                    oldWidth += u.Show.Font.Width(u.Show.Parts[u.Part].Raw!.Substring(u.Offset, u.Length));
+                }
+                if (raw.Length == 0)
+                {
+                    if (rule.KeepGap) insert[u0] = new Part(null, -oldWidth);
+                    continue;
+                }
+                double newWidth = u0.Show.Font.Width(raw);
+                double scale = rule.Fit switch
+                {
+                    PdfTextFit.PreserveWidth => oldWidth / newWidth,
+                    PdfTextFit.Adaptive => Math.Min(1, oldWidth / newWidth),
+                    PdfTextFit.FitToPage => Math.Min(1, (_pageRight - 36 - u0.Show.StartX) / (newWidth / 1000 * u0.Show.Size * u0.Show.Tz / 100)),
+                    _ => 1,
+                };
+                insert[u0] = new Part(raw) { Scale = scale > 0 && double.IsFinite(scale) ? scale : 1 };
+            }
+            foreach (var show in units.Where(u => drop.Contains(u)).Select(u => u.Show).Distinct())
+            {
+                var parts = new List<Part>();
+                for (int pi = 0; pi < show.Parts.Count; pi++)
+                {
+                    var part = show.Parts[pi];
+                    if (part.Raw is null) { parts.Add(part); continue; }
+                    var kept = new StringBuilder();
+                    foreach (var u in units.Where(u => u.Show == show && u.Part == pi))
+                    {
+                        if (insert.TryGetValue(u, out var ins))
+                        {
+                            if (kept.Length > 0) parts.Add(part with { Raw = kept.ToString() });
+                            kept.Clear();
+                            parts.Add(ins);
+                        }
+                        if (!drop.Contains(u)) kept.Append(part.Raw, u.Offset, u.Length);
+                    }
+                    if (kept.Length > 0) parts.Add(part with { Raw = kept.ToString() });
+                }
+                show.Parts.Clear();
+                show.Parts.AddRange(parts);
+                show.Changed = true;
+            }
+            Changed = true;
+            return count;
+        }
+
+        /// <summary>The content with every changed text operator written again: unscaled parts as one TJ,
+        /// a fitted replacement between two Tz.</summary>
+        public byte[] Build()
+        {
+            var byIndex = _shows.Where(s => s.Changed).ToDictionary(s => s.Index);
+            var result = new List<CObject>();
+            for (int i = 0; i < _seq.Count; i++)
+            {
+                if (!byIndex.TryGetValue(i, out var show)) { result.Add(_seq[i]); continue; }
+                var o = show.Op.Operands;
+                if (show.Op.OpCode.Name == "\"")
+                {
+                    result.Add(Op("Tw", new CReal { Value = Num(o[0]) }));
+                    result.Add(Op("Tc", new CReal { Value = Num(o[1]) }));
+                }
+                if (show.Op.OpCode.Name is "'" or "\"") result.Add(Op("T*"));
+                var run = new CArray();
+                foreach (var part in show.Parts)
+                {
+                    if (part.Scale == 1)
+                    {
+                        run.Add(part.Raw is null ? new CReal { Value = part.Num } : Str(part.Raw));
+                        continue;
+                    }
+                    if (run.Count > 0) result.Add(Op("TJ", run));
+                    run = new CArray();
+                    result.Add(Op("Tz", new CReal { Value = show.Tz * part.Scale }));
+                    result.Add(Op("Tj", Str(part.Raw!)));
+                    result.Add(Op("Tz", new CReal { Value = show.Tz }));
+                }
+                if (run.Count > 0) result.Add(Op("TJ", run));
+            }
+            var sb = new StringBuilder();
+            foreach (var o in result)
+                sb.Append(Write(o)).Append('\n');
+            return Encoding.Latin1.GetBytes(sb.ToString());
+        }
+
+        // PDFsharp's own content writer cannot write arrays (CArray.ToString throws), so the content is written here.
+        private static string Write(CObject o) => o switch
+        {
+            COperator op => string.Concat(op.Operands.Select(x => Write(x) + " ")) + op.OpCode.Name,
+            CInteger i => i.Value.ToString(CultureInfo.InvariantCulture),
+            CReal r => r.Value.ToString("0.####", CultureInfo.InvariantCulture),
+            CName n => n.Name,
+            CString s => "<" + Convert.ToHexString(Encoding.Latin1.GetBytes(s.Value)) + ">",
+            CArray a => "[" + string.Join(" ", a.Select(Write)) + "]",
+            _ => o.ToString()!,
+        };
+
+        private static COperator Op(string name, params CObject[] operands)
+        {
+            var op = OpCodes.OperatorFromName(name);
+            foreach (var x in operands) op.Operands.Add(x);
+            return op;
+        }
+
+        private static CString Str(string raw) => new() { Value = raw, CStringType = CStringType.HexString };
+    }
+
+    private static double Num(CObject o) => o switch
+    {
+        CInteger i => i.Value,
+        CReal r => r.Value,
+        _ => 0,
+    };
+
+    private sealed record Part(string? Raw, double Num = 0)
+    {
+        public double Scale { get; init; } = 1;
+    }
+
+    private sealed class Show(int index, COperator op, FontCodec font, double size, double tz, double startX)
+    {
+        public int Index { get; } = index;
+        public COperator Op { get; } = op;
+        public FontCodec Font { get; } = font;
+        public double Size { get; } = size;
+        public double Tz { get; } = tz;
+        public double StartX { get; } = startX;
+        public List<Part> Parts { get; } = [];
+        public bool Changed { get; set; }
+    }
+
+    private sealed record Unit(Show Show, int Part, int Offset, int Length, int TextStart, int TextLength);
+
+    /// <summary>Maps string bytes (one char per byte, as PDFsharp reads them) to text and back, and gives
+    /// glyph widths in thousandths of the font size.</summary>
+    internal sealed class FontCodec
+    {
+        private static readonly Encoding WinAnsi;
+        private readonly Dictionary<int, string>? _toUnicode;
+        private readonly Dictionary<string, int>? _fromUnicode;
+        private readonly Func<int, double> _width;
+        public bool TwoByte { get; }
+
+        static FontCodec()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            WinAnsi = Encoding.GetEncoding(1252, EncoderFallback.ReplacementFallback, DecoderFallback.ReplacementFallback);
+        }
+
+        public FontCodec(PdfDictionary font)
+        {
+            TwoByte = font.Elements.GetName("/Subtype") == "/Type0";
+            if (font.Elements.GetDictionary("/ToUnicode") is { Stream: { } cmap })
+            {
+                _toUnicode = ParseCMap(Encoding.Latin1.GetString(cmap.UnfilteredValue));
+                _fromUnicode = [];
+                foreach (var (code, text) in _toUnicode)
+                    _fromUnicode.TryAdd(text, code);
+            }
+            _width = TwoByte ? CidWidths(font) : SimpleWidths(font);
+        }
+
+        public string Decode(string raw)
+        {
+            int code = TwoByte ? raw[0] << 8 | raw[1] : raw[0];
+            if (_toUnicode is not null && _toUnicode.TryGetValue(code, out var t)) return t;
+            return TwoByte ? "\uFFFD" : WinAnsi.GetString([(byte)code]);
+        }
+
+        /// <summary>The string bytes for <paramref name="text"/>, or null when the font cannot show it.</summary>
+        public string? Encode(string text)
+        {
+            var sb = new StringBuilder();
+            foreach (var ch in text.EnumerateRunes())
+            {
+                string s = ch.ToString();
+                if (_fromUnicode is not null && _fromUnicode.TryGetValue(s, out int code))
+                    sb.Append(TwoByte ? $"{(char)(code >> 8)}{(char)(code & 0xFF)}" : ((char)code).ToString());
+                else if (TwoByte)
+                    return null;
+                else
+                    sb.Append((char)WinAnsi.GetBytes(s)[0]);
+            }
+            return sb.ToString();
+        }
+
+        public double Width(string raw)
+        {
+            double w = 0;
+            int step = TwoByte ? 2 : 1;
+            for (int k = 0; k + step <= raw.Length; k += step)
+                w += _width(TwoByte ? raw[k] << 8 | raw[k + 1] : raw[k]);
+            return w;
+        }
+
+        private static Func<int, double> SimpleWidths(PdfDictionary font)
+        {
+            var widths = font.Elements.GetArray("/Widths");
+            int firstChar = font.Elements.GetInteger("/FirstChar");
+            double missing = font.Elements.GetDictionary("/FontDescriptor")?.Elements.GetReal("/MissingWidth") ?? 0;
+            if (widths is not null)
+                return c => c >= firstChar && c - firstChar < widths.Elements.Count ? widths.Elements.GetReal(c - firstChar) : missing;
+            string baseFont = font.Elements.GetName("/BaseFont").TrimStart('/');
+            if (!Standard14.IsFontInStandard14(baseFont)) return _ => 500;
+            var metrics = Standard14.GetAdobeFontMetrics(baseFont).CharacterMetrics.Values
+                .Where(m => m.CharacterCode >= 0).GroupBy(m => m.CharacterCode).ToDictionary(g => g.Key, g => g.First().Width.X);
+            return c => metrics.TryGetValue(c, out var w) ? w : 500;
+        }
+
+        private static Func<int, double> CidWidths(PdfDictionary font)
+        {
+            var cid = font.Elements.GetArray("/DescendantFonts")?.Elements.GetDictionary(0);
+            double dw = cid?.Elements.ContainsKey("/DW") == true ? cid.Elements.GetReal("/DW") : 1000;
+            var map = new Dictionary<int, double>();
+            var w = cid?.Elements.GetArray("/W");
+            for (int i = 0; w is not null && i < w.Elements.Count;)
+            {
+                int c = w.Elements.GetInteger(i);
+                if (w.Elements.GetArray(i + 1) is { } list)
+                {
+                    for (int k = 0; k < list.Elements.Count; k++) map[c + k] = list.Elements.GetReal(k);
+                    i += 2;
+                }
+                else
+                {
+                    for (int k = c; k <= w.Elements.GetInteger(i + 1); k++) map[k] = w.Elements.GetReal(i + 2);
+                    i += 3;
+                }
+            }
+            return c => map.TryGetValue(c, out var v) ? v : dw;
+        }
+
+        /// <summary>The bfchar and bfrange entries of a ToUnicode CMap.</summary>
+        private static Dictionary<int, string> ParseCMap(string cmap)
+        {
+            var map = new Dictionary<int, string>();
+            foreach (Match block in Regex.Matches(cmap, @"beginbfchar(.*?)endbfchar", RegexOptions.Singleline))
+                foreach (Match m in Regex.Matches(block.Groups[1].Value, @"<([0-9A-Fa-f]+)>\s*<([0-9A-Fa-f]*)>"))
+                    map[Hex(m.Groups[1].Value)] = Utf16(m.Groups[2].Value);
+            foreach (Match block in Regex.Matches(cmap, @"beginbfrange(.*?)endbfrange", RegexOptions.Singleline))
+                foreach (Match m in Regex.Matches(block.Groups[1].Value, @"<([0-9A-Fa-f]+)>\s*<([0-9A-Fa-f]+)>\s*(<[0-9A-Fa-f]*>|\[[^\]]*\])"))
+                {
+                    int lo = Hex(m.Groups[1].Value), hi = Hex(m.Groups[2].Value);
+                    string dst = m.Groups[3].Value;
+                    if (dst.StartsWith('['))
+                    {
+                        var items = Regex.Matches(dst, @"<([0-9A-Fa-f]*)>");
+                        for (int k = 0; k < items.Count && lo + k <= hi; k++) map[lo + k] = Utf16(items[k].Groups[1].Value);
+                    }
+                    else
+                    {
+                        string start = Utf16(dst.Trim('<', '>'));
+                        for (int c = lo; c <= hi && start.Length > 0; c++)
+                            map[c] = start[..^1] + (char)(start[^1] + (c - lo));
+                    }
+                }
+            return map;
+        }
+
+        private static int Hex(string s) => int.Parse(s, NumberStyles.HexNumber);
+
+        private static string Utf16(string hex)
+        {
+            var sb = new StringBuilder();
+            for (int i = 0; i + 4 <= hex.Length; i += 4) sb.Append((char)Hex(hex.Substring(i, 4)));
+            return sb.ToString();
+        }
+    }
+}

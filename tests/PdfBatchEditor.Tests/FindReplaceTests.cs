@@ -1,0 +1,138 @@
+using System.Diagnostics;
+using PdfBatchEditor.Models;
+using PdfBatchEditor.Services;
+using UglyToad.PdfPig;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Writer;
+using PageSize = UglyToad.PdfPig.Content.PageSize;
+
+namespace PdfBatchEditor.Tests;
+
+/// <summary>
+/// Find &amp; Replace jobs through FindReplaceService, called as FindReplaceViewModel calls it once
+/// LicenseGuard.CanProcess() lets the trial through.
+/// </summary>
+public class FindReplaceTests
+{
+    readonly MessageService _messages = new();
+    readonly LicenseGuard _guard;
+    readonly FindReplaceService _service;
+
+    public FindReplaceTests()
+    {
+        _guard = new LicenseGuard(new LicenseClientService(new SettingsService(), _messages), _messages);
+        Assert.True(_guard.CanProcess());
+        _service = new FindReplaceService(_messages);
+    }
+
+    static List<PdfFileItem> Items(params string[] paths) => new FileService().LoadFiles(paths);
+
+    static FindReplacePair Pair(string find, string replace, TextFitting fit = TextFitting.Adaptive, string pages = "") =>
+        new() { FindText = find, ReplaceText = replace, IsCaseSensitive = true, IsWholeWord = true, TextFitting = fit, PageRange = pages };
+
+    Task<FindReplaceResult?> Execute(List<PdfFileItem> files, params FindReplacePair[] pairs) =>
+        _service.ExecuteAsync(files, [.. pairs], OutputMode.AddSuffix, "_replaced", "", false,
+            _guard.RequiresWatermark, LicenseGuard.WatermarkText, new Progress<FindReplaceProgress>(), default);
+
+    static string Run(string tool, params string[] args)
+    {
+        using var p = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardOutput = true })!;
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return output;
+    }
+
+    [Fact]
+    public async Task Text_is_replaced_in_the_page_content_case_and_whole_word_aware_within_the_page_range()
+    {
+        var dir = TestPdfs.Dir();
+        var src = TestPdfs.Create(Path.Combine(dir, "deal.pdf"), "ACME sells to acme and ACMEx, ACME Corp", "ACME page two");
+
+        var preview = await _service.PreviewAsync(Items(src), [Pair("ACME", "Globex", pages: "1")], new Progress<FindReplaceProgress>(), default);
+        var result = await Execute(Items(src), Pair("ACME", "Globex", pages: "1"));
+
+        Assert.Equal((2, 2, 1), (preview.TotalMatches, result!.TotalReplacements, result.FilesProcessed));
+        var pages = TestPdfs.PageTexts(Path.Combine(dir, "deal_replaced.pdf"));
+        Assert.Contains("Globex sells to acme and ACMEx, Globex Corp", pages[0]);
+        Assert.Contains("ACME page two", pages[1]);
+        Assert.Contains("PDF Batch Editor trial mode", pages[0]);
+        Assert.DoesNotContain("ACME", Run("pdftotext", "-l", "1", Path.Combine(dir, "deal_replaced.pdf"), "-").Replace("ACMEx", ""));
+    }
+
+    [Fact]
+    public async Task Preserve_width_keeps_the_following_text_in_place_and_none_lets_it_move()
+    {
+        var dir = TestPdfs.Dir();
+        var src = TestPdfs.Create(Path.Combine(dir, "fit.pdf"), "Hello ACME world");
+        double WorldX(string path)
+        {
+            using var doc = PdfDocument.Open(path);
+            return doc.GetPage(1).GetWords().First(w => w.Text == "world").BoundingBox.Left;
+        }
+
+        await Execute(Items(src), Pair("ACME", "Globex Corporation", TextFitting.PreserveWidth));
+        var preserved = WorldX(Path.Combine(dir, "fit_replaced.pdf"));
+        await Execute(Items(src), Pair("ACME", "Globex Corporation", TextFitting.None));
+        var free = WorldX(Path.Combine(dir, "fit_replaced.pdf"));
+
+        Assert.Equal(WorldX(src), preserved, 0.5);
+        Assert.True(free > preserved + 20);
+    }
+
+    [Fact]
+    public async Task An_image_is_scanned_replaced_and_extracted()
+    {
+        var dir = TestPdfs.Dir();
+        var pagePdf = TestPdfs.Create(Path.Combine(dir, "art.pdf"), "logo");
+        Run("pdftoppm", "-r", "10", "-png", "-singlefile", pagePdf, Path.Combine(dir, "logo"));
+        Run("pdftoppm", "-r", "5", "-jpeg", "-singlefile", pagePdf, Path.Combine(dir, "new"));
+        var builder = new PdfDocumentBuilder();
+        builder.AddPage(PageSize.A4).AddPng(File.ReadAllBytes(Path.Combine(dir, "logo.png")), new PdfRectangle(72, 500, 272, 700));
+        var src = Path.Combine(dir, "brochure.pdf");
+        File.WriteAllBytes(src, builder.Build());
+
+        var images = await _service.ScanImagesAsync(Items(src), new Progress<FindReplaceProgress>(), default, false, false);
+        var logo = Assert.Single(images);
+        Assert.Equal(("PNG", 83, 117), (logo.DisplayFormat, logo.Width, logo.Height));
+        logo.ReplacementImagePath = Path.Combine(dir, "new.jpg");
+        logo.FitMode = ImageFitMode.ScaleToFit;
+        var result = await _service.ReplaceImagesAsync(images, OutputMode.SaveToFolder, "", Path.Combine(dir, "out"), false,
+            _guard.RequiresWatermark, LicenseGuard.WatermarkText, new Progress<FindReplaceProgress>(), default, null, manifestRoot: null);
+
+        Assert.Equal((1, 1), (result!.FilesProcessed, result.TotalReplacements));
+        var list = Run("pdfimages", "-list", Path.Combine(dir, "out", "brochure.pdf"));
+        Assert.Matches(@"\n\s+1\s+0\s+image\s+42\s+59\s+rgb\s+3\s+8\s+jpeg", list);
+
+        Directory.CreateDirectory(Path.Combine(dir, "x"));
+        var extracted = await _service.ExtractImagesAsync(Items(src, Path.Combine(dir, "out", "brochure.pdf")), Path.Combine(dir, "x"), new Progress<FindReplaceProgress>(), default);
+        Assert.Equal(2, extracted);
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(dir, "x")).Length);
+    }
+
+    [Fact]
+    public async Task Mail_merge_writes_one_pdf_per_data_row_with_its_values()
+    {
+        var dir = TestPdfs.Dir();
+        var template = TestPdfs.Create(Path.Combine(dir, "letter.pdf"), "Dear [Name], welcome");
+        var csv = Path.Combine(dir, "rows.csv");
+        await File.WriteAllTextAsync(csv, "Name,City\n# comment row\nAnn,Oslo\nBob,Rome\n\nCy,Lima\n");
+        var outDir = Path.Combine(dir, "out");
+
+        var result = await _service.ExecuteBatchMergeAsync(Items(template)[0], csv, [Pair("[Name]", "{Name} of {City}")], outDir,
+            "Name", "", _guard.RequiresWatermark, LicenseGuard.WatermarkText, new Progress<FindReplaceProgress>(), default);
+
+        Assert.Equal((3, 3), (result!.FilesProcessed, result.TotalReplacements));
+        Assert.Equal(["Ann.pdf", "Bob.pdf", "Cy.pdf"], Directory.GetFiles(outDir).Select(Path.GetFileName).Order());
+        Assert.Contains("Dear Bob of Rome, welcome", TestPdfs.PageTexts(Path.Combine(outDir, "Bob.pdf"))[0]);
+    }
+
+    [Fact]
+    public void Output_paths_follow_the_output_mode()
+    {
+        var input = Path.Combine("/data", "in", "sub", "a.pdf");
+        Assert.Equal(Path.Combine("/data", "in", "sub", "a_x.pdf"), FindReplaceService.ResolveOutputPath(input, OutputMode.AddSuffix, "_x", "/out", true, "/data/in"));
+        Assert.Equal(Path.Combine("/out", "sub", "a.pdf"), FindReplaceService.ResolveOutputPath(input, OutputMode.SaveToFolder, "_x", "/out", true, "/data/in"));
+        Assert.Equal(Path.Combine("/out", "a.pdf"), FindReplaceService.ResolveOutputPath(input, OutputMode.SaveToFolder, "_x", "/out", false, "/data/in"));
+        Assert.Equal(input, FindReplaceService.ResolveOutputPath(input, OutputMode.Overwrite, "_x", "/out", true, "/data/in"));
+    }
+}

@@ -1,0 +1,89 @@
+using System.Diagnostics;
+using PdfBatchEditor.Models;
+using PdfBatchEditor.Services;
+using PdfSharp.Drawing;
+using Seltevan.PdfOcr;
+using Seltevan.PdfOcr.Apple;
+using SkiaSharp;
+
+namespace PdfBatchEditor.Tests;
+
+public class OcrTests
+{
+    /// <summary>A 150 dpi scan of a letter page (1275x1650 px) with one line of words, baseline at y=300 px from x=150.</summary>
+    private static byte[] ScanPng(string words)
+    {
+        using var bitmap = new SKBitmap(1275, 1650);
+        using var canvas = new SKCanvas(bitmap);
+        using var font = new SKFont(SKTypeface.FromFamilyName("DejaVu Sans"), 60);
+        using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true };
+        canvas.Clear(SKColors.White);
+        canvas.DrawText(words, 150, 300, SKTextAlign.Left, font, paint);
+        using var png = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        return png.ToArray();
+    }
+
+    private static string PdfToText(string path)
+    {
+        using var p = Process.Start(new ProcessStartInfo("pdftotext", [path, "-"]) { RedirectStandardOutput = true })!;
+        var text = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return text;
+    }
+
+    [Fact]
+    public async Task Make_searchable_puts_the_scanned_words_into_the_text()
+    {
+        var dir = TestPdfs.Dir();
+        var input = Path.Combine(dir, "scan.pdf");
+        using (var doc = new PdfSharp.Pdf.PdfDocument())
+        {
+            var page = doc.AddPage();
+            page.Width = XUnit.FromPoint(612);
+            page.Height = XUnit.FromPoint(792);
+            using var gfx = XGraphics.FromPdfPage(page);
+            using var image = XImage.FromStream(new MemoryStream(ScanPng("Invoice 2024 Total")));
+            gfx.DrawImage(image, 0, 0, 612, 792);
+            doc.Save(input);
+        }
+        Assert.Equal("", PdfToText(input).Trim());
+        var files = new List<PdfFileItem> { new() { Name = "scan.pdf", FullPath = input, Folder = dir, SourceRoot = dir } };
+
+        var result = await new MakeSearchableService(new MessageService()).ExecuteAsync(files, OutputMode.AddSuffix,
+            "_searchable", "", true, 300, ["eng"], 0.6, new Progress<MakeSearchableProgress>(), CancellationToken.None);
+
+        Assert.Equal(1, result.FilesProcessed);
+        Assert.Equal(1, result.TotalPagesOcrd);
+        Assert.Contains("Invoice 2024 Total", PdfToText(Path.Combine(dir, "scan_searchable.pdf")));
+    }
+
+    [Fact]
+    public async Task Vision_provider_gives_the_words_with_top_left_pixel_boxes()
+    {
+        var page = await new VisionOcrProvider().RecognizeAsync(new MemoryStream(ScanPng("Invoice 2024 Total")),
+            new OcrOptions { Languages = ["eng"] }, CancellationToken.None);
+
+        Assert.Equal(["Invoice", "2024", "Total"], page.Words.Select(w => w.Text));
+        var invoice = page.Words[0];
+        Assert.InRange(invoice.X, 140, 165);
+        Assert.InRange(invoice.Y, 240, 270);
+        Assert.InRange(invoice.Y + invoice.Height, 295, 310);
+        Assert.True(page.Words[1].X > invoice.X + invoice.Width);
+        Assert.InRange(page.AverageConfidence, 0.5, 1);
+    }
+
+    [Fact]
+    public async Task Rasterizer_gives_the_page_count_and_a_png_of_the_page_size_at_the_asked_dpi()
+    {
+        var pdf = TestPdfs.Create(Path.Combine(TestPdfs.Dir(), "a4.pdf"), "one", "two");
+        var rasterizer = new ApplePdfRasterizer();
+
+        var page = await rasterizer.RasterizePageAsync(pdf, 2, 100, CancellationToken.None);
+
+        Assert.Equal(2, rasterizer.GetPageCount(pdf));
+        using var bitmap = SKBitmap.Decode(page.ImageData);
+        // A4 is 595x842 pt: at 100 dpi 826x1169 px.
+        Assert.Equal((826, 1169), (bitmap.Width, bitmap.Height));
+        Assert.Equal((826, 1169, 100, 100), (page.Width, page.Height, page.DpiX, page.DpiY));
+    }
+}

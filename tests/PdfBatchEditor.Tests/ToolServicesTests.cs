@@ -1,0 +1,83 @@
+using PdfBatchEditor.Models;
+using PdfBatchEditor.Services;
+
+namespace PdfBatchEditor.Tests;
+
+/// <summary>The rules the Security, Rename and Bates jobs rest on, through their services.</summary>
+public class ToolServicesTests
+{
+    static List<PdfFileItem> Items(params string[] paths) => new FileService().LoadFiles(paths);
+
+    static RenamePattern Pattern(string find, string replace, bool regex = false, bool replaceRegex = false, bool enabled = true) =>
+        new() { FindText = find, ReplaceText = replace, IsRegex = regex, IsReplaceRegex = replaceRegex, IsEnabled = enabled };
+
+    [Fact]
+    public void Rename_patterns_apply_in_order_literally_unless_marked_regex()
+    {
+        Assert.Equal("a_b$1.pdf", RenameService.ApplyPatterns("a.b.pdf", [Pattern("a.b", "a_b$1")]));
+        Assert.Equal("2024-report.pdf", RenameService.ApplyPatterns("report-2024.pdf", [Pattern(@"(\w+)-(\d+)", "$2-$1", regex: true, replaceRegex: true)]));
+        Assert.Equal("c.pdf", RenameService.ApplyPatterns("a.pdf", [Pattern("a", "b"), Pattern("b", "c"), Pattern("c", "z", enabled: false)]));
+    }
+
+    [Fact]
+    public void Common_root_is_the_deepest_folder_holding_every_file()
+    {
+        var dir = TestPdfs.Dir();
+        PdfFileItem At(string rel) => new() { FullPath = Path.Combine(dir, rel) };
+
+        Assert.Equal(dir, RenameService.ComputeCommonRoot([At("x/a/1.pdf"), At("x2/2.pdf")]));
+        Assert.Equal(Path.Combine(dir, "x"), RenameService.ComputeCommonRoot([At("x/a/1.pdf"), At("x/b/c/2.pdf")]));
+        Assert.Equal(string.Empty, RenameService.ComputeCommonRoot([]));
+    }
+
+    [Fact]
+    public async Task Rename_in_place_moves_the_file_and_never_replaces_an_existing_one()
+    {
+        var dir = TestPdfs.Dir();
+        var files = Items(TestPdfs.Create(Path.Combine(dir, "v1_a.pdf"), "a"), TestPdfs.Create(Path.Combine(dir, "v1_b.pdf"), "b"));
+        TestPdfs.Create(Path.Combine(dir, "v2_b.pdf"), "taken");
+        var messages = new MessageService();
+
+        var result = await new RenameService(messages).ExecuteAsync(files, [Pattern("v1", "v2")], OutputMode.Overwrite, "", false, new Progress<RenameProgress>(), default);
+
+        Assert.Equal((1, 1), (result.FilesRenamed, result.FilesFailed));
+        Assert.False(File.Exists(Path.Combine(dir, "v1_a.pdf")));
+        Assert.Contains("a", TestPdfs.PageTexts(Path.Combine(dir, "v2_a.pdf"))[0]);
+        Assert.Contains("taken", TestPdfs.PageTexts(Path.Combine(dir, "v2_b.pdf"))[0]);
+    }
+
+    [Fact]
+    public async Task Encryption_grants_only_the_chosen_permissions()
+    {
+        var dir = TestPdfs.Dir();
+        var files = Items(TestPdfs.Create(Path.Combine(dir, "doc.pdf"), "text"));
+
+        await new SecurityService(new MessageService()).EncryptAsync(files, "u1", "o1", PdfPermissionFlags.Print,
+            OutputMode.SaveToFolder, "", Path.Combine(dir, "out"), false, false, "", new Progress<SecurityProgress>(), default);
+
+        var qpdf = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("qpdf",
+            ["--show-encryption", "--password=u1", Path.Combine(dir, "out", "doc.pdf")]) { RedirectStandardOutput = true })!;
+        var report = qpdf.StandardOutput.ReadToEnd();
+        qpdf.WaitForExit();
+        Assert.Contains("print low resolution: allowed", report);
+        Assert.Contains("extract for any purpose: not allowed", report);
+        Assert.Contains("modify other: not allowed", report);
+    }
+
+    [Fact]
+    public async Task Bates_counter_skips_past_a_failing_file_without_using_numbers()
+    {
+        var dir = TestPdfs.Dir();
+        var bad = Path.Combine(dir, "bad.pdf");
+        File.WriteAllText(bad, "not a pdf");
+        var files = Items(TestPdfs.Create(Path.Combine(dir, "a.pdf"), "a1", "a2"));
+        files.Add(new PdfFileItem { Name = "bad.pdf", FullPath = bad, SourceRoot = dir });
+        files.AddRange(Items(TestPdfs.Create(Path.Combine(dir, "c.pdf"), "c1")));
+
+        var result = await new BatesService(new MessageService()).ExecuteAsync(files, "X", "", 7, 3, BatesPosition.TopLeft, 10, 0.5, "",
+            false, false, false, OutputMode.AddSuffix, "_n", "", false, false, "", new Progress<BatesProgress>(), default, false);
+
+        Assert.Equal((2, 1, 7, 9), (result.FilesProcessed, result.FilesFailed, result.FirstNumber, result.LastNumber));
+        Assert.Contains("X009", TestPdfs.PageTexts(Path.Combine(dir, "c_n.pdf"))[0]);
+    }
+}

@@ -1,0 +1,350 @@
+using PdfBatchEditor.Models;
+using PdfBatchEditor.Services;
+using PdfBatchEditor.ViewModels;
+
+namespace PdfBatchEditor.Tests;
+
+/// <summary>
+/// Each tool job run through its view model's command, as the screen runs it, in the trial state
+/// the app has with no licence (watermarked output, no overwrite).
+/// </summary>
+public class ToolViewModelsTests
+{
+    const string TrialMark = "PDF Batch Editor trial mode";
+
+    /// <summary>The app's services in the no-licence trial state, and the Dashboard selection.</summary>
+    sealed class TrialApp
+    {
+        public readonly MessageService Messages = new();
+        public readonly SettingsService Settings = new();
+        public readonly LicenseGuard Guard;
+        public readonly OperationLogService Log;
+        public readonly BackupService Backup;
+        public List<PdfFileItem> Selected = [];
+
+        public TrialApp()
+        {
+            Guard = new LicenseGuard(new LicenseClientService(Settings, Messages), Messages);
+            Log = new OperationLogService(Settings);
+            Backup = new BackupService(Settings);
+        }
+
+        public List<PdfFileItem> GetSelected() => Selected.ToList();
+
+        public void Select(params string[] paths) => Selected = new FileService().LoadFiles(paths);
+
+        public bool Warned(string text) =>
+            Messages.GetMessages().Any(m => m.Severity == MessageSeverity.Warning && m.Message.Contains(text));
+    }
+
+    [Fact]
+    public async Task Security_encrypts_so_only_the_password_opens_and_decrypts_back()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        app.Select(TestPdfs.Create(Path.Combine(dir, "memo.pdf"), "secret plans"));
+        var vm = new SecurityViewModel(app.GetSelected, app.Guard, new SecurityService(app.Messages), app.Messages, app.Log, app.Backup)
+        {
+            UserPassword = "u1",
+            OwnerPassword = "o1",
+        };
+
+        await vm.ExecuteSecurityCommand.ExecuteAsync(null);
+
+        var encrypted = Path.Combine(dir, "memo_secured.pdf");
+        Assert.ThrowsAny<Exception>(() => TestPdfs.PageTexts(encrypted));
+        var text = Assert.Single(TestPdfs.PageTexts(encrypted, "u1"));
+        Assert.Contains("secret plans", text);
+        Assert.Contains(TrialMark, text);
+
+        app.Select(encrypted);
+        vm.Mode = SecurityMode.Decrypt;
+        vm.OutputSuffix = "_open";
+        vm.DecryptPassword = "u1";
+        await vm.ExecuteSecurityCommand.ExecuteAsync(null);
+
+        Assert.Contains("secret plans", Assert.Single(TestPdfs.PageTexts(Path.Combine(dir, "memo_secured_open.pdf"))));
+        Assert.Equal("1 files decrypted", vm.LastResultSummary.Split(" (")[0]);
+    }
+
+    [Fact]
+    public async Task Security_decrypt_with_a_wrong_password_fails_that_file_and_writes_nothing()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        var service = new SecurityService(app.Messages);
+        app.Select(TestPdfs.Create(Path.Combine(dir, "memo.pdf"), "secret plans"));
+        await service.EncryptAsync(app.Selected, "u1", "", PdfPermissionFlags.Print, OutputMode.AddSuffix, "_enc", "", false, false, "", new Progress<SecurityProgress>(), default);
+        app.Select(Path.Combine(dir, "memo_enc.pdf"));
+        var vm = new SecurityViewModel(app.GetSelected, app.Guard, service, app.Messages, app.Log, app.Backup)
+        {
+            Mode = SecurityMode.Decrypt,
+            DecryptPassword = "wrong",
+        };
+
+        await vm.ExecuteSecurityCommand.ExecuteAsync(null);
+
+        Assert.StartsWith("0 decrypted, 1 failed", vm.LastResultSummary);
+        Assert.False(File.Exists(Path.Combine(dir, "memo_enc_secured.pdf")));
+        Assert.Contains(app.Messages.GetMessages(), m => m.Severity == MessageSeverity.Error && m.Message.StartsWith("memo_enc.pdf"));
+    }
+
+    [Fact]
+    public async Task Rename_copies_files_under_the_pattern_name_and_leaves_the_sources()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        var outDir = Path.Combine(dir, "out");
+        app.Select(TestPdfs.Create(Path.Combine(dir, "report_draft.pdf"), "r"), TestPdfs.Create(Path.Combine(dir, "notes.pdf"), "n"));
+        var vm = new RenameViewModel(app.GetSelected, app.Guard, new RenameService(app.Messages), app.Messages, app.Log, new FolderPickerService())
+        {
+            OutputFolder = outDir,
+        };
+        vm.Patterns[0].FindText = "draft";
+        vm.Patterns[0].ReplaceText = "final";
+
+        vm.RefreshPreviewCommand.Execute(null);
+        await vm.ExecuteRenameCommand.ExecuteAsync(null);
+
+        Assert.Equal("report_final.pdf", vm.Preview[0].NewName);
+        Assert.Equal("report_final.pdf", Path.GetFileName(Assert.Single(Directory.GetFiles(outDir))));
+        Assert.True(File.Exists(Path.Combine(dir, "report_draft.pdf")));
+        Assert.StartsWith("Renamed 1 file(s)", vm.LastResultSummary);
+        Assert.Contains("1 skipped", vm.LastResultSummary);
+    }
+
+    [Fact]
+    public async Task Rename_with_no_files_selected_only_warns()
+    {
+        var app = new TrialApp();
+        var vm = new RenameViewModel(app.GetSelected, app.Guard, new RenameService(app.Messages), app.Messages, app.Log, new FolderPickerService());
+        vm.Patterns[0].FindText = "draft";
+
+        await vm.ExecuteRenameCommand.ExecuteAsync(null);
+
+        Assert.True(app.Warned("No files selected"));
+        Assert.Equal(string.Empty, vm.LastResultSummary);
+    }
+
+    [Fact]
+    public async Task Bates_numbers_run_on_across_two_files_in_list_order()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        app.Select(TestPdfs.Create(Path.Combine(dir, "b.pdf"), "b1"), TestPdfs.Create(Path.Combine(dir, "a.pdf"), "a1", "a2"));
+        var vm = new BatesViewModel(app.GetSelected, app.Guard, new BatesService(app.Messages), app.Messages, app.Log, app.Backup)
+        {
+            Prefix = "ABC",
+        };
+        vm.RefreshFiles();
+        vm.MoveUpCommand.Execute(vm.Files[1]);
+
+        await vm.ExecuteBatesCommand.ExecuteAsync(null);
+
+        var a = TestPdfs.PageTexts(Path.Combine(dir, "a_bates.pdf"));
+        var b = TestPdfs.PageTexts(Path.Combine(dir, "b_bates.pdf"));
+        Assert.Contains("ABC000001", a[0]);
+        Assert.Contains("ABC000002", a[1]);
+        Assert.Contains("ABC000003", b[0]);
+        Assert.Contains(TrialMark, b[0]);
+        Assert.StartsWith("2 files, 3 pages stamped (1-3)", vm.LastResultSummary);
+        Assert.Equal(new[] { (1, 2), (3, 3) }, vm.Results.Select(r => (r.FirstNumber, r.LastNumber)));
+    }
+
+    [Fact]
+    public async Task Bates_with_no_files_selected_only_warns()
+    {
+        var app = new TrialApp();
+        var vm = new BatesViewModel(app.GetSelected, app.Guard, new BatesService(app.Messages), app.Messages, app.Log, app.Backup);
+
+        await vm.ExecuteBatesCommand.ExecuteAsync(null);
+
+        Assert.True(app.Warned("No files selected"));
+        Assert.False(vm.HasResults);
+    }
+
+    [Fact]
+    public async Task Watermark_text_goes_on_the_pages_of_the_range()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        app.Select(TestPdfs.Create(Path.Combine(dir, "doc.pdf"), "one", "two", "three"));
+        var vm = new WatermarkViewModel(app.GetSelected, app.Guard, new WatermarkService(app.Messages), app.Messages, app.Log, app.Backup)
+        {
+            Text = "CONFIDENTIAL",
+            PageRange = "1,3",
+        };
+
+        await vm.ApplyWatermarkCommand.ExecuteAsync(null);
+
+        var pages = TestPdfs.PageTexts(Path.Combine(dir, "doc_watermarked.pdf"));
+        Assert.Contains("CONFIDENTIAL", pages[0]);
+        Assert.DoesNotContain("CONFIDENTIAL", pages[1]);
+        Assert.Contains("CONFIDENTIAL", pages[2]);
+        Assert.All(pages, p => Assert.Contains(TrialMark, p));
+        var row = Assert.Single(vm.Results);
+        Assert.Equal((2, 3), (row.PagesWatermarked, row.TotalPages));
+    }
+
+    [Fact]
+    public async Task Watermark_of_a_damaged_file_is_reported_as_failed()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        var bad = Path.Combine(dir, "bad.pdf");
+        File.WriteAllText(bad, "not a pdf");
+        app.Select(TestPdfs.Create(Path.Combine(dir, "good.pdf"), "one"));
+        app.Selected.Add(new PdfFileItem { Name = "bad.pdf", FullPath = bad, SourceRoot = dir });
+        var vm = new WatermarkViewModel(app.GetSelected, app.Guard, new WatermarkService(app.Messages), app.Messages, app.Log, app.Backup);
+
+        await vm.ApplyWatermarkCommand.ExecuteAsync(null);
+
+        Assert.Equal(new[] { true, false }, vm.Results.Select(r => r.Success));
+        Assert.True(vm.LastResultHasErrors);
+        Assert.False(File.Exists(Path.Combine(dir, "bad_watermarked.pdf")));
+    }
+
+    [Fact]
+    public async Task Qr_code_on_the_page_decodes_to_the_filled_in_content()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        app.Select(TestPdfs.Create(Path.Combine(dir, "inv42.pdf"), "invoice"));
+        var vm = new QrCodeViewModel(app.GetSelected, app.Guard, new QrCodeService(app.Messages), app.Messages, app.Log, app.Backup)
+        {
+            Content = "INV-{FileNameNoExt}",
+            SizePoints = 144,
+        };
+
+        await vm.ApplyQrCodesCommand.ExecuteAsync(null);
+
+        Assert.Equal("INV-inv42", TestPdfs.DecodeQr(Path.Combine(dir, "inv42_qr.pdf")));
+        var row = Assert.Single(vm.Results);
+        Assert.Equal((1, "INV-inv42"), (row.CodesDrawn, row.FirstContent));
+    }
+
+    [Fact]
+    public async Task Qr_codes_with_no_files_selected_only_warn()
+    {
+        var app = new TrialApp();
+        var vm = new QrCodeViewModel(app.GetSelected, app.Guard, new QrCodeService(app.Messages), app.Messages, app.Log, app.Backup);
+
+        await vm.ApplyQrCodesCommand.ExecuteAsync(null);
+
+        Assert.True(app.Warned("No files selected"));
+    }
+
+    [Fact]
+    public async Task Merge_joins_the_page_ranges_in_list_order()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        app.Select(TestPdfs.Create(Path.Combine(dir, "a.pdf"), "A1", "A2", "A3"), TestPdfs.Create(Path.Combine(dir, "b.pdf"), "B1", "B2", "B3", "B4"));
+        var vm = new MergeViewModel(app.GetSelected, app.Guard, new MergeService(app.Messages), app.Messages, app.Log);
+        vm.RefreshFilesCommand.Execute(null);
+        vm.Files[1].PageRange = "2-3";
+        vm.MoveUpCommand.Execute(vm.Files[1]);
+
+        await vm.ExecuteMergeCommand.ExecuteAsync(null);
+
+        var pages = TestPdfs.PageTexts(Path.Combine(dir, "merged.pdf"));
+        Assert.Equal(new[] { "B2", "B3", "A1", "A2", "A3" }, pages.Select(p => p[..2]));
+        Assert.All(pages, p => Assert.Contains(TrialMark, p));
+        Assert.StartsWith("2 files merged → merged.pdf", vm.LastResultSummary);
+    }
+
+    [Fact]
+    public async Task Merge_of_a_single_file_only_warns()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        app.Select(TestPdfs.Create(Path.Combine(dir, "a.pdf"), "A1"));
+        var vm = new MergeViewModel(app.GetSelected, app.Guard, new MergeService(app.Messages), app.Messages, app.Log);
+
+        await vm.ExecuteMergeCommand.ExecuteAsync(null);
+
+        Assert.True(app.Warned("at least 2 files"));
+        Assert.False(File.Exists(Path.Combine(dir, "merged.pdf")));
+    }
+
+    [Fact]
+    public async Task Optimize_writes_a_valid_file_no_larger_than_the_original()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        app.Select(TestPdfs.Create(Path.Combine(dir, "big.pdf"), Enumerable.Range(1, 20).Select(i => $"page {i} " + new string('x', 60)).ToArray()));
+        var vm = new OptimizeViewModel(app.GetSelected, app.Guard, new OptimizeService(app.Messages), app.Messages, app.Log, app.Backup)
+        {
+            SelectedProfile = OptimizeProfile.Web,
+        };
+
+        await vm.ExecuteOptimizeCommand.ExecuteAsync(null);
+
+        var output = Path.Combine(dir, "big_optimized.pdf");
+        var check = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("qpdf", ["--check", output]) { RedirectStandardOutput = true })!;
+        check.StandardOutput.ReadToEnd();
+        check.WaitForExit();
+        Assert.Equal(0, check.ExitCode);
+        var row = Assert.Single(vm.Results);
+        Assert.True(row.OptimizedSize <= row.OriginalSize, $"{row.OptimizedSize} > {row.OriginalSize}");
+        Assert.Equal(20, TestPdfs.PageTexts(output).Length);
+    }
+
+    [Fact]
+    public async Task Optimize_with_no_files_selected_only_warns()
+    {
+        var app = new TrialApp();
+        var vm = new OptimizeViewModel(app.GetSelected, app.Guard, new OptimizeService(app.Messages), app.Messages, app.Log, app.Backup);
+
+        await vm.ExecuteOptimizeCommand.ExecuteAsync(null);
+
+        Assert.True(app.Warned("No files selected"));
+        Assert.Empty(vm.Results);
+    }
+
+    [Fact]
+    public async Task Form_fill_puts_the_same_values_into_every_selected_pdf()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        app.Select(TestPdfs.CreateForm(Path.Combine(dir, "f1.pdf"), "Name", "City"), TestPdfs.CreateForm(Path.Combine(dir, "f2.pdf"), "Name", "City"));
+        var vm = new FormFillViewModel(app.GetSelected, app.Guard, new FormFillService(app.Messages), app.Messages, app.Log, app.Backup);
+
+        await vm.LoadFieldsCommand.ExecuteAsync(null);
+        vm.Fields.Single(f => f.Name == "Name").Value = "Jane Doe";
+        await vm.ExecuteFillCommand.ExecuteAsync(null);
+
+        Assert.Equal(new[] { 2, 2 }, vm.TemplateFiles.Select(t => t.SharedFieldCount));
+        foreach (var name in new[] { "f1", "f2" })
+            Assert.Equal("Jane Doe", TestPdfs.FieldValues(Path.Combine(dir, name + "_filled.pdf"))["Name"]);
+    }
+
+    [Fact]
+    public async Task Form_fill_from_a_data_file_makes_one_pdf_per_row()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        app.Select(TestPdfs.CreateForm(Path.Combine(dir, "form.pdf"), "Name"));
+        var csv = Path.Combine(dir, "people.csv");
+        File.WriteAllText(csv, "who\n# skip me\nAnn\nBob\n");
+        var vm = new FormFillViewModel(app.GetSelected, app.Guard, new FormFillService(app.Messages), app.Messages, app.Log, app.Backup)
+        {
+            FormMode = FormMode.Batch,
+        };
+        await vm.LoadFieldsCommand.ExecuteAsync(null);
+
+        await vm.ExecuteFillCommand.ExecuteAsync(null);
+        Assert.True(app.Warned("Choose a CSV or Excel data file"));
+
+        vm.DataSourcePath = csv;
+        vm.LoadCsvColumns();
+        vm.Fields[0].MappedColumn = "who";
+        vm.NotifyMappingStatsChanged();
+        await vm.ExecuteFillCommand.ExecuteAsync(null);
+
+        Assert.Equal("who", Assert.Single(vm.CsvColumns));
+        Assert.Equal((2, 1), (vm.CsvRowCount, vm.MappedFieldCount));
+        Assert.Equal("Ann", TestPdfs.FieldValues(Path.Combine(dir, "form_filled_1.pdf"))["Name"]);
+        Assert.Equal("Bob", TestPdfs.FieldValues(Path.Combine(dir, "form_filled_2.pdf"))["Name"]);
+    }
+}

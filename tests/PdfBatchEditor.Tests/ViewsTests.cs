@@ -1,0 +1,80 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Dispatching;
+using PdfBatchEditor.Models;
+using PdfBatchEditor.ViewModels;
+using PdfBatchEditor.Views;
+
+namespace PdfBatchEditor.Tests;
+
+public class ViewsTests : IDisposable
+{
+    // The app keeps its settings and state under XDG_CONFIG_HOME; a temp folder keeps the user's own out of it.
+    private readonly string? _savedConfig = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+    public ViewsTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestPdfs.Dir());
+
+    public void Dispose() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _savedConfig);
+
+    static readonly Dictionary<string, Type> ViewFor = new()
+    {
+        ["dashboard"] = typeof(DashboardView), ["findrep"] = typeof(FindReplaceView), ["merge"] = typeof(MergeView),
+        ["imposition"] = typeof(ImpositionView), ["split"] = typeof(SplitView), ["redact"] = typeof(RedactView),
+        ["forms"] = typeof(FormFillView), ["sign"] = typeof(SignView), ["security"] = typeof(SecurityView),
+        ["optimize"] = typeof(OptimizeView), ["pdfa"] = typeof(PdfAView), ["ocr"] = typeof(MakeSearchableView),
+        ["rename"] = typeof(RenameView), ["bates"] = typeof(BatesView), ["watermark"] = typeof(WatermarkView),
+        ["qrcodes"] = typeof(QrCodeView), ["metadata"] = typeof(MetadataView), ["batch"] = typeof(PipelineView),
+        ["logs"] = typeof(LogCenterView), ["settings"] = typeof(SettingsView), ["activation"] = typeof(ActivationView),
+    };
+
+    /// <summary>MainPage as the window gets it: from the app's own container, with the app's theme loaded.</summary>
+    static (MainPage Page, MainViewModel Vm, ContentView Host) CreateMainPage()
+    {
+        if (DispatcherProvider.Current.GetForCurrentThread() is null)
+            DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
+        var services = MauiProgram.CreateMauiApp().Services;
+        services.GetRequiredService<IApplication>();
+        var page = services.GetRequiredService<MainPage>();
+        return (page, (MainViewModel)page.BindingContext, page.FindByName<ContentView>("ContentHost"));
+    }
+
+    [Fact]
+    public void Every_sidebar_entry_shows_its_tool_view_bound_to_its_view_model()
+    {
+        var (_, vm, host) = CreateMainPage();
+
+        foreach (var id in NavItem.All.Select(n => n.Id).Concat(["logs", "settings", "activation"]))
+        {
+            vm.NavigateToCommand.Execute(id);
+            Assert.IsType(ViewFor[id], host.Content);
+            Assert.NotNull(vm.CurrentView);
+            Assert.Same(vm.CurrentView, host.Content.BindingContext);
+            Assert.IsNotType<StubViewModel>(vm.CurrentView);
+        }
+    }
+
+    [Fact]
+    public void A_dashboard_tile_opens_its_tool()
+    {
+        var (_, vm, host) = CreateMainPage();
+        vm.NavigateToCommand.Execute("dashboard");
+
+        var tile = Descendants((Element)host.Content).OfType<Button>().Single(b => b.Text == "Compress");
+        ((IButtonController)tile).SendClicked();
+
+        Assert.IsType<OptimizeView>(host.Content);
+        Assert.Same(vm.Optimize, host.Content.BindingContext);
+    }
+
+    static IEnumerable<Element> Descendants(Element e) =>
+        new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Descendants));
+
+    /// <summary>Runs dispatched work at once on the calling thread (no UI thread here).</summary>
+    sealed class InlineDispatcherProvider : IDispatcherProvider, IDispatcher
+    {
+        public IDispatcher? GetForCurrentThread() => this;
+        public bool IsDispatchRequired => false;
+        public bool Dispatch(Action action) { action(); return true; }
+        public bool DispatchDelayed(TimeSpan delay, Action action) { Task.Delay(delay).ContinueWith(_ => action()); return true; }
+        public IDispatcherTimer CreateTimer() => throw new NotSupportedException();
+    }
+}
