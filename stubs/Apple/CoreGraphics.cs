@@ -114,7 +114,11 @@ namespace CoreGraphics
 
         internal bool Antialias => _antialias;
 
-        public void DrawImage(CGRect rect, CGImage image) => Canvas.DrawBitmap(image.Bitmap, ToSkia(rect));
+        public void DrawImage(CGRect rect, CGImage image)
+        {
+            using var skImage = SKImage.FromBitmap(image.Bitmap);
+            Canvas.DrawImage(skImage, ToSkia(rect), new SKSamplingOptions(SKFilterMode.Linear));
+        }
 
         public void SetShouldAntialias(bool shouldAntialias) => _antialias = shouldAntialias;
 

@@ -124,7 +124,18 @@ namespace Microsoft.Maui
 
             public IDispatcher? GetForCurrentThread() => IsDispatchRequired ? null : this;
 
-            public bool Dispatch(Action action) => _queue.TryAdd(action);
+            /// <summary>Queues the action; false once the loop has ended.</summary>
+            public bool Dispatch(Action action)
+            {
+                try
+                {
+                    return _queue.TryAdd(action);
+                }
+                catch (InvalidOperationException)
+                {
+                    return false;
+                }
+            }
 
             public bool DispatchDelayed(TimeSpan delay, Action action)
             {

@@ -46,23 +46,32 @@ public static class PdfAConverter
         foreach (var page in doc.Pages)
         {
             page.Elements.Remove("/AA");
+            // A page group only sets how transparent content blends; PDF/A-1 forbids it (alpha itself is reported by Validate).
+            if (level == PdfALevel.PdfA1b) page.Elements.Remove("/Group");
             foreach (var annot in Annotations(page))
             {
                 annot.Elements.Remove("/AA");
                 if (IsJavaScript(annot.Elements["/A"])) annot.Elements.Remove("/A");
             }
         }
-        // PDFsharp writes a fresh XMP packet (from the Info dictionary) and an sRGB output intent.
-        catalog.Elements.Remove("/Metadata");
-        catalog.Elements.Remove("/OutputIntents");
         doc.Version = level == PdfALevel.PdfA1b ? 14 : 17;
+        return SaveAsPdfA(doc, Part(level).ToString(), "B");
+    }
+
+    /// <summary>PDFsharp writes a fresh XMP packet (from the Info dictionary) marked PDF/A-1a and an sRGB output intent;
+    /// a same-length edit of the packet (which keeps every xref offset valid) then names the wanted part and conformance.</summary>
+    private static byte[] SaveAsPdfA(PdfDocument doc, string part, string conformance)
+    {
+        doc.Internals.Catalog.Elements.Remove("/OutputIntents");
         doc.SetPdfA();
         var bytes = PdfFormFiller.Save(doc);
-        // PDFsharp marks PDF/A-1a; the same-length edit keeps every xref offset valid.
-        Patch(bytes, "<pdfaid:part>1</pdfaid:part>", $"<pdfaid:part>{Part(level)}</pdfaid:part>");
-        Patch(bytes, "<pdfaid:conformance>A</pdfaid:conformance>", "<pdfaid:conformance>B</pdfaid:conformance>");
+        Patch(bytes, "<pdfaid:part>1</pdfaid:part>", $"<pdfaid:part>{part}</pdfaid:part>");
+        Patch(bytes, "<pdfaid:conformance>A</pdfaid:conformance>", $"<pdfaid:conformance>{conformance}</pdfaid:conformance>");
         return bytes;
     }
+
+    private static string? Xmp(PdfDocument doc) =>
+        doc.Internals.Catalog.Elements.GetDictionary("/Metadata")?.Stream?.UnfilteredValue is { } x ? Encoding.UTF8.GetString(x) : null;
 
     /// <summary>Runs the checks listed at the top of this file; what they don't cover is not reported.</summary>
     public static PdfAValidationResult Validate(byte[] pdf, PdfALevel level)
@@ -80,7 +89,7 @@ public static class PdfAConverter
         {
             var catalog = doc.Internals.Catalog;
             if (doc.SecuritySettings.IsEncrypted) Add("ENCRYPT", "The file is encrypted; PDF/A forbids encryption.", true);
-            var xmp = catalog.Elements.GetDictionary("/Metadata")?.Stream?.Value is { } x ? Encoding.UTF8.GetString(x) : null;
+            var xmp = Xmp(doc);
             var part = xmp == null ? null : Regex.Match(xmp, @"pdfaid:part(?:>|="")\s*(\d)").Groups[1].Value;
             var conformance = xmp == null ? null : Regex.Match(xmp, @"pdfaid:conformance(?:>|="")\s*([ABUabu])").Groups[1].Value.ToUpperInvariant();
             if (xmp == null) Add("XMP", "No XMP metadata stream in the catalog.", true);

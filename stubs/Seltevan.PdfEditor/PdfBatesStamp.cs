@@ -81,7 +81,7 @@ public static class PdfBatesStamp
             result.PagesStamped++;
         }
         result.LastNumber = next - 1;
-        doc.Save(outPath);
+        File.WriteAllBytes(outPath, PdfRewrite.SaveKeepingMetadata(doc, File.ReadAllBytes(inPath)));
         return result;
     }, ct);
 }

@@ -96,7 +96,7 @@ public static class PdfFormFiller
                     break;
             }
         }
-        return Save(doc);
+        return PdfRewrite.SaveKeepingMetadata(doc, pdf);
     }
 
     /// <summary>Draws every widget's current appearance into its page's content, then removes the widgets and the form.</summary>
@@ -134,7 +134,7 @@ public static class PdfFormFiller
                 page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(content.ToString()));
         }
         doc.Internals.Catalog.Elements.Remove("/AcroForm");
-        return Save(doc);
+        return PdfRewrite.SaveKeepingMetadata(doc, pdf);
     }
 
     internal static PdfDocument Open(byte[] pdf) => PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
@@ -261,6 +261,6 @@ public static class PdfSignatureImage
         double w = image.PointWidth * scale, h = image.PointHeight * scale;
         using (var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append))
             gfx.DrawImage(image, r.X1 + (r.Width - w) / 2, page.Height.Point - r.Y2 + (r.Height - h) / 2, w, h);
-        return PdfFormFiller.Save(doc);
+        return PdfRewrite.SaveKeepingMetadata(doc, pdf);
     }
 }

@@ -66,7 +66,8 @@ public static class PdfQrStamp
         using var doc = PdfReader.Open(inPath, PdfDocumentOpenMode.Modify);
         RefuseSigned(doc, o.AllowSignedInput);
         var fileName = string.IsNullOrEmpty(o.FileName) ? Path.GetFileName(inPath) : o.FileName;
-        var sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(inPath)));
+        var input = File.ReadAllBytes(inPath);
+        var sha = Convert.ToHexStringLower(SHA256.HashData(input));
         var date = DateTime.Now.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         int n = doc.PageCount;
         for (int i = 0; i < n; i++)
@@ -101,7 +102,7 @@ public static class PdfQrStamp
                     new XRect(x - w, y + h, 3 * w, captionH), XStringFormats.Center);
             if (result.CodesDrawn++ == 0) result.FirstContent = content;
         }
-        doc.Save(outPath);
+        File.WriteAllBytes(outPath, PdfRewrite.SaveKeepingMetadata(doc, input));
         return result;
     }, ct);
 

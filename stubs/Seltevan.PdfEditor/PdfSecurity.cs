@@ -1,8 +1,7 @@
 // Replacement of the PDF SDK Seltevan.PdfEditor: password encryption and decryption, done by PDFsharp
-// (AES-256 standard security handler); PdfPig copies the pages when only the user password is known.
+// (AES-256 standard security handler); with only the user password the pages are copied out.
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
-using UglyToad.PdfPig.Writer;
 
 namespace Seltevan.PdfEditor;
 
@@ -55,27 +54,14 @@ public static class PdfSecurity
             doc.SecurityHandler.SetEncryptionToNoneAndResetPasswords();
             return Save(doc);
         }
-        catch (PdfReaderException) when (OpensWithUserPassword(pdf, password))
+        catch (PdfReaderException)
         {
-            // PDFsharp asks for the owner password to modify; with the user password copy the pages.
-            using var src = UglyToad.PdfPig.PdfDocument.Open(pdf, new UglyToad.PdfPig.ParsingOptions { Password = password });
-            using var builder = new PdfDocumentBuilder();
-            for (int p = 1; p <= src.NumberOfPages; p++)
-                builder.AddPage(src, p);
-            return builder.Build();
-        }
-    }
-
-    private static bool OpensWithUserPassword(byte[] pdf, string password)
-    {
-        try
-        {
-            using var _ = UglyToad.PdfPig.PdfDocument.Open(pdf, new UglyToad.PdfPig.ParsingOptions { Password = password });
-            return true;
-        }
-        catch
-        {
-            return false;
+            // PDFsharp asks for the owner password to modify; with the user password the pages are copied.
+            using var src = PdfReader.Open(new MemoryStream(pdf), password, PdfDocumentOpenMode.Import);
+            using var output = new PdfDocument();
+            foreach (var page in src.Pages)
+                output.AddPage(page);
+            return Save(output);
         }
     }
 

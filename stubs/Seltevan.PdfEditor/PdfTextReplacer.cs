@@ -86,7 +86,7 @@ public static class PdfTextReplacer
             _pageRight = page.MediaBox.X2;
             var fontDict = page.Resources.Elements.GetDictionary("/Font");
             FontCodec? font = null;
-            double size = 12, tz = 100, lineX = 0, x = 0, leading = 0;
+            double size = 12, tz = 100, lineX = 0, x = 0, y = 0, leading = 0;
             for (int i = 0; i < _seq.Count; i++)
             {
                 if (_seq[i] is not COperator op) continue;
@@ -99,14 +99,18 @@ public static class PdfTextReplacer
                         break;
                     case "Tz": tz = Num(o[0]); break;
                     case "TL": leading = Num(o[0]); break;
-                    case "BT": lineX = x = 0; break;
-                    case "Td" or "TD": lineX = x = lineX + Num(o[0]); if (op.OpCode.Name == "TD") leading = -Num(o[1]); break;
-                    case "Tm": lineX = x = Num(o[4]); break;
-                    case "T*": x = lineX; break;
+                    case "BT": lineX = x = y = 0; break;
+                    case "Td" or "TD":
+                        lineX = x = lineX + Num(o[0]);
+                        y += Num(o[1]);
+                        if (op.OpCode.Name == "TD") leading = -Num(o[1]);
+                        break;
+                    case "Tm": (lineX, x, y) = (Num(o[4]), Num(o[4]), Num(o[5])); break;
+                    case "T*": (x, y) = (lineX, y - leading); break;
                     case "Tj" or "'" or "\"" or "TJ":
-                        if (op.OpCode.Name is "'" or "\"") x = lineX;
+                        if (op.OpCode.Name is "'" or "\"") (x, y) = (lineX, y - leading);
                         if (font is null) break;
-                        var show = new Show(i, op, font, size, tz, x);
+                        var show = new Show(i, op, font, size, tz, x, y);
                         foreach (var item in op.OpCode.Name == "TJ" ? ((CArray)o[0]).Cast<CObject>() : [o[^1]])
                             show.Parts.Add(item is CString s ? new Part(s.Value) : new Part(null, Num(item)));
                         _shows.Add(show);
@@ -130,11 +134,12 @@ public static class PdfTextReplacer
             // Page text: the decoded code units in content order, a line break between text lines.
             var units = new List<Unit>();
             var sb = new StringBuilder();
-            double? lastX = null;
+            Show? previous = null;
             foreach (var show in _shows)
             {
-                if (lastX is { } lx && show.StartX <= lx && units.Count > 0) sb.Append('\n');
-                lastX = show.StartX;
+                // A new line: the text moved up or down, or back to the left.
+                if (previous is not null && (show.StartY != previous.StartY || show.StartX <= previous.StartX)) sb.Append('\n');
+                previous = show;
                 for (int pi = 0; pi < show.Parts.Count; pi++)
                 {
                     var raw = show.Parts[pi].Raw;
@@ -291,7 +296,7 @@ public static class PdfTextReplacer
         public double Scale { get; init; } = 1;
     }
 
-    private sealed class Show(int index, COperator op, FontCodec font, double size, double tz, double startX)
+    private sealed class Show(int index, COperator op, FontCodec font, double size, double tz, double startX, double startY)
     {
         public int Index { get; } = index;
         public COperator Op { get; } = op;
@@ -299,6 +304,7 @@ public static class PdfTextReplacer
         public double Size { get; } = size;
         public double Tz { get; } = tz;
         public double StartX { get; } = startX;
+        public double StartY { get; } = startY;
         public List<Part> Parts { get; } = [];
         public bool Changed { get; set; }
     }

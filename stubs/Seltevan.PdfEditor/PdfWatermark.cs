@@ -38,6 +38,9 @@ public static class PdfWatermark
             using var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append);
             double w = page.Width.Point, h = page.Height.Point, margin = 36;
             var size = gfx.MeasureString(text, font);
+            // Text wider than the page (or its diagonal) is scaled down to fit inside the margins.
+            double room = (o.Position == WatermarkPosition.Diagonal ? Math.Sqrt(w * w + h * h) : w) - 2 * margin;
+            var pageFont = size.Width > room ? new XFont("DejaVu Sans", o.FontSize * room / size.Width) : font;
             // The text is drawn centred on its anchor point; Top/Bottom keep it a margin from the edge.
             var (x, y) = o.Position switch
             {
@@ -48,7 +51,7 @@ public static class PdfWatermark
             gfx.TranslateTransform(x, y);
             if (o.Position == WatermarkPosition.Diagonal)
                 gfx.RotateTransform(-Math.Atan2(h, w) * 180 / Math.PI);
-            gfx.DrawString(text, font, brush, new XPoint(0, 0), XStringFormats.Center);
+            gfx.DrawString(text, pageFont, brush, new XPoint(0, 0), XStringFormats.Center);
         }
         File.WriteAllBytes(outPath, PdfRewrite.SaveKeepingMetadata(doc, File.ReadAllBytes(inPath)));
     }, ct);

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using Microsoft.Extensions.DependencyInjection;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
@@ -19,6 +20,13 @@ public class CoreServicesTests : IDisposable
     public CoreServicesTests() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _config);
 
     public void Dispose() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _savedConfig);
+
+    /// <summary>
+    /// Every test of this assembly keeps the app's data (settings, logs, trial dates, backups) in
+    /// a temp folder instead of the user's own.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void KeepAppDataInTemp() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestPdfs.Dir());
 
     private static MainViewModel StartApp() =>
         MauiProgram.CreateMauiApp().Services.GetRequiredService<MainViewModel>();

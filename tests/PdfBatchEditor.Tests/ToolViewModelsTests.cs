@@ -135,6 +135,7 @@ public class ToolViewModelsTests
         var vm = new BatesViewModel(app.GetSelected, app.Guard, new BatesService(app.Messages), app.Messages, app.Log, app.Backup)
         {
             Prefix = "ABC",
+            AddQrCode = true,
         };
         vm.RefreshFiles();
         vm.MoveUpCommand.Execute(vm.Files[1]);
@@ -146,6 +147,7 @@ public class ToolViewModelsTests
         Assert.Contains("ABC000001", a[0]);
         Assert.Contains("ABC000002", a[1]);
         Assert.Contains("ABC000003", b[0]);
+        Assert.Equal("ABC000003", TestPdfs.DecodeQr(Path.Combine(dir, "b_bates.pdf")));
         Assert.Contains(TrialMark, b[0]);
         Assert.StartsWith("2 files, 3 pages stamped (1-3)", vm.LastResultSummary);
         Assert.Equal(new[] { (1, 2), (3, 3) }, vm.Results.Select(r => (r.FirstNumber, r.LastNumber)));
@@ -339,7 +341,6 @@ public class ToolViewModelsTests
         vm.DataSourcePath = csv;
         vm.LoadCsvColumns();
         vm.Fields[0].MappedColumn = "who";
-        vm.NotifyMappingStatsChanged();
         await vm.ExecuteFillCommand.ExecuteAsync(null);
 
         Assert.Equal("who", Assert.Single(vm.CsvColumns));

@@ -13,7 +13,7 @@ public class SettingsService
     public string GetAppDataDirectory()
     {
         var dir = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "PdfBatchEditor");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "PdfBatchEditor");
         Directory.CreateDirectory(dir);
         return dir;
     }
@@ -28,7 +28,7 @@ public class SettingsService
         try
         {
             if (File.Exists(SettingsPath))
-                return new AppState();
+                return JsonSerializer.Deserialize<AppState>(File.ReadAllText(SettingsPath), JsonOptions) ?? new AppState();
         }
         catch (Exception ex)
         {

@@ -57,7 +57,6 @@ public partial class FormFillViewModel : ObservableObject
 
     public bool HasFields => Fields.Count > 0;
     public bool IsBatchMode => FormMode == FormMode.Batch;
-    public int FilledFieldCount => Fields.Count(f => !string.IsNullOrEmpty(f.Value));
     public int ActiveFileCount => _getSelectedFiles().Count;
     public bool CanOverwrite => _licenseGuard.CanOverwrite;
 
@@ -97,6 +96,8 @@ public partial class FormFillViewModel : ObservableObject
             foreach (var f in fields)
             {
                 f.NameDisplay = FieldNameDisplay;
+                // The mapping counts follow the column picked for each field.
+                f.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(FormField.MappedColumn)) NotifyMappingStatsChanged(); };
                 Fields.Add(f);
             }
             FieldsSourceFileName = files[0].Name;
@@ -275,7 +276,7 @@ public partial class FormFillViewModel : ObservableObject
 
     public void NotifyFileCountChanged() => OnPropertyChanged(nameof(ActiveFileCount));
 
-    public void NotifyFillStatsChanged() => OnPropertyChanged(nameof(FilledFieldCount));
+    public void NotifyFillStatsChanged() => OnPropertyChanged(nameof(HasFields));
 
     public void NotifyMappingStatsChanged()
     {

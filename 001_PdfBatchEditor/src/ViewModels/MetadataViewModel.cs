@@ -656,6 +656,15 @@ public partial class MetadataViewModel : ObservableObject
         OnPropertyChanged(nameof(ActiveFileCount));
     }
 
+    /// <summary>The files the metadata inspector's own view model works on (dropped on it).</summary>
+    public ObservableCollection<PdfFileItem> SelectedFiles { get; } = new();
+
+    /// <summary>The files a run works on, as the commands see them.</summary>
+    public List<PdfFileItem> Files => _getSelectedFiles();
+
+    /// <summary>Call after Results was filled from outside the commands.</summary>
+    public void UpdateCounts() => OnPropertyChanged(nameof(HasResults));
+
     /// <summary>
     /// Call after the licence state changes, so an Overwrite choice made earlier can't outlive the
     /// permission.

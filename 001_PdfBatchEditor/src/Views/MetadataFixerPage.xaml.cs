@@ -13,29 +13,26 @@ public partial class MetadataFixerPage : ContentPage
         InitializeComponent();
     }
 
+    private async void OnClose(object sender, EventArgs e) => await Navigation.PopModalAsync();
+
     private async void OnFixUpperCaseSubject(object sender, EventArgs e)
     {
-        if (BindingContext is not MainViewModel vm || !vm.HasFiles)
+        if (BindingContext is not MetadataViewModel vm || vm.ActiveFileCount == 0)
         {
             await DisplayAlertAsync("Error", "Please add PDF files first.", "OK");
             return;
         }
 
-        vm.IsBusy = true;
+        vm.IsProcessing = true;
         // Allow UI to update before sync operation
         await Task.Yield();
 
-        // Get font size from settings
         float fontSize = 10f;
-        // An unparsable or empty font size keeps the 10pt default; a parsed value below 1, such as
-        // 0 or -3, is raised to 1.
-        if (float.TryParse(vm.FontSizeText, out var parsedFontSize))
-            fontSize = Math.Max(parsedFontSize, 1f); // Ensure minimum 1pt
 
-        var (fixedResults, failedResults) = PdfMetadataFixer.FixSubjectUpperCaseWithFailures(vm.Files, vm.OutputFolder, fontSize);
+        var (fixedResults, failedResults) = PdfMetadataFixer.FixSubjectUpperCaseWithFailures(vm.Files.Select(f => f.FullPath), vm.OutputFolder, fontSize);
 
         // Build results display from failures
-        vm.MetadataResults.Clear();
+        vm.Results.Clear();
 
         // Only failures go into the results list, so a run where every file was fixed leaves it
         // empty.
@@ -54,7 +51,7 @@ public partial class MetadataFixerPage : ContentPage
                     _ => failure.Status
                 };
 
-                vm.MetadataResults.Add(new MetadataFileResult
+                vm.Results.Add(new MetadataFileResult
                 {
                     FileName = failure.FileName,
                     Success = false,
@@ -68,8 +65,7 @@ public partial class MetadataFixerPage : ContentPage
 
         // Counts are refreshed after the list is rebuilt, so they match the entries shown.
         vm.UpdateCounts();
-        vm.HasMetadataCheckResults = true;
-        vm.IsBusy = false;
+        vm.IsProcessing = false;
 
         // The plural suffix gives "1 PDF file" but "0 PDF files" and "2 PDF files".
         int fixedCount = fixedResults.Count;

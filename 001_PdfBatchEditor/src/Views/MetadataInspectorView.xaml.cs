@@ -18,18 +18,22 @@ public partial class MetadataInspectorView : ContentView
     public MetadataInspectorView()
     {
         InitializeComponent();
-        _vm = new MetadataViewModel(PdfTasks.GetMetadataAsync);
+        // The inspector's own view model works on the files dropped here instead of the Dashboard selection.
+        _vm = new MetadataViewModel(() => _vm.SelectedFiles.ToList(), ServiceHelper.Get<LicenseGuard>(),
+            ServiceHelper.Get<MetadataService>(), ServiceHelper.Get<IMessageService>(),
+            ServiceHelper.Get<OperationLogService>(), ServiceHelper.Get<BackupService>());
+        BindingContext = _vm;
         InitializeForLanguage();
 
         // Adding or clearing files switches between the drop area and the results area.
         _vm.SelectedFiles.CollectionChanged += (_, _) => UpdateFieldVisibility();
         _vm.PropertyChanged += OnViewModelChanged;
-        // Metadata, ResultCount and IsBusy changes can alter the header or the save button, so
+        // Inspections, Results and IsInspecting changes can alter the header or the save button, so
         // each one triggers a visibility refresh.
         _vm.PropertyChanged += (_, args) =>
         {
-            if (args.PropertyName is nameof(MetadataViewModel.Metadata)
-                or nameof(MetadataViewModel.ResultCount) or nameof(MetadataViewModel.IsBusy))
+            if (args.PropertyName is nameof(MetadataViewModel.HasInspections)
+                or nameof(MetadataViewModel.HasResults) or nameof(MetadataViewModel.IsInspecting))
                 UpdateFieldVisibility();
         };
 
@@ -46,21 +50,21 @@ public partial class MetadataInspectorView : ContentView
         // The header shows the number of loaded entries alongside ResultCount.
         ResultsHeader.Text = LocalizedStrings.Format(
             LocalizedStrings.MetadataResultsFormat,
-            _vm.Metadata.Count,
-            _vm.ResultCount);
+            _vm.Inspections.Count,
+            _vm.Results.Count);
         // Save is offered only when files are present and the view model reports editable
         // metadata.
-        SaveButton.IsVisible = hasFiles && _vm.HasEditableMetadata;
+        SaveButton.IsVisible = hasFiles && _vm.HasInspections;
     }
 
     // ── Commands ─────────────────────────────────────────────────
 
     private async void OnSaveMetadataClicked(object? sender, EventArgs e)
     {
-        var result = await _vm.SaveAllAsync();
+        await _vm.ApplyMetadataCommand.ExecuteAsync(null);
         // Visibility is refreshed only after a successful save. A failed save leaves the layout as
         // it was.
-        if (!result.Success)
+        if (_vm.LastResultHasErrors)
             return;
         UpdateFieldVisibility();
     }
@@ -90,13 +94,12 @@ public partial class MetadataInspectorView : ContentView
         if (pdfs.Length == 0) return;
 
         // A new drop replaces the previous batch rather than appending to it. The old files,
-        // results and inspected count are cleared and the layout is refreshed before any new paths
+        // and results are cleared and the layout is refreshed before any new paths
         // are added.
         if (_vm.SelectedFiles.Count > 0)
         {
             _vm.SelectedFiles.Clear();
-            _vm.Metadata.Clear();
-            _vm.InspectedCount = 0;
+            _vm.Inspections.Clear();
             UpdateFieldVisibility();
         }
 
@@ -111,13 +114,13 @@ public partial class MetadataInspectorView : ContentView
         // The same path is never added twice, even if the drop lists it more than once. Paths are
         // compared with exact string equality.
         foreach (var pdfPath in filesToProcess)
-            if (!_vm.SelectedFiles.Any(f => f.FilePath == pdfPath))
-                _vm.SelectedFiles.Add(new FileItem { FilePath = pdfPath });
+            if (!_vm.SelectedFiles.Any(f => f.FullPath == pdfPath))
+                _vm.SelectedFiles.Add(new PdfFileItem { FullPath = pdfPath, Name = Path.GetFileName(pdfPath) });
 
         // Inspection runs only when at least one file was queued. If the directory holds no PDFs,
         // nothing is inspected.
         if (_vm.SelectedFiles.Count > 0)
-            await _vm.InspectCommand.ExecuteAsync(null);
+            await _vm.ReviewMetadataCommand.ExecuteAsync(null);
     }
 
     // ── Rendering ────────────────────────────────────────────────
@@ -155,7 +158,7 @@ public partial class MetadataInspectorView : ContentView
             var loadErrorLabel = new Label
             {
                 FontSize = 11,
-                TextColor = (Color?)Application.Current!.Resources["DangerBrush"]
+                TextColor = (Color?)Application.Current!.Resources["ErrorColor"]
                     ?? Colors.Red,
                 VerticalOptions = LayoutOptions.Center,
             };
@@ -173,23 +176,19 @@ public partial class MetadataInspectorView : ContentView
                 Padding = new Thickness(6, 2),
                 Text = LocalizedStrings.RemoveLabel,
                 Background = Colors.Transparent,
-                TextColor = (Color?)Application.Current!.Resources["DangerBrush"]
+                TextColor = (Color?)Application.Current!.Resources["ErrorColor"]
                     ?? Colors.Red,
                 BorderWidth = 1,
-                BorderColor = (Color?)Application.Current!.Resources["DangerBrush"]
+                BorderColor = (Color?)Application.Current!.Resources["ErrorColor"]
                     ?? Colors.Red,
                 CornerRadius = 13,
             };
-            // The row's BindingContext is the MetadataInspection it shows. InspectedCount is
-            // lowered along with the removal so the two stay in step.
+            // The row's BindingContext is the MetadataInspection it shows.
             removeBtn.Clicked += (_, _) =>
             {
                 var item = removeBtn.BindingContext as MetadataInspection;
                 if (item is not null)
-                {
-                    _vm.Metadata.Remove(item);
-                    _vm.InspectedCount--;
-                }
+                    _vm.Inspections.Remove(item);
             };
             Grid.SetColumn(removeBtn, 2);
             grid.Children.Add(removeBtn);
@@ -255,28 +254,25 @@ public partial class MetadataInspectorView : ContentView
     {
         switch (args.PropertyName)
         {
-            case nameof(MetadataViewModel.IsBusy):
-                LoadingOverlay.IsVisible = _vm.IsBusy;
+            case nameof(MetadataViewModel.IsInspecting):
+                LoadingOverlay.IsVisible = _vm.IsInspecting;
                 break;
-            case nameof(MetadataViewModel.StatusMessage):
-                StatusLabel.Text = _vm.StatusMessage;
+            case nameof(MetadataViewModel.LastResultSummary):
+                StatusLabel.Text = _vm.LastResultSummary;
                 // The status label is hidden when the message is null, empty or whitespace.
-                StatusLabel.IsVisible = !string.IsNullOrWhiteSpace(_vm.StatusMessage);
-                break;
-            case nameof(MetadataViewModel.StatusMessageColor):
-                StatusLabel.TextColor = _vm.StatusMessageColor;
+                StatusLabel.IsVisible = !string.IsNullOrWhiteSpace(_vm.LastResultSummary);
                 break;
             case nameof(MetadataViewModel.Progress):
                 ProgressBar.Progress = _vm.Progress;
                 break;
-            case nameof(MetadataViewModel.ResultCount):
+            case nameof(MetadataViewModel.HasResults):
                 ResultsHeader.Text =
                     LocalizedStrings.Format(
                         LocalizedStrings.MetadataResultsFormat,
-                        _vm.Metadata.Count,
-                        _vm.ResultCount);
+                        _vm.Inspections.Count,
+                        _vm.Results.Count);
                 break;
-            case nameof(MetadataViewModel.Metadata):
+            case nameof(MetadataViewModel.HasInspections):
                 ReattachMetadataObservers();
                 break;
         }
@@ -284,7 +280,7 @@ public partial class MetadataInspectorView : ContentView
 
     /// <summary>
     /// This unsubscribes every per-item handler before subscribing to the items of the current
-    /// Metadata collection. Without it, items from a replaced collection would keep triggering
+    /// Inspections collection. Without it, items from a replaced collection would keep triggering
     /// visibility updates. The ItemsSource binding is then set again.
     /// </summary>
     private void ReattachMetadataObservers()
@@ -296,11 +292,11 @@ public partial class MetadataInspectorView : ContentView
         }
         _metadataObservers.Clear();
 
-        foreach (var item in _vm.Metadata)
+        foreach (var item in _vm.Inspections)
             ObserveItem(item);
 
         MetadataList.SetBinding(
-            ItemsView.ItemsSourceProperty, nameof(MetadataViewModel.Metadata));
+            ItemsView.ItemsSourceProperty, nameof(MetadataViewModel.Inspections));
     }
 
     private void ObserveItem(INotifyPropertyChanged item)
