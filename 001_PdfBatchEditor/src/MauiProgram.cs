@@ -72,6 +72,11 @@ public static class MauiProgram
         // Update check
         builder.Services.AddSingleton<PdfBatchEditor.Services.UpdateCheckService>();
 
+        // Rename templates
+        builder.Services.AddSingleton<TemplateManager>();
+        builder.Services.AddSingleton<AppRuntimeManager>();
+        builder.Services.AddSingleton<PromptAnalyzer>();
+
         // ViewModels
         builder.Services.AddSingleton<MainViewModel>();
         builder.Services.AddSingleton<DashboardViewModel>();

@@ -55,19 +55,27 @@ public static class PdfAConverter
             }
         }
         doc.Version = level == PdfALevel.PdfA1b ? 14 : 17;
-        return SaveAsPdfA(doc, Part(level).ToString(), "B");
+        var ms = new MemoryStream();
+        SaveAsPdfA(doc, ms, Part(level).ToString(), "B");
+        return ms.ToArray();
+    }
+
+    /// <summary>The pdfaid part and conformance a document's XMP names, or null when it names none.</summary>
+    internal static (string Part, string Conformance)? Identification(PdfDocument doc)
+    {
+        var id = Regex.Match(Xmp(doc) ?? "", @"pdfaid:part(?:>|="")\s*(\d).*?pdfaid:conformance(?:>|="")\s*([ABUabu])", RegexOptions.Singleline);
+        return id.Success ? (id.Groups[1].Value, id.Groups[2].Value.ToUpperInvariant()) : null;
     }
 
     /// <summary>PDFsharp writes a fresh XMP packet (from the Info dictionary) marked PDF/A-1a and an sRGB output intent;
-    /// a same-length edit of the packet (which keeps every xref offset valid) then names the wanted part and conformance.</summary>
-    private static byte[] SaveAsPdfA(PdfDocument doc, string part, string conformance)
+    /// the output passes through <see cref="IdentifyingStream"/>, which names the wanted part and conformance instead.</summary>
+    internal static void SaveAsPdfA(PdfDocument doc, Stream output, string part, string conformance)
     {
         doc.Internals.Catalog.Elements.Remove("/OutputIntents");
         doc.SetPdfA();
-        var bytes = PdfFormFiller.Save(doc);
-        Patch(bytes, "<pdfaid:part>1</pdfaid:part>", $"<pdfaid:part>{part}</pdfaid:part>");
-        Patch(bytes, "<pdfaid:conformance>A</pdfaid:conformance>", $"<pdfaid:conformance>{conformance}</pdfaid:conformance>");
-        return bytes;
+        var identifying = new IdentifyingStream(output, part, conformance);
+        doc.Save(identifying);
+        if (identifying.Replaced != 2) throw new InvalidOperationException("PDF/A identification was not written.");
     }
 
     private static string? Xmp(PdfDocument doc) =>
@@ -140,11 +148,39 @@ public static class PdfAConverter
     private static IEnumerable<PdfDictionary> Values(PdfDictionary? d) =>
         d?.Elements.Values.Select(PdfFormFiller.Deref).OfType<PdfDictionary>() ?? [];
 
-    private static void Patch(byte[] bytes, string from, string to)
+    /// <summary>Writes through to <paramref name="inner"/>, replacing PDFsharp's PDF/A-1a identification by the same-length
+    /// wanted one as it is written, so xref offsets and a signature's byte ranges stay right.</summary>
+    private sealed class IdentifyingStream(Stream inner, string part, string conformance) : Stream
     {
-        var text = Encoding.Latin1.GetString(bytes);
-        int at = text.IndexOf(from, StringComparison.Ordinal);
-        if (at < 0) throw new InvalidOperationException("PDF/A identification was not written.");
-        Encoding.Latin1.GetBytes(to).CopyTo(bytes, at);
+        private readonly (byte[] From, byte[] To)[] _edits =
+        [
+            (Encoding.ASCII.GetBytes("<pdfaid:part>1</pdfaid:part>"), Encoding.ASCII.GetBytes($"<pdfaid:part>{part}</pdfaid:part>")),
+            (Encoding.ASCII.GetBytes("<pdfaid:conformance>A</pdfaid:conformance>"), Encoding.ASCII.GetBytes($"<pdfaid:conformance>{conformance}</pdfaid:conformance>")),
+        ];
+
+        public int Replaced { get; private set; }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            var chunk = buffer.AsSpan(offset, count).ToArray();
+            foreach (var (from, to) in _edits)
+                if (chunk.AsSpan().IndexOf(from) is var at and >= 0)
+                {
+                    to.CopyTo(chunk, at);
+                    Replaced++;
+                }
+            inner.Write(chunk);
+        }
+
+        public override void Write(ReadOnlySpan<byte> buffer) => Write(buffer.ToArray(), 0, buffer.Length);
+        public override int Read(byte[] buffer, int offset, int count) => inner.Read(buffer, offset, count);
+        public override long Seek(long offset, SeekOrigin origin) => inner.Seek(offset, origin);
+        public override void SetLength(long value) => inner.SetLength(value);
+        public override void Flush() => inner.Flush();
+        public override bool CanRead => inner.CanRead;
+        public override bool CanSeek => inner.CanSeek;
+        public override bool CanWrite => true;
+        public override long Length => inner.Length;
+        public override long Position { get => inner.Position; set => inner.Position = value; }
     }
 }

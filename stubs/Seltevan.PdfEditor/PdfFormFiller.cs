@@ -139,13 +139,6 @@ public static class PdfFormFiller
 
     internal static PdfDocument Open(byte[] pdf) => PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
 
-    internal static byte[] Save(PdfDocument doc)
-    {
-        var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
-    }
-
     private static List<Entry> Fields(PdfDocument doc)
     {
         var list = new List<Entry>();

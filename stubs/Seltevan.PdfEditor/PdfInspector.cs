@@ -107,7 +107,7 @@ public static class PdfInspector
             .AppendLine($"Embedded files: {(embedded.Count > 0 ? string.Join(", ", embedded) : "none")}")
             .AppendLine($"XMP metadata: {(doc.TryGetXmpMetadata(out _) ? "yes" : "no")}")
             .AppendLine("Info:");
-        foreach (var (key, value) in doc.Information.DocumentInformationDictionary.Data)
+        foreach (var (key, value) in doc.Information.DocumentInformationDictionary?.Data ?? new Dictionary<string, IToken>())
             sb.AppendLine($"  /{key} {(value is IDataToken<string> text ? text.Data : value.ToString())}");
         sb.AppendLine($"Pages: {doc.NumberOfPages}");
         foreach (var page in doc.GetPages())

@@ -67,6 +67,8 @@ public static class PdfSecurity
 
     internal static byte[] Save(PdfDocument doc)
     {
+        // Without this PDFsharp adds a /Group to every page it writes.
+        doc.Options.ColorMode = PdfColorMode.Undefined;
         var ms = new MemoryStream();
         doc.Save(ms, false);
         return ms.ToArray();

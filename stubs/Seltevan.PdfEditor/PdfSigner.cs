@@ -32,7 +32,9 @@ public static class PdfSigner
                 Rectangle = o.Visible ? new XRect(36, 36, 220, 60) : new XRect(0, 0, 0, 0),
             });
         var ms = new MemoryStream();
-        doc.Save(ms);
+        // PDFsharp writes a new XMP packet on every save; a PDF/A input keeps its identification.
+        if (PdfAConverter.Identification(doc) is { } id) PdfAConverter.SaveAsPdfA(doc, ms, id.Part, id.Conformance);
+        else doc.Save(ms);
         return ms.ToArray();
     }
 }

@@ -1,7 +1,8 @@
 // Replacement of the PDF SDK Seltevan.PdfEditor: text find/replace in the page content streams (PDFsharp
 // ContentReader). The text shown by Tj/TJ/'/" is decoded per font (simple fonts through WinAnsi or their
 // ToUnicode map, Type0 fonts through ToUnicode), matched with a regex and rewritten in place, so text
-// extraction of the output shows the new text. Text inside form XObjects is not touched.
+// extraction of the output shows the new text; text the font's embedded subset cannot show is written in
+// Helvetica. Text inside form XObjects, and pages with inline images, are not touched.
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -58,6 +59,12 @@ public static class PdfTextReplacer
             }
             if (text is { Changed: true })
             {
+                if (text.UsesFallback)
+                {
+                    if (page.Resources.Elements.GetDictionary("/Font") is not { } fonts)
+                        page.Resources.Elements["/Font"] = fonts = new PdfDictionary(doc);
+                    fonts.Elements[FallbackName] = FallbackDict(doc);
+                }
                 page.Contents.ReplaceContent(new CSequence()).Stream.Value = text.Build();
                 pagesModified++;
             }
@@ -69,6 +76,20 @@ public static class PdfTextReplacer
         return new PdfTextReplaceResult { Data = ms.ToArray(), Counts = counts, PagesModified = pagesModified };
     }
 
+    // Text a font cannot show (its embedded subset lacks the glyphs) is written in Helvetica instead.
+    private const string FallbackName = "/SeltevanHelv";
+    private static readonly FontCodec Fallback = new(FallbackDict(null));
+
+    private static PdfDictionary FallbackDict(PdfDocument? doc)
+    {
+        var dict = doc is null ? new PdfDictionary() : new PdfDictionary(doc);
+        dict.Elements["/Type"] = new PdfName("/Font");
+        dict.Elements["/Subtype"] = new PdfName("/Type1");
+        dict.Elements["/BaseFont"] = new PdfName("/Helvetica");
+        dict.Elements["/Encoding"] = new PdfName("/WinAnsiEncoding");
+        return dict;
+    }
+
     /// <summary>The text-showing operators of one page as editable parts, and the page text over them.</summary>
     private sealed class ContentText
     {
@@ -77,6 +98,7 @@ public static class PdfTextReplacer
         private readonly double _pageRight;
         private Dictionary<string, FontCodec>? _fonts;
         public bool Changed { get; private set; }
+        public bool UsesFallback { get; private set; }
 
         public ContentText(PdfPage page)
         {
@@ -87,6 +109,7 @@ public static class PdfTextReplacer
             var fontDict = page.Resources.Elements.GetDictionary("/Font");
             FontCodec? font = null;
             double size = 12, tz = 100, lineX = 0, x = 0, y = 0, leading = 0;
+            string fontName = string.Empty;
             for (int i = 0; i < _seq.Count; i++)
             {
                 if (_seq[i] is not COperator op) continue;
@@ -95,7 +118,8 @@ public static class PdfTextReplacer
                 {
                     case "Tf":
                         size = Num(o[1]);
-                        font = Font(fontDict, ((CName)o[0]).Name);
+                        fontName = ((CName)o[0]).Name;
+                        font = Font(fontDict, fontName);
                         break;
                     case "Tz": tz = Num(o[0]); break;
                     case "TL": leading = Num(o[0]); break;
@@ -110,7 +134,7 @@ public static class PdfTextReplacer
                     case "Tj" or "'" or "\"" or "TJ":
                         if (op.OpCode.Name is "'" or "\"") (x, y) = (lineX, y - leading);
                         if (font is null) break;
-                        var show = new Show(i, op, font, size, tz, x, y);
+                        var show = new Show(i, op, font, fontName, size, tz, x, y);
                         foreach (var item in op.OpCode.Name == "TJ" ? ((CArray)o[0]).Cast<CObject>() : [o[^1]])
                             show.Parts.Add(item is CString s ? new Part(s.Value) : new Part(null, Num(item)));
                         _shows.Add(show);
@@ -144,17 +168,18 @@ public static class PdfTextReplacer
                 {
                     var raw = show.Parts[pi].Raw;
                     if (raw is null) continue;
-                    int step = show.Font.TwoByte ? 2 : 1;
+                    var font = show.Parts[pi].Font ?? show.Font;
+                    int step = font.TwoByte ? 2 : 1;
                     for (int k = 0; k + step <= raw.Length; k += step)
                     {
-                        string t = show.Font.Decode(raw.Substring(k, step));
+                        string t = font.Decode(raw.Substring(k, step));
                         units.Add(new Unit(show, pi, k, step, sb.Length, t.Length));
                         sb.Append(t);
                     }
                 }
             }
             int count = 0;
-            var edits = new List<(int First, int Last, string Raw)>();
+            var edits = new List<(int First, int Last, string Raw, FontCodec? Font)>();
             foreach (Match m in rule.Find.Matches(sb.ToString()))
             {
                 if (m.Length == 0) continue;
@@ -162,16 +187,20 @@ public static class PdfTextReplacer
                 int last = units.FindLastIndex(u => u.TextStart < m.Index + m.Length);
                 if (first < 0 || last < first) continue;
                 string replacement = rule.ReplacementIsPattern ? m.Result(rule.Replacement) : rule.Replacement;
-                if (units[first].Show.Font.Encode(replacement) is not { } raw) continue;
+                var font = units[first].Show.Font;
+                if (font.Encode(replacement) is { } raw && font.CanShow(raw, replacement))
+                    edits.Add((first, last, raw, null));
+                else
+                    edits.Add((first, last, Fallback.Encode(replacement)!, Fallback));
                 count++;
-                edits.Add((first, last, raw));
             }
             if (countOnly || edits.Count == 0) return count;
 
             // Each matched unit is dropped; the first one carries the replacement (or the gap).
             var drop = new HashSet<Unit>();
+            var dropNumbers = new HashSet<(Show, int)>();
             var insert = new Dictionary<Unit, Part>();
-            foreach (var (first, last, raw) in edits)
+            foreach (var (first, last, raw, newFont) in edits)
             {
                 var u0 = units[first];
                 double oldWidth = 0;
@@ -179,14 +208,21 @@ public static class PdfTextReplacer
                 {
                     drop.Add(units[k]);
                     var u = units[k];
-                    oldWidth += u.Show.Font.Width(u.Show.Parts[u.Part].Raw!.Substring(u.Offset, u.Length));
+                    oldWidth += (u.Show.Parts[u.Part].Font ?? u.Show.Font).Width(u.Show.Parts[u.Part].Raw!.Substring(u.Offset, u.Length));
+                    // Kerning numbers between two matched units go with them (their shift counts in the old width).
+                    if (k == last) continue;
+                    var next = units[k + 1];
+                    for (int pi = u.Part + 1; pi < (next.Show == u.Show ? next.Part : u.Show.Parts.Count); pi++)
+                        if (u.Show.Parts[pi].Raw is null && dropNumbers.Add((u.Show, pi))) oldWidth -= u.Show.Parts[pi].Num;
+                    for (int pi = 0; next.Show != u.Show && pi < next.Part; pi++)
+                        if (next.Show.Parts[pi].Raw is null && dropNumbers.Add((next.Show, pi))) oldWidth -= next.Show.Parts[pi].Num;
                 }
                 if (raw.Length == 0)
                 {
                     if (rule.KeepGap) insert[u0] = new Part(null, -oldWidth);
                     continue;
                 }
-                double newWidth = u0.Show.Font.Width(raw);
+                double newWidth = (newFont ?? u0.Show.Font).Width(raw);
                 double scale = rule.Fit switch
                 {
                     PdfTextFit.PreserveWidth => oldWidth / newWidth,
@@ -194,7 +230,8 @@ public static class PdfTextReplacer
                     PdfTextFit.FitToPage => Math.Min(1, (_pageRight - 36 - u0.Show.StartX) / (newWidth / 1000 * u0.Show.Size * u0.Show.Tz / 100)),
                     _ => 1,
                 };
-                insert[u0] = new Part(raw) { Scale = scale > 0 && double.IsFinite(scale) ? scale : 1 };
+                insert[u0] = new Part(raw) { Scale = scale > 0 && double.IsFinite(scale) ? scale : 1, Font = newFont };
+                UsesFallback |= newFont is not null;
             }
             foreach (var show in units.Where(u => drop.Contains(u)).Select(u => u.Show).Distinct())
             {
@@ -202,7 +239,11 @@ public static class PdfTextReplacer
                 for (int pi = 0; pi < show.Parts.Count; pi++)
                 {
                     var part = show.Parts[pi];
-                    if (part.Raw is null) { parts.Add(part); continue; }
+                    if (part.Raw is null)
+                    {
+                        if (!dropNumbers.Contains((show, pi))) parts.Add(part);
+                        continue;
+                    }
                     var kept = new StringBuilder();
                     foreach (var u in units.Where(u => u.Show == show && u.Part == pi))
                     {
@@ -243,16 +284,18 @@ public static class PdfTextReplacer
                 var run = new CArray();
                 foreach (var part in show.Parts)
                 {
-                    if (part.Scale == 1)
+                    if (part.Scale == 1 && part.Font is null)
                     {
                         run.Add(part.Raw is null ? new CReal { Value = part.Num } : Str(part.Raw));
                         continue;
                     }
                     if (run.Count > 0) result.Add(Op("TJ", run));
                     run = new CArray();
+                    if (part.Font is not null) result.Add(Op("Tf", new CName(FallbackName), new CReal { Value = show.Size }));
                     result.Add(Op("Tz", new CReal { Value = show.Tz * part.Scale }));
                     result.Add(Op("Tj", Str(part.Raw!)));
                     result.Add(Op("Tz", new CReal { Value = show.Tz }));
+                    if (part.Font is not null) result.Add(Op("Tf", new CName(show.FontName), new CReal { Value = show.Size }));
                 }
                 if (run.Count > 0) result.Add(Op("TJ", run));
             }
@@ -265,7 +308,10 @@ public static class PdfTextReplacer
         // PDFsharp's own content writer cannot write arrays (CArray.ToString throws), so the content is written here.
         private static string Write(CObject o) => o switch
         {
+            // PDFsharp reads an inline dictionary ("<<...>> BDC") as an operator "Dictionary" holding it as a string.
+            COperator { Name: "Dictionary" } op => string.Join(" ", op.Operands.Select(Write)),
             COperator op => string.Concat(op.Operands.Select(x => Write(x) + " ")) + op.OpCode.Name,
+            CString { CStringType: CStringType.Dictionary } d => d.ToString(),
             CInteger i => i.Value.ToString(CultureInfo.InvariantCulture),
             CReal r => r.Value.ToString("0.####", CultureInfo.InvariantCulture),
             CName n => n.Name,
@@ -294,13 +340,16 @@ public static class PdfTextReplacer
     private sealed record Part(string? Raw, double Num = 0)
     {
         public double Scale { get; init; } = 1;
+        /// <summary>The font of a replacement written in the fallback font; null for the operator's font.</summary>
+        public FontCodec? Font { get; init; }
     }
 
-    private sealed class Show(int index, COperator op, FontCodec font, double size, double tz, double startX, double startY)
+    private sealed class Show(int index, COperator op, FontCodec font, string fontName, double size, double tz, double startX, double startY)
     {
         public int Index { get; } = index;
         public COperator Op { get; } = op;
         public FontCodec Font { get; } = font;
+        public string FontName { get; } = fontName;
         public double Size { get; } = size;
         public double Tz { get; } = tz;
         public double StartX { get; } = startX;
@@ -319,6 +368,7 @@ public static class PdfTextReplacer
         private readonly Dictionary<int, string>? _toUnicode;
         private readonly Dictionary<string, int>? _fromUnicode;
         private readonly Func<int, double> _width;
+        private readonly bool _hasWidths;
         public bool TwoByte { get; }
 
         static FontCodec()
@@ -338,6 +388,21 @@ public static class PdfTextReplacer
                     _fromUnicode.TryAdd(text, code);
             }
             _width = TwoByte ? CidWidths(font) : SimpleWidths(font);
+            _hasWidths = !TwoByte && font.Elements.GetArray("/Widths") is not null;
+        }
+
+        /// <summary>False when the font (an embedded subset) has no glyph for some of the codes: they do not
+        /// read back as the text, or have no width.</summary>
+        public bool CanShow(string raw, string text)
+        {
+            int step = TwoByte ? 2 : 1;
+            var back = new StringBuilder();
+            for (int k = 0; k + step <= raw.Length; k += step)
+            {
+                back.Append(Decode(raw.Substring(k, step)));
+                if (_hasWidths && Width(raw.Substring(k, step)) <= 0) return false;
+            }
+            return back.ToString() == text;
         }
 
         public string Decode(string raw)

@@ -84,7 +84,7 @@ public static class PdfXmpMetadata
             CreationDate = i.GetCreatedDateTimeOffset()?.LocalDateTime,
             ModificationDate = i.GetModifiedDateTimeOffset()?.LocalDateTime
         };
-        var custom = i.DocumentInformationDictionary.Data
+        var custom = i.DocumentInformationDictionary!.Data
             .Where(kv => !StandardKeys.Contains(kv.Key))
             .Select(kv => (kv.Key, Value: TextOf(kv.Value)))
             .Where(kv => kv.Value is not null)

@@ -31,30 +31,54 @@ public class OcrTests
         return text;
     }
 
+    /// <summary>A letter page that is only the scan image.</summary>
+    private static PdfFileItem ScannedPdf(string dir, string name, string words)
+    {
+        var path = Path.Combine(dir, name);
+        using var doc = new PdfSharp.Pdf.PdfDocument();
+        var page = doc.AddPage();
+        page.Width = XUnit.FromPoint(612);
+        page.Height = XUnit.FromPoint(792);
+        using (var gfx = XGraphics.FromPdfPage(page))
+        using (var image = XImage.FromStream(new MemoryStream(ScanPng(words))))
+            gfx.DrawImage(image, 0, 0, 612, 792);
+        doc.Save(path);
+        return new PdfFileItem { Name = name, FullPath = path, Folder = dir, SourceRoot = dir };
+    }
+
+    /// <summary>Runs the job as MakeSearchableViewModel does with its defaults (300 dpi, "eng", suffix).</summary>
+    private static Task<MakeSearchableBatchResult> MakeSearchable(params PdfFileItem[] files)
+        => new MakeSearchableService(new MessageService()).ExecuteAsync([.. files], OutputMode.AddSuffix, "_searchable",
+            "", true, 300, ["eng"], 0.6, new Progress<MakeSearchableProgress>(), CancellationToken.None);
+
     [Fact]
     public async Task Make_searchable_puts_the_scanned_words_into_the_text()
     {
         var dir = TestPdfs.Dir();
-        var input = Path.Combine(dir, "scan.pdf");
-        using (var doc = new PdfSharp.Pdf.PdfDocument())
-        {
-            var page = doc.AddPage();
-            page.Width = XUnit.FromPoint(612);
-            page.Height = XUnit.FromPoint(792);
-            using var gfx = XGraphics.FromPdfPage(page);
-            using var image = XImage.FromStream(new MemoryStream(ScanPng("Invoice 2024 Total")));
-            gfx.DrawImage(image, 0, 0, 612, 792);
-            doc.Save(input);
-        }
-        Assert.Equal("", PdfToText(input).Trim());
-        var files = new List<PdfFileItem> { new() { Name = "scan.pdf", FullPath = input, Folder = dir, SourceRoot = dir } };
+        var scan = ScannedPdf(dir, "scan.pdf", "Invoice 2024 Total");
+        Assert.Equal("", PdfToText(scan.FullPath).Trim());
 
-        var result = await new MakeSearchableService(new MessageService()).ExecuteAsync(files, OutputMode.AddSuffix,
-            "_searchable", "", true, 300, ["eng"], 0.6, new Progress<MakeSearchableProgress>(), CancellationToken.None);
+        var result = await MakeSearchable(scan);
 
         Assert.Equal(1, result.FilesProcessed);
         Assert.Equal(1, result.TotalPagesOcrd);
         Assert.Contains("Invoice 2024 Total", PdfToText(Path.Combine(dir, "scan_searchable.pdf")));
+    }
+
+    [Fact]
+    public async Task Digital_files_are_copied_and_a_scan_without_words_is_flagged()
+    {
+        var dir = TestPdfs.Dir();
+        var digital = TestPdfs.Create(Path.Combine(dir, "digital.pdf"), "Already text");
+        var blank = ScannedPdf(dir, "blank.pdf", "");
+
+        var result = await MakeSearchable(new PdfFileItem { Name = "digital.pdf", FullPath = digital, Folder = dir, SourceRoot = dir }, blank);
+
+        Assert.Equal(1, result.FilesSkippedAsDigital);
+        Assert.True(result.FileResults[0].WasShortCircuited);
+        Assert.Equal(["Already text"], TestPdfs.PageTexts(Path.Combine(dir, "digital_searchable.pdf")));
+        Assert.True(result.FileResults[1].HasZeroWordWarning);
+        Assert.Equal(File.ReadAllBytes(blank.FullPath), File.ReadAllBytes(Path.Combine(dir, "blank_searchable.pdf")));
     }
 
     [Fact]

@@ -232,7 +232,7 @@ public class SdkStampTests
     }
 
     [Fact]
-    public async Task Pipeline_signs_then_numbers_across_files_stamps_chosen_pages_encodes_qr_and_marks_pdfa()
+    public async Task Pipeline_keeps_pdfa_and_the_signature_through_stamps_numbered_across_files()
     {
         var dir = TestPdfs.Dir();
         var pfx = MakePfx(dir);
@@ -243,7 +243,7 @@ public class SdkStampTests
             new RedactService(_messages), new ImpositionService(_messages));
 
         var result = await service.ExecuteAsync(Items(a, b),
-            [PipelineStepType.Sign, PipelineStepType.Watermark, PipelineStepType.Bates, PipelineStepType.QrCodes, PipelineStepType.PdfA],
+            [PipelineStepType.PdfA, PipelineStepType.Sign, PipelineStepType.Watermark, PipelineStepType.Bates, PipelineStepType.QrCodes],
             [], [], null, null, new PipelinePdfAConfig(),
             new PipelineSignConfig { CertificatePath = pfx, CertificatePassword = "secret", SignatureType = SignatureType.Invisible },
             null, null, new PipelineBatesConfig { Prefix = "ABC", Digits = 4, Position = BatesPosition.TopLeft, AllowSignedInput = true },

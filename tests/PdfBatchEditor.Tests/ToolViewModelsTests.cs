@@ -274,7 +274,7 @@ public class ToolViewModelsTests
     {
         var app = new TrialApp();
         var dir = TestPdfs.Dir();
-        app.Select(TestPdfs.Create(Path.Combine(dir, "big.pdf"), Enumerable.Range(1, 20).Select(i => $"page {i} " + new string('x', 60)).ToArray()));
+        app.Select(TestPdfs.Create(Path.Combine(dir, "big.pdf"), Enumerable.Range(1, 20).Select(i => $"page {i} " + new string('x', 2000)).ToArray()));
         var vm = new OptimizeViewModel(app.GetSelected, app.Guard, new OptimizeService(app.Messages), app.Messages, app.Log, app.Backup)
         {
             SelectedProfile = OptimizeProfile.Web,

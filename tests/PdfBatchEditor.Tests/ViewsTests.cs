@@ -40,15 +40,21 @@ public class ViewsTests : IDisposable
     [Fact]
     public void Every_sidebar_entry_shows_its_tool_view_bound_to_its_view_model()
     {
-        var (_, vm, host) = CreateMainPage();
+        var (page, vm, host) = CreateMainPage();
+        // The sidebar's buttons: the page's own, not those of the tool on show.
+        var buttons = Descendants(page).Except(Descendants(host)).OfType<Button>().ToList();
+        var entries = NavItem.All.Select(n => (n.Id, buttons.Single(b => b.Text == n.Label)))
+            .Append(("logs", buttons.Single(b => b.Text == "📋 Log Center")))
+            .Append(("settings", buttons.Single(b => b.Text == "⚙️ Settings")))
+            .Append(("activation", buttons.Single(b => b.Command == vm.ShowActivationCommand)));
 
-        foreach (var id in NavItem.All.Select(n => n.Id).Concat(["logs", "settings", "activation"]))
+        foreach (var (id, button) in entries)
         {
-            vm.NavigateToCommand.Execute(id);
+            ((IButtonController)button).SendClicked();
+            Assert.Equal(id, vm.ActiveViewId);
             Assert.IsType(ViewFor[id], host.Content);
-            Assert.NotNull(vm.CurrentView);
-            Assert.Same(vm.CurrentView, host.Content.BindingContext);
             Assert.IsNotType<StubViewModel>(vm.CurrentView);
+            Assert.Same(vm.CurrentView, host.Content.BindingContext);
         }
     }
 

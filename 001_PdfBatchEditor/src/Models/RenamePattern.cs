@@ -13,6 +13,10 @@ public partial class RenamePattern : ObservableObject
     [ObservableProperty] private bool _isRegex;
     [ObservableProperty] private bool _isReplaceRegex;
     [ObservableProperty] private bool _isEnabled = true;
+    [ObservableProperty] private bool _removeSeparators;
+    [ObservableProperty] private bool _toUpper;
+    [ObservableProperty] private bool _toLower;
+    [ObservableProperty] private bool _capitalize;
 }
 
 public class RenamePreviewItem

@@ -34,6 +34,10 @@ public class RenameService
         return name;
     }
 
+    /// <summary>One "find → replace" line per pattern, in pattern order.</summary>
+    public List<string> PreviewList(IEnumerable<RenamePattern> patterns) =>
+        patterns.Select(p => $"{p.FindText} → {p.ReplaceText}").ToList();
+
     public async Task<RenameResult> ExecuteAsync(
         List<PdfFileItem> files,
         IReadOnlyList<RenamePattern> patterns,

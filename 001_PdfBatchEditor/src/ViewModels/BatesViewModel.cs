@@ -196,6 +196,25 @@ public partial class BatesViewModel : ObservableObject
         if (idx >= 0 && idx < Files.Count - 1) Files.Move(idx, idx + 1);
     }
 
+    /// <summary>Id of the file being dragged in the reorder list, or null when no drag is under way.</summary>
+    public string? DraggedReorderItemId { get; private set; }
+
+    public void BeginReorderDrag(int id) => DraggedReorderItemId = id.ToString();
+
+    public void CancelReorderDrag() => DraggedReorderItemId = null;
+
+    /// <summary>
+    /// Ends a drag: the dragged file moves to dropIndex (at most the last place), so it is numbered
+    /// there. An unknown id or a negative index leaves the order as it is.
+    /// </summary>
+    public void CompleteReorderDrag(string? sourceId, int dropIndex)
+    {
+        DraggedReorderItemId = null;
+        var item = Files.FirstOrDefault(f => f.Id.ToString() == sourceId);
+        if (item is null || dropIndex < 0) return;
+        Files.Move(Files.IndexOf(item), Math.Min(dropIndex, Files.Count - 1));
+    }
+
     [RelayCommand]
     private void ToggleFile(BatesFileItem? item)
     {

@@ -13,6 +13,65 @@ namespace PdfBatchEditor.Views
 {
     public partial class BatesReorderView : ContentView
     {
+        private BatesViewModel? _viewModel;
+
+        public BatesReorderView()
+        {
+            InitializeComponent();
+        }
+
+        protected override void OnBindingContextChanged()
+        {
+            base.OnBindingContextChanged();
+            _viewModel = BindingContext as BatesViewModel;
+        }
+
+        private void HideReorderDropIndicator() => DropIndicator.IsVisible = false;
+
+#if MACCATALYST
+        private const double ReorderRowHeight = 36;
+
+        private ReorderListAdapter ReorderAdapter => new(this);
+
+        private static double EstimateReorderRowHeight() => ReorderRowHeight;
+
+        private bool TryGetFilesSource(out IList<BatesFileItem>? items)
+        {
+            items = FilesView.ItemsSource as IList<BatesFileItem>;
+            return items is not null;
+        }
+
+        private static int IndexOfId(IList<BatesFileItem> items, string id)
+        {
+            for (int i = 0; i < items.Count; i++)
+                if (items[i].Id.ToString() == id)
+                    return i;
+            return -1;
+        }
+
+        private static BatesFileItem? GetReorderItemFromSender(object? sender) =>
+            (sender as BindableObject)?.BindingContext as BatesFileItem;
+
+        /// <summary>Shows the drop line at the top of row <paramref name="index"/>.</summary>
+        private void ShowReorderDropIndicator(int index, bool overDragHandle)
+        {
+            DropIndicator.TranslationY = index * ReorderRowHeight;
+            DropIndicator.IsVisible = true;
+        }
+
+        /// <summary>Maps a position in the list and a row id to row indexes, with rows of a fixed height.</summary>
+        private sealed class ReorderListAdapter(BatesReorderView view)
+        {
+            public int GetDropIndexForY(double y) =>
+                view.TryGetFilesSource(out var items) && items!.Count > 0
+                    ? Math.Clamp((int)(y / ReorderRowHeight), 0, items.Count - 1)
+                    : -1;
+
+            public int GetIndexForId(string id) =>
+                view.TryGetFilesSource(out var items) ? IndexOfId(items!, id) : -1;
+        }
+#endif
+
         private void OnReorderDragOver(object? sender, System.EventArgs e)
         {
             try
@@ -166,7 +225,7 @@ namespace PdfBatchEditor.Views
                 HideReorderDropIndicator();
 
                 if (_viewModel is not null)
-                    FilesView.ItemsSource = _viewModel.FilteredFiles;
+                    FilesView.ItemsSource = _viewModel.Files;
             }
             catch
             {
@@ -191,7 +250,7 @@ namespace PdfBatchEditor.Views
                 HideReorderDropIndicator();
 
                 if (_viewModel is not null)
-                    FilesView.ItemsSource = _viewModel.FilteredFiles;
+                    FilesView.ItemsSource = _viewModel.Files;
 #endif
             }
             catch
@@ -213,7 +272,7 @@ namespace PdfBatchEditor.Views
                 HideReorderDropIndicator();
 
                 if (_viewModel is not null)
-                    FilesView.ItemsSource = _viewModel.FilteredFiles;
+                    FilesView.ItemsSource = _viewModel.Files;
 #endif
             }
             catch

@@ -1,23 +1,24 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Messaging;
 using PdfBatchEditor.Models;
+using PdfBatchEditor.Services;
 using PdfBatchEditor.ViewModels;
 
 namespace PdfBatchEditor.Views;
 
-[XamlCompilation(XamlCompilationOptions.Compile)]
 public partial class RenameTemplatePage : ContentPage
 {
     /// <summary>
-    /// Builds the view with an empty pattern collection and subscribes to reset messages.
+    /// Builds the view over the Rename screen's pattern collection and subscribes to reset messages.
     /// </summary>
-    public RenameTemplatePage()
+    public RenameTemplatePage(RenameViewModel vm)
     {
         InitializeComponent();
+        BindingContext = vm;
 
         // Every handler casts ItemsSource back to this collection type, so it must stay an
         // ObservableCollection<RenamePattern> for adds and clears to reach the list.
-        PatternsList.ItemsSource = new ObservableCollection<RenamePattern>();
+        PatternsList.ItemsSource = vm.Patterns;
 
         // The handler is held weakly, so it stops firing once the view is collected without an
         // explicit unregister.
@@ -167,7 +168,7 @@ public partial class RenameTemplatePage : ContentPage
 
             if (confirm == true)
             {
-                await templateManager.SaveCurrentRenamePatternsAsync();
+                await templateManager.SaveCurrentRenamePatternsAsync(patterns);
                 await ServiceHelper.Get<AppRuntimeManager>().LogEntryAsync(new LogEntry
                 {
                     Timestamp = DateTime.UtcNow,
@@ -180,7 +181,7 @@ public partial class RenameTemplatePage : ContentPage
             }
             else if (confirm == null)
             {
-                await templateManager.SaveCurrentRenamePatternsAsync();
+                await templateManager.SaveCurrentRenamePatternsAsync(patterns);
                 await AppAlerts.ToastAsync("Rename template saved.", Primary, AppAlertKind.Success);
                 await Task.Delay(2000);
                 // The app quits right after the toast delay, so nothing after this branch runs on
@@ -190,14 +191,13 @@ public partial class RenameTemplatePage : ContentPage
             }
             else
             {
-                var saveAs = await Shell.Current.DisplayPromptAsync("New Template", "Enter file name:", "Save", "Cancel", "my_template", 100);
+                var saveAs = await DisplayPromptAsync("New Template", "Enter file name:", "Save", "Cancel", "my_template", 100);
                 // An empty or cancelled name ends the save without refreshing templates or the
                 // preview.
                 if (string.IsNullOrWhiteSpace(saveAs)) return;
 
                 var path = templateManager.SaveRenamePatternsAs(saveAs, patterns);
 
-                AppStatusBar.SetScope(TemplateStorage.LocalScope);
                 AppAlerts.ToastAsync(saveAs+".json stored as new order template.", Primary, AppAlertKind.Success);
                 AppStatusBar.EmphasizePath($"...{TemplateStorage.LocalScope}/{saveAs}");
 
@@ -211,9 +211,6 @@ public partial class RenameTemplatePage : ContentPage
                     Exception = null
                 });
             }
-            // Runs for overwrite and save-as so template lists elsewhere see the new or changed
-            // file.
-            await ServiceHelper.Get<AppRuntimeManager>().RefreshTemplatesAsync();
             WeakReferenceMessenger.Default.Send(new AppMessage<string>(Messages.StatusChanged, $"Renamed using {patterns.Count} rule(s)"));
             WeakReferenceMessenger.Default.Send(new AppMessage<string>("RenameOpenedTemplate", ""));
 
@@ -267,7 +264,7 @@ public partial class RenameTemplatePage : ContentPage
                 // patterns is indexed by the same position as preview, so PreviewList must return
                 // one entry per pattern in the same order, or this lookup goes out of range.
                 var pat = patterns[i];
-                var parts = preview[i].Split(" â†’ ");
+                var parts = preview[i].Split(" → ");
                 // Split always returns at least one element, so original is at least the whole
                 // entry; replacement falls back to empty when the entry has no separator.
                 var original = parts.Length > 0 ? parts[0] : "";
@@ -282,7 +279,7 @@ public partial class RenameTemplatePage : ContentPage
                 // Flags are appended only when at least one casing or separator option is set,
                 // e.g. " [RemoveSep, ToUpper]"; with none set the row ends at the replacement.
                 var flagsText = flags.Count > 0 ? $" [{string.Join(", ", flags)}]" : string.Empty;
-                rows.Add($"{original} â†’ {replacement}{flagsText}");
+                rows.Add($"{original} → {replacement}{flagsText}");
             }
 
             // The rename button is enabled only when hasEmpty reports false.
@@ -426,4 +423,17 @@ public partial class RenameTemplatePage : ContentPage
 
         }
     }
+
+    private async void OnClose(object? sender, EventArgs e) => await Navigation.PopModalAsync();
+
+    private static Color Primary => (Color)Application.Current!.Resources["AccentColor"];
+
+    private static Color WithAlphaC(Color color, float alpha) => color.WithAlpha(alpha);
+
+    /// <summary>True when the Rename screen has nothing to rename with (no enabled pattern with a find text).</summary>
+    private bool hasEmpty() => BindingContext is not RenameViewModel { CanRename: true };
+
+    private void UpdateRenameGate() => RenameButton.IsEnabled = !hasEmpty();
+
+    private void OnSelectionChanged(object? sender, EventArgs e) => UpdateSelectionUi();
 }
