@@ -69,11 +69,15 @@ namespace PdfKit
         {
             var prefix = Path.Combine(Path.GetTempPath(), "pdfkit-" + Guid.NewGuid().ToString("N"));
             var n = _number.ToString(CultureInfo.InvariantCulture);
+            // pdftoppm takes the scale in the page's unrotated orientation.
+            var quarterTurn = Rotation % 180 != 0;
+            var x = (int)(quarterTurn ? size.Height : size.Width);
+            var y = (int)(quarterTurn ? size.Width : size.Height);
             try
             {
                 var (code, _, _) = Foundation.Tools.Run("pdftoppm", "-png", "-f", n, "-l", n, "-singlefile",
-                    "-scale-to-x", ((int)size.Width).ToString(CultureInfo.InvariantCulture),
-                    "-scale-to-y", ((int)size.Height).ToString(CultureInfo.InvariantCulture), _path, prefix);
+                    "-scale-to-x", x.ToString(CultureInfo.InvariantCulture),
+                    "-scale-to-y", y.ToString(CultureInfo.InvariantCulture), _path, prefix);
                 return code == 0 ? UIKit.UIImage.LoadFromData(Foundation.NSData.FromArray(File.ReadAllBytes(prefix + ".png"))) : null;
             }
             finally

@@ -71,8 +71,17 @@ public static class PdfAConverter
     /// the output passes through <see cref="IdentifyingStream"/>, which names the wanted part and conformance instead.</summary>
     internal static void SaveAsPdfA(PdfDocument doc, Stream output, string part, string conformance)
     {
-        doc.Internals.Catalog.Elements.Remove("/OutputIntents");
+        var catalog = doc.Internals.Catalog;
+        catalog.Elements.Remove("/OutputIntents");
+        // PDFsharp adds its packet after dropping unreachable objects, so the old one goes now.
+        if (catalog.Elements.GetObject("/Metadata") is { Reference: not null } old) doc.Internals.RemoveObject(old);
+        catalog.Elements.Remove("/Metadata");
+        // SetPdfA fails on viewer preferences read from a file: it gets fresh ones, then the old entries go back in.
+        var preferences = PdfFormFiller.Deref(catalog.Elements["/ViewerPreferences"]) as PdfDictionary;
+        catalog.Elements.Remove("/ViewerPreferences");
         doc.SetPdfA();
+        foreach (var key in preferences?.Elements.Keys ?? [])
+            catalog.Elements.GetDictionary("/ViewerPreferences")!.Elements[key] = preferences!.Elements[key];
         var identifying = new IdentifyingStream(output, part, conformance);
         doc.Save(identifying);
         if (identifying.Replaced != 2) throw new InvalidOperationException("PDF/A identification was not written.");
@@ -96,7 +105,9 @@ public static class PdfAConverter
         using (doc)
         {
             var catalog = doc.Internals.Catalog;
-            if (doc.SecuritySettings.IsEncrypted) Add("ENCRYPT", "The file is encrypted; PDF/A forbids encryption.", true);
+            // PDFsharp reports a file opened without a password as not encrypted; PdfPig tells.
+            using (var pig = UglyToad.PdfPig.PdfDocument.Open(pdf))
+                if (pig.IsEncrypted) Add("ENCRYPT", "The file is encrypted; PDF/A forbids encryption.", false);
             var xmp = Xmp(doc);
             var part = xmp == null ? null : Regex.Match(xmp, @"pdfaid:part(?:>|="")\s*(\d)").Groups[1].Value;
             var conformance = xmp == null ? null : Regex.Match(xmp, @"pdfaid:conformance(?:>|="")\s*([ABUabu])").Groups[1].Value.ToUpperInvariant();

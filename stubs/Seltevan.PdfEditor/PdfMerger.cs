@@ -16,8 +16,9 @@ public class PdfMergeInput
     public static PdfMergeInput FromFile(string path, IEnumerable<int>? pages = null)
         => new() { Path = path, Pages = pages?.ToArray() };
 
+    /// <summary>The chosen pages; numbers past the end of the file are skipped.</summary>
     internal IEnumerable<int> PagesOf(int pageCount)
-        => Pages ?? Enumerable.Range(1, pageCount);
+        => Pages?.Where(p => p <= pageCount) ?? Enumerable.Range(1, pageCount);
 }
 
 public static class PdfMerger

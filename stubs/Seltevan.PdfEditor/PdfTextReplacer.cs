@@ -28,6 +28,8 @@ public sealed class PdfTextReplacement
     public PdfTextFit Fit { get; init; }
     public int[]? Pages { get; init; }
     public bool KeepGap { get; init; }
+    /// <summary>Fill colour (red, green, blue, 0..1) of the replacement text; null keeps the current one.</summary>
+    public double[]? Color { get; init; }
 }
 
 public sealed class PdfTextReplaceResult
@@ -110,6 +112,7 @@ public static class PdfTextReplacer
             FontCodec? font = null;
             double size = 12, tz = 100, lineX = 0, x = 0, y = 0, leading = 0;
             string fontName = string.Empty;
+            COperator? fillSpace = null, fillColor = null;
             for (int i = 0; i < _seq.Count; i++)
             {
                 if (_seq[i] is not COperator op) continue;
@@ -122,6 +125,9 @@ public static class PdfTextReplacer
                         font = Font(fontDict, fontName);
                         break;
                     case "Tz": tz = Num(o[0]); break;
+                    case "cs": (fillSpace, fillColor) = (op, null); break;
+                    case "g" or "rg" or "k": (fillSpace, fillColor) = (null, op); break;
+                    case "sc" or "scn": fillColor = op; break;
                     case "TL": leading = Num(o[0]); break;
                     case "BT": lineX = x = y = 0; break;
                     case "Td" or "TD":
@@ -134,7 +140,7 @@ public static class PdfTextReplacer
                     case "Tj" or "'" or "\"" or "TJ":
                         if (op.OpCode.Name is "'" or "\"") (x, y) = (lineX, y - leading);
                         if (font is null) break;
-                        var show = new Show(i, op, font, fontName, size, tz, x, y);
+                        var show = new Show(i, op, font, fontName, size, tz, x, y) { Fill = [.. new[] { fillSpace, fillColor }.OfType<COperator>()] };
                         foreach (var item in op.OpCode.Name == "TJ" ? ((CArray)o[0]).Cast<CObject>() : [o[^1]])
                             show.Parts.Add(item is CString s ? new Part(s.Value) : new Part(null, Num(item)));
                         _shows.Add(show);
@@ -230,7 +236,7 @@ public static class PdfTextReplacer
                     PdfTextFit.FitToPage => Math.Min(1, (_pageRight - 36 - u0.Show.StartX) / (newWidth / 1000 * u0.Show.Size * u0.Show.Tz / 100)),
                     _ => 1,
                 };
-                insert[u0] = new Part(raw) { Scale = scale > 0 && double.IsFinite(scale) ? scale : 1, Font = newFont };
+                insert[u0] = new Part(raw) { Scale = scale > 0 && double.IsFinite(scale) ? scale : 1, Font = newFont, Color = rule.Color };
                 UsesFallback |= newFont is not null;
             }
             foreach (var show in units.Where(u => drop.Contains(u)).Select(u => u.Show).Distinct())
@@ -284,7 +290,7 @@ public static class PdfTextReplacer
                 var run = new CArray();
                 foreach (var part in show.Parts)
                 {
-                    if (part.Scale == 1 && part.Font is null)
+                    if (part.Scale == 1 && part.Font is null && part.Color is null)
                     {
                         run.Add(part.Raw is null ? new CReal { Value = part.Num } : Str(part.Raw));
                         continue;
@@ -292,10 +298,12 @@ public static class PdfTextReplacer
                     if (run.Count > 0) result.Add(Op("TJ", run));
                     run = new CArray();
                     if (part.Font is not null) result.Add(Op("Tf", new CName(FallbackName), new CReal { Value = show.Size }));
+                    if (part.Color is not null) result.Add(Op("rg", [.. part.Color.Select(c => new CReal { Value = c })]));
                     result.Add(Op("Tz", new CReal { Value = show.Tz * part.Scale }));
                     result.Add(Op("Tj", Str(part.Raw!)));
                     result.Add(Op("Tz", new CReal { Value = show.Tz }));
                     if (part.Font is not null) result.Add(Op("Tf", new CName(show.FontName), new CReal { Value = show.Size }));
+                    if (part.Color is not null) result.AddRange(show.Fill.Count > 0 ? show.Fill : [Op("g", new CInteger { Value = 0 })]);
                 }
                 if (run.Count > 0) result.Add(Op("TJ", run));
             }
@@ -342,6 +350,7 @@ public static class PdfTextReplacer
         public double Scale { get; init; } = 1;
         /// <summary>The font of a replacement written in the fallback font; null for the operator's font.</summary>
         public FontCodec? Font { get; init; }
+        public double[]? Color { get; init; }
     }
 
     private sealed class Show(int index, COperator op, FontCodec font, string fontName, double size, double tz, double startX, double startY)
@@ -350,6 +359,8 @@ public static class PdfTextReplacer
         public COperator Op { get; } = op;
         public FontCodec Font { get; } = font;
         public string FontName { get; } = fontName;
+        /// <summary>The operators that set the fill colour in force at this operator (none: black).</summary>
+        public List<COperator> Fill { get; init; } = [];
         public double Size { get; } = size;
         public double Tz { get; } = tz;
         public double StartX { get; } = startX;

@@ -100,14 +100,21 @@ public class OcrTests
     public async Task Rasterizer_gives_the_page_count_and_a_png_of_the_page_size_at_the_asked_dpi()
     {
         var pdf = TestPdfs.Create(Path.Combine(TestPdfs.Dir(), "a4.pdf"), "one", "two");
+        using (var doc = PdfSharp.Pdf.IO.PdfReader.Open(pdf))
+        {
+            doc.Pages[1].Rotate = 90;
+            doc.Save(pdf);
+        }
         var rasterizer = new ApplePdfRasterizer();
 
-        var page = await rasterizer.RasterizePageAsync(pdf, 2, 100, CancellationToken.None);
+        var page = await rasterizer.RasterizePageAsync(pdf, 1, 100, CancellationToken.None);
+        var turned = await rasterizer.RasterizePageAsync(pdf, 2, 100, CancellationToken.None);
 
         Assert.Equal(2, rasterizer.GetPageCount(pdf));
         using var bitmap = SKBitmap.Decode(page.ImageData);
-        // A4 is 595x842 pt: at 100 dpi 826x1169 px.
+        // A4 is 595x842 pt: at 100 dpi 826x1169 px, and 1169x826 px turned a quarter.
         Assert.Equal((826, 1169), (bitmap.Width, bitmap.Height));
         Assert.Equal((826, 1169, 100, 100), (page.Width, page.Height, page.DpiX, page.DpiY));
+        Assert.Equal((1169, 826, 100, 100), (turned.Width, turned.Height, turned.DpiX, turned.DpiY));
     }
 }

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 using SkiaSharp;
-using UglyToad.PdfPig.Actions;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -31,7 +30,7 @@ public class SdkDocumentTests
     }
 
     [Fact]
-    public async Task Merge_joins_the_chosen_pages_of_each_enabled_file_in_order()
+    public async Task Merge_joins_the_chosen_pages_of_each_enabled_file_in_order_skipping_pages_past_the_end()
     {
         var dir = TestPdfs.Dir();
         var a = TestPdfs.Create(Path.Combine(dir, "a.pdf"), "A1", "A2", "A3");
@@ -40,7 +39,7 @@ public class SdkDocumentTests
         var output = Path.Combine(dir, "out", "merged.pdf");
 
         var result = await new MergeService(new MessageService()).ExecuteAsync(
-            [new() { Name = "a", FullPath = a, PageRange = "3-2" }, new() { Name = "b", FullPath = b }, new() { Name = "c", FullPath = c, IsEnabled = false }],
+            [new() { Name = "a", FullPath = a, PageRange = "2-9" }, new() { Name = "b", FullPath = b }, new() { Name = "c", FullPath = c, IsEnabled = false }],
             output, false, true, Trial, new Progress<MergeProgress>(), default);
 
         Assert.True(result.Success, result.Error);

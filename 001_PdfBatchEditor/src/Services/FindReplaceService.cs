@@ -461,6 +461,7 @@ public class FindReplaceService
                     IsWholeWord = p.IsWholeWord,
                     TextFitting = p.TextFitting,
                     PageRange = p.PageRange,
+                    FontColor = p.FontColor,
                 }).ToList();
                 var replaced = await Task.Run(() => PdfTextReplacer.Replace(templateBytes, rowPairs.Select(ToRule).ToList()), ct);
                 fileResult.Replacements = replaced.Counts.Sum();
@@ -528,6 +529,7 @@ public class FindReplaceService
                 _ => PdfTextFit.Adaptive,
             },
             Pages = ParsePageRange(pair.PageRange),
+            Color = Color.TryParse(pair.FontColor, out var color) ? [color.Red, color.Green, color.Blue] : null,
         };
     }
 

@@ -18,4 +18,7 @@ public partial class MetadataView : ContentView
 		// Builds the controls declared in markup; named elements are null before this call.
 		InitializeComponent();
 	}
+
+	private async void OnFixSubjectClicked(object? sender, EventArgs e) =>
+		await Navigation.PushModalAsync(new MetadataFixerPage { BindingContext = BindingContext });
 }

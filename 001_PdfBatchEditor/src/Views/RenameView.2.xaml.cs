@@ -77,6 +77,11 @@ public partial class RenameView : ContentView
         addPatternButton.Margin = new Thickness(0, 4, 0, 12);
         leftStack.Children.Add(addPatternButton);
 
+        var templatesButton = new Button { Text = "Templates..." };
+        SetResource(templatesButton, VisualElement.StyleProperty, "SecondaryButton");
+        templatesButton.Clicked += async (_, _) => await Navigation.PushModalAsync(new RenameTemplatePage((RenameViewModel)BindingContext));
+        leftStack.Children.Add(templatesButton);
+
         var previewHeaderRow = new HorizontalStackLayout
         {
             Spacing = 12,
