@@ -1,12 +1,13 @@
 // Replacement of the PDF SDK Seltevan.PdfEditor: PDF/A-1b/2b/3b identification and a plain checker.
-// Convert removes what it can that the level forbids (encryption, JavaScript and other actions that run
-// code, embedded files below 3b) and writes the PDF/A identification with PDFsharp (XMP pdfaid part and
-// conformance, sRGB output intent). It does not embed missing fonts or remove transparency; Validate
-// reports those. Validate checks: encryption, the XMP pdfaid part/conformance, the PDF/A output intent,
-// JavaScript, embedded files, fonts embedded in page resources, and (1b) transparency.
-// It does NOT check the trailer /ID, colour spaces against the output intent, fonts inside form XObjects or annotations,
-// font widths/encodings, XMP vs Info consistency, annotation flags/appearances, image and filter rules,
-// or PDF syntax: a pass here is not a full ISO 19005 validation.
+// Convert removes what it can that the level forbids (JavaScript and other actions that run code, embedded
+// files below 3b, page transparency groups for 1b) and writes the PDF/A identification with PDFsharp (XMP
+// pdfaid part and conformance, sRGB output intent). It does not embed missing fonts or remove transparent
+// content, and an encrypted file fails (PDFsharp needs its owner password); Validate reports those.
+// Validate checks: encryption, the XMP pdfaid part/conformance, the PDF/A output intent, JavaScript and
+// additional actions, embedded files, fonts embedded in page resources, and (1b) transparency.
+// It does NOT check the trailer /ID, colour spaces against the output intent, fonts inside form XObjects or
+// annotations, font widths/encodings, XMP vs Info consistency, annotation flags/appearances, image and filter
+// rules, or PDF syntax: a pass here is not a full ISO 19005 validation.
 using System.Text;
 using System.Text.RegularExpressions;
 using PdfSharp.Pdf;
@@ -35,8 +36,6 @@ public static class PdfAConverter
     public static byte[] Convert(byte[] pdf, PdfALevel level)
     {
         using var doc = PdfFormFiller.Open(pdf);
-        if (doc.SecuritySettings.IsEncrypted)
-            doc.SecurityHandler.SetEncryptionToNoneAndResetPasswords();
         var catalog = doc.Internals.Catalog;
         var names = catalog.Elements.GetDictionary("/Names");
         names?.Elements.Remove("/JavaScript");

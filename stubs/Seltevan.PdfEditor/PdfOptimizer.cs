@@ -1,6 +1,7 @@
 // Replacement of the PDF SDK Seltevan.PdfEditor: PDF optimizing over PDFsharp (downsampling images shown
-// above MaxImageDpi, Flate-compressing the streams, merging identical streams, removing metadata); PdfPig
-// measures where images are shown, SkiaSharp re-encodes JPEGs.
+// above MaxImageDpi, Flate-compressing the streams and packing the other objects into object streams,
+// merging identical streams, removing metadata); PdfPig measures where images are shown, SkiaSharp
+// re-encodes JPEGs.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using PdfSharp.Pdf;
@@ -33,7 +34,7 @@ public static class PdfOptimizer
             {
                 if (dict.Stream is not { } s || s.IsFiltered())
                     continue;
-                s.Value = Zip(s.Value);
+                s.Value = PdfRewrite.Zip(s.Value);
                 dict.Elements.SetName("/Filter", "/FlateDecode");
             }
         }
@@ -41,6 +42,8 @@ public static class PdfOptimizer
             MergeIdenticalStreams(doc);
 
         var result = o.RemoveMetadata ? PdfRewrite.Save(doc, null, null) : PdfRewrite.SaveKeepingMetadata(doc, pdf);
+        if (o.CompressStreams)
+            result = PdfRewrite.PackObjects(result);
         return !o.RemoveMetadata && result.Length > pdf.Length ? pdf : result;
     }
 
@@ -92,7 +95,7 @@ public static class PdfOptimizer
                 using var unzip = new ZLibStream(new MemoryStream(s.Value), CompressionMode.Decompress);
                 var samples = new MemoryStream();
                 unzip.CopyTo(samples);
-                s.Value = Zip(BoxScale(samples.ToArray(), w, h, channels, nw, nh));
+                s.Value = PdfRewrite.Zip(BoxScale(samples.ToArray(), w, h, channels, nw, nh));
             }
             else
                 continue;
@@ -119,14 +122,6 @@ public static class PdfOptimizer
             }
         }
         return dst;
-    }
-
-    private static byte[] Zip(byte[] data)
-    {
-        var zipped = new MemoryStream();
-        using (var z = new ZLibStream(zipped, CompressionLevel.SmallestSize))
-            z.Write(data);
-        return zipped.ToArray();
     }
 
     private static string Hash(ReadOnlySpan<byte> data) => Convert.ToHexString(SHA256.HashData(data));

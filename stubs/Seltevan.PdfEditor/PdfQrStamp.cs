@@ -13,7 +13,7 @@ public enum BarcodeType { QrCode, QRCode = QrCode, Code128 }
 
 public enum QrPosition { TopLeft, TopRight, BottomLeft, BottomRight }
 
-public enum QrErrorCorrection { L, M, Q, H, Low = L, Medium = M, Quartile = Q, High = H }
+public enum QrErrorCorrection { Low, Medium, Quartile, High, M = Medium }
 
 public enum QrPageSelection { AllPages, FirstPage, LastPage }
 
@@ -21,7 +21,7 @@ public class QrAppearance
 {
     public BarcodeType BarcodeType { get; set; }
     public double SizePoints { get; set; } = 72;
-    public QrErrorCorrection ErrorCorrection { get; set; } = QrErrorCorrection.M;
+    public QrErrorCorrection ErrorCorrection { get; set; } = QrErrorCorrection.Medium;
 }
 
 public class QrStampOptions : QrAppearance
@@ -165,9 +165,9 @@ public static class PdfQrStamp
 
     private static QRCodeGenerator.ECCLevel Ecc(QrErrorCorrection e) => e switch
     {
-        QrErrorCorrection.L => QRCodeGenerator.ECCLevel.L,
-        QrErrorCorrection.Q => QRCodeGenerator.ECCLevel.Q,
-        QrErrorCorrection.H => QRCodeGenerator.ECCLevel.H,
+        QrErrorCorrection.Low => QRCodeGenerator.ECCLevel.L,
+        QrErrorCorrection.Quartile => QRCodeGenerator.ECCLevel.Q,
+        QrErrorCorrection.High => QRCodeGenerator.ECCLevel.H,
         _ => QRCodeGenerator.ECCLevel.M,
     };
 }

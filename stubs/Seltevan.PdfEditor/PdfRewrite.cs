@@ -1,6 +1,7 @@
 // Replacement of the PDF SDK Seltevan.PdfEditor: exact Info dictionary and XMP packet on a file PDFsharp
 // has just saved. PDFsharp stamps its own Producer/Creator/ModDate and XMP on every save; this puts the
 // wanted ones in their place by rewriting those objects and shifting the (classic) xref table it writes.
+// For the optimizer it also packs the objects into object streams, which PDFsharp does not write.
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -54,6 +55,79 @@ internal static class PdfRewrite
         var stream = Raw.GetBytes($"<</Type/Metadata/Subtype/XML/Length {xmp.Length}>>\nstream\n")
             .Concat(xmp).Concat(Raw.GetBytes("\nendstream")).ToArray();
         return Replace(saved, metaNum, stream);
+    }
+
+    /// <summary>
+    /// Packs the objects that are not streams of a PDFsharp-saved file into compressed object streams and
+    /// writes a cross-reference stream in place of the table (PDFsharp writes neither).
+    /// </summary>
+    public static byte[] PackObjects(byte[] pdf)
+    {
+        var (xref, _, count, offsets) = Xref(pdf);
+        string trailer = Raw.GetString(pdf, xref, pdf.Length - xref);
+        var order = Enumerable.Range(1, count - 1).Where(n => offsets[n] > 0).OrderBy(n => offsets[n]).ToList();
+        var output = new MemoryStream();
+        output.Write(Raw.GetBytes("%PDF-1.5\n%\u00e2\u00e3\u00cf\u00d3\n"));
+        var entries = new (int Type, int Field2, int Field3)[count + order.Count / 100 + 2];
+        var packed = new List<(int Num, byte[] Body)>();
+        for (int i = 0; i < order.Count; i++)
+        {
+            int num = order[i], start = offsets[num], next = i + 1 < order.Count ? offsets[order[i + 1]] : xref;
+            var segment = pdf[start..next];
+            var header = Regex.Match(Raw.GetString(segment, 0, Math.Min(40, segment.Length)), @"^\d+\s+(\d+)\s+obj");
+            int end = segment.AsSpan().LastIndexOf(Raw.GetBytes("endobj"));
+            var body = Raw.GetString(segment, header.Length, end - header.Length).Trim();
+            if (header.Groups[1].Value == "0" && !body.EndsWith("endstream"))
+            {
+                packed.Add((num, Raw.GetBytes(body)));
+                continue;
+            }
+            entries[num] = (1, (int)output.Position, int.Parse(header.Groups[1].Value));
+            output.Write(segment, 0, end + "endobj".Length);
+            output.WriteByte((byte)'\n');
+        }
+        int nextNum = count;
+        foreach (var chunk in packed.Chunk(100))
+        {
+            var index = new StringBuilder();
+            var bodies = new MemoryStream();
+            for (int k = 0; k < chunk.Length; k++)
+            {
+                index.Append(chunk[k].Num).Append(' ').Append(bodies.Position).Append(' ');
+                entries[chunk[k].Num] = (2, nextNum, k);
+                bodies.Write(chunk[k].Body);
+                bodies.WriteByte((byte)'\n');
+            }
+            var data = Zip([.. Raw.GetBytes(index.ToString()), .. bodies.ToArray()]);
+            entries[nextNum] = (1, (int)output.Position, 0);
+            output.Write(Raw.GetBytes($"{nextNum++} 0 obj\n<</Type/ObjStm/N {chunk.Length}/First {index.Length}/Filter/FlateDecode/Length {data.Length}>>\nstream\n"));
+            output.Write(data);
+            output.Write(Raw.GetBytes("\nendstream\nendobj\n"));
+        }
+        int xrefNum = nextNum, size = xrefNum + 1, xrefAt = (int)output.Position;
+        entries[xrefNum] = (1, xrefAt, 0);
+        var table = new byte[size * 7];
+        for (int n = 0; n < size; n++)
+        {
+            table[n * 7] = (byte)entries[n].Type;
+            System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(table.AsSpan(n * 7 + 1), entries[n].Field2);
+            System.Buffers.Binary.BinaryPrimitives.WriteInt16BigEndian(table.AsSpan(n * 7 + 5), (short)entries[n].Field3);
+        }
+        var zipped = Zip(table);
+        string keys = string.Concat(new[] { @"/Root\s*\d+\s+\d+\s+R", @"/Info\s*\d+\s+\d+\s+R", @"/ID\s*\[[^\]]*\]" }
+            .Select(k => Regex.Match(trailer, k).Value));
+        output.Write(Raw.GetBytes($"{xrefNum} 0 obj\n<</Type/XRef/Size {size}/W[1 4 2]{keys}/Filter/FlateDecode/Length {zipped.Length}>>\nstream\n"));
+        output.Write(zipped);
+        output.Write(Raw.GetBytes($"\nendstream\nendobj\nstartxref\n{xrefAt}\n%%EOF\n"));
+        return output.ToArray();
+    }
+
+    internal static byte[] Zip(byte[] data)
+    {
+        var zipped = new MemoryStream();
+        using (var z = new System.IO.Compression.ZLibStream(zipped, System.IO.Compression.CompressionLevel.SmallestSize))
+            z.Write(data);
+        return zipped.ToArray();
     }
 
     private static string InfoDictionary(PdfInfoDict? info)

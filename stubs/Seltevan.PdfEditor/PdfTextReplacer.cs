@@ -271,8 +271,8 @@ public static class PdfTextReplacer
             return count;
         }
 
-        /// <summary>The content with every changed text operator written again: unscaled parts as one TJ,
-        /// a fitted replacement between two Tz.</summary>
+        /// <summary>The content with every changed text operator written again: plain parts as one TJ, a
+        /// replacement that is fitted, coloured or in the fallback font between the operators that set and reset that.</summary>
         public byte[] Build()
         {
             var byIndex = _shows.Where(s => s.Changed).ToDictionary(s => s.Index);
@@ -299,9 +299,9 @@ public static class PdfTextReplacer
                     run = new CArray();
                     if (part.Font is not null) result.Add(Op("Tf", new CName(FallbackName), new CReal { Value = show.Size }));
                     if (part.Color is not null) result.Add(Op("rg", [.. part.Color.Select(c => new CReal { Value = c })]));
-                    result.Add(Op("Tz", new CReal { Value = show.Tz * part.Scale }));
+                    if (part.Scale != 1) result.Add(Op("Tz", new CReal { Value = show.Tz * part.Scale }));
                     result.Add(Op("Tj", Str(part.Raw!)));
-                    result.Add(Op("Tz", new CReal { Value = show.Tz }));
+                    if (part.Scale != 1) result.Add(Op("Tz", new CReal { Value = show.Tz }));
                     if (part.Font is not null) result.Add(Op("Tf", new CName(show.FontName), new CReal { Value = show.Size }));
                     if (part.Color is not null) result.AddRange(show.Fill.Count > 0 ? show.Fill : [Op("g", new CInteger { Value = 0 })]);
                 }

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Handlers;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.ViewModels;
 using PdfBatchEditor.Views;
@@ -32,7 +33,8 @@ public class ViewsTests : IDisposable
         if (DispatcherProvider.Current.GetForCurrentThread() is null)
             DispatcherProvider.SetCurrent(new InlineDispatcherProvider());
         var services = MauiProgram.CreateMauiApp().Services;
-        services.GetRequiredService<IApplication>();
+        // As on the host, the application's handler carries a MauiContext over the app's services.
+        services.GetRequiredService<IApplication>().Handler = new ApplicationHandler(new MauiContext(services));
         var page = services.GetRequiredService<MainPage>();
         return (page, (MainViewModel)page.BindingContext, page.FindByName<ContentView>("ContentHost"));
     }
@@ -74,8 +76,15 @@ public class ViewsTests : IDisposable
     static IEnumerable<Element> Descendants(Element e) =>
         new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Descendants));
 
+    sealed class ApplicationHandler : ElementHandler<IApplication, object>
+    {
+        public ApplicationHandler(IMauiContext context) : base(new PropertyMapper<IApplication, ApplicationHandler>()) => SetMauiContext(context);
+
+        protected override object CreatePlatformElement() => new();
+    }
+
     /// <summary>Runs dispatched work at once on the calling thread (no UI thread here).</summary>
-    sealed class InlineDispatcherProvider : IDispatcherProvider, IDispatcher
+    internal sealed class InlineDispatcherProvider : IDispatcherProvider, IDispatcher
     {
         public IDispatcher? GetForCurrentThread() => this;
         public bool IsDispatchRequired => false;

@@ -51,6 +51,10 @@ public class FindReplaceService
 
     public static int[]? ParsePageRange(string? range) => QrCodeSettings.ParsePageRange(range);
 
+    /// <summary>
+    /// Replaces the pairs' matches in the text of each file and writes it to its output path. Text
+    /// drawn as outlines (shapes) is not read, so includeOutlined finds nothing more.
+    /// </summary>
     public async Task<FindReplaceResult?> ExecuteAsync(
         List<PdfFileItem> files,
         List<FindReplacePair> validPairs,
@@ -209,7 +213,7 @@ public class FindReplaceService
 
     /// <summary>
     /// The unique images across the files (equal stored streams are one image), with the files,
-    /// occurrence indices and pages each appears at.
+    /// occurrence indices and pages each appears at. Vector graphics are not looked for.
     /// </summary>
     public async Task<List<ImageFindItem>> ScanImagesAsync(
         List<PdfFileItem> files,

@@ -29,6 +29,12 @@ public partial class DashboardView : ContentView
             // tick boxes line up at every depth.
             var expander = new Grid { WidthRequest = 16 };
             expander.SetBinding(VisualElement.IsVisibleProperty, new Binding("IsFolder"));
+            // Tapping the expander opens or closes this one folder.
+            var toggle = new TapGestureRecognizer();
+            toggle.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.ToggleNodeExpandedCommand",
+                source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestor, typeof(DashboardView))));
+            toggle.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
+            expander.GestureRecognizers.Add(toggle);
 
             var expandedGlyph = new Label { Text = "▼", VerticalOptions = LayoutOptions.Center };
             // Only one glyph is visible at a time, since the other binds to the inverted

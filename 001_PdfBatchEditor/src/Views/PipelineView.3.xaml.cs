@@ -114,7 +114,7 @@ public partial class PipelineView : ContentView
 			summaryLabel.SetBinding(Label.TextProperty, new Binding("ConfigSummary"));
 			summaryLabel.FontSize = 11;
 			summaryLabel.TextColor = (Color)FindResource("TextDimColor");
-			summaryLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("ConfigSummary", converter: (IValueConverter)FindResource("EqualityConverter"), converterParameter: ""));
+			summaryLabel.SetBinding(VisualElement.IsVisibleProperty, new Binding("ConfigSummary", converter: new IsNotNullOrEmptyConverter()));
 			textStack.Children.Add(summaryLabel);
 			grid.Children.Add(textStack);
 
