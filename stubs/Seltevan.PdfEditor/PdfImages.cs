@@ -1,12 +1,16 @@
 // Replacement of the PDF SDK Seltevan.PdfEditor: listing, extracting and replacing the image XObjects of
 // the pages (PDFsharp). An occurrence is one image entry in a page's /XObject resources, numbered from 0
-// in page order. JPEG images come out as they are stored, 8-bit Gray/RGB Flate images as PNG.
+// in page order. JPEG images come out as they are stored, 8-bit Gray/RGB Flate images as PNG. Vector drawings
+// are the form XObjects a page draws that hold only paths (no text, no images), known by a hash of their
+// content; one is replaced by a form of the same box that shows the image instead.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.Content;
+using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
 
 namespace Seltevan.PdfEditor;
@@ -34,8 +38,68 @@ public sealed class PdfImageInfo
     public string Extension { get; init; } = string.Empty;
 }
 
+public sealed class PdfVectorInfo
+{
+    /// <summary>1-based page.</summary>
+    public int Page { get; init; }
+    /// <summary>SHA-256 of the drawing's content, equal for equal drawings.</summary>
+    public string Signature { get; init; } = string.Empty;
+    /// <summary>Size on the page in points.</summary>
+    public double Width { get; init; }
+    public double Height { get; init; }
+}
+
 public static class PdfImages
 {
+    /// <summary>Every drawing of a vector form XObject by the pages, in page order.</summary>
+    public static List<PdfVectorInfo> ListVector(byte[] pdf)
+    {
+        using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
+        var list = new List<PdfVectorInfo>();
+        for (int p = 0; p < doc.PageCount; p++)
+        {
+            var xobjects = doc.Pages[p].Resources.Elements.GetDictionary("/XObject");
+            var ctm = XMatrix.Identity;
+            var saved = new Stack<XMatrix>();
+            foreach (var op in ContentReader.ReadContent(doc.Pages[p]).OfType<COperator>())
+            {
+                var o = op.Operands;
+                switch (op.OpCode.Name)
+                {
+                    case "q": saved.Push(ctm); break;
+                    case "Q" when saved.Count > 0: ctm = saved.Pop(); break;
+                    case "cm": ctm = new XMatrix(Num(o[0]), Num(o[1]), Num(o[2]), Num(o[3]), Num(o[4]), Num(o[5])) * ctm; break;
+                    case "Do" when xobjects?.Elements.GetDictionary(((CName)o[0]).Name) is { } form && IsVectorForm(form):
+                        var box = form.Elements.GetArray("/BBox")!;
+                        var m = form.Elements.GetArray("/Matrix") is { } fm
+                            ? new XMatrix(fm.Elements.GetReal(0), fm.Elements.GetReal(1), fm.Elements.GetReal(2), fm.Elements.GetReal(3), fm.Elements.GetReal(4), fm.Elements.GetReal(5)) * ctm
+                            : ctm;
+                        var corners = new[] { (0, 1), (0, 3), (2, 1), (2, 3) }
+                            .Select(c => m.Transform(new XPoint(box.Elements.GetReal(c.Item1), box.Elements.GetReal(c.Item2)))).ToList();
+                        list.Add(new PdfVectorInfo
+                        {
+                            Page = p + 1,
+                            Signature = Convert.ToHexString(SHA256.HashData(form.Stream.UnfilteredValue)),
+                            Width = corners.Max(c => c.X) - corners.Min(c => c.X),
+                            Height = corners.Max(c => c.Y) - corners.Min(c => c.Y),
+                        });
+                        break;
+                }
+            }
+        }
+        return list;
+    }
+
+    // A form that paints paths and shows no text or image.
+    private static bool IsVectorForm(PdfDictionary x)
+    {
+        if (x.Elements.GetName("/Subtype") != "/Form" || x.Stream is null || x.Elements.GetArray("/BBox") is null) return false;
+        var ops = ContentReader.ReadContent(x.Stream.UnfilteredValue).OfType<COperator>().Select(op => op.OpCode.Name).ToList();
+        return !ops.Any(n => n is "BT" or "Do" or "BI") && ops.Any(n => n is "f" or "F" or "f*" or "S" or "s" or "B" or "B*" or "b" or "b*");
+    }
+
+    private static double Num(CObject o) => o switch { CInteger i => i.Value, CReal r => r.Value, _ => 0 };
+
     public static List<PdfImageInfo> List(byte[] pdf)
     {
         using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
@@ -70,12 +134,14 @@ public static class PdfImages
         return list;
     }
 
-    /// <summary>Puts each image (PNG, JPEG or BMP bytes) in place of the occurrences given by their indices.</summary>
-    public static byte[] Replace(byte[] pdf, IEnumerable<(byte[] image, int[] indices, ImageScaleMode mode)> items)
+    /// <summary>Puts each image (PNG, JPEG or BMP bytes) in place of the occurrences given by their indices,
+    /// and in place of the vector drawings with the given signatures.</summary>
+    public static byte[] Replace(byte[] pdf, IEnumerable<(byte[] image, int[] indices, ImageScaleMode mode)> items,
+        IEnumerable<(byte[] image, string signature, ImageScaleMode mode)>? vectors = null)
     {
         using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
         var occurrences = Occurrences(doc).ToList();
-        foreach (var (bytes, indices, mode) in items)
+        (PdfItem, XImage) MakeImage(byte[] bytes)
         {
             // PDFsharp makes the image XObject when the image is drawn; a scratch page is drawn on and dropped.
             var scratch = doc.AddPage();
@@ -83,9 +149,13 @@ public static class PdfImages
             using (var gfx = XGraphics.FromPdfPage(scratch))
                 gfx.DrawImage(ximage, 0, 0, 1, 1);
             var xobjects = scratch.Resources.Elements.GetDictionary("/XObject")!;
-            var newImage = xobjects.Elements[xobjects.Elements.Keys.First()]!;
+            var image = xobjects.Elements[xobjects.Elements.Keys.First()]!;
             doc.Pages.Remove(scratch);
-
+            return (image, ximage);
+        }
+        foreach (var (bytes, indices, mode) in items)
+        {
+            var (newImage, ximage) = MakeImage(bytes);
             foreach (var index in indices)
             {
                 if (index < 0 || index >= occurrences.Count) continue;
@@ -93,6 +163,42 @@ public static class PdfImages
                 resources.Elements[name] = mode == ImageScaleMode.Stretch ? newImage
                     : FitForm(doc, newImage, (double)old.Elements.GetInteger("/Width") / old.Elements.GetInteger("/Height"),
                         (double)ximage.PixelWidth / ximage.PixelHeight, mode);
+            }
+        }
+        foreach (var (bytes, signature, mode) in vectors ?? [])
+        {
+            var (newImage, ximage) = MakeImage(bytes);
+            var done = new Dictionary<PdfDictionary, PdfReference>();
+            foreach (var page in doc.Pages)
+            {
+                if (page.Resources.Elements.GetDictionary("/XObject") is not { } xobjects) continue;
+                foreach (var name in xobjects.Elements.Keys.ToList())
+                {
+                    if (xobjects.Elements.GetDictionary(name) is not { } form || !IsVectorForm(form)
+                        || Convert.ToHexString(SHA256.HashData(form.Stream.UnfilteredValue)) != signature) continue;
+                    if (!done.TryGetValue(form, out var replacement))
+                    {
+                        // A form of the same box and matrix that draws the image over the box instead of the paths.
+                        var box = form.Elements.GetArray("/BBox")!;
+                        double x0 = box.Elements.GetReal(0), y0 = box.Elements.GetReal(1);
+                        double w = box.Elements.GetReal(2) - x0, h = box.Elements.GetReal(3) - y0;
+                        var inner = new PdfDictionary(doc);
+                        inner.Elements["/Type"] = new PdfName("/XObject");
+                        inner.Elements["/Subtype"] = new PdfName("/Form");
+                        inner.Elements["/BBox"] = box.Clone();
+                        if (form.Elements.GetArray("/Matrix") is { } matrix) inner.Elements["/Matrix"] = matrix.Clone();
+                        var res = new PdfDictionary(doc);
+                        res.Elements["/XObject"] = new PdfDictionary(doc);
+                        res.Elements.GetDictionary("/XObject")!.Elements["/I0"] = mode == ImageScaleMode.Stretch ? newImage
+                            : FitForm(doc, newImage, w / h, (double)ximage.PixelWidth / ximage.PixelHeight, mode);
+                        inner.Elements["/Resources"] = res;
+                        inner.CreateStream(Encoding.ASCII.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                            "q {0:0.####} 0 0 {1:0.####} {2:0.####} {3:0.####} cm /I0 Do Q", w, h, x0, y0)));
+                        doc.Internals.AddObject(inner);
+                        done[form] = replacement = inner.Reference!;
+                    }
+                    xobjects.Elements[name] = replacement;
+                }
             }
         }
         var ms = new MemoryStream();

@@ -2,10 +2,13 @@
 // ContentReader). The text shown by Tj/TJ/'/" is decoded per font (simple fonts through WinAnsi or their
 // ToUnicode map, Type0 fonts through ToUnicode), matched with a regex and rewritten in place, so text
 // extraction of the output shows the new text; text the font's embedded subset cannot show is written in
-// Helvetica. Text inside form XObjects, and pages with inline images, are not touched.
+// Helvetica. Text inside form XObjects, and pages with inline images, are not touched. A bold replacement is
+// filled and stroked (render mode 2); an underline, strikethrough or highlight is drawn afterwards (PDFsharp)
+// under, through or behind the replacement's letters, which are found (PdfPig) by a marked-content tag.
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
+using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
@@ -30,6 +33,11 @@ public sealed class PdfTextReplacement
     public bool KeepGap { get; init; }
     /// <summary>Fill colour (red, green, blue, 0..1) of the replacement text; null keeps the current one.</summary>
     public double[]? Color { get; init; }
+    public bool Bold { get; init; }
+    public bool Underline { get; init; }
+    public bool Strikethrough { get; init; }
+    /// <summary>Colour (red, green, blue, 0..1) of a box behind the replacement text; null for none.</summary>
+    public double[]? Highlight { get; init; }
 }
 
 public sealed class PdfTextReplaceResult
@@ -49,6 +57,7 @@ public static class PdfTextReplacer
         using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
         var counts = new int[rules.Count];
         int pagesModified = 0;
+        var marks = new Dictionary<int, List<PdfTextReplacement>>();
         for (int p = 0; p < doc.PageCount; p++)
         {
             var page = doc.Pages[p];
@@ -68,6 +77,7 @@ public static class PdfTextReplacer
                     fonts.Elements[FallbackName] = FallbackDict(doc);
                 }
                 page.Contents.ReplaceContent(new CSequence()).Stream.Value = text.Build();
+                if (text.Marks.Count > 0) marks[p] = text.Marks;
                 pagesModified++;
             }
         }
@@ -75,7 +85,54 @@ public static class PdfTextReplacer
             return new PdfTextReplaceResult { Data = pdf, Counts = counts };
         var ms = new MemoryStream();
         doc.Save(ms);
-        return new PdfTextReplaceResult { Data = ms.ToArray(), Counts = counts, PagesModified = pagesModified };
+        var data = marks.Count > 0 ? DrawMarks(ms.ToArray(), marks) : ms.ToArray();
+        return new PdfTextReplaceResult { Data = data, Counts = counts, PagesModified = pagesModified };
+    }
+
+    private const string MarkTag = "SeltevanMark";
+
+    /// <summary>Draws the highlight behind, and the underline and strikethrough over, the letters of each
+    /// marked replacement, in the letters' colour, at their baseline and size.</summary>
+    private static byte[] DrawMarks(byte[] pdf, Dictionary<int, List<PdfTextReplacement>> marks)
+    {
+        var runs = new List<(int Page, PdfTextReplacement Rule, double X0, double X1, double Y, double Size, XColor Color)>();
+        using (var pig = UglyToad.PdfPig.PdfDocument.Open(pdf))
+            foreach (var (p, rules) in marks)
+                foreach (var mc in pig.GetPage(p + 1).GetMarkedContents())
+                {
+                    if (!mc.Tag.TrimStart('/').StartsWith(MarkTag) || mc.Letters.Count == 0) continue;
+                    var letters = mc.Letters;
+                    var (r, g, b) = letters[0].Color.ToRGBValues();
+                    runs.Add((p, rules[int.Parse(mc.Tag.TrimStart('/')[MarkTag.Length..])], letters.Min(l => l.StartBaseLine.X),
+                        letters.Max(l => l.EndBaseLine.X), letters.Min(l => l.StartBaseLine.Y), letters.Max(l => l.PointSize),
+                        XColor.FromArgb((int)(r * 255), (int)(g * 255), (int)(b * 255))));
+                }
+        using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
+        foreach (var group in runs.GroupBy(r => r.Page))
+        {
+            var page = doc.Pages[group.Key];
+            double top = page.MediaBox.Y2;
+            if (group.Any(r => r.Rule.Highlight is not null))
+                using (var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Prepend))
+                    foreach (var run in group.Where(r => r.Rule.Highlight is not null))
+                    {
+                        var h = run.Rule.Highlight!;
+                        var brush = new XSolidBrush(XColor.FromArgb((int)(h[0] * 255), (int)(h[1] * 255), (int)(h[2] * 255)));
+                        gfx.DrawRectangle(brush, run.X0, top - run.Y - 0.9 * run.Size, run.X1 - run.X0, 1.15 * run.Size);
+                    }
+            using (var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append))
+                foreach (var run in group)
+                {
+                    var pen = new XPen(run.Color, 0.06 * run.Size);
+                    if (run.Rule.Underline)
+                        gfx.DrawLine(pen, run.X0, top - run.Y + 0.12 * run.Size, run.X1, top - run.Y + 0.12 * run.Size);
+                    if (run.Rule.Strikethrough)
+                        gfx.DrawLine(pen, run.X0, top - run.Y - 0.3 * run.Size, run.X1, top - run.Y - 0.3 * run.Size);
+                }
+        }
+        var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
     }
 
     // Text a font cannot show (its embedded subset lacks the glyphs) is written in Helvetica instead.
@@ -101,6 +158,8 @@ public static class PdfTextReplacer
         private Dictionary<string, FontCodec>? _fonts;
         public bool Changed { get; private set; }
         public bool UsesFallback { get; private set; }
+        /// <summary>The rules of the replacements marked for an underline, strikethrough or highlight, by tag number.</summary>
+        public List<PdfTextReplacement> Marks { get; } = [];
 
         public ContentText(PdfPage page)
         {
@@ -110,9 +169,10 @@ public static class PdfTextReplacer
             _pageRight = page.MediaBox.X2;
             var fontDict = page.Resources.Elements.GetDictionary("/Font");
             FontCodec? font = null;
-            double size = 12, tz = 100, lineX = 0, x = 0, y = 0, leading = 0;
+            double size = 12, tz = 100, lineX = 0, x = 0, y = 0, leading = 0, tr = 0, lineWidth = 1;
             string fontName = string.Empty;
-            COperator? fillSpace = null, fillColor = null;
+            COperator? fillSpace = null, fillColor = null, strokeSpace = null, strokeColor = null;
+            var saved = new Stack<(double, COperator?, COperator?)>();
             for (int i = 0; i < _seq.Count; i++)
             {
                 if (_seq[i] is not COperator op) continue;
@@ -128,6 +188,13 @@ public static class PdfTextReplacer
                     case "cs": (fillSpace, fillColor) = (op, null); break;
                     case "g" or "rg" or "k": (fillSpace, fillColor) = (null, op); break;
                     case "sc" or "scn": fillColor = op; break;
+                    case "CS": (strokeSpace, strokeColor) = (op, null); break;
+                    case "G" or "RG" or "K": (strokeSpace, strokeColor) = (null, op); break;
+                    case "SC" or "SCN": strokeColor = op; break;
+                    case "w": lineWidth = Num(o[0]); break;
+                    case "q": saved.Push((lineWidth, strokeSpace, strokeColor)); break;
+                    case "Q" when saved.Count > 0: (lineWidth, strokeSpace, strokeColor) = saved.Pop(); break;
+                    case "Tr": tr = Num(o[0]); break;
                     case "TL": leading = Num(o[0]); break;
                     case "BT": lineX = x = y = 0; break;
                     case "Td" or "TD":
@@ -140,7 +207,13 @@ public static class PdfTextReplacer
                     case "Tj" or "'" or "\"" or "TJ":
                         if (op.OpCode.Name is "'" or "\"") (x, y) = (lineX, y - leading);
                         if (font is null) break;
-                        var show = new Show(i, op, font, fontName, size, tz, x, y) { Fill = [.. new[] { fillSpace, fillColor }.OfType<COperator>()] };
+                        var show = new Show(i, op, font, fontName, size, tz, x, y) 
+                        {
+                            Fill = [.. new[] { fillSpace, fillColor }.OfType<COperator>()],
+                            Stroke = [.. new[] { strokeSpace, strokeColor }.OfType<COperator>()],
+                            Tr = tr,
+                            LineWidth = lineWidth,
+                        };
                         foreach (var item in op.OpCode.Name == "TJ" ? ((CArray)o[0]).Cast<CObject>() : [o[^1]])
                             show.Parts.Add(item is CString s ? new Part(s.Value) : new Part(null, Num(item)));
                         _shows.Add(show);
@@ -236,7 +309,11 @@ public static class PdfTextReplacer
                     PdfTextFit.FitToPage => Math.Min(1, (_pageRight - 36 - u0.Show.StartX) / (newWidth / 1000 * u0.Show.Size * u0.Show.Tz / 100)),
                     _ => 1,
                 };
-                insert[u0] = new Part(raw) { Scale = scale > 0 && double.IsFinite(scale) ? scale : 1, Font = newFont, Color = rule.Color };
+                insert[u0] = new Part(raw)
+                {
+                    Scale = scale > 0 && double.IsFinite(scale) ? scale : 1, Font = newFont, Color = rule.Color,
+                    Format = rule.Bold || rule.Underline || rule.Strikethrough || rule.Highlight is not null ? rule : null,
+                };
                 UsesFallback |= newFont is not null;
             }
             foreach (var show in units.Where(u => drop.Contains(u)).Select(u => u.Show).Distinct())
@@ -290,7 +367,7 @@ public static class PdfTextReplacer
                 var run = new CArray();
                 foreach (var part in show.Parts)
                 {
-                    if (part.Scale == 1 && part.Font is null && part.Color is null)
+                    if (part.Scale == 1 && part.Font is null && part.Color is null && part.Format is null)
                     {
                         run.Add(part.Raw is null ? new CReal { Value = part.Num } : Str(part.Raw));
                         continue;
@@ -300,7 +377,28 @@ public static class PdfTextReplacer
                     if (part.Font is not null) result.Add(Op("Tf", new CName(FallbackName), new CReal { Value = show.Size }));
                     if (part.Color is not null) result.Add(Op("rg", [.. part.Color.Select(c => new CReal { Value = c })]));
                     if (part.Scale != 1) result.Add(Op("Tz", new CReal { Value = show.Tz * part.Scale }));
+                    bool bold = part.Format?.Bold == true, marked = part.Format is { Underline: true } or { Strikethrough: true } or { Highlight: not null };
+                    if (bold)
+                    {
+                        // The outline is stroked in the fill colour, as wide as a bold weight adds.
+                        result.AddRange(part.Color is not null ? [Op("RG", [.. part.Color.Select(c => new CReal { Value = c })])]
+                            : show.Fill.Count > 0 ? show.Fill.Select(f => Op(f.OpCode.Name.ToUpperInvariant(), [.. f.Operands])) : [Op("G", new CInteger { Value = 0 })]);
+                        result.Add(Op("Tr", new CInteger { Value = 2 }));
+                        result.Add(Op("w", new CReal { Value = 0.03 * show.Size }));
+                    }
+                    if (marked)
+                    {
+                        result.Add(Op("BMC", new CName($"/{MarkTag}{Marks.Count}")));
+                        Marks.Add(part.Format!);
+                    }
                     result.Add(Op("Tj", Str(part.Raw!)));
+                    if (marked) result.Add(Op("EMC"));
+                    if (bold)
+                    {
+                        result.Add(Op("Tr", new CReal { Value = show.Tr }));
+                        result.Add(Op("w", new CReal { Value = show.LineWidth }));
+                        result.AddRange(show.Stroke.Count > 0 ? show.Stroke : [Op("G", new CInteger { Value = 0 })]);
+                    }
                     if (part.Scale != 1) result.Add(Op("Tz", new CReal { Value = show.Tz }));
                     if (part.Font is not null) result.Add(Op("Tf", new CName(show.FontName), new CReal { Value = show.Size }));
                     if (part.Color is not null) result.AddRange(show.Fill.Count > 0 ? show.Fill : [Op("g", new CInteger { Value = 0 })]);
@@ -351,6 +449,8 @@ public static class PdfTextReplacer
         /// <summary>The font of a replacement written in the fallback font; null for the operator's font.</summary>
         public FontCodec? Font { get; init; }
         public double[]? Color { get; init; }
+        /// <summary>The rule of a replacement that is bold, underlined, struck through or highlighted.</summary>
+        public PdfTextReplacement? Format { get; init; }
     }
 
     private sealed class Show(int index, COperator op, FontCodec font, string fontName, double size, double tz, double startX, double startY)
@@ -361,6 +461,10 @@ public static class PdfTextReplacer
         public string FontName { get; } = fontName;
         /// <summary>The operators that set the fill colour in force at this operator (none: black).</summary>
         public List<COperator> Fill { get; init; } = [];
+        /// <summary>The operators that set the stroke colour in force (none: black), the text render mode and line width.</summary>
+        public List<COperator> Stroke { get; init; } = [];
+        public double Tr { get; init; }
+        public double LineWidth { get; init; }
         public double Size { get; } = size;
         public double Tz { get; } = tz;
         public double StartX { get; } = startX;

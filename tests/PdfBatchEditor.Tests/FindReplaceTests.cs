@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
+using PdfSharp.Drawing;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Writer;
@@ -80,6 +81,29 @@ public class FindReplaceTests
     }
 
     [Fact]
+    public async Task Bold_underline_strikethrough_and_highlight_are_drawn_on_the_replacement()
+    {
+        var dir = TestPdfs.Dir();
+        var src = TestPdfs.Create(Path.Combine(dir, "fmt.pdf"), "Hello ACME world");
+        var pair = Pair("ACME", "Globex");
+        (pair.IsBold, pair.IsUnderline, pair.IsStrikethrough, pair.HighlightColor) = (true, true, true, "#FFFF00");
+        await Execute(Items(src), pair);
+
+        using var doc = PdfDocument.Open(Path.Combine(dir, "fmt_replaced.pdf"));
+        var page = doc.GetPage(1);
+        var word = page.GetWords().First(w => w.Text == "Globex");
+        Assert.All(word.Letters, l => Assert.Equal(TextRenderingMode.FillThenStroke, l.RenderingMode));
+        Assert.All(page.GetWords().First(w => w.Text == "world").Letters, l => Assert.Equal(TextRenderingMode.Fill, l.RenderingMode));
+        var box = word.BoundingBox;
+        var paths = page.ExperimentalAccess.Paths.Select(p => (p, Box: p.GetBoundingRectangle()!.Value)).ToList();
+        Assert.Contains(paths, x => x.p.IsFilled && x.p.FillColor!.ToRGBValues() == (1, 1, 0)
+            && x.Box.Left <= box.Left + 1 && x.Box.Right >= box.Right - 1 && x.Box.Bottom < box.Bottom && x.Box.Top > box.Top);
+        var lines = paths.Where(x => x.p.IsStroked && Math.Abs(x.Box.Left - box.Left) < 1 && x.Box.Width >= box.Width - 1).Select(x => x.Box.Bottom).ToList();
+        Assert.Contains(lines, y => y < word.Letters[0].StartBaseLine.Y);
+        Assert.Contains(lines, y => y > box.Bottom + 2 && y < box.Top);
+    }
+
+    [Fact]
     public async Task An_image_is_scanned_replaced_and_extracted()
     {
         var dir = TestPdfs.Dir();
@@ -107,6 +131,47 @@ public class FindReplaceTests
         var extracted = await _service.ExtractImagesAsync(Items(src, Path.Combine(dir, "out", "brochure.pdf")), Path.Combine(dir, "x"), new Progress<FindReplaceProgress>(), default);
         Assert.Equal(2, extracted);
         Assert.Equal(2, Directory.GetFiles(Path.Combine(dir, "x")).Length);
+    }
+
+    [Fact]
+    public async Task A_vector_logo_is_scanned_and_replaced_by_an_image_in_its_box()
+    {
+        var dir = TestPdfs.Dir();
+        var pagePdf = TestPdfs.Create(Path.Combine(dir, "art.pdf"), "logo");
+        Run("pdftoppm", "-r", "10", "-png", "-singlefile", pagePdf, Path.Combine(dir, "new"));
+        var src = Path.Combine(dir, "letterhead.pdf");
+        using (var pdf = new PdfSharp.Pdf.PdfDocument())
+        {
+            var page = pdf.AddPage();
+            var logo = new XForm(pdf, XUnit.FromPoint(80), XUnit.FromPoint(60));
+            using (var g = XGraphics.FromForm(logo))
+                g.DrawEllipse(XBrushes.Blue, 0, 0, 80, 60);
+            var band = new XForm(pdf, XUnit.FromPoint(500), XUnit.FromPoint(40));
+            using (var g = XGraphics.FromForm(band))
+                g.DrawRectangle(XBrushes.Green, 0, 0, 500, 40);
+            using (var g = XGraphics.FromPdfPage(page))
+            {
+                g.DrawImage(logo, 50, 50);
+                g.DrawImage(band, 50, 700);
+            }
+            pdf.Save(src);
+        }
+
+        var all = await _service.ScanImagesAsync(Items(src), new Progress<FindReplaceProgress>(), default, true, false);
+        var images = await _service.ScanImagesAsync(Items(src), new Progress<FindReplaceProgress>(), default, true, true);
+        var item = Assert.Single(images);
+        Assert.Equal((2, true, "Vector 80×60 pt", "likely logo", 1), (all.Count, item.IsVector, item.Label, item.KindDisplay, item.FirstPage));
+        item.ReplacementImagePath = Path.Combine(dir, "new.png");
+        var result = await _service.ReplaceImagesAsync(images, OutputMode.AddSuffix, "_logo", "", false,
+            _guard.RequiresWatermark, LicenseGuard.WatermarkText, new Progress<FindReplaceProgress>(), default, null, manifestRoot: null);
+
+        Assert.Equal((1, 1), (result!.FilesProcessed, result.TotalReplacements));
+        var output = Path.Combine(dir, "letterhead_logo.pdf");
+        Assert.Matches(@"\n\s+1\s+0\s+image\s+83\s+117\s+rgb", Run("pdfimages", "-list", output));
+        using var doc = PdfDocument.Open(output);
+        var fills = doc.GetPage(1).ExperimentalAccess.Paths.Where(p => p.IsFilled).Select(p => p.FillColor!.ToRGBValues()).ToList();
+        Assert.DoesNotContain((0, 0, 1), fills);
+        Assert.Equal("", string.Join(";", fills));
     }
 
     [Fact]

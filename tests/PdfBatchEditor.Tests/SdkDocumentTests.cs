@@ -1,10 +1,5 @@
-using System.Diagnostics;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
-using SkiaSharp;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Outline;
 using UglyToad.PdfPig.Outline.Destinations;
 using UglyToad.PdfPig.Writer;
@@ -12,43 +7,12 @@ using UglyToad.PdfPig.Writer;
 namespace PdfBatchEditor.Tests;
 
 /// <summary>
-/// Merge, split, N-up, optimize, metadata and inspection jobs through their services, in the trial
+/// Split, N-up, metadata and inspection jobs through their services, in the trial
 /// state (trial watermark on), reading the real output.
 /// </summary>
 public class SdkDocumentTests
 {
     const string Trial = LicenseGuard.WatermarkText;
-
-    static List<PdfFileItem> Items(params string[] paths) => new FileService().LoadFiles(paths);
-
-    static (int Exit, string Output) Run(string tool, params string[] args)
-    {
-        var p = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        return (p.ExitCode, output);
-    }
-
-    [Fact]
-    public async Task Merge_joins_the_chosen_pages_of_each_enabled_file_in_order_skipping_pages_past_the_end()
-    {
-        var dir = TestPdfs.Dir();
-        var a = TestPdfs.Create(Path.Combine(dir, "a.pdf"), "A1", "A2", "A3");
-        var b = TestPdfs.Create(Path.Combine(dir, "b.pdf"), "B1", "B2");
-        var c = TestPdfs.Create(Path.Combine(dir, "c.pdf"), "C1");
-        var output = Path.Combine(dir, "out", "merged.pdf");
-
-        var result = await new MergeService(new MessageService()).ExecuteAsync(
-            [new() { Name = "a", FullPath = a, PageRange = "2-9" }, new() { Name = "b", FullPath = b }, new() { Name = "c", FullPath = c, IsEnabled = false }],
-            output, false, true, Trial, new Progress<MergeProgress>(), default);
-
-        Assert.True(result.Success, result.Error);
-        var pages = TestPdfs.PageTexts(output);
-        Assert.Equal(4, pages.Length);
-        foreach (var (page, text) in pages.Zip(["A2", "A3", "B1", "B2"]))
-            Assert.Contains(text, page);
-        Assert.Equal(0, Run("qpdf", "--check", output).Exit);
-    }
 
     [Fact]
     public async Task Split_every_n_pages_and_by_bookmarks_and_a_file_without_bookmarks_fails()
@@ -65,9 +29,9 @@ public class SdkDocumentTests
         var service = new SplitService(new MessageService());
         var outDir = Path.Combine(dir, "out");
 
-        var everyTwo = await service.ExecuteAsync(Items(plain), SplitMode.EveryN, null, 2, 1, "{name}_part{n}", outDir,
+        var everyTwo = await service.ExecuteAsync(TestPdfs.Items(plain), SplitMode.EveryN, null, 2, 1, "{name}_part{n}", outDir,
             SplitSaveTo.ChooseFolder, true, Trial, new Progress<SplitProgress>(), default);
-        var byMarks = await service.ExecuteAsync(Items(marked, plain), SplitMode.Bookmarks, null, 0, 1, "", outDir,
+        var byMarks = await service.ExecuteAsync(TestPdfs.Items(marked, plain), SplitMode.Bookmarks, null, 0, 1, "", outDir,
             SplitSaveTo.ChooseFolder, true, Trial, new Progress<SplitProgress>(), default);
 
         Assert.Equal((1, 3), (everyTwo.FilesProcessed, everyTwo.OutputFilesCreated));
@@ -85,7 +49,7 @@ public class SdkDocumentTests
     public async Task Imposition_puts_rows_times_columns_pages_on_each_sheet()
     {
         var dir = TestPdfs.Dir();
-        var files = Items(TestPdfs.Create(Path.Combine(dir, "a.pdf"), "A1", "A2", "A3"), TestPdfs.Create(Path.Combine(dir, "b.pdf"), "B1", "B2"));
+        var files = TestPdfs.Items(TestPdfs.Create(Path.Combine(dir, "a.pdf"), "A1", "A2", "A3"), TestPdfs.Create(Path.Combine(dir, "b.pdf"), "B1", "B2"));
         var output = Path.Combine(dir, "nup.pdf");
 
         var result = await new ImpositionService(new MessageService()).ExecuteAsync(files, output,
@@ -98,42 +62,15 @@ public class SdkDocumentTests
         Assert.Contains("A1", sheets[0]);
         Assert.Contains("A2", sheets[0]);
         Assert.Contains("B2", sheets[2]);
-        Assert.Contains("612 x 792 pts", Run("pdfinfo", output).Output);
-        Assert.Equal(0, Run("qpdf", "--check", output).Exit);
-    }
-
-    [Fact]
-    public async Task Optimize_web_profile_downsamples_images_and_drops_metadata_into_a_valid_smaller_file()
-    {
-        var dir = TestPdfs.Dir();
-        var source = Path.Combine(dir, "doc.pdf");
-        using var bitmap = new SKBitmap(1200, 1200);
-        bitmap.Erase(SKColors.SteelBlue);
-        var builder = new PdfDocumentBuilder();
-        builder.DocumentInformation.Title = "Secret Title";
-        var page = builder.AddPage(PageSize.A4);
-        page.AddJpeg(bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray(), new PdfRectangle(72, 400, 272, 600));
-        page.AddText("page", 12, new PdfPoint(72, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
-        File.WriteAllBytes(source, builder.Build());
-
-        var result = await new OptimizeService(new MessageService()).ExecuteAsync(Items(source), OptimizeProfile.Web, 0, 80, true, true,
-            OutputMode.AddSuffix, "_opt", "", false, true, Trial, new Progress<OptimizeProgress>(), default);
-
-        var output = Path.Combine(dir, "doc_opt.pdf");
-        Assert.Equal(1, result.FilesProcessed);
-        Assert.True(result.FileResults[0].OptimizedSize < result.FileResults[0].OriginalSize);
-        Assert.Equal(0, Run("qpdf", "--check", output).Exit);
-        Assert.DoesNotContain("Secret Title", Run("pdfinfo", output).Output);
-        using var optimized = UglyToad.PdfPig.PdfDocument.Open(output);
-        Assert.Equal(200, optimized.GetPage(1).GetImages().Single().WidthInSamples);
-        Assert.Contains("page", optimized.GetPage(1).Text);
+        Assert.Contains("612 x 792 pts", TestPdfs.Run("pdfinfo", output).Output);
+        Assert.Equal(0, TestPdfs.Run("qpdf", "--check", output).Exit);
     }
 
     [Fact]
     public async Task Metadata_edits_are_written_and_read_back_and_scrub_removes_them()
     {
         var dir = TestPdfs.Dir();
-        var files = Items(TestPdfs.Create(Path.Combine(dir, "doc.pdf"), "text"));
+        var files = TestPdfs.Items(TestPdfs.Create(Path.Combine(dir, "doc.pdf"), "text"));
         var service = new MetadataService(new MessageService());
         var rows = await service.InspectAsync(files, default);
         rows[0].Title = "New Title";
@@ -141,7 +78,7 @@ public class SdkDocumentTests
         rows[0].Producer = "My Producer";
 
         var applied = await service.ApplyAsync(files, rows, OutputMode.AddSuffix, "_md", "", false, true, true, Trial, new Progress<MetadataProgress>(), default);
-        var written = Items(Path.Combine(dir, "doc_md.pdf"));
+        var written = TestPdfs.Items(Path.Combine(dir, "doc_md.pdf"));
         var readBack = (await service.InspectAsync(written, default))[0];
         var scrubbed = await service.ScrubAsync(written, OutputMode.AddSuffix, "_clean", "", false, true, Trial, new Progress<MetadataProgress>(), default);
 
@@ -149,7 +86,7 @@ public class SdkDocumentTests
         Assert.Equal(("New Title", "Ann Author", "My Producer"), (readBack.Title, readBack.Author, readBack.Producer));
         Assert.Contains("New Title", readBack.XmpXml);
         Assert.Equal(1, scrubbed.FilesProcessed);
-        var info = Run("pdfinfo", Path.Combine(dir, "doc_md_clean.pdf")).Output;
+        var info = TestPdfs.Run("pdfinfo", Path.Combine(dir, "doc_md_clean.pdf")).Output;
         Assert.DoesNotContain("New Title", info);
         Assert.DoesNotContain("Ann Author", info);
     }

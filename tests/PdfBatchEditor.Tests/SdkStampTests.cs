@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using PdfBatchEditor.Models;
@@ -16,17 +15,7 @@ public class SdkStampTests
     const string Trial = LicenseGuard.WatermarkText;
     readonly MessageService _messages = new();
 
-    static List<PdfFileItem> Items(params string[] paths) => new FileService().LoadFiles(paths);
-
-    static string Run(string tool, params string[] args)
-    {
-        var p = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        return output;
-    }
-
-    static string Text(string pdf, int page) => Run("pdftotext", "-raw", "-f", $"{page}", "-l", $"{page}", pdf, "-").Replace("\n", "");
+    static string Text(string pdf, int page) => TestPdfs.Run("pdftotext", "-raw", "-f", $"{page}", "-l", $"{page}", pdf, "-").Replace("\n", "").Output;
 
     static string MakePfx(string dir)
     {
@@ -102,13 +91,13 @@ public class SdkStampTests
         var service = new SignService(_messages);
 
         var info = service.LoadCertificate(pfx, "secret");
-        var result = await service.SignAsync(Items(source), pfx, "secret", SignatureType.Visible, "Approved", "Berlin",
+        var result = await service.SignAsync(TestPdfs.Items(source), pfx, "secret", SignatureType.Visible, "Approved", "Berlin",
             OutputMode.AddSuffix, "_signed", "", false, true, Trial, new Progress<SignProgress>(), default);
 
         var output = Path.Combine(dir, "contract_signed.pdf");
         Assert.Equal("CN=Test Signer, O=Batch Tests", info!.Subject);
         Assert.Equal((1, 0), (result.FilesProcessed, result.FilesFailed));
-        var sig = Run("pdfsig", output);
+        var sig = TestPdfs.Run("pdfsig", output).Output;
         Assert.Contains("CN=Test Signer,O=Batch Tests", sig);
         Assert.Contains("Contract text", Text(output, 1));
         Assert.Contains(Trial.Replace(" ", ""), Text(output, 1).Replace(" ", ""));
@@ -117,7 +106,7 @@ public class SdkStampTests
         var plain = Path.Combine(dir, "plain.pdf");
         using (var cert = X509CertificateLoader.LoadPkcs12FromFile(pfx, "secret"))
             File.WriteAllBytes(plain, Seltevan.PdfEditor.PdfSigner.Sign(File.ReadAllBytes(source), new() { Certificate = cert, Reason = "r", Location = "l" }));
-        Assert.Contains("Signature is Valid", Run("pdfsig", plain));
+        Assert.Contains("Signature is Valid", TestPdfs.Run("pdfsig", plain).Output);
     }
 
     [Fact]
@@ -129,7 +118,7 @@ public class SdkStampTests
         var service = new SignService(_messages);
 
         Assert.Null(service.LoadCertificate(pfx, "wrong"));
-        var result = await service.SignAsync(Items(source), pfx, "wrong", SignatureType.Invisible, "", "",
+        var result = await service.SignAsync(TestPdfs.Items(source), pfx, "wrong", SignatureType.Invisible, "", "",
             OutputMode.AddSuffix, "_signed", "", false, true, Trial, new Progress<SignProgress>(), default);
 
         Assert.Equal((0, 1), (result.FilesProcessed, result.FilesFailed));
@@ -143,7 +132,7 @@ public class SdkStampTests
         var dir = TestPdfs.Dir();
         var form = MakeForm(Path.Combine(dir, "form.pdf"));
         var image = Path.Combine(dir, "sig");
-        Run("pdftoppm", "-png", "-r", "10", "-singlefile", TestPdfs.Create(Path.Combine(dir, "ink.pdf"), "Ink"), image);
+        TestPdfs.Run("pdftoppm", "-png", "-r", "10", "-singlefile", TestPdfs.Create(Path.Combine(dir, "ink.pdf").Output, "Ink"), image);
         var service = new FormFillService(_messages);
 
         var (fields, error) = await service.GetFieldsAsync(form, false, default);
@@ -157,9 +146,9 @@ public class SdkStampTests
         fields[2].Value = "Blue";
         fields[3].Value = image + ".png";
 
-        var kept = await service.FillSingleAsync(Items(form), fields, false, false, Seltevan.PdfEditor.PdfFormFieldAlignment.Left,
+        var kept = await service.FillSingleAsync(TestPdfs.Items(form), fields, false, false, Seltevan.PdfEditor.PdfFormFieldAlignment.Left,
             OutputMode.AddSuffix, "_filled", "", false, true, Trial, new Progress<FormProgress>(), default);
-        var flat = await service.FillSingleAsync(Items(form), fields, true, false, Seltevan.PdfEditor.PdfFormFieldAlignment.Left,
+        var flat = await service.FillSingleAsync(TestPdfs.Items(form), fields, true, false, Seltevan.PdfEditor.PdfFormFieldAlignment.Left,
             OutputMode.SaveToFolder, "", Path.Combine(dir, "flat"), false, true, Trial, new Progress<FormProgress>(), default);
 
         Assert.Equal((1, 4, 1, 4), (kept.FilesProcessed, kept.FieldsFilled, flat.FilesProcessed, flat.FieldsFilled));
@@ -187,7 +176,7 @@ public class SdkStampTests
         Assert.Equal(["name#1", "name#2"], fields.Take(2).Select(f => f.Name));
         fields[0].Value = "First";
         fields[1].Value = "Second";
-        await service.FillSingleAsync(Items(form), fields, true, true, Seltevan.PdfEditor.PdfFormFieldAlignment.Right,
+        await service.FillSingleAsync(TestPdfs.Items(form), fields, true, true, Seltevan.PdfEditor.PdfFormFieldAlignment.Right,
             OutputMode.AddSuffix, "_split", "", false, false, "", new Progress<FormProgress>(), default);
 
         var (read, _) = await service.GetFieldsAsync(Path.Combine(dir, "form_split.pdf"), false, default);
@@ -210,12 +199,12 @@ public class SdkStampTests
         var service = new PdfAService(_messages);
         var outDir = Path.Combine(dir, "out");
 
-        var before = await service.ValidateAsync(Items(helvetica), PdfALevel.PdfA2b, new Progress<PdfAProgress>(), default);
-        var converted = await service.ConvertAsync(Items(helvetica, embedded), PdfALevel.PdfA2b, OutputMode.SaveToFolder, null, outDir, false,
+        var before = await service.ValidateAsync(TestPdfs.Items(helvetica), PdfALevel.PdfA2b, new Progress<PdfAProgress>(), default);
+        var converted = await service.ConvertAsync(TestPdfs.Items(helvetica, embedded), PdfALevel.PdfA2b, OutputMode.SaveToFolder, null, outDir, false,
             new Progress<PdfAProgress>(), default);
-        var after = await service.ValidateAsync(Items(Path.Combine(outDir, "helvetica.pdf"), Path.Combine(outDir, "embedded.pdf")),
+        var after = await service.ValidateAsync(TestPdfs.Items(Path.Combine(outDir, "helvetica.pdf"), Path.Combine(outDir, "embedded.pdf")),
             PdfALevel.PdfA2b, new Progress<PdfAProgress>(), default);
-        var as1b = await service.ValidateAsync(Items(Path.Combine(outDir, "embedded.pdf")), PdfALevel.PdfA1b, new Progress<PdfAProgress>(), default);
+        var as1b = await service.ValidateAsync(TestPdfs.Items(Path.Combine(outDir, "embedded.pdf")), PdfALevel.PdfA1b, new Progress<PdfAProgress>(), default);
 
         Assert.Equal(["XMP", "OUTPUTINTENT", "FONTS"], before.FileResults[0].Issues.Select(i => i.Code));
         Assert.Equal(2, converted.PassCount);
@@ -242,7 +231,7 @@ public class SdkStampTests
         var service = new PipelineService(_messages, new FindReplaceService(_messages), new MergeService(_messages),
             new RedactService(_messages), new ImpositionService(_messages));
 
-        var result = await service.ExecuteAsync(Items(a, b),
+        var result = await service.ExecuteAsync(TestPdfs.Items(a, b),
             [PipelineStepType.PdfA, PipelineStepType.Sign, PipelineStepType.Watermark, PipelineStepType.Bates, PipelineStepType.QrCodes],
             [], [], null, null, new PipelinePdfAConfig(),
             new PipelineSignConfig { CertificatePath = pfx, CertificatePassword = "secret", SignatureType = SignatureType.Invisible },
@@ -263,6 +252,6 @@ public class SdkStampTests
         Assert.Equal("b-1/1", TestPdfs.DecodeQr(outB, 1));
         using (var pdf = UglyToad.PdfPig.PdfDocument.Open(outB))
             Assert.True(pdf.TryGetXmpMetadata(out var xmp) && xmp.GetXDocument().ToString().Contains("<pdfaid:part>2</pdfaid:part>"));
-        Assert.Contains("CN=Test Signer,O=Batch Tests", Run("pdfsig", outB));
+        Assert.Contains("CN=Test Signer,O=Batch Tests", TestPdfs.Run("pdfsig", outB).Output);
     }
 }

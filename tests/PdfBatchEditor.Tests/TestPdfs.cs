@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using PdfBatchEditor.Models;
+using PdfBatchEditor.Services;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
@@ -10,6 +13,18 @@ namespace PdfBatchEditor.Tests;
 internal static class TestPdfs
 {
     public static string Dir() => Directory.CreateTempSubdirectory("pbe-").FullName;
+
+    /// <summary>The app's file items for the paths, as the Dashboard loads them.</summary>
+    public static List<PdfFileItem> Items(params string[] paths) => new FileService().LoadFiles(paths);
+
+    /// <summary>Runs a command-line tool; its exit code and output (stdout, then stderr).</summary>
+    public static (int Exit, string Output) Run(string tool, params string[] args)
+    {
+        using var p = Process.Start(new ProcessStartInfo(tool, args) { RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        return (p.ExitCode, output);
+    }
 
     public static string Create(string path, params string[] pageTexts)
     {

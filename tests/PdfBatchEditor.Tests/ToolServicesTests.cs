@@ -6,7 +6,6 @@ namespace PdfBatchEditor.Tests;
 /// <summary>The rules the Security, Rename and Bates jobs rest on, through their services.</summary>
 public class ToolServicesTests
 {
-    static List<PdfFileItem> Items(params string[] paths) => new FileService().LoadFiles(paths);
 
     static RenamePattern Pattern(string find, string replace, bool regex = false, bool replaceRegex = false, bool enabled = true) =>
         new() { FindText = find, ReplaceText = replace, IsRegex = regex, IsReplaceRegex = replaceRegex, IsEnabled = enabled };
@@ -34,7 +33,7 @@ public class ToolServicesTests
     public async Task Rename_in_place_moves_the_file_and_never_replaces_an_existing_one()
     {
         var dir = TestPdfs.Dir();
-        var files = Items(TestPdfs.Create(Path.Combine(dir, "v1_a.pdf"), "a"), TestPdfs.Create(Path.Combine(dir, "v1_b.pdf"), "b"));
+        var files = TestPdfs.Items(TestPdfs.Create(Path.Combine(dir, "v1_a.pdf"), "a"), TestPdfs.Create(Path.Combine(dir, "v1_b.pdf"), "b"));
         TestPdfs.Create(Path.Combine(dir, "v2_b.pdf"), "taken");
         var messages = new MessageService();
 
@@ -50,15 +49,12 @@ public class ToolServicesTests
     public async Task Encryption_grants_only_the_chosen_permissions()
     {
         var dir = TestPdfs.Dir();
-        var files = Items(TestPdfs.Create(Path.Combine(dir, "doc.pdf"), "text"));
+        var files = TestPdfs.Items(TestPdfs.Create(Path.Combine(dir, "doc.pdf"), "text"));
 
         await new SecurityService(new MessageService()).EncryptAsync(files, "u1", "o1", PdfPermissionFlags.Print,
             OutputMode.SaveToFolder, "", Path.Combine(dir, "out"), false, false, "", new Progress<SecurityProgress>(), default);
 
-        var qpdf = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("qpdf",
-            ["--show-encryption", "--password=u1", Path.Combine(dir, "out", "doc.pdf")]) { RedirectStandardOutput = true })!;
-        var report = qpdf.StandardOutput.ReadToEnd();
-        qpdf.WaitForExit();
+        var report = TestPdfs.Run("qpdf", "--show-encryption", "--password=u1", Path.Combine(dir, "out", "doc.pdf")).Output;
         Assert.Contains("print low resolution: allowed", report);
         Assert.Contains("extract for any purpose: not allowed", report);
         Assert.Contains("modify other: not allowed", report);
@@ -70,9 +66,9 @@ public class ToolServicesTests
         var dir = TestPdfs.Dir();
         var bad = Path.Combine(dir, "bad.pdf");
         File.WriteAllText(bad, "not a pdf");
-        var files = Items(TestPdfs.Create(Path.Combine(dir, "a.pdf"), "a1", "a2"));
+        var files = TestPdfs.Items(TestPdfs.Create(Path.Combine(dir, "a.pdf"), "a1", "a2"));
         files.Add(new PdfFileItem { Name = "bad.pdf", FullPath = bad, SourceRoot = dir });
-        files.AddRange(Items(TestPdfs.Create(Path.Combine(dir, "c.pdf"), "c1")));
+        files.AddRange(TestPdfs.Items(TestPdfs.Create(Path.Combine(dir, "c.pdf"), "c1")));
 
         var result = await new BatesService(new MessageService()).ExecuteAsync(files, "X", "", 7, 3, BatesPosition.TopLeft, 10, 0.5, "",
             false, false, false, OutputMode.AddSuffix, "_n", "", false, false, "", new Progress<BatesProgress>(), default, false);

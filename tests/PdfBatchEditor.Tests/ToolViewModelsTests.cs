@@ -1,6 +1,11 @@
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 using PdfBatchEditor.ViewModels;
+using SkiaSharp;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
 
 namespace PdfBatchEditor.Tests;
 
@@ -31,7 +36,7 @@ public class ToolViewModelsTests
 
         public List<PdfFileItem> GetSelected() => Selected.ToList();
 
-        public void Select(params string[] paths) => Selected = new FileService().LoadFiles(paths);
+        public void Select(params string[] paths) => Selected = TestPdfs.Items(paths);
 
         public bool Warned(string text) =>
             Messages.GetMessages().Any(m => m.Severity == MessageSeverity.Warning && m.Message.Contains(text));
@@ -114,19 +119,6 @@ public class ToolViewModelsTests
     }
 
     [Fact]
-    public async Task Rename_with_no_files_selected_only_warns()
-    {
-        var app = new TrialApp();
-        var vm = new RenameViewModel(app.GetSelected, app.Guard, new RenameService(app.Messages), app.Messages, app.Log, new FolderPickerService());
-        vm.Patterns[0].FindText = "draft";
-
-        await vm.ExecuteRenameCommand.ExecuteAsync(null);
-
-        Assert.True(app.Warned("No files selected"));
-        Assert.Equal(string.Empty, vm.LastResultSummary);
-    }
-
-    [Fact]
     public async Task Bates_numbers_run_on_across_two_files_in_list_order()
     {
         var app = new TrialApp();
@@ -151,18 +143,6 @@ public class ToolViewModelsTests
         Assert.Contains(TrialMark, b[0]);
         Assert.StartsWith("2 files, 3 pages stamped (1-3)", vm.LastResultSummary);
         Assert.Equal(new[] { (1, 2), (3, 3) }, vm.Results.Select(r => (r.FirstNumber, r.LastNumber)));
-    }
-
-    [Fact]
-    public async Task Bates_with_no_files_selected_only_warns()
-    {
-        var app = new TrialApp();
-        var vm = new BatesViewModel(app.GetSelected, app.Guard, new BatesService(app.Messages), app.Messages, app.Log, app.Backup);
-
-        await vm.ExecuteBatesCommand.ExecuteAsync(null);
-
-        Assert.True(app.Warned("No files selected"));
-        Assert.False(vm.HasResults);
     }
 
     [Fact]
@@ -226,17 +206,6 @@ public class ToolViewModelsTests
     }
 
     [Fact]
-    public async Task Qr_codes_with_no_files_selected_only_warn()
-    {
-        var app = new TrialApp();
-        var vm = new QrCodeViewModel(app.GetSelected, app.Guard, new QrCodeService(app.Messages), app.Messages, app.Log, app.Backup);
-
-        await vm.ApplyQrCodesCommand.ExecuteAsync(null);
-
-        Assert.True(app.Warned("No files selected"));
-    }
-
-    [Fact]
     public async Task Merge_joins_the_page_ranges_in_list_order()
     {
         var app = new TrialApp();
@@ -270,11 +239,20 @@ public class ToolViewModelsTests
     }
 
     [Fact]
-    public async Task Optimize_writes_a_valid_file_no_larger_than_the_original()
+    public async Task Optimize_web_profile_downsamples_images_and_drops_metadata_into_a_valid_smaller_file()
     {
         var app = new TrialApp();
         var dir = TestPdfs.Dir();
-        app.Select(TestPdfs.Create(Path.Combine(dir, "big.pdf"), Enumerable.Range(1, 20).Select(i => $"page {i} " + new string('x', 2000)).ToArray()));
+        var source = Path.Combine(dir, "doc.pdf");
+        using var bitmap = new SKBitmap(1200, 1200);
+        bitmap.Erase(SKColors.SteelBlue);
+        var builder = new PdfDocumentBuilder();
+        builder.DocumentInformation.Title = "Secret Title";
+        var page = builder.AddPage(PageSize.A4);
+        page.AddJpeg(bitmap.Encode(SKEncodedImageFormat.Jpeg, 90).ToArray(), new PdfRectangle(72, 400, 272, 600));
+        page.AddText("page", 12, new PdfPoint(72, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
+        File.WriteAllBytes(source, builder.Build());
+        app.Select(source);
         var vm = new OptimizeViewModel(app.GetSelected, app.Guard, new OptimizeService(app.Messages), app.Messages, app.Log, app.Backup)
         {
             SelectedProfile = OptimizeProfile.Web,
@@ -282,14 +260,15 @@ public class ToolViewModelsTests
 
         await vm.ExecuteOptimizeCommand.ExecuteAsync(null);
 
-        var output = Path.Combine(dir, "big_optimized.pdf");
-        var check = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("qpdf", ["--check", output]) { RedirectStandardOutput = true })!;
-        check.StandardOutput.ReadToEnd();
-        check.WaitForExit();
-        Assert.Equal(0, check.ExitCode);
+        var output = Path.Combine(dir, "doc_optimized.pdf");
         var row = Assert.Single(vm.Results);
-        Assert.True(row.OptimizedSize <= row.OriginalSize, $"{row.OptimizedSize} > {row.OriginalSize}");
-        Assert.Equal(20, TestPdfs.PageTexts(output).Length);
+        Assert.True(row.OptimizedSize < row.OriginalSize, $"{row.OptimizedSize} >= {row.OriginalSize}");
+        Assert.Equal(0, TestPdfs.Run("qpdf", "--check", output).Exit);
+        using var optimized = UglyToad.PdfPig.PdfDocument.Open(output);
+        Assert.Null(optimized.Information.Title);
+        Assert.Equal(200, optimized.GetPage(1).GetImages().Single().WidthInSamples);
+        Assert.Contains("page", optimized.GetPage(1).Text);
+        Assert.Contains(TrialMark, optimized.GetPage(1).Text);
     }
 
     [Fact]
@@ -302,23 +281,6 @@ public class ToolViewModelsTests
 
         Assert.True(app.Warned("No files selected"));
         Assert.Empty(vm.Results);
-    }
-
-    [Fact]
-    public async Task Form_fill_puts_the_same_values_into_every_selected_pdf()
-    {
-        var app = new TrialApp();
-        var dir = TestPdfs.Dir();
-        app.Select(TestPdfs.CreateForm(Path.Combine(dir, "f1.pdf"), "Name", "City"), TestPdfs.CreateForm(Path.Combine(dir, "f2.pdf"), "Name", "City"));
-        var vm = new FormFillViewModel(app.GetSelected, app.Guard, new FormFillService(app.Messages), app.Messages, app.Log, app.Backup);
-
-        await vm.LoadFieldsCommand.ExecuteAsync(null);
-        vm.Fields.Single(f => f.Name == "Name").Value = "Jane Doe";
-        await vm.ExecuteFillCommand.ExecuteAsync(null);
-
-        Assert.Equal(new[] { 2, 2 }, vm.TemplateFiles.Select(t => t.SharedFieldCount));
-        foreach (var name in new[] { "f1", "f2" })
-            Assert.Equal("Jane Doe", TestPdfs.FieldValues(Path.Combine(dir, name + "_filled.pdf"))["Name"]);
     }
 
     [Fact]

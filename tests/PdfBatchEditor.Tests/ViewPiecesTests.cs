@@ -26,7 +26,7 @@ public class ViewPiecesTests : IDisposable
     public void Dispose() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _savedConfig);
 
     [Fact]
-    public async Task A_file_dragged_to_the_top_is_Bates_numbered_first()
+    public async Task Files_reordered_by_drag_are_Bates_numbered_in_their_new_order()
     {
         var messages = new MessageService();
         var settings = new SettingsService();
@@ -38,8 +38,12 @@ public class ViewPiecesTests : IDisposable
             new OperationLogService(settings), new BackupService(settings)) { Prefix = "DOC" };
         vm.RefreshFiles();
 
-        vm.BeginReorderDrag(vm.Files[1].Id);
-        vm.CompleteReorderDrag(vm.DraggedReorderItemId, 0);
+        vm.BeginReorderDrag(vm.Files[0].Id);
+        vm.CompleteReorderDrag(null, -1); // dropped outside the list: nothing moves
+        Assert.Null(vm.DraggedReorderItemId);
+        Assert.Equal(["a.pdf", "b.pdf"], vm.Files.Select(f => f.Name));
+        vm.BeginReorderDrag(vm.Files[0].Id);
+        vm.CompleteReorderDrag(vm.DraggedReorderItemId, 5); // dropped below the last row
         await vm.ExecuteBatesCommand.ExecuteAsync(null);
 
         Assert.Equal(["b.pdf", "a.pdf"], vm.Files.Select(f => f.Name));

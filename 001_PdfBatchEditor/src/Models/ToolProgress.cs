@@ -1,9 +1,10 @@
 namespace PdfBatchEditor.Models;
 
-// Progress snapshots of the batch tools, shaped like MergeProgress: current file position, total
-// files and status text; the services that name the file being worked on also set CurrentFileName.
-
-public class MetadataProgress
+/// <summary>
+/// Progress snapshot of a batch tool, shaped like MergeProgress: current file position, total
+/// files and status text; the services that name the file being worked on also set CurrentFileName.
+/// </summary>
+public class ToolProgress
 {
     public int CurrentFileIndex { get; set; }
     public int TotalFiles { get; set; }
@@ -11,77 +12,24 @@ public class MetadataProgress
     public string StatusMessage { get; set; } = string.Empty;
 }
 
-public class FormProgress
-{
-    public int CurrentFileIndex { get; set; }
-    public int TotalFiles { get; set; }
-    public string CurrentFileName { get; set; } = string.Empty;
-    public string StatusMessage { get; set; } = string.Empty;
-}
+public class MetadataProgress : ToolProgress;
 
-public class PdfAProgress
-{
-    public int CurrentFileIndex { get; set; }
-    public int TotalFiles { get; set; }
-    public string CurrentFileName { get; set; } = string.Empty;
-    public string StatusMessage { get; set; } = string.Empty;
-}
+public class FormProgress : ToolProgress;
 
-public class SplitProgress
-{
-    public int CurrentFileIndex { get; set; }
-    public int TotalFiles { get; set; }
-    public string CurrentFileName { get; set; } = string.Empty;
-    public string StatusMessage { get; set; } = string.Empty;
-}
+public class PdfAProgress : ToolProgress;
 
-public class SignProgress
-{
-    public int CurrentFileIndex { get; set; }
-    public int TotalFiles { get; set; }
-    public string CurrentFileName { get; set; } = string.Empty;
-    public string StatusMessage { get; set; } = string.Empty;
-}
+public class SplitProgress : ToolProgress;
 
-public class OptimizeProgress
-{
-    public int CurrentFileIndex { get; set; }
-    public int TotalFiles { get; set; }
-    public string CurrentFileName { get; set; } = string.Empty;
-    public string StatusMessage { get; set; } = string.Empty;
-}
+public class SignProgress : ToolProgress;
 
-public class WatermarkProgress
-{
-    public int CurrentFileIndex { get; set; }
-    public int TotalFiles { get; set; }
-    public string StatusMessage { get; set; } = string.Empty;
-}
+public class OptimizeProgress : ToolProgress;
 
-public class QrCodeProgress
-{
-    public int CurrentFileIndex { get; set; }
-    public int TotalFiles { get; set; }
-    public string StatusMessage { get; set; } = string.Empty;
-}
+public class WatermarkProgress : ToolProgress;
 
-public class SecurityProgress
-{
-    public int CurrentFileIndex { get; set; }
-    public int TotalFiles { get; set; }
-    public string StatusMessage { get; set; } = string.Empty;
-}
+public class QrCodeProgress : ToolProgress;
 
-public class RenameProgress
-{
-    public int CurrentFileIndex { get; set; }
-    public int TotalFiles { get; set; }
-    public string StatusMessage { get; set; } = string.Empty;
-}
+public class SecurityProgress : ToolProgress;
 
-public class BatesProgress
-{
-    public int CurrentFileIndex { get; set; }
-    public int TotalFiles { get; set; }
-    public string StatusMessage { get; set; } = string.Empty;
-}
+public class RenameProgress : ToolProgress;
+
+public class BatesProgress : ToolProgress;

@@ -201,19 +201,20 @@ public class FindReplaceService
     }
 
     /// <summary>
-    /// Pipeline step: the image replacements (image bytes, occurrence indices, fit) applied to one
-    /// file. Vector graphics are not found by the scan, so a vector plan has nothing to replace.
+    /// Pipeline step: the image replacements (image bytes, occurrence indices, fit) and the vector
+    /// graphics of the plan (matched by signature) applied to one file.
     /// </summary>
     public async Task ExecuteImageOnFileAsync(string currentInput, string tempOutput, List<(byte[] bytes, int[] pages, ImageScaleMode fitMode)> replacements, CancellationToken ct, List<VectorReplacementPlanItem>? vectorPlan)
     {
         var source = await File.ReadAllBytesAsync(currentInput, ct);
-        var replaced = await Task.Run(() => PdfImages.Replace(source, replacements), ct);
+        var replaced = await Task.Run(() => PdfImages.Replace(source, replacements, vectorPlan?.Select(v => (v.ReplacementData, v.GraphicSignature, v.FitMode))), ct);
         await File.WriteAllBytesAsync(tempOutput, replaced, ct);
     }
 
     /// <summary>
     /// The unique images across the files (equal stored streams are one image), with the files,
-    /// occurrence indices and pages each appears at. Vector graphics are not looked for.
+    /// occurrence indices and pages each appears at; with includeVector also the vector drawings (equal
+    /// content is one drawing), only the compact ones that look like logos when logosOnly.
     /// </summary>
     public async Task<List<ImageFindItem>> ScanImagesAsync(
         List<PdfFileItem> files,
@@ -262,6 +263,33 @@ public class FindReplaceService
                     item.FileImageIndices[file.FullPath] = group.Select(img => img.Index).ToArray();
                     item.FilePages[file.FullPath] = group.Select(img => img.Page).ToArray();
                 }
+                if (!includeVector)
+                    continue;
+                foreach (var group in (await Task.Run(() => PdfImages.ListVector(source), ct)).GroupBy(v => v.Signature))
+                {
+                    var first = group.First();
+                    double small = Math.Min(first.Width, first.Height), large = Math.Max(first.Width, first.Height);
+                    var kind = small < 3 ? "Rule" : large <= 250 && large <= 4 * small ? "Logo" : "Drawing";
+                    if (logosOnly && kind != "Logo")
+                        continue;
+                    if (!byHash.TryGetValue("vector:" + group.Key, out var item))
+                    {
+                        item = new ImageFindItem
+                        {
+                            Id = byHash.Count + 1,
+                            Kind = ImageItemKind.Vector,
+                            Width = (int)Math.Round(first.Width),
+                            Height = (int)Math.Round(first.Height),
+                            GraphicSignature = group.Key,
+                            VectorKind = kind,
+                        };
+                        item.Label = item.AutoLabel;
+                        byHash["vector:" + group.Key] = item;
+                    }
+                    item.TotalOccurrences += group.Count();
+                    item.FoundInFiles.Add(file.Name);
+                    item.FileGraphicPages[file.FullPath] = group.Select(v => v.Page).ToArray();
+                }
             }
             catch (OperationCanceledException)
             {
@@ -277,7 +305,7 @@ public class FindReplaceService
     }
 
     /// <summary>
-    /// Writes each file with its queued image replacements. A file the text stage already wrote
+    /// Writes each file with its queued image and vector graphic replacements. A file the text stage already wrote
     /// (textOutputMap: input → output) is worked on in that output.
     /// </summary>
     public async Task<ImageReplaceResult?> ReplaceImagesAsync(
@@ -296,7 +324,8 @@ public class FindReplaceService
         var sw = Stopwatch.StartNew();
         var result = new ImageReplaceResult();
         var plan = new Dictionary<string, List<(byte[] bytes, int[] pages, ImageScaleMode fitMode)>>(StringComparer.OrdinalIgnoreCase);
-        foreach (var item in imageQueue.Where(i => !i.IsVector && !string.IsNullOrEmpty(i.ReplacementImagePath)))
+        var vectorPlan = new Dictionary<string, List<(VectorReplacementPlanItem Item, int Occurrences)>>(StringComparer.OrdinalIgnoreCase);
+        foreach (var item in imageQueue.Where(i => !string.IsNullOrEmpty(i.ReplacementImagePath)))
         {
             var bytes = await File.ReadAllBytesAsync(item.ReplacementImagePath!, ct);
             foreach (var (path, indices) in item.FileImageIndices)
@@ -305,18 +334,27 @@ public class FindReplaceService
                     plan[path] = list = [];
                 list.Add((bytes, indices, PipelineService.MapFitMode(item.FitMode)));
             }
+            foreach (var (path, pages) in item.FileGraphicPages)
+            {
+                if (!vectorPlan.TryGetValue(path, out var list))
+                    vectorPlan[path] = list = [];
+                list.Add((new VectorReplacementPlanItem(bytes, item.GraphicSignature, PipelineService.MapFitMode(item.FitMode)), pages.Length));
+            }
         }
 
         int index = 0;
-        foreach (var (path, replacements) in plan)
+        var paths = plan.Keys.Union(vectorPlan.Keys, StringComparer.OrdinalIgnoreCase).ToList();
+        foreach (var path in paths)
         {
+            var replacements = plan.GetValueOrDefault(path) ?? [];
+            var vectors = vectorPlan.GetValueOrDefault(path) ?? [];
             ct.ThrowIfCancellationRequested();
             progress.Report(new FindReplaceProgress
             {
                 CurrentFileIndex = index,
-                TotalFiles = plan.Count,
+                TotalFiles = paths.Count,
                 CurrentFileName = Path.GetFileName(path),
-                StatusMessage = $"Replacing images in {Path.GetFileName(path)} ({index + 1}/{plan.Count})"
+                StatusMessage = $"Replacing images in {Path.GetFileName(path)} ({index + 1}/{paths.Count})"
             });
             index++;
             try
@@ -330,13 +368,14 @@ public class FindReplaceService
                     Directory.CreateDirectory(dir);
 
                 var source = await File.ReadAllBytesAsync(input, ct);
-                var replaced = await Task.Run(() => PdfImages.Replace(source, replacements), ct);
+                var replaced = await Task.Run(() => PdfImages.Replace(source, replacements,
+                    vectors.Select(v => (v.Item.ReplacementData, v.Item.GraphicSignature, v.Item.FitMode))), ct);
                 await File.WriteAllBytesAsync(outputPath, replaced, ct);
                 if (!fromText && requiresWatermark && !string.IsNullOrEmpty(watermarkText))
                     await ApplyWatermarkAsync(outputPath, watermarkText);
 
                 result.FilesProcessed++;
-                result.TotalReplacements += replacements.Sum(r => r.pages.Length);
+                result.TotalReplacements += replacements.Sum(r => r.pages.Length) + vectors.Sum(v => v.Occurrences);
             }
             catch (OperationCanceledException)
             {
@@ -351,7 +390,7 @@ public class FindReplaceService
 
         sw.Stop();
         result.Elapsed = sw.Elapsed;
-        progress.Report(new FindReplaceProgress { CurrentFileIndex = plan.Count, TotalFiles = plan.Count, StatusMessage = "Done" });
+        progress.Report(new FindReplaceProgress { CurrentFileIndex = paths.Count, TotalFiles = paths.Count, StatusMessage = "Done" });
         return result;
     }
 
@@ -466,6 +505,10 @@ public class FindReplaceService
                     TextFitting = p.TextFitting,
                     PageRange = p.PageRange,
                     FontColor = p.FontColor,
+                    HighlightColor = p.HighlightColor,
+                    IsBold = p.IsBold,
+                    IsUnderline = p.IsUnderline,
+                    IsStrikethrough = p.IsStrikethrough,
                 }).ToList();
                 var replaced = await Task.Run(() => PdfTextReplacer.Replace(templateBytes, rowPairs.Select(ToRule).ToList()), ct);
                 fileResult.Replacements = replaced.Counts.Sum();
@@ -534,6 +577,10 @@ public class FindReplaceService
             },
             Pages = ParsePageRange(pair.PageRange),
             Color = Color.TryParse(pair.FontColor, out var color) ? [color.Red, color.Green, color.Blue] : null,
+            Bold = pair.IsBold,
+            Underline = pair.IsUnderline,
+            Strikethrough = pair.IsStrikethrough,
+            Highlight = Color.TryParse(pair.HighlightColor, out var highlight) ? [highlight.Red, highlight.Green, highlight.Blue] : null,
         };
     }
 

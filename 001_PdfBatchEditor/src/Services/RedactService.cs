@@ -101,7 +101,7 @@ public class RedactService
                 var redacted = await Task.Run(() => PdfRedactor.Redact(source, redactions), ct);
                 await File.WriteAllBytesAsync(outputPath, redacted, ct);
                 if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
-                    await ApplyWatermarkAsync(outputPath, watermarkText);
+                    await WatermarkService.ApplyTrialWatermarkAsync(outputPath, watermarkText);
 
                 for (int p = 0; p < patterns.Count; p++)
                     counts[p] += redactions[p].Matches;
@@ -134,20 +134,4 @@ public class RedactService
 
     private static void Report(IProgress<FindReplaceProgress> progress, int index, int total, string status) =>
         progress.Report(new FindReplaceProgress { CurrentFileIndex = index, TotalFiles = total, StatusMessage = status });
-
-    // The stamp is a second pass onto a temp file, then copied over the output.
-    private static async Task ApplyWatermarkAsync(string filePath, string watermarkText)
-    {
-        string temp = Path.Combine(Path.GetTempPath(), $"pbe_wm_{Guid.NewGuid():N}.pdf");
-        try
-        {
-            await PdfWatermark.AddTextAsync(filePath, temp, watermarkText, TrialWatermark.Options(), CancellationToken.None);
-            File.Copy(temp, filePath, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temp))
-                File.Delete(temp);
-        }
-    }
 }

@@ -1607,6 +1607,7 @@ public partial class FindReplaceViewModel : ObservableObject
             EnsureAtLeastOnePair();
 
             _messageService.AddInfo($"Imported {imported} pair(s) from CSV.");
+            PairListCheck.Warn(Pairs, _messageService);
         }
         catch (Exception ex)
         {
@@ -1665,7 +1666,8 @@ public partial class FindReplaceViewModel : ObservableObject
             var result = await FileSaver.Default.SaveAsync("find_replace_pairs.csv", stream);
             if (result.IsSuccessful && !string.IsNullOrEmpty(result.FilePath))
                 DialogMemory.SetDirectory("FindReplaceExportCsv", result.FilePath);
-            _messageService.AddInfo($"Exported {validPairs.Count} pair(s).");
+            if (result.IsSuccessful)
+                _messageService.AddInfo($"Exported {validPairs.Count} pair(s).");
         }
         catch (Exception ex)
         {

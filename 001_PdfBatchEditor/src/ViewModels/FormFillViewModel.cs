@@ -112,7 +112,6 @@ public partial class FormFillViewModel : ObservableObject
 
             if (fields.Count == 0 && error == null)
                 _messageService.AddWarning($"{files[0].Name} has no fillable form fields.");
-            NotifyFillStatsChanged();
             NotifyMappingStatsChanged();
         }
         finally

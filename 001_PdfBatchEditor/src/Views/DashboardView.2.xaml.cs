@@ -12,6 +12,9 @@ public partial class DashboardView : ContentView
     public DashboardView()
     {
         Content = BuildLayout();
+#if MACCATALYST
+        Platforms.MacCatalyst.NativeDropExtensions.AttachNativeDropHandler(this, paths => _ = (BindingContext as DashboardViewModel)?.HandleFileDropAsync(paths));
+#endif
     }
 
     private View BuildLayout()

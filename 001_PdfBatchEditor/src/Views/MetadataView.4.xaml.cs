@@ -19,6 +19,10 @@ public partial class MetadataView : ContentView
 		InitializeComponent();
 	}
 
-	private async void OnFixSubjectClicked(object? sender, EventArgs e) =>
+	private async void OnFixSubjectClicked(object? sender, EventArgs e)
+	{
+		// The fixer writes PDFs, so it opens only where the licence lets a job run.
+		if (!ServiceHelper.Get<LicenseGuard>().CanProcess()) return;
 		await Navigation.PushModalAsync(new MetadataFixerPage { BindingContext = BindingContext });
+	}
 }

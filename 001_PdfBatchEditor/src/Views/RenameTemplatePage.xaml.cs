@@ -430,7 +430,7 @@ public partial class RenameTemplatePage : ContentPage
 
     private static Color WithAlphaC(Color color, float alpha) => color.WithAlpha(alpha);
 
-    /// <summary>True when the Rename screen has nothing to rename with (no enabled pattern with a find text).</summary>
+    /// <summary>True when the Rename screen cannot rename yet (see <see cref="RenameViewModel.CanRename"/>).</summary>
     private bool hasEmpty() => BindingContext is not RenameViewModel { CanRename: true };
 
     private void UpdateRenameGate() => RenameButton.IsEnabled = !hasEmpty();
