@@ -28,6 +28,9 @@ public partial class MainPage : ContentPage
             ShowCurrentView();
     }
 
+    /// <summary>The sidebar's Support button opens the support dialog.</summary>
+    private async void OnSupportClicked(object? sender, EventArgs e) => await _vm.OpenSupportAsync();
+
     private void ShowCurrentView()
     {
         if (_vm.CurrentView is not { } current)

@@ -89,6 +89,47 @@ public static class PdfTextReplacer
         return new PdfTextReplaceResult { Data = data, Counts = counts, PagesModified = pagesModified };
     }
 
+    /// <summary>The document with its text made invisible (render mode 3 set before each page's content), so a
+    /// rendering shows only what is drawn as shapes or images. Content that sets its own render mode shows that text.</summary>
+    public static byte[] HideText(byte[] pdf)
+    {
+        using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
+        foreach (var page in doc.Pages)
+            page.Contents.PrependContent().CreateStream("3 Tr\n"u8.ToArray());
+        var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
+    }
+
+    /// <summary>Covers each box (page 1-based; points from the media box's lower-left corner) with white and writes
+    /// the text over it in Helvetica, as high as the box and narrowed to fit its width.</summary>
+    public static byte[] DrawOver(byte[] pdf, IEnumerable<(int Page, double X, double Y, double Width, double Height, string Text)> boxes)
+    {
+        using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
+        foreach (var group in boxes.GroupBy(b => b.Page))
+        {
+            var page = doc.Pages[group.Key - 1];
+            if (page.Resources.Elements.GetDictionary("/Font") is not { } fonts)
+                page.Resources.Elements["/Font"] = fonts = new PdfDictionary(doc);
+            fonts.Elements[FallbackName] = FallbackDict(doc);
+            var sb = new StringBuilder("Q\n");
+            foreach (var (_, bx, by, w, h, text) in group)
+            {
+                double x = bx + page.MediaBox.X1, y = by + page.MediaBox.Y1;
+                var raw = Fallback.Encode(text)!;
+                double width = Fallback.Width(raw) / 1000 * h;
+                sb.Append(string.Create(CultureInfo.InvariantCulture,
+                    $"q 1 g {x:0.##} {y:0.##} {w:0.##} {h:0.##} re f 0 g BT {FallbackName} {h:0.##} Tf {(width > w ? 100 * w / width : 100):0.##} Tz {x:0.##} {y + 0.2 * h:0.##} Td <{Convert.ToHexString(Encoding.Latin1.GetBytes(raw))}> Tj ET Q\n"));
+            }
+            // The page's own content is put between q and Q so what it leaves set does not move the boxes.
+            page.Contents.PrependContent().CreateStream("q\n"u8.ToArray());
+            page.Contents.AppendContent().CreateStream(Encoding.Latin1.GetBytes(sb.ToString()));
+        }
+        var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
+    }
+
     private const string MarkTag = "SeltevanMark";
 
     /// <summary>Draws the highlight behind, and the underline and strikethrough over, the letters of each

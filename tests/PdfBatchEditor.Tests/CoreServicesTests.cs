@@ -47,6 +47,7 @@ public class CoreServicesTests : IDisposable
         first.Watermark.Opacity = 0.55;
         first.Split.SplitMode = SplitMode.EveryN;
         first.Security.PermCopyText = true;
+        first.Settings.ToggleBackupCommand.Execute(null);
         first.SaveState();
 
         Assert.True(File.Exists(Path.Combine(_config, "PdfBatchEditor", "settings.json")));
@@ -56,6 +57,7 @@ public class CoreServicesTests : IDisposable
         Assert.Equal(0.55, second.Watermark.Opacity);
         Assert.Equal(SplitMode.EveryN, second.Split.SplitMode);
         Assert.Equal(SecurityPreset.Custom, second.Security.SelectedPreset);
+        Assert.False(second.Settings.BackupEnabled);
         Assert.Equal([a, b], second.Dashboard.AllFiles.Select(f => f.FullPath).Order());
         Assert.Equal([a], second.Dashboard.AllFiles.Where(f => f.IsSelected).Select(f => f.FullPath));
     }

@@ -4,6 +4,7 @@ using PdfBatchEditor.Services;
 using PdfSharp.Drawing;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 using PageSize = UglyToad.PdfPig.Content.PageSize;
 
@@ -104,6 +105,34 @@ public class FindReplaceTests
     }
 
     [Fact]
+    public async Task Force_ocr_counts_and_covers_matches_that_are_not_digital_text()
+    {
+        var dir = TestPdfs.Dir();
+        var art = TestPdfs.Create(Path.Combine(dir, "art.pdf"), "INVOICE FROM ACME");
+        Run("pdftoppm", "-r", "150", "-png", "-singlefile", art, Path.Combine(dir, "page"));
+        var builder = new PdfDocumentBuilder();
+        var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+        var page = builder.AddPage(PageSize.A4);
+        page.AddPng(File.ReadAllBytes(Path.Combine(dir, "page.png")), new PdfRectangle(0, 0, 595, 842));
+        page.AddText("Paid to ACME", 14, new PdfPoint(72, 600), font);
+        var src = Path.Combine(dir, "scan.pdf");
+        File.WriteAllBytes(src, builder.Build());
+
+        var preview = await _service.PreviewAsync(Items(src), [Pair("ACME", "Globex")], new Progress<FindReplaceProgress>(), default, includeOutlined: true);
+        var result = await _service.ExecuteAsync(Items(src), [Pair("ACME", "Globex")], OutputMode.AddSuffix, "_replaced", "", false,
+            _guard.RequiresWatermark, LicenseGuard.WatermarkText, new Progress<FindReplaceProgress>(), default, includeOutlined: true);
+
+        Assert.Equal((2, 1, 2, 1), (preview.TotalMatches, preview.FileResults[0].PairMatches[0].OutlinedMatchCount,
+            result!.TotalReplacements, result.FileResults[0].OutlinedReplacements));
+        var output = Path.Combine(dir, "scan_replaced.pdf");
+        Run("pdftoppm", "-r", "150", "-png", "-singlefile", output, Path.Combine(dir, "out"));
+        var seen = Run("tesseract", Path.Combine(dir, "out.png"), "stdout");
+        Assert.Contains("INVOICE FROM Globex", seen);
+        Assert.Contains("Paid to Globex", seen);
+        Assert.DoesNotContain("ACME", seen);
+    }
+
+    [Fact]
     public async Task An_image_is_scanned_replaced_and_extracted()
     {
         var dir = TestPdfs.Dir();
@@ -171,7 +200,7 @@ public class FindReplaceTests
         using var doc = PdfDocument.Open(output);
         var fills = doc.GetPage(1).ExperimentalAccess.Paths.Where(p => p.IsFilled).Select(p => p.FillColor!.ToRGBValues()).ToList();
         Assert.DoesNotContain((0, 0, 1), fills);
-        Assert.Equal("", string.Join(";", fills));
+        Assert.Contains((0, 0.502, 0), fills);
     }
 
     [Fact]

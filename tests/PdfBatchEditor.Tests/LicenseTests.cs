@@ -32,7 +32,7 @@ public class LicenseTests : IDisposable
         Environment.SetEnvironmentVariable(UrlVariable, _savedUrl);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

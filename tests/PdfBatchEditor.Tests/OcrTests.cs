@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 using PdfSharp.Drawing;
@@ -23,13 +22,7 @@ public class OcrTests
         return png.ToArray();
     }
 
-    private static string PdfToText(string path)
-    {
-        using var p = Process.Start(new ProcessStartInfo("pdftotext", [path, "-"]) { RedirectStandardOutput = true })!;
-        var text = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return text;
-    }
+    private static string PdfToText(string path) => TestPdfs.Run("pdftotext", path, "-").Output;
 
     /// <summary>A letter page that is only the scan image.</summary>
     private static PdfFileItem ScannedPdf(string dir, string name, string words)

@@ -15,7 +15,7 @@ public class SdkStampTests
     const string Trial = LicenseGuard.WatermarkText;
     readonly MessageService _messages = new();
 
-    static string Text(string pdf, int page) => TestPdfs.Run("pdftotext", "-raw", "-f", $"{page}", "-l", $"{page}", pdf, "-").Replace("\n", "").Output;
+    static string Text(string pdf, int page) => TestPdfs.Run("pdftotext", "-raw", "-f", $"{page}", "-l", $"{page}", pdf, "-").Output.Replace("\n", "");
 
     static string MakePfx(string dir)
     {
@@ -132,7 +132,7 @@ public class SdkStampTests
         var dir = TestPdfs.Dir();
         var form = MakeForm(Path.Combine(dir, "form.pdf"));
         var image = Path.Combine(dir, "sig");
-        TestPdfs.Run("pdftoppm", "-png", "-r", "10", "-singlefile", TestPdfs.Create(Path.Combine(dir, "ink.pdf").Output, "Ink"), image);
+        TestPdfs.Run("pdftoppm", "-png", "-r", "10", "-singlefile", TestPdfs.Create(Path.Combine(dir, "ink.pdf"), "Ink"), image);
         var service = new FormFillService(_messages);
 
         var (fields, error) = await service.GetFieldsAsync(form, false, default);

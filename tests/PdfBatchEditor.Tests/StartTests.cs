@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 
 namespace PdfBatchEditor.Tests;
 
@@ -11,10 +9,7 @@ public class StartTests
     public async Task Program_opens_the_main_page_bound_to_the_main_view_model_and_shows_the_trial()
     {
         // Nothing listens on this port: the licence check finds no server.
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = LicenseTests.FreePort();
         var home = TestPdfs.Dir();
         Directory.CreateDirectory(Path.Combine(home, ".config"));
         var info = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "PdfBatchEditor.dll")])

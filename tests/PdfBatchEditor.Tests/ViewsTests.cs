@@ -73,6 +73,23 @@ public class ViewsTests : IDisposable
         Assert.Same(vm.Optimize, host.Content.BindingContext);
     }
 
+    [Fact]
+    public async Task The_sidebar_support_button_opens_the_support_form_bound_to_the_main_view_model()
+    {
+        var (page, vm, _) = CreateMainPage();
+        var elements = Descendants(page).ToList();
+
+        ((IButtonController)elements.OfType<Button>().Single(b => b.Text == "✉️ Support")).SendClicked();
+        for (int i = 0; i < 100 && !vm.ShowSupport; i++)
+            await Task.Delay(20);
+        Assert.True(vm.ShowSupport);
+        elements.OfType<Entry>().Single(e => e.Placeholder == "Subject").Text = "Help";
+        ((IButtonController)elements.OfType<Button>().Single(b => b.Text == "Send")).SendClicked();
+
+        Assert.Equal("Help", vm.SupportSubject);
+        Assert.Contains(elements.OfType<Label>(), l => l.Text == "Please enter your email address.");
+    }
+
     static IEnumerable<Element> Descendants(Element e) =>
         new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Descendants));
 

@@ -1,11 +1,4 @@
-using System.Globalization;
-
 namespace PdfBatchEditor.Converters;
 
-/// <summary>Negates a bool both ways.</summary>
-public class InverseBoolConverter : IValueConverter
-{
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
-}
+/// <summary>Negates a bool both ways: the toolkit's InvertedBoolConverter under the name the app's views use.</summary>
+public class InverseBoolConverter : CommunityToolkit.Maui.Converters.InvertedBoolConverter;

@@ -1,11 +1,4 @@
-using System.Globalization;
-
 namespace PdfBatchEditor.Converters;
 
-/// <summary>True when the value is a non-empty string.</summary>
-public class IsNotNullOrEmptyConverter : IValueConverter
-{
-    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => !string.IsNullOrEmpty(value as string);
-
-    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
-}
+/// <summary>True when the value is a non-empty string: the toolkit's IsStringNotNullOrEmptyConverter under the name the app's views use.</summary>
+public class IsNotNullOrEmptyConverter : CommunityToolkit.Maui.Converters.IsStringNotNullOrEmptyConverter;

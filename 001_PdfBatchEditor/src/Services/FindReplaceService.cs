@@ -1,6 +1,8 @@
 using System.Diagnostics;
+using System.Text;
 using System.Text.RegularExpressions;
 using Seltevan.PdfEditor;
+using Seltevan.PdfOcr.Apple;
 using PdfBatchEditor.Models;
 
 namespace PdfBatchEditor.Services;
@@ -52,8 +54,9 @@ public class FindReplaceService
     public static int[]? ParsePageRange(string? range) => QrCodeSettings.ParsePageRange(range);
 
     /// <summary>
-    /// Replaces the pairs' matches in the text of each file and writes it to its output path. Text
-    /// drawn as outlines (shapes) is not read, so includeOutlined finds nothing more.
+    /// Replaces the pairs' matches in the text of each file and writes it to its output path. With
+    /// includeOutlined the matches OCR finds in what is drawn as shapes (or images) are covered and
+    /// the replacement is written over them; they count as OutlinedReplacements.
     /// </summary>
     public async Task<FindReplaceResult?> ExecuteAsync(
         List<PdfFileItem> files,
@@ -98,8 +101,10 @@ public class FindReplaceService
             try
             {
                 var source = await File.ReadAllBytesAsync(file.FullPath, ct);
+                var outlined = includeOutlined ? await FindOutlinedAsync(source, rules, ct) : [];
                 var replaced = await Task.Run(() => PdfTextReplacer.Replace(source, rules), ct);
-                fileResult.Replacements = replaced.Counts.Sum();
+                fileResult.OutlinedReplacements = outlined.Count;
+                fileResult.Replacements = replaced.Counts.Sum() + outlined.Count;
                 fileResult.PagesModified = replaced.PagesModified;
 
                 // A file without a single match is left unwritten when a pair asks for that.
@@ -115,7 +120,8 @@ public class FindReplaceService
                 var dir = Path.GetDirectoryName(outputPath);
                 if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
-                await File.WriteAllBytesAsync(outputPath, replaced.Data, ct);
+                await File.WriteAllBytesAsync(outputPath, outlined.Count == 0 ? replaced.Data
+                    : PdfTextReplacer.DrawOver(replaced.Data, outlined.Select(o => (o.Page, o.X, o.Y, o.Width, o.Height, o.Text))), ct);
                 if (requiresWatermark && !string.IsNullOrEmpty(watermarkText))
                     await ApplyWatermarkAsync(outputPath, watermarkText);
 
@@ -144,7 +150,71 @@ public class FindReplaceService
     }
 
     /// <summary>
-    /// Counts the matches of every pair in every file without writing anything.
+    /// Force OCR: the rules' matches in what the pages show with their text hidden (text drawn as
+    /// shapes, or in images), read by OCR of each page, with the box (points from the page's
+    /// lower-left corner) and the replacement text of each.
+    /// </summary>
+    private static async Task<List<(int Rule, int Page, double X, double Y, double Width, double Height, string Text)>> FindOutlinedAsync(
+        byte[] pdf, List<PdfTextReplacement> rules, CancellationToken ct)
+    {
+        var found = new List<(int Rule, int Page, double X, double Y, double Width, double Height, string Text)>();
+        var temp = Path.Combine(Path.GetTempPath(), $"pbe_ocr_{Guid.NewGuid():N}.pdf");
+        try
+        {
+            await File.WriteAllBytesAsync(temp, PdfTextReplacer.HideText(pdf), ct);
+            var rasterizer = new ApplePdfRasterizer();
+            var recognizer = new OcrProviderTextRecognizer(new VisionOcrProvider(true, true));
+            for (int page = 1, count = rasterizer.GetPageCount(temp); page <= count; page++)
+            {
+                var pageRules = Enumerable.Range(0, rules.Count).Where(r => rules[r].Pages is not { } pages || pages.Contains(page)).ToList();
+                if (pageRules.Count == 0) continue;
+                var image = await rasterizer.RasterizePageAsync(temp, page, 200, ct);
+                var png = new MemoryStream();
+                await image.ImageData.CopyToAsync(png, ct);
+                var words = recognizer.Recognize(png.ToArray(), image.Width, image.Height, string.Empty, ct);
+                double scale = 72.0 / image.DpiX, height = image.Height * 72.0 / image.DpiY;
+                foreach (var line in words.GroupBy(w => w.LineIndex).Select(g => g.ToList()))
+                {
+                    // The line's words joined by spaces; a match's box runs from its first to its last
+                    // character, each word's width shared evenly by its characters.
+                    var text = new StringBuilder();
+                    var starts = new List<int>();
+                    foreach (var w in line)
+                    {
+                        if (text.Length > 0) text.Append(' ');
+                        starts.Add(text.Length);
+                        text.Append(w.Text);
+                    }
+                    foreach (var r in pageRules)
+                        foreach (Match m in rules[r].Find.Matches(text.ToString()))
+                        {
+                            var hit = Enumerable.Range(0, line.Count).Where(i => starts[i] < m.Index + m.Length && starts[i] + line[i].Text.Length > m.Index).ToList();
+                            if (m.Length == 0 || hit.Count == 0) continue;
+                            var (a, b) = (line[hit[0]], line[hit[^1]]);
+                            double left = a.X + a.Width * Math.Max(0, m.Index - starts[hit[0]]) / (double)a.Text.Length;
+                            double right = b.X + b.Width * Math.Min(b.Text.Length, m.Index + m.Length - starts[hit[^1]]) / (double)b.Text.Length;
+                            int top = hit.Min(i => line[i].Y), bottom = hit.Max(i => line[i].Y + line[i].Height);
+                            // The ink's height gives the font size (capitals reach 0.73 of it, descenders 0.2
+                            // below the baseline); the box runs from 0.2 below the baseline to 0.8 above.
+                            bool descends = hit.Any(i => line[i].Text.IndexOfAny(['g', 'j', 'p', 'q', 'y']) >= 0);
+                            double size = (bottom - top) * scale / (descends ? 0.93 : 0.73);
+                            double baseline = height - bottom * scale + (descends ? 0.2 * size : 0);
+                            found.Add((r, page, left * scale - 0.05 * size, baseline - 0.2 * size, (right - left) * scale + 0.1 * size, size,
+                                rules[r].ReplacementIsPattern ? m.Result(rules[r].Replacement) : rules[r].Replacement));
+                        }
+                }
+            }
+        }
+        finally
+        {
+            File.Delete(temp);
+        }
+        return found;
+    }
+
+    /// <summary>
+    /// Counts the matches of every pair in every file without writing anything; with includeOutlined
+    /// also those OCR finds in text drawn as shapes.
     /// </summary>
     public async Task<PreviewResult> PreviewAsync(
         List<PdfFileItem> files,
@@ -170,9 +240,19 @@ public class FindReplaceService
             {
                 var source = await File.ReadAllBytesAsync(file.FullPath, ct);
                 var counted = await Task.Run(() => PdfTextReplacer.Replace(source, rules, countOnly: true), ct);
-                var preview = new FilePreview { FileName = file.Name, TotalMatches = counted.Counts.Sum() };
+                var outlined = includeOutlined ? await FindOutlinedAsync(source, rules, ct) : [];
+                var preview = new FilePreview { FileName = file.Name, TotalMatches = counted.Counts.Sum() + outlined.Count };
                 for (int p = 0; p < pairs.Count; p++)
-                    preview.PairMatches.Add(new PairMatchCount { FindText = pairs[p].FindText, MatchCount = counted.Counts[p] });
+                {
+                    var pairOutlined = outlined.Where(o => o.Rule == p).ToList();
+                    preview.PairMatches.Add(new PairMatchCount
+                    {
+                        FindText = pairs[p].FindText,
+                        MatchCount = counted.Counts[p] + pairOutlined.Count,
+                        OutlinedMatchCount = pairOutlined.Count,
+                        OutlinedPages = pairOutlined.Select(o => o.Page).Distinct().ToList(),
+                    });
+                }
                 result.FileResults.Add(preview);
                 result.TotalMatches += preview.TotalMatches;
             }

@@ -466,10 +466,10 @@ public class PipelineService
                         File.Copy(file.FullPath, outputPath, true);
                     }
 
-                    // In AddSuffix mode the original file is deleted once the suffixed copy has
-                    // been written. A failed delete only raises a warning; the file still counts
-                    // as processed.
-                    if (outputMode == OutputMode.AddSuffix && !string.Equals(outputPath, file.FullPath, StringComparison.OrdinalIgnoreCase))
+                    // In Overwrite mode with a Rename step (rename in place) the original file is
+                    // deleted once the renamed copy has been written. A failed delete only raises a
+                    // warning; the file still counts as processed.
+                    if (outputMode == OutputMode.Overwrite && !string.Equals(outputPath, file.FullPath, StringComparison.OrdinalIgnoreCase))
                     {
                         if (File.Exists(file.FullPath))
                         {

@@ -1174,6 +1174,8 @@ public partial class MainViewModel : ObservableObject
         // feature view models also hold.
         _backupService.BackupEnabled = state.BackupOnOverwrite;
         _backupService.BackupRootFolder = state.BackupRootFolder;
+        Settings.BackupEnabled = state.BackupOnOverwrite;
+        Settings.BackupFolder = _backupService.GetEffectiveBackupRoot();
 
         // The restored view id takes effect when the constructor calls NavigateTo(ActiveViewId)
         // after LoadState.

@@ -96,6 +96,22 @@ public partial class RedactViewModel : ObservableObject
     private List<RedactPattern> ActivePatterns() =>
         Patterns.Where(p => p.IsEnabled && !string.IsNullOrEmpty(p.Pattern)).ToList();
 
+    // Warns and returns false when there are no files or no enabled patterns.
+    private bool HasWork(List<PdfFileItem> files, List<RedactPattern> patterns)
+    {
+        if (files.Count == 0)
+            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
+        else if (patterns.Count == 0)
+            _messageService.AddWarning("No redaction patterns enabled. Turn on a pattern or add a custom one.");
+        return files.Count > 0 && patterns.Count > 0;
+    }
+
+    private Progress<FindReplaceProgress> NewProgress() => new(p =>
+    {
+        Progress = p.TotalFiles > 0 ? (double)p.CurrentFileIndex / p.TotalFiles : 0;
+        ProgressText = p.StatusMessage;
+    });
+
     [RelayCommand]
     private async Task PreviewRedactAsync()
     {
@@ -103,28 +119,14 @@ public partial class RedactViewModel : ObservableObject
 
         var files = _getSelectedFiles();
         var patterns = ActivePatterns();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
-            return;
-        }
-        if (patterns.Count == 0)
-        {
-            _messageService.AddWarning("No redaction patterns enabled. Turn on a pattern or add a custom one.");
-            return;
-        }
+        if (!HasWork(files, patterns)) return;
 
         IsPreviewing = true;
         Progress = 0;
         ProgressText = "Scanning files...";
         try
         {
-            var progress = new Progress<FindReplaceProgress>(p =>
-            {
-                Progress = p.TotalFiles > 0 ? (double)p.CurrentFileIndex / p.TotalFiles : 0;
-                ProgressText = p.StatusMessage;
-            });
-            var total = await _redactService.PreviewAsync(files, patterns, progress, CancellationToken.None);
+            var total = await _redactService.PreviewAsync(files, patterns, NewProgress(), CancellationToken.None);
             foreach (var p in patterns)
                 _messageService.AddInfo($"  {p.Label}: {p.MatchCount} matches");
             LastResultSummary = $"Preview: {total} matches in {files.Count} files";
@@ -146,16 +148,7 @@ public partial class RedactViewModel : ObservableObject
 
         var files = _getSelectedFiles();
         var patterns = ActivePatterns();
-        if (files.Count == 0)
-        {
-            _messageService.AddWarning("No files selected. Load PDF files from the Dashboard first.");
-            return;
-        }
-        if (patterns.Count == 0)
-        {
-            _messageService.AddWarning("No redaction patterns enabled. Turn on a pattern or add a custom one.");
-            return;
-        }
+        if (!HasWork(files, patterns)) return;
         if (OutputMode == OutputMode.Overwrite && !_licenseGuard.CanOverwrite)
         {
             _messageService.AddWarning("Overwrite originals is only available with a paid license.");
@@ -178,17 +171,11 @@ public partial class RedactViewModel : ObservableObject
         ProgressText = "Starting redaction...";
         try
         {
-            var progress = new Progress<FindReplaceProgress>(p =>
-            {
-                Progress = p.TotalFiles > 0 ? (double)p.CurrentFileIndex / p.TotalFiles : 0;
-                ProgressText = p.StatusMessage;
-            });
-
             var result = await _redactService.ExecuteAsync(
                 files, patterns, RedactStyle, ReplacementText,
                 OutputMode, OutputSuffix, OutputFolder, PreserveSubfolders,
                 _licenseGuard.RequiresWatermark, LicenseGuard.WatermarkText,
-                progress, ct);
+                NewProgress(), ct);
 
             var errorSuffix = result.FilesFailed > 0 ? $", {result.FilesFailed} failed" : "";
             _messageService.AddInfo($"Redaction complete in {result.Elapsed.TotalSeconds:F1}s: {result.TotalRedactions} redactions in {result.FilesProcessed} files{errorSuffix}");
