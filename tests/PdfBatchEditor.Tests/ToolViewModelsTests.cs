@@ -272,15 +272,24 @@ public class ToolViewModelsTests
     }
 
     [Fact]
-    public async Task Optimize_with_no_files_selected_only_warns()
+    public async Task Tools_with_no_files_selected_only_warn()
     {
         var app = new TrialApp();
-        var vm = new OptimizeViewModel(app.GetSelected, app.Guard, new OptimizeService(app.Messages), app.Messages, app.Log, app.Backup);
+        var optimize = new OptimizeViewModel(app.GetSelected, app.Guard, new OptimizeService(app.Messages), app.Messages, app.Log, app.Backup);
+        var rename = new RenameViewModel(app.GetSelected, app.Guard, new RenameService(app.Messages), app.Messages, app.Log, new FolderPickerService());
+        rename.Patterns[0].FindText = "draft";
+        var bates = new BatesViewModel(app.GetSelected, app.Guard, new BatesService(app.Messages), app.Messages, app.Log, app.Backup);
+        var qr = new QrCodeViewModel(app.GetSelected, app.Guard, new QrCodeService(app.Messages), app.Messages, app.Log, app.Backup);
 
-        await vm.ExecuteOptimizeCommand.ExecuteAsync(null);
+        await optimize.ExecuteOptimizeCommand.ExecuteAsync(null);
+        await rename.ExecuteRenameCommand.ExecuteAsync(null);
+        await bates.ExecuteBatesCommand.ExecuteAsync(null);
+        await qr.ApplyQrCodesCommand.ExecuteAsync(null);
 
-        Assert.True(app.Warned("No files selected"));
-        Assert.Empty(vm.Results);
+        Assert.Equal(4, app.Messages.GetMessages().Count(m => m.Severity == MessageSeverity.Warning && m.Message.Contains("No files selected")));
+        Assert.Empty(optimize.Results);
+        Assert.Equal(string.Empty, rename.LastResultSummary);
+        Assert.False(bates.HasResults);
     }
 
     [Fact]
