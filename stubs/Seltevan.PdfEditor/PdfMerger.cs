@@ -23,16 +23,22 @@ public class PdfMergeInput
 
 public static class PdfMerger
 {
-    /// <summary>Joins the selected pages of every input, in order, into one PDF.</summary>
-    public static Task<byte[]> MergeAsync(IEnumerable<PdfMergeInput> inputs, CancellationToken ct) => Task.Run(() =>
+    /// <summary>
+    /// Joins the selected pages of every input, in order, into one PDF; with addBookmarks each input
+    /// gets one outline entry, named after its file, at its first page.
+    /// </summary>
+    public static Task<byte[]> MergeAsync(IEnumerable<PdfMergeInput> inputs, CancellationToken ct, bool addBookmarks = false) => Task.Run(() =>
     {
         using var output = new PdfDocument();
         foreach (var input in inputs)
         {
             ct.ThrowIfCancellationRequested();
             using var src = PdfReader.Open(input.Path, PdfDocumentOpenMode.Import);
+            int start = output.PageCount;
             foreach (var p in input.PagesOf(src.PageCount))
                 output.AddPage(src.Pages[p - 1]);
+            if (addBookmarks && output.PageCount > start)
+                output.Outlines.Add(Path.GetFileNameWithoutExtension(input.Path), output.Pages[start]);
         }
         return PdfSecurity.Save(output);
     }, ct);

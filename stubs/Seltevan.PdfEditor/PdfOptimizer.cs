@@ -18,6 +18,7 @@ public class PdfOptimizeOptions
     public bool CompressStreams { get; set; } = true;
     public bool RemoveMetadata { get; set; }
     public bool RemoveDuplicateObjects { get; set; } = true;
+    public int JpegQuality { get; set; } = 85;
 }
 
 public static class PdfOptimizer
@@ -27,7 +28,7 @@ public static class PdfOptimizer
     {
         using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
         if (o.DownsampleImages && o.MaxImageDpi > 0)
-            Downsample(doc, pdf, o.MaxImageDpi);
+            Downsample(doc, pdf, o.MaxImageDpi, o.JpegQuality);
         if (o.CompressStreams)
         {
             foreach (var dict in doc.Internals.GetAllObjects().OfType<PdfDictionary>())
@@ -58,7 +59,7 @@ public static class PdfOptimizer
     /// Scales down the 8-bit RGB/Gray JPEG and Flate images that are shown (at their largest) above
     /// <paramref name="maxDpi"/>; images with masks, decode arrays or predictors are left as they are.
     /// </summary>
-    private static void Downsample(PdfDocument doc, byte[] pdf, int maxDpi)
+    private static void Downsample(PdfDocument doc, byte[] pdf, int maxDpi, int jpegQuality)
     {
         var shownDpi = new Dictionary<string, double>();
         using (var pig = UglyToad.PdfPig.PdfDocument.Open(pdf))
@@ -88,7 +89,7 @@ public static class PdfOptimizer
             {
                 using var bitmap = SKBitmap.Decode(s.Value);
                 using var small = bitmap.Resize(new SKSizeI(nw, nh), new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
-                s.Value = small.Encode(SKEncodedImageFormat.Jpeg, 85).ToArray();
+                s.Value = small.Encode(SKEncodedImageFormat.Jpeg, jpegQuality).ToArray();
             }
             else if (e.GetName("/Filter") == "/FlateDecode")
             {

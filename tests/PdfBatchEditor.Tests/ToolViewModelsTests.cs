@@ -222,6 +222,9 @@ public class ToolViewModelsTests
         Assert.Equal(new[] { "B2", "B3", "A1", "A2", "A3" }, pages.Select(p => p[..2]));
         Assert.All(pages, p => Assert.Contains(TrialMark, p));
         Assert.StartsWith("2 files merged → merged.pdf", vm.LastResultSummary);
+        using var merged = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, "merged.pdf"));
+        Assert.True(merged.TryGetBookmarks(out var outline));
+        Assert.Equal(new[] { ("b", 1), ("a", 3) }, outline.Roots.OfType<UglyToad.PdfPig.Outline.DocumentBookmarkNode>().Select(m => (m.Title, m.PageNumber)));
     }
 
     [Fact]
@@ -269,6 +272,40 @@ public class ToolViewModelsTests
         Assert.Equal(200, optimized.GetPage(1).GetImages().Single().WidthInSamples);
         Assert.Contains("page", optimized.GetPage(1).Text);
         Assert.Contains(TrialMark, optimized.GetPage(1).Text);
+    }
+
+    [Fact]
+    public async Task Optimize_custom_profile_re_encodes_downsampled_images_at_the_chosen_jpeg_quality()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        using var bitmap = new SKBitmap(600, 600);
+        for (int y = 0; y < 600; y++)
+            for (int x = 0; x < 600; x++)
+                bitmap.SetPixel(x, y, new SKColor((byte)(x * y), (byte)(x ^ y), (byte)(x + y)));
+        var builder = new PdfDocumentBuilder();
+        builder.AddPage(PageSize.A4).AddJpeg(bitmap.Encode(SKEncodedImageFormat.Jpeg, 100).ToArray(), new PdfRectangle(72, 400, 272, 600));
+        File.WriteAllBytes(Path.Combine(dir, "photo.pdf"), builder.Build());
+        app.Select(Path.Combine(dir, "photo.pdf"));
+        var vm = new OptimizeViewModel(app.GetSelected, app.Guard, new OptimizeService(app.Messages), app.Messages, app.Log, app.Backup)
+        {
+            SelectedProfile = OptimizeProfile.Custom,
+            ImageDpi = 144,
+        };
+        int ImageBytes(int quality)
+        {
+            using var doc = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, $"photo_q{quality}.pdf"));
+            return doc.GetPage(1).GetImages().Single().RawMemory.Length;
+        }
+
+        foreach (var quality in new[] { 10, 90 })
+        {
+            vm.JpegQuality = quality;
+            vm.OutputSuffix = $"_q{quality}";
+            await vm.ExecuteOptimizeCommand.ExecuteAsync(null);
+        }
+
+        Assert.True(ImageBytes(10) * 2 < ImageBytes(90), $"{ImageBytes(10)} vs {ImageBytes(90)}");
     }
 
     [Fact]

@@ -59,7 +59,7 @@ public class MergeService(IMessageService messages)
                 StatusMessage = "Merging..."
             });
 
-            var merged = await PdfMerger.MergeAsync(inputs, ct);
+            var merged = await PdfMerger.MergeAsync(inputs, ct, addBookmarks);
 
             await File.WriteAllBytesAsync(outputPath, merged, ct);
 

@@ -173,6 +173,7 @@ public class OptimizeService
             {
                 MaxImageDpi      = imageDpi,
                 DownsampleImages = imageDpi > 0,
+                JpegQuality      = jpegQuality,
                 CompressStreams  = compressStreams,
                 RemoveMetadata   = removeMetadata
             },

@@ -148,7 +148,7 @@ public class PipelineService
             {
                 OptimizeProfile.Web => new Seltevan.PdfEditor.PdfOptimizeOptions { MaxImageDpi = 72, DownsampleImages = true, CompressStreams = true, RemoveMetadata = true, RemoveDuplicateObjects = true },
                 OptimizeProfile.Print => new Seltevan.PdfEditor.PdfOptimizeOptions { MaxImageDpi = 300, DownsampleImages = false, CompressStreams = false, RemoveMetadata = false },
-                OptimizeProfile.Custom => new Seltevan.PdfEditor.PdfOptimizeOptions { MaxImageDpi = optimizeConfig.ImageDpi, DownsampleImages = optimizeConfig.ImageDpi > 0, CompressStreams = optimizeConfig.CompressStreams, RemoveMetadata = optimizeConfig.RemoveMetadata },
+                OptimizeProfile.Custom => new Seltevan.PdfEditor.PdfOptimizeOptions { MaxImageDpi = optimizeConfig.ImageDpi, DownsampleImages = optimizeConfig.ImageDpi > 0, CompressStreams = optimizeConfig.CompressStreams, RemoveMetadata = optimizeConfig.RemoveMetadata, JpegQuality = optimizeConfig.JpegQuality },
                 _ /* Balanced */ => new Seltevan.PdfEditor.PdfOptimizeOptions { MaxImageDpi = 150, DownsampleImages = true, CompressStreams = true, RemoveMetadata = false, RemoveDuplicateObjects = true },
             };
         }

@@ -18,7 +18,7 @@ public partial class OptimizeViewModel : ObservableObject
 
     [ObservableProperty] private OptimizeProfile _selectedProfile = OptimizeProfile.Balanced;
     /// <summary>
-    /// ImageDpi, CompressStreams and RemoveMetadata are used by the Custom profile only.
+    /// ImageDpi, JpegQuality, CompressStreams and RemoveMetadata are used by the Custom profile only.
     /// </summary>
     [ObservableProperty] private int _imageDpi = 150;
     [ObservableProperty] private int _jpegQuality = 80;
