@@ -1,8 +1,9 @@
 // Replacement of the PDF SDK Seltevan.PdfEditor: listing, extracting and replacing the image XObjects of
 // the pages (PDFsharp). An occurrence is one image entry in a page's /XObject resources, numbered from 0
 // in page order. JPEG images come out as they are stored, 8-bit Gray/RGB Flate images as PNG. Vector drawings
-// are the form XObjects a page draws that hold only paths (no text, no images), known by a hash of their
-// content; one is replaced by a form of the same box that shows the image instead.
+// are the form XObjects a page draws that hold only paths (no text, no images), and the outermost q..Q blocks
+// of a page's content that only paint paths, each known by a hash of its content. A form is replaced by a form
+// of the same box that shows the image instead; a block's operators are replaced by drawing the image in its box.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
@@ -51,7 +52,7 @@ public sealed class PdfVectorInfo
 
 public static class PdfImages
 {
-    /// <summary>Every drawing of a vector form XObject by the pages, in page order.</summary>
+    /// <summary>Every drawing of a vector form XObject and every path group of the pages, in page order.</summary>
     public static List<PdfVectorInfo> ListVector(byte[] pdf)
     {
         using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
@@ -86,8 +87,65 @@ public static class PdfImages
                         break;
                 }
             }
+            foreach (var group in PathGroups([.. ContentReader.ReadContent(doc.Pages[p])]))
+                list.Add(new PdfVectorInfo { Page = p + 1, Signature = group.Signature, Width = group.Box.Width, Height = group.Box.Height });
         }
         return list;
+    }
+
+    /// <summary>The outermost q..Q blocks of a content that paint paths and show no text, image or shading (nor
+    /// mark content), with a hash of their operators, their box on the page and the transformation in force before
+    /// them. A content with inline images has none.</summary>
+    private static List<(int Start, int End, string Signature, XRect Box, XMatrix Outer)> PathGroups(List<CObject> seq)
+    {
+        var groups = new List<(int Start, int End, string Signature, XRect Box, XMatrix Outer)>();
+        if (seq.OfType<COperator>().Any(op => op.OpCode.Name == "BI")) return groups;
+        var ctm = XMatrix.Identity;
+        var open = new Stack<Frame>();
+        for (int i = 0; i < seq.Count; i++)
+        {
+            if (seq[i] is not COperator op) continue;
+            var o = op.Operands;
+            open.TryPeek(out var top);
+            switch (op.OpCode.Name)
+            {
+                case "q": open.Push(new Frame { Start = i, Outer = ctm }); break;
+                case "Q" when top is not null:
+                    open.Pop();
+                    ctm = top.Outer;
+                    if (top.Pure && top.Paints)
+                        groups.Add((top.Start, i, Convert.ToHexString(SHA256.HashData(Encoding.Latin1.GetBytes(
+                            string.Join("\n", seq.Skip(top.Start).Take(i - top.Start + 1).Select(PdfTextReplacer.Write))))),
+                            new XRect(new XPoint(top.X0, top.Y0), new XPoint(top.X1, top.Y1)), top.Outer));
+                    if (open.TryPeek(out var parent))
+                    {
+                        (parent.Pure, parent.Paints) = (parent.Pure && top.Pure, parent.Paints || top.Paints);
+                        (parent.X0, parent.Y0, parent.X1, parent.Y1) = (Math.Min(parent.X0, top.X0), Math.Min(parent.Y0, top.Y0), Math.Max(parent.X1, top.X1), Math.Max(parent.Y1, top.Y1));
+                    }
+                    break;
+                case "cm": ctm = new XMatrix(Num(o[0]), Num(o[1]), Num(o[2]), Num(o[3]), Num(o[4]), Num(o[5])) * ctm; break;
+                case "m" or "l" or "c" or "v" or "y" when top is not null:
+                    for (int k = 0; k + 1 < o.Count; k += 2) top.Add(ctm.Transform(new XPoint(Num(o[k]), Num(o[k + 1]))));
+                    break;
+                case "re" when top is not null:
+                    foreach (var (dx, dy) in new[] { (0, 0), (1, 0), (0, 1), (1, 1) })
+                        top.Add(ctm.Transform(new XPoint(Num(o[0]) + dx * Num(o[2]), Num(o[1]) + dy * Num(o[3]))));
+                    break;
+                case "f" or "F" or "f*" or "S" or "s" or "B" or "B*" or "b" or "b*" when top is not null: top.Paints = true; break;
+                case "BT" or "Do" or "sh" or "BMC" or "BDC" or "EMC" or "Dictionary" or "d0" or "d1" when top is not null: top.Pure = false; break;
+            }
+        }
+        return groups.Where(g => !groups.Any(h => h.Start < g.Start && h.End > g.End)).ToList();
+    }
+
+    private sealed class Frame
+    {
+        public int Start;
+        public XMatrix Outer;
+        public bool Pure = true, Paints;
+        public double X0 = double.MaxValue, Y0 = double.MaxValue, X1 = double.MinValue, Y1 = double.MinValue;
+
+        public void Add(XPoint p) => (X0, Y0, X1, Y1) = (Math.Min(X0, p.X), Math.Min(Y0, p.Y), Math.Max(X1, p.X), Math.Max(Y1, p.Y));
     }
 
     // A form that paints paths and shows no text or image.
@@ -199,6 +257,35 @@ public static class PdfImages
                     }
                     xobjects.Elements[name] = replacement;
                 }
+            }
+            foreach (var page in doc.Pages)
+            {
+                var seq = ContentReader.ReadContent(page).ToList();
+                var groups = PathGroups(seq).Where(g => g.Signature == signature).ToList();
+                if (groups.Count == 0) continue;
+                // The image goes on the page's resources and is drawn over each group's box in place of its operators.
+                if (page.Resources.Elements.GetDictionary("/XObject") is not { } xobjects)
+                    page.Resources.Elements["/XObject"] = xobjects = new PdfDictionary(doc);
+                var content = new StringBuilder();
+                for (int i = 0, g = 0; i < seq.Count; i++)
+                {
+                    if (g == groups.Count || i != groups[g].Start)
+                    {
+                        content.Append(PdfTextReplacer.Write(seq[i])).Append('\n');
+                        continue;
+                    }
+                    var (_, end, _, box, outer) = groups[g++];
+                    string name = $"/SeltevanVector{xobjects.Elements.Count}";
+                    xobjects.Elements[name] = mode == ImageScaleMode.Stretch ? newImage
+                        : FitForm(doc, newImage, box.Width / box.Height, (double)ximage.PixelWidth / ximage.PixelHeight, mode);
+                    var inverse = outer;
+                    inverse.Invert();
+                    var m = new XMatrix(box.Width, 0, 0, box.Height, box.X, box.Y) * inverse;
+                    content.Append(string.Format(System.Globalization.CultureInfo.InvariantCulture,
+                        "q {0:0.#####} {1:0.#####} {2:0.#####} {3:0.#####} {4:0.#####} {5:0.#####} cm {6} Do Q\n", m.M11, m.M12, m.M21, m.M22, m.OffsetX, m.OffsetY, name));
+                    i = end;
+                }
+                page.Contents.ReplaceContent(new CSequence()).Stream.Value = Encoding.Latin1.GetBytes(content.ToString());
             }
         }
         var ms = new MemoryStream();

@@ -3,8 +3,9 @@
 // ToUnicode map, Type0 fonts through ToUnicode), matched with a regex and rewritten in place, so text
 // extraction of the output shows the new text; text the font's embedded subset cannot show is written in
 // Helvetica. Text inside form XObjects, and pages with inline images, are not touched. A bold replacement is
-// filled and stroked (render mode 2); an underline, strikethrough or highlight is drawn afterwards (PDFsharp)
-// under, through or behind the replacement's letters, which are found (PdfPig) by a marked-content tag.
+// filled and stroked (render mode 2); an underline, strikethrough or highlight is drawn afterwards under,
+// through or behind the replacement's letters, which are found (PdfPig) by a marked-content tag. The
+// highlight goes in at a placeholder left before the text object, so it lies behind the text only.
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -130,13 +131,13 @@ public static class PdfTextReplacer
         return ms.ToArray();
     }
 
-    private const string MarkTag = "SeltevanMark";
+    private const string MarkTag = "SeltevanMark", HighlightTag = "SeltevanHighlight";
 
     /// <summary>Draws the highlight behind, and the underline and strikethrough over, the letters of each
     /// marked replacement, in the letters' colour, at their baseline and size.</summary>
     private static byte[] DrawMarks(byte[] pdf, Dictionary<int, List<PdfTextReplacement>> marks)
     {
-        var runs = new List<(int Page, PdfTextReplacement Rule, double X0, double X1, double Y, double Size, XColor Color)>();
+        var runs = new List<(int Page, int Index, PdfTextReplacement Rule, double X0, double X1, double Y, double Size, XColor Color)>();
         using (var pig = UglyToad.PdfPig.PdfDocument.Open(pdf))
             foreach (var (p, rules) in marks)
                 foreach (var mc in pig.GetPage(p + 1).GetMarkedContents())
@@ -144,7 +145,8 @@ public static class PdfTextReplacer
                     if (!mc.Tag.TrimStart('/').StartsWith(MarkTag) || mc.Letters.Count == 0) continue;
                     var letters = mc.Letters;
                     var (r, g, b) = letters[0].Color.ToRGBValues();
-                    runs.Add((p, rules[int.Parse(mc.Tag.TrimStart('/')[MarkTag.Length..])], letters.Min(l => l.StartBaseLine.X),
+                    int index = int.Parse(mc.Tag.TrimStart('/')[MarkTag.Length..]);
+                    runs.Add((p, index, rules[index], letters.Min(l => l.StartBaseLine.X),
                         letters.Max(l => l.EndBaseLine.X), letters.Min(l => l.StartBaseLine.Y), letters.Max(l => l.PointSize),
                         XColor.FromArgb((int)(r * 255), (int)(g * 255), (int)(b * 255))));
                 }
@@ -153,14 +155,14 @@ public static class PdfTextReplacer
         {
             var page = doc.Pages[group.Key];
             double top = page.MediaBox.Y2;
-            if (group.Any(r => r.Rule.Highlight is not null))
-                using (var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Prepend))
-                    foreach (var run in group.Where(r => r.Rule.Highlight is not null))
-                    {
-                        var h = run.Rule.Highlight!;
-                        var brush = new XSolidBrush(XColor.FromArgb((int)(h[0] * 255), (int)(h[1] * 255), (int)(h[2] * 255)));
-                        gfx.DrawRectangle(brush, run.X0, top - run.Y - 0.9 * run.Size, run.X1 - run.X0, 1.15 * run.Size);
-                    }
+            var content = Encoding.Latin1.GetString(page.Contents.CreateSingleContent().Stream.UnfilteredValue);
+            foreach (var run in group.Where(r => r.Rule.Highlight is not null))
+            {
+                var h = run.Rule.Highlight!;
+                content = content.Replace($"/{HighlightTag}{run.Index} BMC\nEMC", string.Create(CultureInfo.InvariantCulture,
+                    $"{h[0]:0.###} {h[1]:0.###} {h[2]:0.###} rg {run.X0:0.##} {run.Y - 0.25 * run.Size:0.##} {run.X1 - run.X0:0.##} {1.15 * run.Size:0.##} re f"));
+            }
+            page.Contents.ReplaceContent(new CSequence()).Stream.Value = Encoding.Latin1.GetBytes(content);
             using (var gfx = XGraphics.FromPdfPage(page, XGraphicsPdfPageOptions.Append))
                 foreach (var run in group)
                 {
@@ -213,7 +215,8 @@ public static class PdfTextReplacer
             double size = 12, tz = 100, lineX = 0, x = 0, y = 0, leading = 0, tr = 0, lineWidth = 1;
             string fontName = string.Empty;
             COperator? fillSpace = null, fillColor = null, strokeSpace = null, strokeColor = null;
-            var saved = new Stack<(double, COperator?, COperator?)>();
+            var ctm = XMatrix.Identity;
+            var saved = new Stack<(double, COperator?, COperator?, XMatrix)>();
             for (int i = 0; i < _seq.Count; i++)
             {
                 if (_seq[i] is not COperator op) continue;
@@ -233,8 +236,9 @@ public static class PdfTextReplacer
                     case "G" or "RG" or "K": (strokeSpace, strokeColor) = (null, op); break;
                     case "SC" or "SCN": strokeColor = op; break;
                     case "w": lineWidth = Num(o[0]); break;
-                    case "q": saved.Push((lineWidth, strokeSpace, strokeColor)); break;
-                    case "Q" when saved.Count > 0: (lineWidth, strokeSpace, strokeColor) = saved.Pop(); break;
+                    case "q": saved.Push((lineWidth, strokeSpace, strokeColor, ctm)); break;
+                    case "Q" when saved.Count > 0: (lineWidth, strokeSpace, strokeColor, ctm) = saved.Pop(); break;
+                    case "cm": ctm = new XMatrix(Num(o[0]), Num(o[1]), Num(o[2]), Num(o[3]), Num(o[4]), Num(o[5])) * ctm; break;
                     case "Tr": tr = Num(o[0]); break;
                     case "TL": leading = Num(o[0]); break;
                     case "BT": lineX = x = y = 0; break;
@@ -254,6 +258,7 @@ public static class PdfTextReplacer
                             Stroke = [.. new[] { strokeSpace, strokeColor }.OfType<COperator>()],
                             Tr = tr,
                             LineWidth = lineWidth,
+                            Ctm = ctm,
                         };
                         foreach (var item in op.OpCode.Name == "TJ" ? ((CArray)o[0]).Cast<CObject>() : [o[^1]])
                             show.Parts.Add(item is CString s ? new Part(s.Value) : new Part(null, Num(item)));
@@ -293,6 +298,7 @@ public static class PdfTextReplacer
                     for (int k = 0; k + step <= raw.Length; k += step)
                     {
                         string t = font.Decode(raw.Substring(k, step));
+                        font.Used.Add(raw[k]);
                         units.Add(new Unit(show, pi, k, step, sb.Length, t.Length));
                         sb.Append(t);
                     }
@@ -395,9 +401,15 @@ public static class PdfTextReplacer
         {
             var byIndex = _shows.Where(s => s.Changed).ToDictionary(s => s.Index);
             var result = new List<CObject>();
+            int textStart = 0;
             for (int i = 0; i < _seq.Count; i++)
             {
-                if (!byIndex.TryGetValue(i, out var show)) { result.Add(_seq[i]); continue; }
+                if (!byIndex.TryGetValue(i, out var show))
+                {
+                    if (_seq[i] is COperator { OpCode.Name: "BT" }) textStart = result.Count;
+                    result.Add(_seq[i]);
+                    continue;
+                }
                 var o = show.Op.Operands;
                 if (show.Op.OpCode.Name == "\"")
                 {
@@ -427,6 +439,14 @@ public static class PdfTextReplacer
                         result.Add(Op("Tr", new CInteger { Value = 2 }));
                         result.Add(Op("w", new CReal { Value = 0.03 * show.Size }));
                     }
+                    if (part.Format?.Highlight is not null)
+                    {
+                        // The placeholder sits before the text object, in page space (the inverse of the transformation there).
+                        var inverse = show.Ctm;
+                        inverse.Invert();
+                        result.InsertRange(textStart, [Op("q"), Op("cm", [.. new[] { inverse.M11, inverse.M12, inverse.M21, inverse.M22, inverse.OffsetX, inverse.OffsetY }
+                            .Select(v => new CReal { Value = v })]), Op("BMC", new CName($"/{HighlightTag}{Marks.Count}")), Op("EMC"), Op("Q")]);
+                    }
                     if (marked)
                     {
                         result.Add(Op("BMC", new CName($"/{MarkTag}{Marks.Count}")));
@@ -452,21 +472,6 @@ public static class PdfTextReplacer
             return Encoding.Latin1.GetBytes(sb.ToString());
         }
 
-        // PDFsharp's own content writer cannot write arrays (CArray.ToString throws), so the content is written here.
-        private static string Write(CObject o) => o switch
-        {
-            // PDFsharp reads an inline dictionary ("<<...>> BDC") as an operator "Dictionary" holding it as a string.
-            COperator { Name: "Dictionary" } op => string.Join(" ", op.Operands.Select(Write)),
-            COperator op => string.Concat(op.Operands.Select(x => Write(x) + " ")) + op.OpCode.Name,
-            CString { CStringType: CStringType.Dictionary } d => d.ToString(),
-            CInteger i => i.Value.ToString(CultureInfo.InvariantCulture),
-            CReal r => r.Value.ToString("0.####", CultureInfo.InvariantCulture),
-            CName n => n.Name,
-            CString s => "<" + Convert.ToHexString(Encoding.Latin1.GetBytes(s.Value)) + ">",
-            CArray a => "[" + string.Join(" ", a.Select(Write)) + "]",
-            _ => o.ToString()!,
-        };
-
         private static COperator Op(string name, params CObject[] operands)
         {
             var op = OpCodes.OperatorFromName(name);
@@ -476,6 +481,21 @@ public static class PdfTextReplacer
 
         private static CString Str(string raw) => new() { Value = raw, CStringType = CStringType.HexString };
     }
+
+    // PDFsharp's own content writer cannot write arrays (CArray.ToString throws), so the content is written here.
+    internal static string Write(CObject o) => o switch
+    {
+        // PDFsharp reads an inline dictionary ("<<...>> BDC") as an operator "Dictionary" holding it as a string.
+        COperator { Name: "Dictionary" } op => string.Join(" ", op.Operands.Select(Write)),
+        COperator op => string.Concat(op.Operands.Select(x => Write(x) + " ")) + op.OpCode.Name,
+        CString { CStringType: CStringType.Dictionary } d => d.ToString(),
+        CInteger i => i.Value.ToString(CultureInfo.InvariantCulture),
+        CReal r => r.Value.ToString("0.####", CultureInfo.InvariantCulture),
+        CName n => n.Name,
+        CString s => "<" + Convert.ToHexString(Encoding.Latin1.GetBytes(s.Value)) + ">",
+        CArray a => "[" + string.Join(" ", a.Select(Write)) + "]",
+        _ => o.ToString()!,
+    };
 
     private static double Num(CObject o) => o switch
     {
@@ -506,6 +526,8 @@ public static class PdfTextReplacer
         public List<COperator> Stroke { get; init; } = [];
         public double Tr { get; init; }
         public double LineWidth { get; init; }
+        /// <summary>The transformation in force at this operator.</summary>
+        public XMatrix Ctm { get; init; }
         public double Size { get; } = size;
         public double Tz { get; } = tz;
         public double StartX { get; } = startX;
@@ -524,8 +546,10 @@ public static class PdfTextReplacer
         private readonly Dictionary<int, string>? _toUnicode;
         private readonly Dictionary<string, int>? _fromUnicode;
         private readonly Func<int, double> _width;
-        private readonly bool _hasWidths;
+        private readonly bool _hasWidths, _subset;
         public bool TwoByte { get; }
+        /// <summary>The codes of this font that the page's text shows.</summary>
+        public HashSet<int> Used { get; } = [];
 
         static FontCodec()
         {
@@ -545,6 +569,7 @@ public static class PdfTextReplacer
             }
             _width = TwoByte ? CidWidths(font) : SimpleWidths(font);
             _hasWidths = !TwoByte && font.Elements.GetArray("/Widths") is not null;
+            _subset = font.Elements.GetName("/BaseFont").Contains('+');
         }
 
         /// <summary>False when the font (an embedded subset) has no glyph for some of the codes: they do not
@@ -578,6 +603,9 @@ public static class PdfTextReplacer
                 if (_fromUnicode is not null && _fromUnicode.TryGetValue(s, out int code))
                     sb.Append(TwoByte ? $"{(char)(code >> 8)}{(char)(code & 0xFF)}" : ((char)code).ToString());
                 else if (TwoByte)
+                    return null;
+                // An embedded subset (its name has a "ABCDEF+" prefix) is only known to hold the glyphs the page uses.
+                else if (_subset && !Used.Contains(WinAnsi.GetBytes(s)[0]))
                     return null;
                 else
                     sb.Append((char)WinAnsi.GetBytes(s)[0]);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 using PdfSharp.Drawing;
@@ -79,6 +80,21 @@ public class FindReplaceTests
 
         Assert.Equal(WorldX(src), preserved, 0.5);
         Assert.True(free > preserved + 20);
+    }
+
+    [Fact]
+    public async Task Letters_an_embedded_subset_font_does_not_use_are_written_in_helvetica()
+    {
+        // The trial watermark's text is in an embedded DejaVu subset that has no Q, Z or X.
+        var dir = TestPdfs.Dir();
+        var src = TestPdfs.Create(Path.Combine(dir, "plain.pdf"), "nothing to find");
+        await Execute(Items(src), Pair("ACME", "Globex"));
+        await Execute(Items(Path.Combine(dir, "plain_replaced.pdf")), Pair("mode", "QZX"));
+
+        using var doc = PdfDocument.Open(Path.Combine(dir, "plain_replaced_replaced.pdf"));
+        var letters = doc.GetPage(1).Letters.Where(l => "QZX".Contains(l.Value)).ToList();
+        Assert.Equal(3, letters.Count);
+        Assert.All(letters, l => Assert.Contains("Helvetica", l.FontName));
     }
 
     [Fact]
@@ -163,7 +179,7 @@ public class FindReplaceTests
     }
 
     [Fact]
-    public async Task A_vector_logo_is_scanned_and_replaced_by_an_image_in_its_box()
+    public async Task Vector_logos_are_scanned_and_replaced_by_an_image_in_their_box()
     {
         var dir = TestPdfs.Dir();
         var pagePdf = TestPdfs.Create(Path.Combine(dir, "art.pdf"), "logo");
@@ -182,24 +198,29 @@ public class FindReplaceTests
             {
                 g.DrawImage(logo, 50, 50);
                 g.DrawImage(band, 50, 700);
+                var state = g.Save();
+                g.DrawEllipse(XBrushes.Red, 400, 50, 60, 60);
+                g.Restore(state);
             }
             pdf.Save(src);
         }
 
         var all = await _service.ScanImagesAsync(Items(src), new Progress<FindReplaceProgress>(), default, true, false);
         var images = await _service.ScanImagesAsync(Items(src), new Progress<FindReplaceProgress>(), default, true, true);
-        var item = Assert.Single(images);
-        Assert.Equal((2, true, "Vector 80×60 pt", "likely logo", 1), (all.Count, item.IsVector, item.Label, item.KindDisplay, item.FirstPage));
-        item.ReplacementImagePath = Path.Combine(dir, "new.png");
+        Assert.Equal(3, all.Count);
+        Assert.Equal(["Vector 60×60 pt likely logo p. 1", "Vector 80×60 pt likely logo p. 1"], images.Select(i => $"{i.Label} {i.KindDisplay} {i.PagesDisplay}").Order());
+        foreach (var item in images)
+            item.ReplacementImagePath = Path.Combine(dir, "new.png");
         var result = await _service.ReplaceImagesAsync(images, OutputMode.AddSuffix, "_logo", "", false,
             _guard.RequiresWatermark, LicenseGuard.WatermarkText, new Progress<FindReplaceProgress>(), default, null, manifestRoot: null);
 
-        Assert.Equal((1, 1), (result!.FilesProcessed, result.TotalReplacements));
+        Assert.Equal((1, 2), (result!.FilesProcessed, result.TotalReplacements));
         var output = Path.Combine(dir, "letterhead_logo.pdf");
-        Assert.Matches(@"\n\s+1\s+0\s+image\s+83\s+117\s+rgb", Run("pdfimages", "-list", output));
+        Assert.Equal(2, Regex.Matches(Run("pdfimages", "-list", output), @"\n\s+1\s+\d\s+image\s+83\s+117\s+rgb").Count);
         using var doc = PdfDocument.Open(output);
         var fills = doc.GetPage(1).ExperimentalAccess.Paths.Where(p => p.IsFilled).Select(p => p.FillColor!.ToRGBValues()).ToList();
         Assert.DoesNotContain((0, 0, 1), fills);
+        Assert.DoesNotContain((1, 0, 0), fills);
         Assert.Contains((0, 0.502, 0), fills);
     }
 
