@@ -28,6 +28,14 @@ public partial class MainPage : ContentPage
             ShowCurrentView();
     }
 
+    /// <summary>The session is saved as the window closes, so the next start restores it.</summary>
+    protected override void OnPropertyChanged(string? propertyName = null)
+    {
+        base.OnPropertyChanged(propertyName);
+        if (propertyName == nameof(Window) && Window is { } window)
+            window.Destroying += (_, _) => _vm.SaveState();
+    }
+
     /// <summary>The sidebar's Support button opens the support dialog.</summary>
     private async void OnSupportClicked(object? sender, EventArgs e) => await _vm.OpenSupportAsync();
 

@@ -57,6 +57,8 @@ namespace Microsoft.Maui
             window.Activated();
             Report((Window)window);
             loop.Run();
+            // As on the platform, the window is destroyed when the app quits.
+            window.Destroying();
         }
 
         /// <summary>Prints the window, its page and the texts the page shows, then each text as it changes.</summary>

@@ -90,6 +90,18 @@ public class ViewsTests : IDisposable
         Assert.Contains(elements.OfType<Label>(), l => l.Text == "Please enter your email address.");
     }
 
+    [Fact]
+    public void Closing_the_window_saves_the_session_for_the_next_start()
+    {
+        var (page, vm, _) = CreateMainPage();
+        var window = new Window(page);
+        vm.Bates.Prefix = "ACME-";
+
+        ((IWindow)window).Destroying();
+
+        Assert.Equal("ACME-", MauiProgram.CreateMauiApp().Services.GetRequiredService<MainViewModel>().Bates.Prefix);
+    }
+
     static IEnumerable<Element> Descendants(Element e) =>
         new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Descendants));
 
