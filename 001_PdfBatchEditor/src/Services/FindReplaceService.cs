@@ -123,7 +123,7 @@ public class FindReplaceService
                 await File.WriteAllBytesAsync(outputPath, outlined.Count == 0 ? replaced.Data
                     : PdfTextReplacer.DrawOver(replaced.Data, outlined.Select(o => (o.Page, o.X, o.Y, o.Width, o.Height, o.Text))), ct);
                 if (requiresWatermark && !string.IsNullOrEmpty(watermarkText))
-                    await ApplyWatermarkAsync(outputPath, watermarkText);
+                    await WatermarkService.ApplyTrialWatermarkAsync(outputPath, watermarkText);
 
                 fileResult.OutputPath = outputPath;
                 fileResult.Success = true;
@@ -452,7 +452,7 @@ public class FindReplaceService
                     vectors.Select(v => (v.Item.ReplacementData, v.Item.GraphicSignature, v.Item.FitMode))), ct);
                 await File.WriteAllBytesAsync(outputPath, replaced, ct);
                 if (!fromText && requiresWatermark && !string.IsNullOrEmpty(watermarkText))
-                    await ApplyWatermarkAsync(outputPath, watermarkText);
+                    await WatermarkService.ApplyTrialWatermarkAsync(outputPath, watermarkText);
 
                 result.FilesProcessed++;
                 result.TotalReplacements += replacements.Sum(r => r.pages.Length) + vectors.Sum(v => v.Occurrences);
@@ -603,7 +603,7 @@ public class FindReplaceService
 
                 await File.WriteAllBytesAsync(outputPath, replaced.Data, ct);
                 if (requiresWatermark && !string.IsNullOrEmpty(watermarkText))
-                    await ApplyWatermarkAsync(outputPath, watermarkText);
+                    await WatermarkService.ApplyTrialWatermarkAsync(outputPath, watermarkText);
 
                 fileResult.OutputPath = outputPath;
                 fileResult.Success = true;
@@ -662,21 +662,5 @@ public class FindReplaceService
             Strikethrough = pair.IsStrikethrough,
             Highlight = Color.TryParse(pair.HighlightColor, out var highlight) ? [highlight.Red, highlight.Green, highlight.Blue] : null,
         };
-    }
-
-    // The stamp is a second pass onto a temp file, then copied over the output.
-    private static async Task ApplyWatermarkAsync(string filePath, string watermarkText)
-    {
-        string temp = Path.Combine(Path.GetTempPath(), $"pbe_wm_{Guid.NewGuid():N}.pdf");
-        try
-        {
-            await PdfWatermark.AddTextAsync(filePath, temp, watermarkText, TrialWatermark.Options(), CancellationToken.None);
-            File.Copy(temp, filePath, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temp))
-                File.Delete(temp);
-        }
     }
 }
