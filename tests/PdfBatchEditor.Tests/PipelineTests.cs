@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Dispatching;
+using PdfBatchEditor.Models;
 using PdfBatchEditor.ViewModels;
 
 namespace PdfBatchEditor.Tests;
@@ -40,5 +41,21 @@ public class PipelineTests : IDisposable
         }
         Assert.All(sources, s => Assert.Contains("ACME", TestPdfs.PageTexts(s)[0]));
         Assert.StartsWith("2 files processed, 4 steps", app.Pipeline.LastResultSummary);
+
+        // Watermark, then Security: the encrypted copies keep the watermark and the trial stamp.
+        app.Security.UserPassword = "pw";
+        var security = app.Pipeline.Steps.Single(s => s.StepType == PipelineStepType.Security);
+        while (app.Pipeline.Steps.IndexOf(security) < app.Pipeline.Steps.IndexOf(app.Pipeline.Steps.Single(s => s.StepType == PipelineStepType.Watermark)))
+            app.Pipeline.MoveStepDownCommand.Execute(security);
+        app.Pipeline.RefreshDetectedSteps();
+
+        await app.Pipeline.ExecutePipelineCommand.ExecuteAsync(null);
+
+        var output = Path.Combine(dir, "a_pipeline.pdf");
+        Assert.ThrowsAny<Exception>(() => TestPdfs.PageTexts(output));
+        var locked = Assert.Single(TestPdfs.PageTexts(output, "pw"));
+        Assert.Contains("DRAFT", locked);
+        Assert.Contains("PDF Batch Editor trial mode", locked);
+        Assert.StartsWith("2 files processed, 6 steps", app.Pipeline.LastResultSummary);
     }
 }

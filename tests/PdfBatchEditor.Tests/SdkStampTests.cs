@@ -99,14 +99,9 @@ public class SdkStampTests
         Assert.Equal((1, 0), (result.FilesProcessed, result.FilesFailed));
         var sig = TestPdfs.Run("pdfsig", output).Output;
         Assert.Contains("CN=Test Signer,O=Batch Tests", sig);
+        Assert.Contains("Signature is Valid", sig);
         Assert.Contains("Contract text", Text(output, 1));
         Assert.Contains(Trial.Replace(" ", ""), Text(output, 1).Replace(" ", ""));
-
-        // Without the trial rewrite the signature also verifies.
-        var plain = Path.Combine(dir, "plain.pdf");
-        using (var cert = X509CertificateLoader.LoadPkcs12FromFile(pfx, "secret"))
-            File.WriteAllBytes(plain, Seltevan.PdfEditor.PdfSigner.Sign(File.ReadAllBytes(source), new() { Certificate = cert, Reason = "r", Location = "l" }));
-        Assert.Contains("Signature is Valid", TestPdfs.Run("pdfsig", plain).Output);
     }
 
     [Fact]
@@ -221,7 +216,7 @@ public class SdkStampTests
     }
 
     [Fact]
-    public async Task Pipeline_keeps_pdfa_and_the_signature_through_stamps_numbered_across_files()
+    public async Task Pipeline_keeps_pdfa_and_stamps_numbered_across_files_under_a_valid_signature()
     {
         var dir = TestPdfs.Dir();
         var pfx = MakePfx(dir);
@@ -232,7 +227,7 @@ public class SdkStampTests
             new RedactService(_messages), new ImpositionService(_messages));
 
         var result = await service.ExecuteAsync(TestPdfs.Items(a, b),
-            [PipelineStepType.PdfA, PipelineStepType.Sign, PipelineStepType.Watermark, PipelineStepType.Bates, PipelineStepType.QrCodes],
+            [PipelineStepType.PdfA, PipelineStepType.Watermark, PipelineStepType.Bates, PipelineStepType.QrCodes, PipelineStepType.Sign],
             [], [], null, null, new PipelinePdfAConfig(),
             new PipelineSignConfig { CertificatePath = pfx, CertificatePassword = "secret", SignatureType = SignatureType.Invisible },
             null, null, new PipelineBatesConfig { Prefix = "ABC", Digits = 4, Position = BatesPosition.TopLeft, AllowSignedInput = true },
@@ -252,6 +247,8 @@ public class SdkStampTests
         Assert.Equal("b-1/1", TestPdfs.DecodeQr(outB, 1));
         using (var pdf = UglyToad.PdfPig.PdfDocument.Open(outB))
             Assert.True(pdf.TryGetXmpMetadata(out var xmp) && xmp.GetXDocument().ToString().Contains("<pdfaid:part>2</pdfaid:part>"));
+        Assert.Contains(Trial.Replace(" ", ""), Text(outB, 1).Replace(" ", ""));
         Assert.Contains("CN=Test Signer,O=Batch Tests", TestPdfs.Run("pdfsig", outB).Output);
+        Assert.Contains("Signature is Valid", TestPdfs.Run("pdfsig", outB).Output);
     }
 }

@@ -201,8 +201,23 @@ public class PipelineService
                     string previousTemp = null;
 
                     var stepIndex = 0;
+                    var stamped = !(applyWatermark && !string.IsNullOrEmpty(watermarkText));
                     foreach (var step in perFileSteps)
                     {
+                        // The batch-wide text watermark goes on right before the first step that seals
+                        // the file (encrypting or signing), so no later step removes it and the sealed
+                        // output keeps it.
+                        if (!stamped && (step == PipelineStepType.Sign && signConfig != null
+                            || step == PipelineStepType.Security && securityConfig?.Mode == SecurityMode.Encrypt))
+                        {
+                            var stampedTemp = Path.Combine(Path.GetTempPath(), $"pbe_pipe_{Guid.NewGuid():N}.pdf");
+                            await Seltevan.PdfEditor.PdfWatermark.AddTextAsync(currentInput, stampedTemp, watermarkText, TrialWatermark.Options(), ct);
+                            if (previousTemp != null && File.Exists(previousTemp))
+                                File.Delete(previousTemp);
+                            previousTemp = currentInput = stampedTemp;
+                            stamped = true;
+                        }
+
                         progress.Report(new PipelineProgress
                         {
                             CurrentFileIndex = i,
@@ -478,9 +493,9 @@ public class PipelineService
                         }
                     }
 
-                    // The batch-wide text watermark is applied last, after rename, and rewrites
-                    // the final output file in place.
-                    if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
+                    // Without a sealing step the batch-wide text watermark is applied last, after
+                    // rename, and rewrites the final output file in place.
+                    if (!stamped)
                     {
                         await ApplyWatermarkAsync(outputPath, watermarkText);
                     }

@@ -74,6 +74,13 @@ public class SignService
                 // The certificate is loaded again for every file and disposed at the end of each
                 // iteration.
                 using var cert = X509CertificateLoader.LoadPkcs12FromFile(certificatePath, certificatePassword, X509KeyStorageFlags.DefaultKeySet);
+                // The watermark goes on before signing, so the signature covers the stamped bytes.
+                if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
+                {
+                    await File.WriteAllBytesAsync(outputPath, pdfBytes, ct);
+                    await ApplyWatermarkAsync(outputPath, watermarkText);
+                    pdfBytes = await File.ReadAllBytesAsync(outputPath, ct);
+                }
 
                 var options = new PdfSignOptions
                 {
@@ -85,10 +92,6 @@ public class SignService
 
                 var signed = PdfSigner.Sign(pdfBytes, options);
                 await File.WriteAllBytesAsync(outputPath, signed, ct);
-
-                // The watermark goes on after signing, so it rewrites the signed output in place.
-                if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
-                    await ApplyWatermarkAsync(outputPath, watermarkText);
 
                 result.FilesProcessed++;
             }
