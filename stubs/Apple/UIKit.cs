@@ -12,7 +12,9 @@ namespace UIKit
 
         public static UIImage? LoadFromData(Foundation.NSData data)
         {
-            var bitmap = SKBitmap.Decode(data.Bytes);
+            // SKBitmap.Decode throws on bytes no codec reads; UIImage gives null for them.
+            using var codec = SKCodec.Create(new SKMemoryStream(data.Bytes));
+            var bitmap = codec == null ? null : SKBitmap.Decode(codec);
             return bitmap == null ? null : new UIImage(new CoreGraphics.CGImage(bitmap));
         }
 

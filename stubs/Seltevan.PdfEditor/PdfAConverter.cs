@@ -81,6 +81,10 @@ public static class PdfAConverter
         doc.SetPdfA();
         foreach (var key in preferences?.Elements.Keys ?? [])
             catalog.Elements.GetDictionary("/ViewerPreferences")!.Elements[key] = preferences!.Elements[key];
+        // PDFsharp writes the XMP dates from the Info dictionary, which a file read in may lack: both get the same ones.
+        var now = DateTime.Now;
+        if (doc.Info.CreationDate == default) doc.Info.CreationDate = now;
+        doc.Info.ModificationDate = now;
         var identifying = new IdentifyingStream(output, part, conformance);
         doc.Save(identifying);
         if (identifying.Replaced != 2) throw new InvalidOperationException("PDF/A identification was not written.");

@@ -288,9 +288,7 @@ public static class PdfImages
                 page.Contents.ReplaceContent(new CSequence()).Stream.Value = Encoding.Latin1.GetBytes(content.ToString());
             }
         }
-        var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
+        return PdfSecurity.Save(doc);
     }
 
     /// <summary>A form XObject over the unit square (where the old image was drawn) that shows the image

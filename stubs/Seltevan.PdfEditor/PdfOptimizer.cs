@@ -30,15 +30,7 @@ public static class PdfOptimizer
         if (o.DownsampleImages && o.MaxImageDpi > 0)
             Downsample(doc, pdf, o.MaxImageDpi, o.JpegQuality);
         if (o.CompressStreams)
-        {
-            foreach (var dict in doc.Internals.GetAllObjects().OfType<PdfDictionary>())
-            {
-                if (dict.Stream is not { } s || s.IsFiltered())
-                    continue;
-                s.Value = PdfRewrite.Zip(s.Value);
-                dict.Elements.SetName("/Filter", "/FlateDecode");
-            }
-        }
+            PdfRewrite.ZipStreams(doc);
         if (o.RemoveDuplicateObjects)
             MergeIdenticalStreams(doc);
 
@@ -128,14 +120,16 @@ public static class PdfOptimizer
     private static string Hash(ReadOnlySpan<byte> data) => Convert.ToHexString(SHA256.HashData(data));
 
     /// <summary>Points every reference to a stream at the first stream with the same dictionary and bytes;
-    /// the copies are then unreachable and PDFsharp leaves them out on save.</summary>
+    /// the copies are then unreachable and PDFsharp leaves them out on save. Page content streams stay each
+    /// page's own, as a later stamp appends to them page by page.</summary>
     private static void MergeIdenticalStreams(PdfDocument doc)
     {
         var first = new Dictionary<string, PdfReference>();
         var map = new Dictionary<PdfReference, PdfReference>();
+        var contents = doc.Pages.Cast<PdfPage>().SelectMany(p => p.Contents.Elements.OfType<PdfReference>()).ToHashSet();
         foreach (var dict in doc.Internals.GetAllObjects().OfType<PdfDictionary>())
         {
-            if (dict.Stream is null || dict.Reference is null)
+            if (dict.Stream is null || dict.Reference is null || contents.Contains(dict.Reference))
                 continue;
             var key = Hash(dict.Stream.Value) + string.Join(" ",
                 dict.Elements.Where(e => e.Key != "/Length").Select(e => e.Key + "=" + e.Value));

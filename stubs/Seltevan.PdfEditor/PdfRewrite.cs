@@ -21,8 +21,6 @@ internal static class PdfRewrite
         if (doc.Internals.Catalog.Elements.GetObject("/Metadata") is { Reference: not null } old)
             doc.Internals.RemoveObject(old);
         doc.Internals.Catalog.Elements.Remove("/Metadata");
-        // PDFsharp's own Flate output lacks the final block (qpdf warns), so drawn content stays unpacked.
-        doc.Options.CompressContentStreams = false;
         return Finish(PdfSecurity.Save(doc), info, xmp);
     }
 
@@ -120,6 +118,18 @@ internal static class PdfRewrite
         output.Write(zipped);
         output.Write(Raw.GetBytes($"\nendstream\nendobj\nstartxref\n{xrefAt}\n%%EOF\n"));
         return output.ToArray();
+    }
+
+    /// <summary>Flate-compresses every stream of the document that has no filter yet, but the XMP packet (PDF/A keeps it plain).</summary>
+    internal static void ZipStreams(PdfDocument doc)
+    {
+        foreach (var dict in doc.Internals.GetAllObjects().OfType<PdfDictionary>())
+        {
+            if (dict.Stream is not { } s || s.IsFiltered() || dict.Elements.GetName("/Type") == "/Metadata")
+                continue;
+            s.Value = Zip(s.Value);
+            dict.Elements.SetName("/Filter", "/FlateDecode");
+        }
     }
 
     internal static byte[] Zip(byte[] data)

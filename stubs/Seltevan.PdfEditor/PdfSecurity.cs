@@ -65,12 +65,21 @@ public static class PdfSecurity
         }
     }
 
-    internal static byte[] Save(PdfDocument doc)
+    /// <summary>Saves with every stream Flate-compressed by <see cref="PdfRewrite.ZipStreams"/>: PDFsharp's own Flate
+    /// output lacks the final block (qpdf warns), so it compresses nothing, and the streams it adds while saving
+    /// (embedded fonts) are compressed in a second pass over the saved file (not needed for encryption, which draws nothing).</summary>
+    internal static byte[] Save(PdfDocument doc, bool again = true)
     {
         // Without this PDFsharp adds a /Group to every page it writes.
         doc.Options.ColorMode = PdfColorMode.Undefined;
+        doc.Options.NoCompression = true;
+        doc.Options.CompressContentStreams = false;
+        PdfRewrite.ZipStreams(doc);
         var ms = new MemoryStream();
         doc.Save(ms, false);
-        return ms.ToArray();
+        if (!again || doc.SecuritySettings.IsEncrypted)
+            return ms.ToArray();
+        using var saved = PdfReader.Open(ms, PdfDocumentOpenMode.Modify);
+        return Save(saved, false);
     }
 }

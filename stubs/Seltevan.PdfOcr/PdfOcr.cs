@@ -2,6 +2,7 @@
 // rasterized with the given rasterizer and recognized with the given provider; the words get an invisible
 // text layer (text render mode 3) at their boxes, mapped from pixels to points, written with PDFsharp.
 using System.Globalization;
+using System.IO.Compression;
 using System.Text;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content;
@@ -69,6 +70,8 @@ public static class PdfOcr
         }
 
         p.Report(new OcrProgress { PageNumber = total, TotalPages = total, Phase = "Writing" });
+        // The text layer is already compressed (see Zipped); PDFsharp compresses nothing more.
+        doc.Options.CompressContentStreams = false;
         if (wordCount > 0)
             doc.Save(outPath);
         else if (!string.Equals(Path.GetFullPath(inPath), Path.GetFullPath(outPath), StringComparison.Ordinal))
@@ -130,8 +133,19 @@ public static class PdfOcr
         }
         sb.Append("ET Q\n");
 
-        page.Contents.PrependContent().CreateStream("q\n"u8.ToArray());
-        page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes("Q\n" + sb));
+        Zipped(page.Contents.PrependContent(), "q\n");
+        Zipped(page.Contents.AppendContent(), "Q\n" + sb);
+    }
+
+    /// <summary>Gives the content stream the text Flate-compressed by .NET's zlib writer (PDFsharp's own Flate output
+    /// lacks the final block, and qpdf warns).</summary>
+    private static void Zipped(PdfDictionary content, string text)
+    {
+        var zipped = new MemoryStream();
+        using (var z = new ZLibStream(zipped, CompressionLevel.SmallestSize))
+            z.Write(Encoding.ASCII.GetBytes(text));
+        content.CreateStream(zipped.ToArray());
+        content.Elements.SetName("/Filter", "/FlateDecode");
     }
 
     private static string F(double v) => v.ToString("0.###", CultureInfo.InvariantCulture);

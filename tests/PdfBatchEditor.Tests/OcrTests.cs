@@ -28,7 +28,7 @@ public class OcrTests
     private static PdfFileItem ScannedPdf(string dir, string name, string words)
     {
         var path = Path.Combine(dir, name);
-        using var doc = new PdfSharp.Pdf.PdfDocument();
+        using var doc = new PdfSharp.Pdf.PdfDocument { Options = { NoCompression = true } };
         var page = doc.AddPage();
         page.Width = XUnit.FromPoint(612);
         page.Height = XUnit.FromPoint(792);
@@ -56,6 +56,7 @@ public class OcrTests
         Assert.Equal(1, result.FilesProcessed);
         Assert.Equal(1, result.TotalPagesOcrd);
         Assert.Contains("Invoice 2024 Total", PdfToText(Path.Combine(dir, "scan_searchable.pdf")));
+        TestPdfs.AssertSound(Path.Combine(dir, "scan_searchable.pdf"));
     }
 
     [Fact]
@@ -87,6 +88,9 @@ public class OcrTests
         Assert.InRange(invoice.Y + invoice.Height, 295, 310);
         Assert.True(page.Words[1].X > invoice.X + invoice.Width);
         Assert.InRange(page.AverageConfidence, 0.5, 1);
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new VisionOcrProvider().RecognizeAsync(new MemoryStream([1, 2, 3]),
+            new OcrOptions { Languages = ["eng"] }, CancellationToken.None));
+        Assert.Equal("Could not decode the page image.", error.Message);
     }
 
     [Fact]

@@ -203,12 +203,15 @@ public class SdkStampTests
 
         Assert.Equal(["XMP", "OUTPUTINTENT", "FONTS"], before.FileResults[0].Issues.Select(i => i.Code));
         Assert.Equal(2, converted.PassCount);
-        using (var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(outDir, "embedded.pdf")))
+        using (var pdf = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(outDir, "helvetica.pdf")))
         {
             Assert.True(pdf.TryGetXmpMetadata(out var xmp));
             var xml = xmp.GetXDocument().ToString();
             Assert.Contains("<pdfaid:part>2</pdfaid:part>", xml);
             Assert.Contains("<pdfaid:conformance>B</pdfaid:conformance>", xml);
+            DateTimeOffset XmpDate(string name) => DateTimeOffset.Parse(System.Text.RegularExpressions.Regex.Match(xml, $"<xmp:{name}>(.*?)<").Groups[1].Value);
+            Assert.Equal(pdf.Information.GetCreatedDateTimeOffset(), XmpDate("CreateDate"));
+            Assert.Equal(pdf.Information.GetModifiedDateTimeOffset(), XmpDate("ModifyDate"));
         }
         Assert.Equal(["Fail", "Pass"], after.FileResults.Select(r => r.Status));
         Assert.Equal(["FONTS"], after.FileResults[0].Issues.Select(i => i.Code));

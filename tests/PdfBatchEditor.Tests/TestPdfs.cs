@@ -70,6 +70,14 @@ internal static class TestPdfs
         return path;
     }
 
+    /// <summary>Asserts that qpdf finds no error or warning and that poppler renders every page without one.</summary>
+    public static void AssertSound(string path)
+    {
+        var check = Run("qpdf", "--check", path);
+        Assert.True(check.Exit == 0 && !check.Output.Contains("WARNING"), check.Output);
+        Assert.Equal("", Run("pdftoppm", "-r", "20", path, Path.Combine(Dir(), "page")).Output);
+    }
+
     /// <summary>The text values of a PDF's form fields, by field name.</summary>
     public static Dictionary<string, string?> FieldValues(string path)
     {

@@ -266,7 +266,7 @@ public class ToolViewModelsTests
         var output = Path.Combine(dir, "doc_optimized.pdf");
         var row = Assert.Single(vm.Results);
         Assert.True(row.OptimizedSize < row.OriginalSize, $"{row.OptimizedSize} >= {row.OriginalSize}");
-        Assert.Equal(0, TestPdfs.Run("qpdf", "--check", output).Exit);
+        TestPdfs.AssertSound(output);
         using var optimized = UglyToad.PdfPig.PdfDocument.Open(output);
         Assert.Null(optimized.Information.Title);
         Assert.Equal(200, optimized.GetPage(1).GetImages().Single().WidthInSamples);
