@@ -11,11 +11,18 @@ public class ToolServicesTests
         new() { FindText = find, ReplaceText = replace, IsRegex = regex, IsReplaceRegex = replaceRegex, IsEnabled = enabled };
 
     [Fact]
-    public void Rename_patterns_apply_in_order_literally_unless_marked_regex()
+    public void Rename_patterns_apply_in_order_literally_unless_marked_regex_then_their_flags()
     {
         Assert.Equal("a_b$1.pdf", RenameService.ApplyPatterns("a.b.pdf", [Pattern("a.b", "a_b$1")]));
         Assert.Equal("2024-report.pdf", RenameService.ApplyPatterns("report-2024.pdf", [Pattern(@"(\w+)-(\d+)", "$2-$1", regex: true, replaceRegex: true)]));
         Assert.Equal("c.pdf", RenameService.ApplyPatterns("a.pdf", [Pattern("a", "b"), Pattern("b", "c"), Pattern("c", "z", enabled: false)]));
+
+        string Flagged(string name, bool sep = false, bool upper = false, bool lower = false, bool cap = false) => RenameService.ApplyPatterns(name,
+            [new RenamePattern { FindText = "draft", ReplaceText = "final", RemoveSeparators = sep, ToUpper = upper, ToLower = lower, Capitalize = cap }]);
+        Assert.Equal("REPORT_FINAL.pdf", Flagged("report_draft.pdf", upper: true));
+        Assert.Equal("my report_final.PDF", Flagged("My Report_draft.PDF", lower: true));
+        Assert.Equal("Q1 Report-Final.pdf", Flagged("q1 report-draft.pdf", cap: true));
+        Assert.Equal("ReportFinalV2.pdf", Flagged("report_draft.v2.pdf", sep: true, cap: true));
     }
 
     [Fact]

@@ -20,7 +20,9 @@ public class RenameService
     /// Applies the enabled patterns with a find text in order to the whole file name. The find
     /// text is a regular expression only when IsRegex is set, and the replacement may use $1-style
     /// groups only when IsReplaceRegex is set. Example: "draft" -> "final" turns
-    /// "report_draft.pdf" into "report_final.pdf".
+    /// "report_draft.pdf" into "report_final.pdf". After its replacement a pattern's flags change the
+    /// name without its extension, in this order: upper case, lower case, capitalise each word,
+    /// remove separators (space, _, -, .); with Upper on the example gives "REPORT_FINAL.pdf".
     /// </summary>
     public static string ApplyPatterns(string fileName, IReadOnlyList<RenamePattern> patterns)
     {
@@ -30,6 +32,13 @@ public class RenameService
             var find = p.IsRegex ? p.FindText! : Regex.Escape(p.FindText!);
             var replace = p.ReplaceText ?? string.Empty;
             name = Regex.Replace(name, find, p.IsReplaceRegex ? replace : replace.Replace("$", "$$"));
+            var ext = Path.GetExtension(name);
+            var stem = name[..^ext.Length];
+            if (p.ToUpper) stem = stem.ToUpperInvariant();
+            if (p.ToLower) stem = stem.ToLowerInvariant();
+            if (p.Capitalize) stem = Regex.Replace(stem, @"(?<=^|[ _.\-])\p{Ll}", m => m.Value.ToUpperInvariant());
+            if (p.RemoveSeparators) stem = Regex.Replace(stem, @"[ _.\-]", string.Empty);
+            name = stem + ext;
         }
         return name;
     }
