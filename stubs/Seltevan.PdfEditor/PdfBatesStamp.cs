@@ -75,7 +75,7 @@ public static class PdfBatesStamp
             {
                 double s = o.QrCode.SizePoints, qx = column switch { 0 => m, 1 => (w - s) / 2, _ => w - m - s };
                 double qy = top ? m + lines.Count * lineH : h - m - lines.Count * lineH - s;
-                PdfQrStamp.DrawCode(gfx, BarcodeType.QrCode, text, QrErrorCorrection.Medium, qx, qy, s);
+                PdfQrStamp.DrawCode(gfx, BarcodeType.QRCode, text, QrErrorCorrection.Medium, qx, qy, s);
             }
             next++;
             result.PagesStamped++;

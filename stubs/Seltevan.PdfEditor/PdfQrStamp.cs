@@ -9,11 +9,11 @@ using QRCoder;
 
 namespace Seltevan.PdfEditor;
 
-public enum BarcodeType { QrCode, QRCode = QrCode, Code128 }
+public enum BarcodeType { QRCode, Code128 }
 
 public enum QrPosition { TopLeft, TopRight, BottomLeft, BottomRight }
 
-public enum QrErrorCorrection { Low, Medium, Quartile, High, M = Medium }
+public enum QrErrorCorrection { Low, Medium, Quartile, High }
 
 public enum QrPageSelection { AllPages, FirstPage, LastPage }
 

@@ -136,11 +136,11 @@ public class AppState
     public string WatermarkOutputFolder { get; set; } = string.Empty;
     public bool WatermarkPreserveSubfolders { get; set; } = true;
     public string QrCodesContent { get; set; } = "{FileNameNoExt}";
-    public BarcodeType QrCodesBarcodeType { get; set; } = BarcodeType.QrCode;
+    public BarcodeType QrCodesBarcodeType { get; set; } = BarcodeType.QRCode;
     public QrPosition QrCodesPosition { get; set; } = QrPosition.TopRight;
     public double QrCodesSizePoints { get; set; } = 72;
     public double QrCodesMarginInches { get; set; } = 0.5;
-    public QrErrorCorrection QrCodesErrorCorrection { get; set; } = QrErrorCorrection.M;
+    public QrErrorCorrection QrCodesErrorCorrection { get; set; } = QrErrorCorrection.Medium;
     public QrPageSelection QrCodesPages { get; set; } = QrPageSelection.AllPages;
     public string QrCodesPageRange { get; set; } = string.Empty;
     public string QrCodesCaption { get; set; } = string.Empty;

@@ -809,11 +809,11 @@ public partial class MainViewModel : ObservableObject
 
         // QR Codes (v2.5.0)
         QrCodes.Content = "{FileNameNoExt}";
-        QrCodes.BarcodeType = Seltevan.PdfEditor.BarcodeType.QrCode;
+        QrCodes.BarcodeType = Seltevan.PdfEditor.BarcodeType.QRCode;
         QrCodes.Position = Seltevan.PdfEditor.QrPosition.BottomRight;
         QrCodes.SizePoints = 72;
         QrCodes.MarginInches = 0.5;
-        QrCodes.ErrorCorrection = Seltevan.PdfEditor.QrErrorCorrection.M;
+        QrCodes.ErrorCorrection = Seltevan.PdfEditor.QrErrorCorrection.Medium;
         QrCodes.Pages = Seltevan.PdfEditor.QrPageSelection.AllPages;
         QrCodes.PageRange = string.Empty;
         QrCodes.Caption = string.Empty;
