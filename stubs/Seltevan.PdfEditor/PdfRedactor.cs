@@ -37,9 +37,18 @@ public static class PdfRedactor
                 foreach (var page in pig.GetPages())
                 {
                     var letters = page.Letters;
-                    string text = string.Concat(letters.Select(l => l.Value));
+                    // A line break where a letter does not start near where the one before ended (a new line, or text
+                    // drawn elsewhere such as a form XObject's), so that text drawn apart does not run together.
+                    var sb = new System.Text.StringBuilder();
                     var offsets = new List<int>();
-                    for (int i = 0, pos = 0; i < letters.Count; pos += letters[i].Value.Length, i++) offsets.Add(pos);
+                    for (int i = 0; i < letters.Count; sb.Append(letters[i].Value), i++)
+                    {
+                        if (i > 0 && Math.Abs(letters[i].StartBaseLine.X - letters[i - 1].EndBaseLine.X)
+                            + Math.Abs(letters[i].StartBaseLine.Y - letters[i - 1].EndBaseLine.Y) > letters[i - 1].PointSize)
+                            sb.Append('\n');
+                        offsets.Add(sb.Length);
+                    }
+                    string text = sb.ToString();
                     foreach (var rule in rules.Where(r => r.Replacement.Length == 0))
                         foreach (Match m in rule.Find.Matches(text))
                         {

@@ -2,10 +2,12 @@
 // ContentReader). The text shown by Tj/TJ/'/" is decoded per font (simple fonts through WinAnsi or their
 // ToUnicode map, Type0 fonts through ToUnicode), matched with a regex and rewritten in place, so text
 // extraction of the output shows the new text; text the font's embedded subset cannot show is written in
-// Helvetica. Text inside form XObjects, and pages with inline images, are not touched. A bold replacement is
+// Helvetica. The form XObjects a page draws (nested ones too) are searched like its content, each form once
+// however often it is drawn; inline images are written back byte for byte. A bold replacement is
 // filled and stroked (render mode 2); an underline, strikethrough or highlight is drawn afterwards under,
 // through or behind the replacement's letters, which are found (PdfPig) by a marked-content tag. The
-// highlight goes in at a placeholder left before the text object, so it lies behind the text only.
+// highlight goes in at a placeholder left before the text object, so it lies behind the text only (not
+// drawn for text inside a form XObject).
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -58,7 +60,11 @@ public static class PdfTextReplacer
         using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
         var counts = new int[rules.Count];
         int pagesModified = 0;
-        var marks = new Dictionary<int, List<PdfTextReplacement>>();
+        var marks = new List<PdfTextReplacement>();
+        // A form XObject is read once and each rule applied to it once, on the first page the rule covers that draws it
+        // (the change shows on every page that draws it).
+        var forms = new Dictionary<PdfDictionary, ContentText>();
+        var applied = new HashSet<(ContentText, int)>();
         for (int p = 0; p < doc.PageCount; p++)
         {
             var page = doc.Pages[p];
@@ -66,21 +72,23 @@ public static class PdfTextReplacer
             for (int r = 0; r < rules.Count; r++)
             {
                 if (rules[r].Pages is { } pages && !pages.Contains(p + 1)) continue;
-                text ??= new ContentText(page);
-                counts[r] += text.Apply(rules[r], countOnly);
+                text ??= new ContentText(page.Contents.CreateSingleContent().Stream.UnfilteredValue, page.Resources, null, page.MediaBox.X2, marks);
+                foreach (var t in text.WithForms(forms))
+                    if (applied.Add((t, r))) counts[r] += t.Apply(rules[r], countOnly);
             }
             if (text is { Changed: true })
             {
-                if (text.UsesFallback)
-                {
-                    if (page.Resources.Elements.GetDictionary("/Font") is not { } fonts)
-                        page.Resources.Elements["/Font"] = fonts = new PdfDictionary(doc);
-                    fonts.Elements[FallbackName] = FallbackDict(doc);
-                }
+                if (text.UsesFallback) text.AddFallback(doc);
                 page.Contents.ReplaceContent(new CSequence()).Stream.Value = text.Build();
-                if (text.Marks.Count > 0) marks[p] = text.Marks;
-                pagesModified++;
             }
+            if (text?.WithForms(forms).Any(t => t.Changed) == true) pagesModified++;
+        }
+        foreach (var (form, text) in forms.Where(f => f.Value.Changed))
+        {
+            if (text.UsesFallback) text.AddFallback(doc);
+            form.Stream.Value = text.Build();
+            form.Elements.Remove("/Filter");
+            form.Elements.Remove("/DecodeParms");
         }
         if (countOnly || pagesModified == 0)
             return new PdfTextReplaceResult { Data = pdf, Counts = counts };
@@ -135,11 +143,11 @@ public static class PdfTextReplacer
 
     /// <summary>Draws the highlight behind, and the underline and strikethrough over, the letters of each
     /// marked replacement, in the letters' colour, at their baseline and size.</summary>
-    private static byte[] DrawMarks(byte[] pdf, Dictionary<int, List<PdfTextReplacement>> marks)
+    private static byte[] DrawMarks(byte[] pdf, List<PdfTextReplacement> rules)
     {
         var runs = new List<(int Page, int Index, PdfTextReplacement Rule, double X0, double X1, double Y, double Size, XColor Color)>();
         using (var pig = UglyToad.PdfPig.PdfDocument.Open(pdf))
-            foreach (var (p, rules) in marks)
+            for (int p = 0; p < pig.NumberOfPages; p++)
                 foreach (var mc in pig.GetPage(p + 1).GetMarkedContents())
                 {
                     if (!mc.Tag.TrimStart('/').StartsWith(MarkTag) || mc.Letters.Count == 0) continue;
@@ -192,25 +200,30 @@ public static class PdfTextReplacer
         return dict;
     }
 
-    /// <summary>The text-showing operators of one page as editable parts, and the page text over them.</summary>
+    /// <summary>The text-showing operators of one page or form XObject as editable parts, and its text over them.</summary>
     private sealed class ContentText
     {
         private readonly List<CObject> _seq;
         private readonly List<Show> _shows = [];
         private readonly double _pageRight;
+        private readonly PdfDictionary? _resources;
+        private readonly ContentText? _outer;
+        private readonly List<PdfDictionary> _forms = [];
         private Dictionary<string, FontCodec>? _fonts;
         public bool Changed { get; private set; }
         public bool UsesFallback { get; private set; }
-        /// <summary>The rules of the replacements marked for an underline, strikethrough or highlight, by tag number.</summary>
-        public List<PdfTextReplacement> Marks { get; } = [];
+        /// <summary>The rules of the replacements marked for an underline, strikethrough or highlight, by tag number
+        /// (shared by all contents of the document).</summary>
+        public List<PdfTextReplacement> Marks { get; }
 
-        public ContentText(PdfPage page)
+        /// <summary>Reads a content stream; names its resources do not hold are looked up in the <paramref name="outer"/>
+        /// content's (a form's in those of the page or form that draws it).</summary>
+        public ContentText(byte[] content, PdfDictionary? resources, ContentText? outer, double pageRight, List<PdfTextReplacement> marks)
         {
-            _seq = [.. ContentReader.ReadContent(page)];
-            // Inline images are not written back faithfully here: such pages are left as they are.
-            if (_seq.OfType<COperator>().Any(op => op.OpCode.Name == "BI")) _seq = [];
-            _pageRight = page.MediaBox.X2;
-            var fontDict = page.Resources.Elements.GetDictionary("/Font");
+            // PDFsharp keeps only the BI of an inline image: it is written back as the bytes from BI to EI.
+            using var images = InlineImages(content).GetEnumerator();
+            _seq = [.. ContentReader.ReadContent(content).Select(o => o is COperator { OpCode.Name: "BI" } && images.MoveNext() ? new InlineImage { Text = images.Current } : o)];
+            (_resources, _outer, _pageRight, Marks) = (resources, outer, pageRight, marks);
             FontCodec? font = null;
             double size = 12, tz = 100, lineX = 0, x = 0, y = 0, leading = 0, tr = 0, lineWidth = 1;
             string fontName = string.Empty;
@@ -226,7 +239,10 @@ public static class PdfTextReplacer
                     case "Tf":
                         size = Num(o[1]);
                         fontName = ((CName)o[0]).Name;
-                        font = Font(fontDict, fontName);
+                        font = Font(fontName);
+                        break;
+                    case "Do" when Resource("/XObject", ((CName)o[0]).Name) is { Stream: not null } form && form.Elements.GetName("/Subtype") == "/Form":
+                        _forms.Add(form);
                         break;
                     case "Tz": tz = Num(o[0]); break;
                     case "cs": (fillSpace, fillColor) = (op, null); break;
@@ -269,12 +285,60 @@ public static class PdfTextReplacer
             }
         }
 
-        private FontCodec? Font(PdfDictionary? fonts, string name)
+        private FontCodec? Font(string name)
         {
             _fonts ??= [];
-            if (!_fonts.TryGetValue(name, out var codec) && fonts?.Elements.GetDictionary(name) is { } dict)
+            if (!_fonts.TryGetValue(name, out var codec) && Resource("/Font", name) is { } dict)
                 _fonts[name] = codec = new FontCodec(dict);
             return codec;
+        }
+
+        private PdfDictionary? Resource(string kind, string name) =>
+            _resources?.Elements.GetDictionary(kind)?.Elements.GetDictionary(name) ?? _outer?.Resource(kind, name);
+
+        /// <summary>Adds the fallback font to the fonts of this content's resources (the outer content's when it has none).</summary>
+        public void AddFallback(PdfDocument doc)
+        {
+            if (_resources is null)
+            {
+                _outer?.AddFallback(doc);
+                return;
+            }
+            if (_resources.Elements.GetDictionary("/Font") is not { } fonts)
+                _resources.Elements["/Font"] = fonts = new PdfDictionary(doc);
+            fonts.Elements[FallbackName] = FallbackDict(doc);
+        }
+
+        /// <summary>This content and the form XObjects it draws, nested ones too, each read once into <paramref name="forms"/>.</summary>
+        public IEnumerable<ContentText> WithForms(Dictionary<PdfDictionary, ContentText> forms)
+        {
+            var seen = new HashSet<ContentText>();
+            var todo = new Stack<ContentText>([this]);
+            while (todo.TryPop(out var text))
+            {
+                if (!seen.Add(text)) continue;
+                yield return text;
+                foreach (var form in text._forms)
+                {
+                    if (!forms.TryGetValue(form, out var inner))
+                        forms[form] = inner = new ContentText(form.Stream.UnfilteredValue, form.Elements.GetDictionary("/Resources"), text, _pageRight, Marks);
+                    todo.Push(inner);
+                }
+            }
+        }
+
+        /// <summary>The text (a char per byte) from each BI to its EI, in content order, found as PDFsharp's lexer finds them.</summary>
+        private static IEnumerable<string> InlineImages(byte[] content)
+        {
+            var text = Encoding.Latin1.GetString(content);
+            var lexer = new CLexer(content);
+            while (lexer.ScanNextToken() != CSymbol.Eof)
+            {
+                if (lexer.Symbol != CSymbol.Operator || lexer.Token != "BI") continue;
+                int start = text.LastIndexOf("BI", lexer.Position - 1);
+                lexer.ScanInlineImage();
+                yield return text[start..(text.LastIndexOf("EI", lexer.Position - 1) + 2)];
+            }
         }
 
         /// <summary>Replaces every match of the rule in the current page text; returns the number of matches.</summary>
@@ -503,6 +567,12 @@ public static class PdfTextReplacer
         CReal r => r.Value,
         _ => 0,
     };
+
+    /// <summary>An inline image as the content held it, from BI to EI: written as it stands.</summary>
+    private sealed class InlineImage : CComment
+    {
+        public override string ToString() => Text;
+    }
 
     private sealed record Part(string? Raw, double Num = 0)
     {

@@ -50,16 +50,20 @@ public class FindReplaceTests
     {
         var dir = TestPdfs.Dir();
         var src = TestPdfs.Create(Path.Combine(dir, "deal.pdf"), "ACME sells to acme and ACMEx, ACME Corp", "ACME page two");
+        // In a nested form XObject and on the page beside an inline image.
+        var drawn = TestPdfs.CreateDrawn(Path.Combine(dir, "drawn.pdf"), "Sold by ACME");
 
-        var preview = await _service.PreviewAsync(Items(src), [Pair("ACME", "Globex", pages: "1")], new Progress<FindReplaceProgress>(), default);
-        var result = await Execute(Items(src), Pair("ACME", "Globex", pages: "1"));
+        var preview = await _service.PreviewAsync(Items(src, drawn), [Pair("ACME", "Globex", pages: "1")], new Progress<FindReplaceProgress>(), default);
+        var result = await Execute(Items(src, drawn), Pair("ACME", "Globex", pages: "1"));
 
-        Assert.Equal((2, 2, 1), (preview.TotalMatches, result!.TotalReplacements, result.FilesProcessed));
+        Assert.Equal((4, 4, 2), (preview.TotalMatches, result!.TotalReplacements, result.FilesProcessed));
         var pages = TestPdfs.PageTexts(Path.Combine(dir, "deal_replaced.pdf"));
         Assert.Contains("Globex sells to acme and ACMEx, Globex Corp", pages[0]);
         Assert.Contains("ACME page two", pages[1]);
         Assert.Contains("PDF Batch Editor trial mode", pages[0]);
         Assert.DoesNotContain("ACME", Run("pdftotext", "-l", "1", Path.Combine(dir, "deal_replaced.pdf"), "-").Replace("ACMEx", ""));
+        Assert.StartsWith("Sold by Globex\n\nSold by Globex\n", Run("pdftotext", Path.Combine(dir, "drawn_replaced.pdf"), "-"));
+        Assert.Matches(@"\n\s+1\s+0\s+image\s+2\s+2\s+gray", Run("pdfimages", "-list", Path.Combine(dir, "drawn_replaced.pdf")));
     }
 
     [Fact]

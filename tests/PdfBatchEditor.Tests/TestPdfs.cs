@@ -55,6 +55,30 @@ internal static class TestPdfs
         };
         objects.AddRange(fieldNames.Select((name, i) =>
             $"<< /Type /Annot /Subtype /Widget /FT /Tx /T ({name}) /Rect [72 {700 - 40 * i} 320 {720 - 40 * i}] /P 3 0 R /F 4 /DA (/Helv 12 Tf 0 g) >>"));
+        return WriteObjects(path, objects);
+    }
+
+    /// <summary>A one-page PDF showing <paramref name="text"/> twice: first inside a form XObject drawn by another
+    /// one (each moved by its /Matrix), then in the page's content after a 2×2 inline image whose data holds
+    /// bytes above 127 and "EI".</summary>
+    public static string CreateDrawn(string path, string text)
+    {
+        static string Stream(string dict, string data) => $"<< {dict} /Length {data.Length} >>\nstream\n{data}\nendstream";
+        return WriteObjects(path,
+        [
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 5 0 R /Resources << /Font << /F1 4 0 R >> /XObject << /Outer 6 0 R >> >> >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+            Stream("", $"q 1 0 0 1 0 -100 cm /Outer Do Q q 40 0 0 40 300 600 cm BI /W 2 /H 2 /CS /G /BPC 8 ID \u00ff\u0080EI EI Q BT /F1 14 Tf 72 720 Td ({text}) Tj ET"),
+            Stream("/Type /XObject /Subtype /Form /BBox [0 0 612 792] /Matrix [1 0 0 1 0 -50] /Resources << /XObject << /Inner 7 0 R >> >>", "/Inner Do"),
+            Stream("/Type /XObject /Subtype /Form /BBox [0 0 612 792] /Resources << /Font << /F1 4 0 R >> >>", $"BT /F1 14 Tf 72 720 Td ({text}) Tj ET"),
+        ]);
+    }
+
+    /// <summary>Writes the objects (numbered from 1, the first the catalog) as a PDF with a real xref.</summary>
+    static string WriteObjects(string path, List<string> objects)
+    {
         var pdf = new System.Text.StringBuilder("%PDF-1.7\n");
         var offsets = new List<int>();
         for (int i = 0; i < objects.Count; i++)
@@ -66,7 +90,7 @@ internal static class TestPdfs
         pdf.Append($"xref\n0 {objects.Count + 1}\n0000000000 65535 f \n");
         foreach (var o in offsets) pdf.Append($"{o:D10} 00000 n \n");
         pdf.Append($"trailer\n<< /Size {objects.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        File.WriteAllText(path, pdf.ToString(), System.Text.Encoding.ASCII);
+        File.WriteAllText(path, pdf.ToString(), System.Text.Encoding.Latin1);
         return path;
     }
 
