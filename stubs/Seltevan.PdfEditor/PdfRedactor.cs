@@ -75,8 +75,6 @@ public static class PdfRedactor
             foreach (var (_, box) in group)
                 gfx.DrawRectangle(XBrushes.Black, box.Left - 1, height - box.Top - 1, box.Width + 2, box.Height + 2);
         }
-        var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
+        return PdfSecurity.Save(doc);
     }
 }

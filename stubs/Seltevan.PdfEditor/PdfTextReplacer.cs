@@ -92,9 +92,8 @@ public static class PdfTextReplacer
         }
         if (countOnly || pagesModified == 0)
             return new PdfTextReplaceResult { Data = pdf, Counts = counts };
-        var ms = new MemoryStream();
-        doc.Save(ms);
-        var data = marks.Count > 0 ? DrawMarks(ms.ToArray(), marks) : ms.ToArray();
+        var saved = PdfSecurity.Save(doc);
+        var data = marks.Count > 0 ? DrawMarks(saved, marks) : saved;
         return new PdfTextReplaceResult { Data = data, Counts = counts, PagesModified = pagesModified };
     }
 
@@ -105,9 +104,7 @@ public static class PdfTextReplacer
         using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
         foreach (var page in doc.Pages)
             page.Contents.PrependContent().CreateStream("3 Tr\n"u8.ToArray());
-        var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
+        return PdfSecurity.Save(doc);
     }
 
     /// <summary>Covers each box (page 1-based; points from the media box's lower-left corner) with white and writes
@@ -134,9 +131,7 @@ public static class PdfTextReplacer
             page.Contents.PrependContent().CreateStream("q\n"u8.ToArray());
             page.Contents.AppendContent().CreateStream(Encoding.Latin1.GetBytes(sb.ToString()));
         }
-        var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
+        return PdfSecurity.Save(doc);
     }
 
     private const string MarkTag = "SeltevanMark", HighlightTag = "SeltevanHighlight";
@@ -181,9 +176,7 @@ public static class PdfTextReplacer
                         gfx.DrawLine(pen, run.X0, top - run.Y - 0.3 * run.Size, run.X1, top - run.Y - 0.3 * run.Size);
                 }
         }
-        var ms = new MemoryStream();
-        doc.Save(ms);
-        return ms.ToArray();
+        return PdfSecurity.Save(doc);
     }
 
     // Text a font cannot show (its embedded subset lacks the glyphs) is written in Helvetica instead.
