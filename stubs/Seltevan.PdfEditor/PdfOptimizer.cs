@@ -29,10 +29,11 @@ public static class PdfOptimizer
         using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Modify);
         if (o.DownsampleImages && o.MaxImageDpi > 0)
             Downsample(doc, pdf, o.MaxImageDpi, o.JpegQuality);
-        if (o.CompressStreams)
-            PdfRewrite.ZipStreams(doc);
+        // Merging reads the page contents, which PDFsharp then holds unpacked, so it goes before compressing.
         if (o.RemoveDuplicateObjects)
             MergeIdenticalStreams(doc);
+        if (o.CompressStreams)
+            PdfRewrite.ZipStreams(doc);
 
         var result = o.RemoveMetadata ? PdfRewrite.Save(doc, null, null) : PdfRewrite.SaveKeepingMetadata(doc, pdf);
         if (o.CompressStreams)

@@ -120,14 +120,16 @@ internal static class PdfRewrite
         return output.ToArray();
     }
 
-    /// <summary>Flate-compresses every stream of the document that has no filter yet, but the XMP packet (PDF/A keeps it plain).</summary>
+    /// <summary>The streams of the document that have no filter yet, but the XMP packet (PDF/A keeps it plain).</summary>
+    internal static IEnumerable<PdfDictionary> Unzipped(PdfDocument doc) => doc.Internals.GetAllObjects().OfType<PdfDictionary>()
+        .Where(d => d.Stream is { } s && !s.IsFiltered() && d.Elements.GetName("/Type") != "/Metadata");
+
+    /// <summary>Flate-compresses the <see cref="Unzipped"/> streams.</summary>
     internal static void ZipStreams(PdfDocument doc)
     {
-        foreach (var dict in doc.Internals.GetAllObjects().OfType<PdfDictionary>())
+        foreach (var dict in Unzipped(doc).ToList())
         {
-            if (dict.Stream is not { } s || s.IsFiltered() || dict.Elements.GetName("/Type") == "/Metadata")
-                continue;
-            s.Value = Zip(s.Value);
+            dict.Stream.Value = Zip(dict.Stream.Value);
             dict.Elements.SetName("/Filter", "/FlateDecode");
         }
     }

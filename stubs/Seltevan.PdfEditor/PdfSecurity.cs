@@ -67,7 +67,7 @@ public static class PdfSecurity
 
     /// <summary>Saves with every stream Flate-compressed by <see cref="PdfRewrite.ZipStreams"/>: PDFsharp's own Flate
     /// output lacks the final block (qpdf warns), so it compresses nothing, and the streams it adds while saving
-    /// (embedded fonts) are compressed in a second pass over the saved file (not needed for encryption, which draws nothing).</summary>
+    /// (embedded fonts), if any, are compressed in a second pass over the saved file (not needed for encryption, which draws nothing).</summary>
     internal static byte[] Save(PdfDocument doc, bool again = true)
     {
         // Without this PDFsharp adds a /Group to every page it writes.
@@ -77,7 +77,7 @@ public static class PdfSecurity
         PdfRewrite.ZipStreams(doc);
         var ms = new MemoryStream();
         doc.Save(ms, false);
-        if (!again || doc.SecuritySettings.IsEncrypted)
+        if (!again || doc.SecuritySettings.IsEncrypted || !PdfRewrite.Unzipped(doc).Any())
             return ms.ToArray();
         using var saved = PdfReader.Open(ms, PdfDocumentOpenMode.Modify);
         return Save(saved, false);
