@@ -1021,6 +1021,7 @@ public partial class FindReplaceViewModel : ObservableObject
             // changes.
             RefreshFilteredImages();
             RefreshImageStats();
+            RefreshReplaceQueueStats();
 
             var vectorCount = Images.Count(i => i.IsVector);
             var vectorNote = vectorCount > 0 ? $" ({vectorCount} vector)" : string.Empty;
@@ -1573,11 +1574,11 @@ public partial class FindReplaceViewModel : ObservableObject
                     IsCaseSensitive = DefaultCaseSensitive,
                     IsWholeWord = DefaultWholeWord,
                     TextFitting = DefaultTextFitting,
-                    FindText = GetCsvCol(cols, colMap, "FindText", "Find"),
+                    FindText = GetCsvCell(cols, colMap, "FindText", "Find"),
                 };
                 if (string.IsNullOrEmpty(pair.FindText)) continue;
 
-                pair.ReplaceText = GetCsvCol(cols, colMap, "ReplaceText", "Replace");
+                pair.ReplaceText = GetCsvCell(cols, colMap, "ReplaceText", "Replace");
                 // A flag is applied only when its cell parses as a bool. An empty or unparsable
                 // cell keeps the default from DefaultCaseSensitive, DefaultWholeWord or false.
                 if (TryGetCsvBool(cols, colMap, out bool b, "IsRegex", "Regex")) pair.IsRegex = b;
@@ -1790,10 +1791,16 @@ public partial class FindReplaceViewModel : ObservableObject
     }
 
     private static string GetCsvCol(string[] cols, Dictionary<string, int> colMap, params string[] names)
+        => GetCsvCell(cols, colMap, names).Trim();
+
+    /// <summary>
+    /// The cell as written, so find and replace text keep their leading and trailing spaces.
+    /// </summary>
+    private static string GetCsvCell(string[] cols, Dictionary<string, int> colMap, params string[] names)
     {
         foreach (var name in names)
             if (colMap.TryGetValue(name, out var idx) && idx < cols.Length)
-                return cols[idx].Trim();
+                return cols[idx];
         return string.Empty;
     }
 

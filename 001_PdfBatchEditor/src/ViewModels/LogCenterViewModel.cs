@@ -46,6 +46,7 @@ public partial class LogCenterViewModel : ObservableObject
             Logs.Add(log);
 
         HasNoLogs = Logs.Count == 0;
+        NotifyCheckedChanged();
     }
 
     [RelayCommand]
@@ -70,6 +71,7 @@ public partial class LogCenterViewModel : ObservableObject
         Logs.Remove(log);
         if (SelectedLog == log) SelectedLog = null;
         HasNoLogs = Logs.Count == 0;
+        NotifyCheckedChanged();
     }
 
     [RelayCommand]
@@ -81,6 +83,7 @@ public partial class LogCenterViewModel : ObservableObject
         Logs.Clear();
         SelectedLog = null;
         HasNoLogs = true;
+        NotifyCheckedChanged();
     }
 
     [RelayCommand]
