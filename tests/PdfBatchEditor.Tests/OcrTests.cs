@@ -93,6 +93,23 @@ public class OcrTests
         Assert.Equal("Could not decode the page image.", error.Message);
     }
 
+    /// <summary>A provider that gives the same words for any page image.</summary>
+    private sealed class FixedWords(params OcrWord[] words) : IOcrProvider
+    {
+        public Task<OcrPageOutput> RecognizeAsync(Stream pageImage, OcrOptions opts, CancellationToken ct)
+            => Task.FromResult(new OcrPageOutput { Words = words });
+    }
+
+    [Fact]
+    public void Recognized_line_reads_left_to_right_when_a_word_on_the_right_sits_a_little_higher()
+    {
+        var words = new OcrProviderTextRecognizer(new FixedWords(
+            new OcrWord { Text = "Invoice", X = 150, Y = 250, Width = 200, Height = 50 },
+            new OcrWord { Text = "Total", X = 400, Y = 246, Width = 150, Height = 50 })).Recognize([], 1275, 1650, "eng");
+
+        Assert.Equal([("Invoice", 0), ("Total", 0)], words.Select(w => (w.Text, w.LineIndex)));
+    }
+
     [Fact]
     public async Task Rasterizer_gives_the_page_count_and_a_png_of_the_page_size_at_the_asked_dpi()
     {

@@ -48,8 +48,8 @@ internal sealed class OcrProviderTextRecognizer : ICancellableOcrTextRecognizer
 
     private static List<OcrTextWord> ToTextWords(IReadOnlyList<OcrWord> words)
     {
-        // Reading order: top-to-bottom by each word's vertical center, then left-to-right,
-        // which also keeps LineIndex monotonically increasing.
+        // Top-to-bottom by each word's vertical center, then left-to-right, which keeps LineIndex
+        // monotonically increasing; each line is put back into left-to-right order at the end.
         var ordered = words
             .Where(w => !string.IsNullOrWhiteSpace(w.Text))
             .OrderBy(w => w.Y + w.Height / 2.0)
@@ -96,6 +96,8 @@ internal sealed class OcrProviderTextRecognizer : ICancellableOcrTextRecognizer
             });
         }
 
-        return result;
+        // A word a little higher than the words to its left sorts before them; the stable sort
+        // restores left-to-right order within each line.
+        return result.OrderBy(w => w.LineIndex).ThenBy(w => w.X).ToList();
     }
 }
