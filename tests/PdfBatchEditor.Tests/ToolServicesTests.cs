@@ -1,9 +1,10 @@
+using System.Globalization;
 using PdfBatchEditor.Models;
 using PdfBatchEditor.Services;
 
 namespace PdfBatchEditor.Tests;
 
-/// <summary>The rules the Security, Rename and Bates jobs rest on, through their services.</summary>
+/// <summary>The rules the Security, Rename and Bates jobs and the run logs rest on, through their services.</summary>
 public class ToolServicesTests
 {
 
@@ -82,5 +83,26 @@ public class ToolServicesTests
 
         Assert.Equal((2, 1, 7, 9), (result.FilesProcessed, result.FilesFailed, result.FirstNumber, result.LastNumber));
         Assert.Contains("X009", TestPdfs.PageTexts(Path.Combine(dir, "c_n.pdf"))[0]);
+    }
+
+    [Fact]
+    public void Run_log_numbers_keep_a_decimal_point_under_a_comma_locale()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var path = new OperationLogService(new SettingsService()).LogWatermark([], "DRAFT", WatermarkPlacement.Center, 40.5, 0.3, "#808080", "",
+                OutputMode.AddSuffix, "_wm", "", false, false, new WatermarkResult { Elapsed = TimeSpan.FromSeconds(2.5) });
+
+            var lines = File.ReadAllLines(path);
+            Assert.Contains("Parameters,Font Size,40.5", lines);
+            Assert.Contains("Parameters,Opacity,0.30", lines);
+            Assert.Contains("Parameters,Duration,2.5s", lines);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

@@ -54,7 +54,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Skipped,{result.FilesSkipped}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
@@ -114,7 +114,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
         writer.WriteLine($"Parameters,Total Replacements,{result.TotalReplacements}");
@@ -154,7 +154,7 @@ public class OperationLogService
         writer.WriteLine($"Parameters,Output Path,\"{Escape(result.OutputPath)}\"");
         writer.WriteLine($"Parameters,Add Bookmarks,{addBookmarks}");
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Success,{result.Success}");
         // The error row appears only for a failed run that has a message.
         if (!result.Success && !string.IsNullOrEmpty(result.Error))
@@ -164,7 +164,7 @@ public class OperationLogService
             // Converts bytes to binary megabytes. For example, 5,242,880 bytes / 1,048,576 = 5.00
             // MB. The row is omitted when the size is zero, for example after a failed merge.
             var sizeMb = result.OutputSize / (1024.0 * 1024.0);
-            writer.WriteLine($"Parameters,Output Size,{sizeMb:F2} MB");
+            writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Output Size,{sizeMb:F2} MB"));
         }
         writer.WriteLine($"Parameters,Total Input Files,{files.Count}");
         // Counts the files actually included. The table below still lists every input, with its
@@ -204,21 +204,21 @@ public class OperationLogService
         writer.WriteLine($"Parameters,Layout,{settings.Rows} x {settings.Columns} ({settings.Rows * settings.Columns} per sheet)");
         writer.WriteLine($"Parameters,Sheet Size,{settings.Sheet}");
         writer.WriteLine($"Parameters,Orientation,{(settings.Landscape ? "Landscape" : "Portrait")}");
-        writer.WriteLine($"Parameters,Margin (pt),{settings.MarginPoints:F1}");
-        writer.WriteLine($"Parameters,Gutter (pt),{settings.GutterPoints:F1}");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Margin (pt),{settings.MarginPoints:F1}"));
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Gutter (pt),{settings.GutterPoints:F1}"));
         writer.WriteLine($"Parameters,Cut Guides,{settings.DrawCutLines}");
         writer.WriteLine($"Parameters,Output File Name,\"{Escape(outputFileName)}\"");
         writer.WriteLine($"Parameters,Output Folder,\"{Escape(outputFolder)}\"");
         writer.WriteLine($"Parameters,Output Path,\"{Escape(result.OutputPath)}\"");
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Success,{result.Success}");
         if (!result.Success && !string.IsNullOrEmpty(result.Error))
             writer.WriteLine($"Parameters,Error,\"{Escape(result.Error)}\"");
         if (result.OutputSize > 0)
         {
             var sizeMb = result.OutputSize / (1024.0 * 1024.0);
-            writer.WriteLine($"Parameters,Output Size,{sizeMb:F2} MB");
+            writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Output Size,{sizeMb:F2} MB"));
         }
         writer.WriteLine($"Parameters,Input Pages,{result.InputPages}");
         writer.WriteLine($"Parameters,Sheets Produced,{result.SheetsProduced}");
@@ -273,7 +273,7 @@ public class OperationLogService
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
         // Only the combined elapsed time goes in the top block. Each part's own duration is
         // written with its totals further down.
-        writer.WriteLine($"Parameters,Total Duration,{totalElapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Total Duration,{totalElapsed.TotalSeconds:F1}s"));
         writer.WriteLine();
 
         // TEXT PAIRS (if applicable)
@@ -296,7 +296,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Text Files Failed,{textResult.FilesFailed}");
             writer.WriteLine($"Parameters,Text Total Replacements,{textResult.TotalReplacements}");
             writer.WriteLine($"Parameters,Text Pages Modified,{textResult.TotalPagesModified}");
-            writer.WriteLine($"Parameters,Text Duration,{textResult.Elapsed.TotalSeconds:F1}s");
+            writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Text Duration,{textResult.Elapsed.TotalSeconds:F1}s"));
             writer.WriteLine();
 
             // TEXT FILES
@@ -329,7 +329,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Image Files Processed,{imageResult.FilesProcessed}");
             writer.WriteLine($"Parameters,Image Files Failed,{imageResult.FilesFailed}");
             writer.WriteLine($"Parameters,Image Total Replacements,{imageResult.TotalReplacements}");
-            writer.WriteLine($"Parameters,Image Duration,{imageResult.Elapsed.TotalSeconds:F1}s");
+            writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Image Duration,{imageResult.Elapsed.TotalSeconds:F1}s"));
         }
 
         return logPath;
@@ -363,7 +363,7 @@ public class OperationLogService
         if (saveTo == SplitSaveTo.ChooseFolder)
             writer.WriteLine($"Parameters,Save To Folder,\"{Escape(saveToFolder)}\"");
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
         writer.WriteLine($"Parameters,Output Files Created,{result.OutputFilesCreated}");
@@ -425,7 +425,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
         writer.WriteLine($"Parameters,Total Redactions,{result.TotalRedactions}");
@@ -497,12 +497,12 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
         // Total saving in binary megabytes. For example, 1,572,864 bytes gives 1.50 MB.
         double savedMb = result.TotalBytesSaved / (1024.0 * 1024.0);
-        writer.WriteLine($"Parameters,Total Bytes Saved,{savedMb:F2} MB");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Total Bytes Saved,{savedMb:F2} MB"));
         writer.WriteLine();
 
         // PER-FILE RESULTS
@@ -513,7 +513,7 @@ public class OperationLogService
             var sourcePath = !string.IsNullOrEmpty(f.SourcePath) ? f.SourcePath : f.Name;
             // Sizes are raw byte counts. The saving is written with one decimal and a literal %
             // sign.
-            writer.WriteLine($"Files,{i + 1},\"{Escape(sourcePath)}\",{f.OriginalSize},{f.OptimizedSize},{f.SavingPercent:F1}%");
+            writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Files,{i + 1},\"{Escape(sourcePath)}\",{f.OriginalSize},{f.OptimizedSize},{f.SavingPercent:F1}%"));
         }
 
         if (result.FileErrors.Count > 0)
@@ -564,7 +564,7 @@ public class OperationLogService
             }
             writer.WriteLine($"Parameters,Watermarked,{watermarked}");
         }
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Pass,{result.PassCount}");
         writer.WriteLine($"Parameters,Fail,{result.FailCount}");
@@ -614,7 +614,7 @@ public class OperationLogService
         writer.WriteLine($"Parameters,Date,{DateTime.Now:yyyy-MM-dd HH:mm:ss}");
         writer.WriteLine($"Parameters,Rasterization DPI,{dpi}");
         writer.WriteLine($"Parameters,Languages,\"{Escape(string.Join(", ", languages))}\"");
-        writer.WriteLine($"Parameters,Low Confidence Threshold,{lowConfidenceThreshold:F2}");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Low Confidence Threshold,{lowConfidenceThreshold:F2}"));
         writer.WriteLine($"Parameters,Output Mode,{outputMode}");
         if (outputMode == OutputMode.AddSuffix)
             writer.WriteLine($"Parameters,Output Suffix,\"{Escape(outputSuffix ?? "")}\"");
@@ -624,7 +624,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed (OCR'd),{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Skipped (already digital),{result.FilesSkippedAsDigital}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
@@ -729,7 +729,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
         writer.WriteLine();
@@ -787,7 +787,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
         writer.WriteLine();
@@ -852,7 +852,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
         writer.WriteLine($"Parameters,Fields Filled,{result.FieldsFilled}");
@@ -992,7 +992,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
         writer.WriteLine($"Parameters,Steps Executed,{result.StepsExecuted}");
@@ -1043,7 +1043,7 @@ public class OperationLogService
         writer.WriteLine($"Parameters,Digits,{digits}");
         writer.WriteLine($"Parameters,Position,{position}");
         writer.WriteLine($"Parameters,Font Size,{fontSize}");
-        writer.WriteLine($"Parameters,Margin (inches),{marginInches:F2}");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Margin (inches),{marginInches:F2}"));
         // A blank or whitespace-only label is omitted.
         if (!string.IsNullOrWhiteSpace(confidentialityLabel))
             writer.WriteLine($"Parameters,Confidentiality Label,\"{Escape(confidentialityLabel)}\"");
@@ -1059,7 +1059,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
         writer.WriteLine($"Parameters,Total Pages Stamped,{result.TotalPagesStamped}");
@@ -1116,7 +1116,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
         writer.WriteLine($"Parameters,Total Fields Removed,{result.TotalFieldsRemoved}");
@@ -1167,7 +1167,7 @@ public class OperationLogService
             writer.WriteLine($"Parameters,Preserve Subfolders,{preserveSubfolders}");
         }
         writer.WriteLine($"Parameters,Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Skipped,{result.FilesSkipped}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
@@ -1213,8 +1213,8 @@ public class OperationLogService
         writer.WriteLine($"Parameters,Placement,{placement}");
         // The font size is written with default formatting, unlike opacity, which is fixed to two
         // decimals.
-        writer.WriteLine($"Parameters,Font Size,{fontSize}");
-        writer.WriteLine($"Parameters,Opacity,{opacity:F2}");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Font Size,{fontSize}"));
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Opacity,{opacity:F2}"));
         writer.WriteLine($"Parameters,Color,\"{Escape(colorHex)}\"");
         // The page range is written only when it is not blank. Blank means the range was left
         // unset.
@@ -1231,7 +1231,7 @@ public class OperationLogService
         // Labelled Trial Watermarked so the flag is not confused with the watermark this operation
         // applies.
         writer.WriteLine($"Parameters,Trial Watermarked,{watermarked}");
-        writer.WriteLine($"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{result.Elapsed.TotalSeconds:F1}s"));
         writer.WriteLine($"Parameters,Files Processed,{result.FilesProcessed}");
         writer.WriteLine($"Parameters,Files Failed,{result.FilesFailed}");
         writer.WriteLine($"Parameters,Total Pages Watermarked,{result.TotalPagesWatermarked}");
@@ -1265,7 +1265,7 @@ public class OperationLogService
         writer.WriteLine("Section,Parameter,Value");
         writer.WriteLine($"Parameters,Operation,{operationName}");
         writer.WriteLine($"Parameters,Date,{DateTime.Now:yyyy-MM-dd HH:mm:ss}");
-        writer.WriteLine($"Parameters,Duration,{elapsed.TotalSeconds:F1}s");
+        writer.WriteLine(string.Create(CultureInfo.InvariantCulture, $"Parameters,Duration,{elapsed.TotalSeconds:F1}s"));
         // Keys are written raw and unquoted, so a key holding a comma or quote would split the
         // row. Values are quoted and escaped.
         foreach (var kvp in parameters)
