@@ -407,9 +407,20 @@ public class MetadataService
                     RemoveDuplicateObjects = false,
                     DownsampleImages = false
                 };
-                // Scrub writes straight to outputPath without a temp file. Any later watermark
+                // Scrub writes to a temp file that is then moved over outputPath, so with "Replace
+                // original" the library never reads and writes the same path. Any later watermark
                 // failure leaves the scrubbed file in place but marks the file failed.
-                await PdfOptimizer.OptimizeAsync(file.FullPath, outputPath, removeOptions, ct);
+                string temp = Path.Combine(Path.GetTempPath(), $"pbe_scrub_{Guid.NewGuid():N}.pdf");
+                try
+                {
+                    await PdfOptimizer.OptimizeAsync(file.FullPath, temp, removeOptions, ct);
+                    File.Move(temp, outputPath, overwrite: true);
+                }
+                finally
+                {
+                    if (File.Exists(temp))
+                        File.Delete(temp);
+                }
 
                 if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
                     await ApplyWatermarkAsync(outputPath, watermarkText);
