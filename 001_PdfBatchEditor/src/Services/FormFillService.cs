@@ -542,6 +542,7 @@ public class FormFillService
                     result.FilesProcessed++;
                     result.FieldsFilled += fieldValues.Count + signaturesPlaced;
                 }
+                catch (OperationCanceledException) { throw; }
                 catch (Exception ex)
                 {
                     result.FilesFailed++;
