@@ -14,18 +14,18 @@ internal static class PairListCheck
         var warnings = new List<string>();
         for (int i = 0; i < pairs.Count; i++)
         {
-            // Every pair is tested against the replacement of every other pair, earlier or later
-            // in the list, so the work grows with the square of the count.
+            // Every pair is tested against the replacement of each pair before it in the list, as
+            // later pairs run after it has searched, so the work grows with the square of the count.
             var hit = pairs[i];
             if (string.IsNullOrEmpty(hit.FindText))
                 continue;
 
             var writers = new List<int>();
-            for (int j = 0; j < pairs.Count; j++)
+            for (int j = 0; j < i; j++)
             {
                 // A pair with no find text never writes anything, so its replacement is ignored. A
                 // pair is never checked against itself.
-                if (j == i || string.IsNullOrEmpty(pairs[j].FindText))
+                if (string.IsNullOrEmpty(pairs[j].FindText))
                     continue;
                 // The written text is normalized so escaped line breaks and whitespace runs do not
                 // hide a match. Numbers are 1-based, as shown to the user.
@@ -58,9 +58,9 @@ internal static class PairListCheck
                 continue;
 
             var writers = new List<int>();
-            for (int j = 0; j < pairs.Count; j++)
+            for (int j = 0; j < i; j++)
             {
-                if (j == i || string.IsNullOrEmpty(pairs[j].FindText))
+                if (string.IsNullOrEmpty(pairs[j].FindText))
                     continue;
                 if (FindsIn(pairs[i], Normalize(pairs[j].ReplaceText)))
                     writers.Add(j + 1);
