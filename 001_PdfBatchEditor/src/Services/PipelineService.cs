@@ -183,6 +183,7 @@ public class PipelineService
                     SourcePath = file.FullPath,
                     FileName = file.Name
                 };
+                string previousTemp = null;
 
                 try
                 {
@@ -198,7 +199,6 @@ public class PipelineService
                         Directory.CreateDirectory(outputDir);
 
                     string currentInput = file.FullPath;
-                    string previousTemp = null;
 
                     var stepIndex = 0;
                     var stamped = !(applyWatermark && !string.IsNullOrEmpty(watermarkText));
@@ -505,8 +505,8 @@ public class PipelineService
                     fileResult.OutputPath = outputPath;
                     fileResult.Success = true;
                     // The final temp file was already moved to the output, so nothing is left to
-                    // clean up. If an exception skips this line, the latest temp file is not
-                    // deleted here and stays in the temp folder.
+                    // clean up. If an exception skips this line, the finally block deletes the
+                    // latest temp file.
                     previousTemp = null;
                 }
                 catch (OperationCanceledException)
@@ -523,6 +523,8 @@ public class PipelineService
                 }
                 finally
                 {
+                    if (previousTemp != null && File.Exists(previousTemp))
+                        File.Delete(previousTemp);
                     result.FileResults.Add(fileResult);
                 }
             }
