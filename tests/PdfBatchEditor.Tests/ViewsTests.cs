@@ -102,6 +102,16 @@ public class ViewsTests : IDisposable
         Assert.Equal("ACME-", MauiProgram.CreateMauiApp().Services.GetRequiredService<MainViewModel>().Bates.Prefix);
     }
 
+    [Fact]
+    public void A_form_field_without_a_display_name_shows_its_short_name()
+    {
+        var field = new FormField { Name = "form1[0].Page1[0].Amount[0]" };
+
+        Assert.Equal("Amount", field.ShownName);
+        field.NameDisplay = FieldNameDisplay.Combined;
+        Assert.Equal("Amount", field.ShownName);
+    }
+
     static IEnumerable<Element> Descendants(Element e) =>
         new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Descendants));
 

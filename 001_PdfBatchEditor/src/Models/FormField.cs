@@ -43,10 +43,10 @@ public partial class FormField : ObservableObject
     public string DisplayName { get; set; } = string.Empty;
 
     /// <summary>
-    /// Also true when DisplayName is empty and Name is not, so SmartLabel mode can show an empty
-    /// label.
+    /// False when DisplayName is empty, so SmartLabel mode falls back to the short name instead of
+    /// an empty label.
     /// </summary>
-    public bool HasSmartLabel => DisplayName != Name;
+    public bool HasSmartLabel => !string.IsNullOrEmpty(DisplayName) && DisplayName != Name;
 
     /// <summary>
     /// Cached on first read; a later change to Name does not refresh ShortName or PageHint.
