@@ -1,3 +1,4 @@
+using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Handlers;
@@ -100,6 +101,28 @@ public class ViewsTests : IDisposable
         ((IWindow)window).Destroying();
 
         Assert.Equal("ACME-", MauiProgram.CreateMauiApp().Services.GetRequiredService<MainViewModel>().Bates.Prefix);
+    }
+
+    [Fact]
+    public async Task A_folder_dropped_on_the_metadata_inspector_lists_the_PDFs_inside_it()
+    {
+        var (_, vm, host) = CreateMainPage();
+        vm.NavigateToCommand.Execute("metadata");
+        var inspector = Descendants((Element)host.Content).OfType<MetadataInspectorView>().Single();
+        var folder = TestPdfs.Dir();
+        TestPdfs.Create(Path.Combine(folder, "a.pdf"), "a");
+        TestPdfs.Create(Path.Combine(folder, "b.pdf"), "b");
+
+        // As the platform does: the recognizer raises Drop with the dropped path as text.
+        var drop = (DropGestureRecognizer)((View)inspector.Content).GestureRecognizers.Single();
+        await (Task)typeof(DropGestureRecognizer).GetMethod("SendDrop", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(drop, [new DropEventArgs(new DataPackage { Text = folder }.View)])!;
+        var list = (MetadataViewModel)inspector.BindingContext;
+        for (int i = 0; i < 100 && list.Inspections.Count < 2; i++)
+            await Task.Delay(50);
+
+        Assert.Equal(["a.pdf", "b.pdf"], list.Inspections.Select(m => m.FileName).Order());
+        Assert.Same(list.Inspections, inspector.FindByName<CollectionView>("MetadataList").ItemsSource);
     }
 
     [Fact]

@@ -87,10 +87,12 @@ public partial class MetadataInspectorView : ContentView
     private async Task HandleDroppedFilesAsync(string[] allFiles)
     {
         var pdfs = allFiles
-            .Where(f => Path.GetExtension(f).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
+            .Where(f => Path.GetExtension(f).Equals(".pdf", StringComparison.OrdinalIgnoreCase)
+                || allFiles.Length == 1 && Directory.Exists(f))
             .ToArray();
 
-        // A drop with no .pdf paths is ignored, so the current batch stays on screen.
+        // A drop with no .pdf paths and no single folder is ignored, so the current batch stays on
+        // screen.
         if (pdfs.Length == 0) return;
 
         // A new drop replaces the previous batch rather than appending to it. The old files,
