@@ -36,8 +36,6 @@ public class NativeDropHandler : NSObject, IUIDropInteractionDelegate
             // and completion is counted atomically.
             item.ItemProvider.LoadObject(new Class(typeof(NSUrl)), (data, error) =>
             {
-                var processed = Interlocked.Increment(ref processedCount);
-
                 if (data is NSUrl url)
                 {
                     // Access to the sandboxed file is started and kept open so the path can still
@@ -63,8 +61,10 @@ public class NativeDropHandler : NSObject, IUIDropInteractionDelegate
                     }
                 }
 
-                // Only the callback that brings the count up to the item count reports, so the
-                // handler runs once with every accepted path, even when some items fail to load.
+                // Each callback is counted after its path is added, and only the callback that
+                // brings the count up to the item count reports, so the handler runs once with
+                // every accepted path, even when some items fail to load.
+                var processed = Interlocked.Increment(ref processedCount);
                 if (processed >= itemCount)
                 {
                     // Data arrives on a background thread; hop back to the main thread before
