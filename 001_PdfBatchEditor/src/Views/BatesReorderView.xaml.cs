@@ -143,7 +143,7 @@ namespace PdfBatchEditor.Views
                                 return;
                             }
 
-                            var approxRowIndex = (int)Math.Floor((draggedPoint.Value.Y - swipeViewTop - approxHeaderHeight) / (swipeViewHeight1 / approxRowHeight));
+                            var approxRowIndex = (int)Math.Floor((draggedPoint.Value.Y - swipeViewTop - approxHeaderHeight) / approxRowHeight);
                             approxAtY = approxRowIndex;
                         }
                     }
