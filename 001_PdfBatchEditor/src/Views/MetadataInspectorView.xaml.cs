@@ -79,9 +79,10 @@ public partial class MetadataInspectorView : ContentView
 
     private async void OnDrop(object? sender, DropEventArgs e)
     {
-        await DropTargetHelper.HandleDropAsync(sender, e, HandleDroppedFilesAsync);
-        // The drop is marked handled only after the helper has finished processing the files.
+        // The drop is marked handled while the event is still being raised, before the helper
+        // awaits the files.
         e.Handled = true;
+        await DropTargetHelper.HandleDropAsync(sender, e, HandleDroppedFilesAsync);
     }
 
     private async Task HandleDroppedFilesAsync(string[] allFiles)
