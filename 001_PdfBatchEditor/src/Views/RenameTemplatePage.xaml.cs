@@ -184,9 +184,9 @@ public partial class RenameTemplatePage : ContentPage
                 await templateManager.SaveCurrentRenamePatternsAsync(patterns);
                 await AppAlerts.ToastAsync("Rename template saved.", Primary, AppAlertKind.Success);
                 await Task.Delay(2000);
-                // The app quits right after the toast delay, so nothing after this branch runs on
+                // The app quits once the alert is dismissed, so nothing after this branch runs on
                 // the close path.
-                DisplayAlertAsync("Saved", "Startup template updated. Application will now close.", "OK");
+                await DisplayAlertAsync("Saved", "Startup template updated. Application will now close.", "OK");
                 Application.Current.Quit();
             }
             else
@@ -318,7 +318,7 @@ public partial class RenameTemplatePage : ContentPage
 
                     if (analyze.PatternHits.TryGetValue(pat, out var hits) && hits.Count > 0)
                     {
-                        strHitCountMap.Text = $"[{hits.Count} matched]";
+                        strHitCountMap.Text = $"{strHitCountMap.Text} {labels[pat]} [{hits.Count} matched]".TrimStart();
                     }
                 }
 
