@@ -6,13 +6,18 @@ namespace PdfBatchEditor.Views;
 
 public partial class QrCodeView : ContentView
 {
+    private QrCodeViewModel? _vm;
+
     public QrCodeView()
     {
         InitializeComponent();
         BindingContextChanged += (_, _) =>
         {
-            if (BindingContext is QrCodeViewModel vm)
-                vm.Results.CollectionChanged += OnResultsChanged;
+            if (_vm is not null)
+                _vm.Results.CollectionChanged -= OnResultsChanged;
+            _vm = BindingContext as QrCodeViewModel;
+            if (_vm is not null)
+                _vm.Results.CollectionChanged += OnResultsChanged;
         };
     }
 
