@@ -48,6 +48,7 @@ public class CoreServicesTests : IDisposable
         first.Split.SplitMode = SplitMode.EveryN;
         first.Security.PermCopyText = true;
         first.Settings.ToggleBackupCommand.Execute(null);
+        first.FindReplace.Images.Add(new ImageFindItem { Id = 1, Label = "logo" });
         first.SaveState();
 
         Assert.True(File.Exists(Path.Combine(_config, "PdfBatchEditor", "settings.json")));
@@ -60,6 +61,8 @@ public class CoreServicesTests : IDisposable
         Assert.False(second.Settings.BackupEnabled);
         Assert.Equal([a, b], second.Dashboard.AllFiles.Select(f => f.FullPath).Order());
         Assert.Equal([a], second.Dashboard.AllFiles.Where(f => f.IsSelected).Select(f => f.FullPath));
+        // The restore itself leaves the saved state whole for the start after.
+        Assert.Equal("logo", Assert.Single(StartApp().FindReplace.Images).Label);
     }
 
     [Fact]

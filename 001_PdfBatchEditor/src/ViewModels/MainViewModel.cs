@@ -637,9 +637,11 @@ public partial class MainViewModel : ObservableObject
         if (!_isLoadingState)
             FindReplace.ClearImages();
 
-        // This saves on every file-list change, including those made while restoring, so the
-        // stored file list matches the dashboard.
-        SaveState();
+        // This saves on every file-list change, so the stored file list matches the dashboard.
+        // Changes made while restoring are skipped: a save then would write the state before the
+        // deselections and image scan results are restored.
+        if (!_isLoadingState)
+            SaveState();
     }
 
     private void ResetAll()
@@ -1160,7 +1162,7 @@ public partial class MainViewModel : ObservableObject
     private void LoadState()
     {
         // While this flag is true, the FindReplace property and image handlers skip saving, and
-        // OnFilesChanged keeps the image list instead of clearing it. Without it, every restored
+        // OnFilesChanged skips saving too and keeps the image list. Without it, every restored
         // setting would write the whole state back to disk, one write per assignment. It must be
         // cleared at the very end, or later edits would never be saved.
         _isLoadingState = true;
