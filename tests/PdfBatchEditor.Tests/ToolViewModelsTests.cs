@@ -206,6 +206,30 @@ public class ToolViewModelsTests
     }
 
     [Fact]
+    public async Task Metadata_scrub_keeps_the_fields_whose_option_is_unticked()
+    {
+        var app = new TrialApp();
+        var dir = TestPdfs.Dir();
+        var builder = new PdfDocumentBuilder();
+        builder.DocumentInformation.Title = "Plans";
+        builder.DocumentInformation.Author = "Ann";
+        builder.DocumentInformation.Producer = "Maker";
+        builder.AddPage(PageSize.A4).AddText("text", 12, new PdfPoint(72, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
+        File.WriteAllBytes(Path.Combine(dir, "doc.pdf"), builder.Build());
+        app.Select(Path.Combine(dir, "doc.pdf"));
+        var vm = new MetadataViewModel(app.GetSelected, app.Guard, new MetadataService(app.Messages), app.Messages, app.Log, app.Backup)
+        {
+            StripAuthor = false,
+        };
+
+        await vm.ScrubMetadataCommand.ExecuteAsync(null);
+
+        using var scrubbed = UglyToad.PdfPig.PdfDocument.Open(Path.Combine(dir, "doc_scrubbed.pdf"));
+        Assert.Equal(("Ann", null), (scrubbed.Information.Author, scrubbed.Information.Title));
+        Assert.StartsWith("1 files scrubbed, 2 fields removed", vm.LastResultSummary);
+    }
+
+    [Fact]
     public async Task Merge_joins_the_page_ranges_in_list_order()
     {
         var app = new TrialApp();

@@ -336,7 +336,8 @@ public class MetadataService
     /// <summary>
     /// Strip document metadata via <see cref="PdfOptimizer"/>'s <c>RemoveMetadata</c>
     /// option, with stream compression, duplicate removal and image downsampling turned
-    /// off so other structure is left as it is.
+    /// off so other structure is left as it is. The fields whose strip option is off are
+    /// then written back from the source.
     /// </summary>
     public async Task<MetadataResult> ScrubAsync(
         List<PdfFileItem> files,
@@ -347,7 +348,12 @@ public class MetadataService
         bool applyWatermark,
         string watermarkText,
         IProgress<MetadataProgress> progress,
-        CancellationToken ct)
+        CancellationToken ct,
+        bool stripAuthor = true,
+        bool stripTitleSubjectKeywords = true,
+        bool stripCreatorProducer = true,
+        bool stripDates = true,
+        bool stripXmp = true)
     {
         var sw = System.Diagnostics.Stopwatch.StartNew();
         var result = new MetadataResult();
@@ -395,9 +401,12 @@ public class MetadataService
                 if (!string.IsNullOrEmpty(outDir) && !Directory.Exists(outDir))
                     Directory.CreateDirectory(outDir);
 
-                // Counted from the source before optimizing, since the output may be the source
-                // itself once "Replace original" is on.
-                int fieldsRemoved = CountFieldsToRemove(file.FullPath);
+                // Counted and read from the source before optimizing, since the output may be the
+                // source itself once "Replace original" is on.
+                int fieldsRemoved = CountFieldsToRemove(file.FullPath, stripAuthor, stripTitleSubjectKeywords, stripCreatorProducer, stripDates);
+                var kept = stripAuthor && stripTitleSubjectKeywords && stripCreatorProducer && stripDates && stripXmp
+                    ? null
+                    : await PdfXmpMetadata.ExtractAsync(file.FullPath, ct);
 
                 // Metadata removal only; no other structural pass is stacked on top.
                 var removeOptions = new PdfOptimizeOptions
@@ -424,6 +433,35 @@ public class MetadataService
 
                 if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
                     await ApplyWatermarkAsync(outputPath, watermarkText);
+
+                if (kept is not null)
+                {
+                    // The fields whose option is off go back from the source, through a temp file
+                    // so the library never reads and writes the same path.
+                    string keptTemp = Path.Combine(Path.GetTempPath(), $"pbe_keep_{Guid.NewGuid():N}.pdf");
+                    try
+                    {
+                        await PdfXmpMetadata.SetInfoAsync(outputPath, keptTemp, new PdfInfoDict
+                        {
+                            Author = stripAuthor ? null : kept.Info?.Author,
+                            Title = stripTitleSubjectKeywords ? null : kept.Info?.Title,
+                            Subject = stripTitleSubjectKeywords ? null : kept.Info?.Subject,
+                            Keywords = stripTitleSubjectKeywords ? null : kept.Info?.Keywords,
+                            Creator = stripCreatorProducer ? null : kept.Info?.Creator,
+                            Producer = stripCreatorProducer ? null : kept.Info?.Producer,
+                            CreationDate = stripDates ? null : kept.Info?.CreationDate,
+                            ModificationDate = stripDates ? null : kept.Info?.ModificationDate
+                        }, ct);
+                        if (!stripXmp && kept.XmpXml is not null)
+                            await PdfXmpMetadata.SetXmpAsync(keptTemp, outputPath, kept.XmpXml, ct);
+                        else
+                            File.Copy(keptTemp, outputPath, overwrite: true);
+                    }
+                    finally
+                    {
+                        File.Delete(keptTemp);
+                    }
+                }
 
                 fileResult.OutputPath = outputPath;
                 fileResult.Success = true;
@@ -466,18 +504,18 @@ public class MetadataService
     }
 
     /// <summary>How many of the six inspected document-info fields will be dropped.</summary>
-    private static int CountFieldsToRemove(string path)
+    private static int CountFieldsToRemove(string path, bool stripAuthor, bool stripTitle, bool stripCreatorProducer, bool stripDates)
     {
         try
         {
             var info = PdfInspector.Inspect(path);
             int count = 0;
-            if (!string.IsNullOrWhiteSpace(info.Title)) count++;
-            if (!string.IsNullOrWhiteSpace(info.Author)) count++;
-            if (!string.IsNullOrWhiteSpace(info.Producer)) count++;
-            if (!string.IsNullOrWhiteSpace(info.Creator)) count++;
-            if (info.CreationDate is not null) count++;
-            if (info.ModificationDate is not null) count++;
+            if (stripTitle && !string.IsNullOrWhiteSpace(info.Title)) count++;
+            if (stripAuthor && !string.IsNullOrWhiteSpace(info.Author)) count++;
+            if (stripCreatorProducer && !string.IsNullOrWhiteSpace(info.Producer)) count++;
+            if (stripCreatorProducer && !string.IsNullOrWhiteSpace(info.Creator)) count++;
+            if (stripDates && info.CreationDate is not null) count++;
+            if (stripDates && info.ModificationDate is not null) count++;
             return count;
         }
         catch

@@ -549,7 +549,8 @@ public partial class MetadataViewModel : ObservableObject
 
             var result = await _metadataService.ScrubAsync(files, OutputMode, OutputSuffix,
                 OutputFolder, PreserveSubfolders,
-                _licenseGuard.RequiresWatermark, TrialWatermarkText, progress, ct);
+                _licenseGuard.RequiresWatermark, TrialWatermarkText, progress, ct,
+                StripAuthor, StripTitleSubjectKeywords, StripCreatorProducer, StripDates, StripXmp);
 
             foreach (var r in result.FileResults)
                 Results.Add(r);
