@@ -333,6 +333,20 @@ public class ToolViewModelsTests
     }
 
     [Fact]
+    public void Print_layout_run_is_re_queried_when_the_output_name_is_cleared()
+    {
+        var app = new TrialApp();
+        var vm = new ImpositionViewModel(app.GetSelected, app.Guard, new ImpositionService(app.Messages), app.Messages, app.Log);
+        int requeried = 0;
+        vm.ExecuteImpositionCommand.CanExecuteChanged += (_, _) => requeried++;
+
+        vm.OutputFileName = "";
+
+        Assert.Equal(1, requeried);
+        Assert.False(vm.ExecuteImpositionCommand.CanExecute(null));
+    }
+
+    [Fact]
     public async Task Tools_with_no_files_selected_only_warn()
     {
         var app = new TrialApp();

@@ -233,9 +233,10 @@ namespace PdfBatchEditor.ViewModels
         partial void OnColumnsChanged(int value) => OnPropertyChanged(nameof(LayoutSummary));
 
         /// <summary>
-        /// CanExecute reads IsProcessing, so the command must re-query it to disable itself during
-        /// a run.
+        /// CanExecute reads IsProcessing and OutputFileName, so the command must re-query it to
+        /// disable itself during a run or while the output name is empty.
         /// </summary>
         partial void OnIsProcessingChanged(bool value) => ExecuteImpositionCommand.NotifyCanExecuteChanged();
+        partial void OnOutputFileNameChanged(string value) => ExecuteImpositionCommand.NotifyCanExecuteChanged();
     }
 }
