@@ -90,6 +90,10 @@ public partial class PdfAViewModel : ObservableObject
         Progress = 0;
         ProgressText = Mode == PdfAMode.Validate ? "Validating..." : "Converting...";
         Results.Clear();
+        OnPropertyChanged(nameof(HasResults));
+        OnPropertyChanged(nameof(PassCount));
+        OnPropertyChanged(nameof(FailCount));
+        OnPropertyChanged(nameof(ErrorCount));
 
         try
         {
@@ -142,6 +146,11 @@ public partial class PdfAViewModel : ObservableObject
         {
             _messageService.AddWarning($"PDF/A {(Mode == PdfAMode.Validate ? "validation" : "conversion")} cancelled");
             LastResultSummary = "Cancelled";
+        }
+        catch (Exception ex)
+        {
+            _messageService.AddError($"PDF/A {(Mode == PdfAMode.Validate ? "validation" : "conversion")} failed: {ExceptionFormatting.FormatShort(ex)}");
+            LastResultSummary = "Failed: " + ExceptionFormatting.FormatShort(ex);
         }
         finally
         {
