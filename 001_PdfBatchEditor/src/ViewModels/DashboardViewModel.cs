@@ -303,9 +303,11 @@ public partial class DashboardViewModel : ObservableObject
                             Directory.CreateDirectory(decryptDir);
                         }
 
-                        // Only the file name is kept, so two protected files with the same name
-                        // overwrite each other in this folder.
+                        // Only the file name is kept; a name already taken by an earlier row goes
+                        // into a subfolder named after this row, so no copy overwrites another.
                         var destPath = Path.Combine(decryptDir, Path.GetFileName(csvPath));
+                        if (File.Exists(destPath))
+                            destPath = Path.Combine(Directory.CreateDirectory(Path.Combine(decryptDir, i.ToString())).FullName, Path.GetFileName(csvPath));
 
                         var bytes = await File.ReadAllBytesAsync(csvPath, ct);
                         var decryptedBytes = PdfSecurity.Decrypt(bytes, password);
@@ -338,8 +340,9 @@ public partial class DashboardViewModel : ObservableObject
         {
             LoadStatusText = "Import cancelled.";
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            await Application.Current!.MainPage!.DisplayAlert("Import File List", "Failed to import the file list:\n\n" + ex.Message, "OK");
         }
         finally
         {
@@ -369,7 +372,17 @@ public partial class DashboardViewModel : ObservableObject
                 {
                     var progress = new Progress<string>(status => LoadStatusText = status);
                     // No cancellation token is passed here, so a drop cannot be cancelled.
-                    var files = await _fileService.LoadFolderAsync(path, IncludeSubfolders, progress);
+                    List<PdfFileItem> files;
+                    try
+                    {
+                        files = await _fileService.LoadFolderAsync(path, IncludeSubfolders, progress);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A folder that cannot be scanned is skipped; the other dropped items still load.
+                        Console.WriteLine($"[DEBUG] HandleFileDropAsync error in {path}: {ex}");
+                        continue;
+                    }
                     Console.WriteLine($"[DEBUG] LoadFolderAsync returned {files.Count} files");
                     allNewFiles.AddRange(files);
                 }
