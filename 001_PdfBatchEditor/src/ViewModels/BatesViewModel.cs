@@ -269,6 +269,7 @@ public partial class BatesViewModel : ObservableObject
         Progress = 0;
         ProgressText = "Starting Bates stamping...";
         Results.Clear();
+        OnPropertyChanged(nameof(HasResults));
 
         try
         {
@@ -322,7 +323,7 @@ public partial class BatesViewModel : ObservableObject
                 if (!string.IsNullOrEmpty(backupDir))
                     _logService.AppendBackupInfo(logPath, backupDir);
             }
-            catch { }
+            catch { HasLastLog = false; }
         }
         catch (OperationCanceledException)
         {

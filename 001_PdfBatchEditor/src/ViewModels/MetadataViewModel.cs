@@ -115,6 +115,7 @@ public partial class MetadataViewModel : ObservableObject
         // The grid is cleared before the scan, so a cancelled or failed scan leaves it empty
         // rather than half-stale.
         Inspections.Clear();
+        OnPropertyChanged(nameof(HasInspections));
         IsInspecting = true;
         try
         {
@@ -445,6 +446,7 @@ public partial class MetadataViewModel : ObservableObject
         Progress = 0;
         ProgressText = "Writing metadata...";
         Results.Clear();
+        OnPropertyChanged(nameof(HasResults));
 
         try
         {
@@ -494,7 +496,7 @@ public partial class MetadataViewModel : ObservableObject
                 if (!string.IsNullOrEmpty(backupDir))
                     _logService.AppendBackupInfo(logPath, backupDir);
             }
-            catch { }
+            catch { HasLastLog = false; }
         }
         catch (OperationCanceledException)
         {
@@ -538,6 +540,7 @@ public partial class MetadataViewModel : ObservableObject
         Progress = 0;
         ProgressText = "Starting metadata scrub...";
         Results.Clear();
+        OnPropertyChanged(nameof(HasResults));
 
         try
         {
@@ -574,7 +577,7 @@ public partial class MetadataViewModel : ObservableObject
                 if (!string.IsNullOrEmpty(backupDir))
                     _logService.AppendBackupInfo(logPath, backupDir);
             }
-            catch { }
+            catch { HasLastLog = false; }
         }
         catch (OperationCanceledException)
         {

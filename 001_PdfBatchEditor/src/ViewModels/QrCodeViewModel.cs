@@ -261,6 +261,7 @@ public partial class QrCodeViewModel : ObservableObject
         // Results is cleared before the try, so a cancelled run leaves the list empty rather than
         // showing the previous run.
         Results.Clear();
+        OnPropertyChanged(nameof(HasResults));
 
         try
         {
@@ -348,7 +349,8 @@ public partial class QrCodeViewModel : ObservableObject
             }
             catch
             {
-                // Logging should not break the UI
+                // Logging should not break the UI, but no log is offered for this run.
+                HasLastLog = false;
             }
         }
         catch (OperationCanceledException)
