@@ -416,51 +416,30 @@ public class MetadataService
                     RemoveDuplicateObjects = false,
                     DownsampleImages = false
                 };
-                // Scrub writes to a temp file that is then moved over outputPath, so with "Replace
+                // Scrub writes to a temp file that is then copied over outputPath, so with "Replace
                 // original" the library never reads and writes the same path. Any later watermark
                 // failure leaves the scrubbed file in place but marks the file failed.
-                string temp = Path.Combine(Path.GetTempPath(), $"pbe_scrub_{Guid.NewGuid():N}.pdf");
-                try
-                {
-                    await PdfOptimizer.OptimizeAsync(file.FullPath, temp, removeOptions, ct);
-                    File.Move(temp, outputPath, overwrite: true);
-                }
-                finally
-                {
-                    if (File.Exists(temp))
-                        File.Delete(temp);
-                }
+                await WatermarkService.ViaTempAsync(outputPath, temp => PdfOptimizer.OptimizeAsync(file.FullPath, temp, removeOptions, ct));
 
                 if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
                     await ApplyWatermarkAsync(outputPath, watermarkText);
 
                 if (kept is not null)
                 {
-                    // The fields whose option is off go back from the source, through a temp file
-                    // so the library never reads and writes the same path.
-                    string keptTemp = Path.Combine(Path.GetTempPath(), $"pbe_keep_{Guid.NewGuid():N}.pdf");
-                    try
+                    // The fields whose option is off go back from the source.
+                    await WatermarkService.ViaTempAsync(outputPath, temp => PdfXmpMetadata.SetInfoAsync(outputPath, temp, new PdfInfoDict
                     {
-                        await PdfXmpMetadata.SetInfoAsync(outputPath, keptTemp, new PdfInfoDict
-                        {
-                            Author = stripAuthor ? null : kept.Info?.Author,
-                            Title = stripTitleSubjectKeywords ? null : kept.Info?.Title,
-                            Subject = stripTitleSubjectKeywords ? null : kept.Info?.Subject,
-                            Keywords = stripTitleSubjectKeywords ? null : kept.Info?.Keywords,
-                            Creator = stripCreatorProducer ? null : kept.Info?.Creator,
-                            Producer = stripCreatorProducer ? null : kept.Info?.Producer,
-                            CreationDate = stripDates ? null : kept.Info?.CreationDate,
-                            ModificationDate = stripDates ? null : kept.Info?.ModificationDate
-                        }, ct);
-                        if (!stripXmp && kept.XmpXml is not null)
-                            await PdfXmpMetadata.SetXmpAsync(keptTemp, outputPath, kept.XmpXml, ct);
-                        else
-                            File.Copy(keptTemp, outputPath, overwrite: true);
-                    }
-                    finally
-                    {
-                        File.Delete(keptTemp);
-                    }
+                        Author = stripAuthor ? null : kept.Info?.Author,
+                        Title = stripTitleSubjectKeywords ? null : kept.Info?.Title,
+                        Subject = stripTitleSubjectKeywords ? null : kept.Info?.Subject,
+                        Keywords = stripTitleSubjectKeywords ? null : kept.Info?.Keywords,
+                        Creator = stripCreatorProducer ? null : kept.Info?.Creator,
+                        Producer = stripCreatorProducer ? null : kept.Info?.Producer,
+                        CreationDate = stripDates ? null : kept.Info?.CreationDate,
+                        ModificationDate = stripDates ? null : kept.Info?.ModificationDate
+                    }, ct));
+                    if (!stripXmp && kept.XmpXml is not null)
+                        await WatermarkService.ViaTempAsync(outputPath, temp => PdfXmpMetadata.SetXmpAsync(outputPath, temp, kept.XmpXml, ct));
                 }
 
                 fileResult.OutputPath = outputPath;
