@@ -159,14 +159,14 @@ namespace Seltevan.PdfOcr.Apple
             const float minPt = 4f;
             // The start is 72% of box height; example: a 50 pt box begins at 36 pt and steps down
             // 1 pt at a time while the size is at least 4 pt.
-            for (var pt = rect.Height * (System.Runtime.InteropServices.NFloat)0.72f; pt >= minPt; pt -= 1f)
+            for (var pt = rect.Height * 0.72f; pt >= minPt; pt -= 1f)
             {
                 using var nextLine = BuildLine(text, pt, color);
                 var width = nextLine.GetTypographicBounds(out var asc, out var desc, out _);
                 var glyphH = asc + desc;
                 // Both the advance width and ascent plus descent must fit, so wide text in a tall
                 // box still shrinks.
-                if (width <= (double)rect.Width && glyphH <= rect.Height)
+                if (width <= rect.Width && glyphH <= rect.Height)
                 {
                     DrawLine(ctx, nextLine, rect, width, asc, desc);
                     return;
@@ -203,7 +203,7 @@ namespace Seltevan.PdfOcr.Apple
             var lineH = ascent + descent;
             // Centers the line horizontally; when the text is wider than the box, x falls left of
             // rect.X.
-            var x = rect.X + ((double)rect.Width - width) / 2d;
+            var x = rect.X + (rect.Width - width) / 2d;
             // CG baseline is above the glyph bottom (descent); center vertically then nudge up by descent.
             var y = rect.Y + (rect.Height - lineH) / 2d + descent;
             ctx.TextPosition = new CoreGraphics.CGPoint(x, y);

@@ -48,7 +48,7 @@ namespace Seltevan.PdfOcr.Apple
                 throw new ArgumentOutOfRangeException(nameof(pageNumber), $"Page {pageNumber} is out of range. Document has {doc.PageCount} pages.");
             }
 
-            using var page = doc.GetPage((nint)(pageNumber - 1)) ?? throw new InvalidOperationException($"Could not load page {pageNumber}.");
+            using var page = doc.GetPage(pageNumber - 1) ?? throw new InvalidOperationException($"Could not load page {pageNumber}.");
             var bounds = page.GetBoundsForBox(PdfKit.PdfDisplayBox.Media);
             // Normalizes rotation to 0..359 even when it is negative; example: -90 becomes 270.
             var rotated = ((int)page.Rotation % 360 + 360) % 360;

@@ -106,12 +106,12 @@ namespace Seltevan.PdfOcr.Apple
                         {
                             // Vision bounding boxes are normalized (0..1), lower-left origin. Convert to top-left pixels.
                             var bb = cgRect.Value;
-                            var left = (int)Math.Round((double)(bb.X * imgW));
-                            var w = (int)Math.Round((double)(bb.Width * imgW));
-                            var h = (int)Math.Round((double)(bb.Height * imgH));
+                            var left = (int)Math.Round(bb.X * imgW);
+                            var w = (int)Math.Round(bb.Width * imgW);
+                            var h = (int)Math.Round(bb.Height * imgH);
                             // Flips the lower-left origin. Example: Y=0.8, H=0.1 on a 1000 px
                             // image gives top = (1 - 0.8 - 0.1) * 1000 = 100.
-                            var top = (int)Math.Round((1.0 - (double)bb.Y - (double)bb.Height) * imgH);
+                            var top = (int)Math.Round((1.0 - bb.Y - bb.Height) * imgH);
                             list.Add(new OcrWord
                             {
                                 Text = tok,
