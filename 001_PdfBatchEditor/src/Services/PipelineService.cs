@@ -272,8 +272,8 @@ public class PipelineService
                                 {
                                     tempOutput = Path.Combine(Path.GetTempPath(), $"pbe_pipe_{Guid.NewGuid():N}.pdf");
                                     var srcBytes = await File.ReadAllBytesAsync(currentInput, ct);
-                                    var result2 = PdfRedactor.Redact(srcBytes, redactions);
-                                    await File.WriteAllBytesAsync(tempOutput, result2, ct);
+                                    var redacted = PdfRedactor.Redact(srcBytes, redactions);
+                                    await File.WriteAllBytesAsync(tempOutput, redacted, ct);
                                 }
                                 break;
 
