@@ -342,7 +342,7 @@ public class PipelineService
                                         StartNumber = nextBatesNumber,
                                         Digits = batesConfig.Digits,
                                         Position = BatesService.MapPosition(batesConfig.Position),
-                                        FontSize = (float)batesConfig.FontSize,
+                                        FontSize = batesConfig.FontSize,
                                         MarginInches = (float)batesConfig.MarginInches,
                                         ConfidentialityLabel = string.IsNullOrWhiteSpace(batesConfig.ConfidentialityLabel) ? null : batesConfig.ConfidentialityLabel,
                                         SkipFirstPage = batesConfig.SkipFirstPage,
