@@ -295,12 +295,12 @@ public class MetadataService
     {
         var info = new PdfInfoDict
         {
-            Title = Nz(edit.Title),
-            Author = Nz(edit.Author),
-            Subject = Nz(edit.Subject),
-            Keywords = Nz(edit.Keywords),
-            Creator = Nz(edit.Creator),
-            Producer = Nz(edit.Producer),
+            Title = TrimToNull(edit.Title),
+            Author = TrimToNull(edit.Author),
+            Subject = TrimToNull(edit.Subject),
+            Keywords = TrimToNull(edit.Keywords),
+            Creator = TrimToNull(edit.Creator),
+            Producer = TrimToNull(edit.Producer),
             CreationDate = edit.CreationDate,
             ModificationDate = edit.ModificationDate
         };
@@ -566,5 +566,5 @@ public class MetadataService
     }
 
     /// <summary>Trim a text value, normalizing blank to null.</summary>
-    internal static string? Nz(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
+    internal static string? TrimToNull(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
 }
