@@ -546,11 +546,10 @@ public class FormFillService
                 catch (Exception ex)
                 {
                     result.FilesFailed++;
-                    var outputFolderForError = outputFolder;
                     // Rebuilt with the default row-numbered name even when a pattern or name
                     // column was used.
                     var attemptedPath = Path.Combine(
-                        outputFolderForError,
+                        outputFolder,
                         $"{Path.GetFileNameWithoutExtension(templateFile.Name)}{outputSuffix ?? string.Empty}_{row}.pdf");
                     var sandboxHint = ExceptionFormatting.FormatSandboxError(ex, attemptedPath);
                     var errorMsg = sandboxHint != null
