@@ -284,7 +284,7 @@ public class FindReplaceService
     /// Pipeline step: the image replacements (image bytes, occurrence indices, fit) and the vector
     /// graphics of the plan (matched by signature) applied to one file.
     /// </summary>
-    public async Task ExecuteImageOnFileAsync(string currentInput, string tempOutput, List<(byte[] bytes, int[] pages, ImageScaleMode fitMode)> replacements, CancellationToken ct, List<VectorReplacementPlanItem>? vectorPlan)
+    public async Task ExecuteImageOnFileAsync(string currentInput, string tempOutput, List<(byte[] bytes, int[] indices, ImageScaleMode fitMode)> replacements, CancellationToken ct, List<VectorReplacementPlanItem>? vectorPlan)
     {
         var source = await File.ReadAllBytesAsync(currentInput, ct);
         var replaced = await Task.Run(() => PdfImages.Replace(source, replacements, vectorPlan?.Select(v => (v.ReplacementData, v.GraphicSignature, v.FitMode))), ct);
@@ -403,7 +403,7 @@ public class FindReplaceService
     {
         var sw = Stopwatch.StartNew();
         var result = new ImageReplaceResult();
-        var plan = new Dictionary<string, List<(byte[] bytes, int[] pages, ImageScaleMode fitMode)>>(StringComparer.OrdinalIgnoreCase);
+        var plan = new Dictionary<string, List<(byte[] bytes, int[] indices, ImageScaleMode fitMode)>>(StringComparer.OrdinalIgnoreCase);
         var vectorPlan = new Dictionary<string, List<(VectorReplacementPlanItem Item, int Occurrences)>>(StringComparer.OrdinalIgnoreCase);
         foreach (var item in imageQueue.Where(i => !string.IsNullOrEmpty(i.ReplacementImagePath)))
         {
@@ -455,7 +455,7 @@ public class FindReplaceService
                     await WatermarkService.ApplyTrialWatermarkAsync(outputPath, watermarkText);
 
                 result.FilesProcessed++;
-                result.TotalReplacements += replacements.Sum(r => r.pages.Length) + vectors.Sum(v => v.Occurrences);
+                result.TotalReplacements += replacements.Sum(r => r.indices.Length) + vectors.Sum(v => v.Occurrences);
             }
             catch (OperationCanceledException)
             {

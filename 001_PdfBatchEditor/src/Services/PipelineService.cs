@@ -69,7 +69,7 @@ public class PipelineService
         // back to their source path.
         var outputPathMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        var imageFilePlan = new Dictionary<string, List<(byte[] bytes, int[] pages, Seltevan.PdfEditor.ImageScaleMode fitMode)>>();
+        var imageFilePlan = new Dictionary<string, List<(byte[] bytes, int[] indices, Seltevan.PdfEditor.ImageScaleMode fitMode)>>();
         var vectorFilePlan = new Dictionary<string, List<FindReplaceService.VectorReplacementPlanItem>>();
         // Replacement images are read once for the whole batch and then spread into per-file
         // plans, so each file's step only looks up its own path. A replacement that cannot be read
@@ -117,7 +117,7 @@ public class PipelineService
                     foreach (var (filePath, indices) in item.FileImageIndices)
                     {
                         if (!imageFilePlan.ContainsKey(filePath))
-                            imageFilePlan[filePath] = new List<(byte[] bytes, int[] pages, Seltevan.PdfEditor.ImageScaleMode fitMode)>();
+                            imageFilePlan[filePath] = new List<(byte[] bytes, int[] indices, Seltevan.PdfEditor.ImageScaleMode fitMode)>();
                         imageFilePlan[filePath].Add((replacementData[item.Id], indices, fitMode));
                     }
                 }
@@ -262,7 +262,7 @@ public class PipelineService
                                     vectorFilePlan.TryGetValue(file.FullPath, out var vecPlanList);
                                     await _findReplaceService.ExecuteImageOnFileAsync(
                                         currentInput, tempOutput,
-                                        imgPlanList ?? new List<(byte[] bytes, int[] pages, Seltevan.PdfEditor.ImageScaleMode fitMode)>(), ct,
+                                        imgPlanList ?? new List<(byte[] bytes, int[] indices, Seltevan.PdfEditor.ImageScaleMode fitMode)>(), ct,
                                         vecPlanList);
                                 }
                                 break;
