@@ -84,8 +84,8 @@ public class SplitService
                         ct.ThrowIfCancellationRequested();
                         // The segment start page serves as the page list, so {pages} gives a
                         // single "pN" here.
-                        var label = FormatOutputName(namingPattern, baseName, bmIndex, new[] { seg.StartPage }, seg.FileName);
-                        var outputPath = Path.Combine(targetFolder, label + ".pdf");
+                        var outputName = FormatOutputName(namingPattern, baseName, bmIndex, new[] { seg.StartPage }, seg.FileName);
+                        var outputPath = Path.Combine(targetFolder, outputName + ".pdf");
                         await File.WriteAllBytesAsync(outputPath, seg.Data, ct);
                         if (applyWatermark && !string.IsNullOrEmpty(watermarkText))
                             await ApplyWatermarkAsync(outputPath, watermarkText);
