@@ -1266,9 +1266,9 @@ public partial class MainViewModel : ObservableObject
         {
             Redact.Patterns.Clear();
             // Ids restart at 1 for each tile's own pattern list.
-            int nid = 1;
+            int nextPatternId = 1;
             foreach (var dto in state.RedactPatterns)
-                Redact.Patterns.Add(new RedactPattern { Id = nid++, Label = dto.Label, Pattern = dto.Pattern, IsEnabled = dto.IsEnabled });
+                Redact.Patterns.Add(new RedactPattern { Id = nextPatternId++, Label = dto.Label, Pattern = dto.Pattern, IsEnabled = dto.IsEnabled });
         }
         Redact.EnforceLicenseConstraints();
 
@@ -1359,11 +1359,11 @@ public partial class MainViewModel : ObservableObject
         if (state.RenamePatterns is { Count: > 0 })
         {
             Rename.Patterns.Clear();
-            int nid = 1;
+            int nextPatternId = 1;
             foreach (var dto in state.RenamePatterns)
                 Rename.Patterns.Add(new RenamePattern
                 {
-                    Id = nid++,
+                    Id = nextPatternId++,
                     FindText = dto.FindText,
                     ReplaceText = dto.ReplaceText,
                     IsRegex = dto.IsRegex,
@@ -1372,7 +1372,7 @@ public partial class MainViewModel : ObservableObject
                 });
             // After loading patterns with explicit IDs, bump the next-id counter
             // so the next Add row doesn't reuse an existing id.
-            Rename.RestoreNextId(nid);
+            Rename.RestoreNextId(nextPatternId);
         }
         // This runs whether or not patterns were restored, so the Rename list is never left empty.
         Rename.EnsureAtLeastOnePattern();
