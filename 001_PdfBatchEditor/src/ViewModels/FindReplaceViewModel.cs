@@ -342,7 +342,7 @@ public partial class FindReplaceViewModel : ObservableObject
     /// Preview is enabled while idle once there's at least one valid find pair
     /// (and a destination, when saving to a folder).
     /// </summary>
-    private bool CanExecuteOrPreview() =>
+    private bool CanPreviewMatches() =>
         !IsProcessing && !IsPreviewing && HasValidPairs &&
         (OutputMode != OutputMode.SaveToFolder || !string.IsNullOrWhiteSpace(OutputFolder));
 
@@ -1452,7 +1452,7 @@ public partial class FindReplaceViewModel : ObservableObject
 
     // IncludeCancelCommand: previewing scans every selected file, so a large
     // selection can take a while just to count matches.
-    [RelayCommand(IncludeCancelCommand = true, CanExecute = nameof(CanExecuteOrPreview))]
+    [RelayCommand(IncludeCancelCommand = true, CanExecute = nameof(CanPreviewMatches))]
     private async Task PreviewMatchesAsync(CancellationToken ct)
     {
         // A blocked preview returns without a message or telemetry.
@@ -1585,12 +1585,12 @@ public partial class FindReplaceViewModel : ObservableObject
                 if (TryGetCsvBool(cols, colMap, out b, "IsReplaceRegex", "ReplaceRegex")) pair.IsReplaceRegex = b;
                 if (TryGetCsvBool(cols, colMap, out b, "IsCaseSensitive", "CaseSensitive")) pair.IsCaseSensitive = b;
                 if (TryGetCsvBool(cols, colMap, out b, "IsWholeWord", "WholeWord")) pair.IsWholeWord = b;
-                var fittingStr = GetCsvCol(cols, colMap, "TextFitting");
+                var fittingStr = GetTrimmedCsvCell(cols, colMap, "TextFitting");
                 // The fitting value parses ignoring case. Unknown names keep the default fitting.
                 if (!string.IsNullOrEmpty(fittingStr) && Enum.TryParse<TextFitting>(fittingStr, true, out var fitting)) pair.TextFitting = fitting;
-                pair.PageRange = GetCsvCol(cols, colMap, "PageRange", "Pages");
-                pair.HighlightColor = GetCsvCol(cols, colMap, "HighlightColor", "Highlight");
-                pair.FontColor = GetCsvCol(cols, colMap, "FontColor");
+                pair.PageRange = GetTrimmedCsvCell(cols, colMap, "PageRange", "Pages");
+                pair.HighlightColor = GetTrimmedCsvCell(cols, colMap, "HighlightColor", "Highlight");
+                pair.FontColor = GetTrimmedCsvCell(cols, colMap, "FontColor");
                 if (TryGetCsvBool(cols, colMap, out b, "IsBold", "Bold")) pair.IsBold = b;
                 if (TryGetCsvBool(cols, colMap, out b, "IsUnderline", "Underline")) pair.IsUnderline = b;
                 if (TryGetCsvBool(cols, colMap, out b, "IsStrikethrough", "Strikethrough")) pair.IsStrikethrough = b;
@@ -1790,7 +1790,7 @@ public partial class FindReplaceViewModel : ObservableObject
         return value;
     }
 
-    private static string GetCsvCol(string[] cols, Dictionary<string, int> colMap, params string[] names)
+    private static string GetTrimmedCsvCell(string[] cols, Dictionary<string, int> colMap, params string[] names)
         => GetCsvCell(cols, colMap, names).Trim();
 
     /// <summary>
@@ -1807,7 +1807,7 @@ public partial class FindReplaceViewModel : ObservableObject
     private static bool TryGetCsvBool(string[] cols, Dictionary<string, int> colMap, out bool value, params string[] names)
     {
         value = false;
-        var str = GetCsvCol(cols, colMap, names);
+        var str = GetTrimmedCsvCell(cols, colMap, names);
         // An empty cell returns false without parsing, so the caller keeps its default.
         if (string.IsNullOrEmpty(str)) return false;
         return bool.TryParse(str, out value);
