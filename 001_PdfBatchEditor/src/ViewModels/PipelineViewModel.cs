@@ -229,15 +229,15 @@ public partial class PipelineViewModel : ObservableObject
             switch (step.StepType)
             {
                 case PipelineStepType.FindReplace:
-                    var frPairs = _findReplace.Pairs.Count(p => !string.IsNullOrEmpty(p.FindText));
+                    var frPairCount = _findReplace.Pairs.Count(p => !string.IsNullOrEmpty(p.FindText));
                     // mergeRisk is appended even when no pairs are configured, so the note shows
                     // on either summary. Concatenating null adds nothing.
                     string? mergeRisk = _findReplace.HasMergeData
                         ? " • Batch Merge is not included in pipelines — run it from Find & Replace"
                         : null;
-                    step.IsDetected = frPairs > 0;
+                    step.IsDetected = frPairCount > 0;
                     step.ConfigSummary = (step.IsDetected
-                        ? $"{frPairs} find/replace pair(s) configured"
+                        ? $"{frPairCount} find/replace pair(s) configured"
                         : "No text pairs configured") + mergeRisk;
                     break;
 
