@@ -217,7 +217,7 @@ public partial class WatermarkViewModel : ObservableObject
                     _licenseGuard.RequiresWatermark, result);
                 if (!string.IsNullOrEmpty(backupDir))
                 {
-                    _logService.AppendBackupInfo(logFilePath, backupDir!);
+                    _logService.AppendBackupInfo(logFilePath, backupDir);
                 }
             }
             catch { }
