@@ -91,9 +91,9 @@ public partial class LogCenterViewModel : ObservableObject
     {
         // Materialized with ToList because the loop removes from Logs, and a live Where query over
         // a collection being modified would throw.
-        var checked_ = Logs.Where(l => l.IsChecked).ToList();
-        if (checked_.Count == 0) return;
-        foreach (var log in checked_)
+        var checkedLogs = Logs.Where(l => l.IsChecked).ToList();
+        if (checkedLogs.Count == 0) return;
+        foreach (var log in checkedLogs)
         {
             _logService.DeleteLog(log.FullPath);
             Logs.Remove(log);
