@@ -7,16 +7,16 @@ namespace PdfBatchEditor.Views;
 
 public partial class PipelineView : ContentView
 {
-	private sealed partial class dd
+	private sealed partial class StepCardTemplate
 	{
-		internal object root = null!;
+		internal object pipelineView = null!;
 
 		/// <summary>
 		/// Builds a new element tree on every call, so each step gets its own card.
 		/// </summary>
 		internal object LoadDataTemplate()
 		{
-			var stepsList = (root as PipelineView)?.StepsList;
+			var stepsList = (pipelineView as PipelineView)?.StepsList;
 
 			var frame = new Frame
 			{
@@ -144,14 +144,14 @@ public partial class PipelineView : ContentView
 		}
 
 		/// <summary>
-		/// Looks in the root view's resources first, then the application's, and returns null when
+		/// Looks in the pipeline view's resources first, then the application's, and returns null when
 		/// neither has the key. A missing key casts to null at the call sites, but a resource of
 		/// another type throws InvalidCastException there.
 		/// </summary>
 		private object FindResource(string key)
 		{
 			object value;
-			if (root is VisualElement view && view.Resources.TryGetValue(key, out value))
+			if (pipelineView is VisualElement view && view.Resources.TryGetValue(key, out value))
 				return value;
 			if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
 				return value;

@@ -292,7 +292,7 @@ public partial class PipelineView : ContentView
         Content = new ScrollView { Content = root };
     }
 
-    private object CreateStepItem() => new dd { root = this }.LoadDataTemplate();
+    private object CreateStepItem() => new StepCardTemplate { pipelineView = this }.LoadDataTemplate();
 
     /// <summary>
     /// Looks up the view's own resources first, then application-wide ones; a key found in neither
