@@ -66,7 +66,7 @@ public partial class RenameView : ContentView
 
         var patternsList = new CollectionView();
         patternsList.SetBinding(ItemsView.ItemsSourceProperty, "Patterns");
-        patternsList.ItemTemplate = new DataTemplate(__BuildContent);
+        patternsList.ItemTemplate = new DataTemplate(BuildPatternRow);
         leftStack.Children.Add(patternsList);
 
         var addPatternButton = new Button { Text = "+ Add Pattern" };
