@@ -114,10 +114,10 @@ namespace PdfBatchEditor.Views
 
                         var swipeViewTop = 0d;
                         var swipeViewLeft = 0d;
-                        if (swipeView.TranslationToWindow() is { } reorderHandleTranslation)
+                        if (swipeView.TranslationToWindow() is { } swipeViewTranslation)
                         {
-                            swipeViewTop = reorderHandleTranslation.Y;
-                            swipeViewLeft = reorderHandleTranslation.X;
+                            swipeViewTop = swipeViewTranslation.Y;
+                            swipeViewLeft = swipeViewTranslation.X;
                         }
 
                         var draggedPoint = dragArgs?.GetPosition(null!);
@@ -136,8 +136,8 @@ namespace PdfBatchEditor.Views
                                 return;
                             }
 
-                            var swipeViewHeight1 = swipeView.Height;
-                            if (swipeViewHeight1 <= 0)
+                            var swipeViewHeight = swipeView.Height;
+                            if (swipeViewHeight <= 0)
                             {
                                 HideReorderDropIndicator();
                                 return;
