@@ -23,7 +23,7 @@ public partial class MetadataInspectorView : ContentView
             ServiceHelper.Get<MetadataService>(), ServiceHelper.Get<IMessageService>(),
             ServiceHelper.Get<OperationLogService>(), ServiceHelper.Get<BackupService>());
         BindingContext = _vm;
-        InitializeForLanguage();
+        InitializeMetadataList();
 
         // Adding or clearing files switches between the drop area and the results area.
         _vm.SelectedFiles.CollectionChanged += (_, _) => UpdateFieldVisibility();
@@ -128,7 +128,7 @@ public partial class MetadataInspectorView : ContentView
 
     // ── Rendering ────────────────────────────────────────────────
 
-    private void InitializeForLanguage()
+    private void InitializeMetadataList()
     {
         MetadataList.ItemTemplate = new DataTemplate(() =>
         {
