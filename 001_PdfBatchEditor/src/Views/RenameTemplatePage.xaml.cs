@@ -159,7 +159,7 @@ public partial class RenameTemplatePage : ContentPage
             PatternsList.BackgroundColor = Primary;
             // Restores the highlight to 15 percent alpha after two seconds, posted back to the UI
             // context because the continuation touches a view.
-            var progressReset = Task.Delay(2000).ContinueWith(_ => PatternsList.BackgroundColor = WithAlphaC(Primary, (float)0.15), TaskScheduler.FromCurrentSynchronizationContext());
+            var highlightReset = Task.Delay(2000).ContinueWith(_ => PatternsList.BackgroundColor = WithAlphaC(Primary, (float)0.15), TaskScheduler.FromCurrentSynchronizationContext());
 
             var templateManager = ServiceHelper.Get<TemplateManager>();
             // Falls back to an empty collection so the status message below can report zero rules
@@ -282,8 +282,8 @@ public partial class RenameTemplatePage : ContentPage
                 rows.Add($"{original} → {replacement}{flagsText}");
             }
 
-            // The rename button is enabled only when hasEmpty reports false.
-            RenameButton.IsEnabled = !hasEmpty();
+            // The rename button is enabled only when CannotRename reports false.
+            RenameButton.IsEnabled = !CannotRename();
 
             // Update match counts per enabled pattern based on current editor text
             try
@@ -306,7 +306,7 @@ public partial class RenameTemplatePage : ContentPage
 
                 for (int i = 0; i < preview.Count; i++)
                 {
-                    strHitCountMap.Text = string.Empty;
+                    HitCountsLabel.Text = string.Empty;
                 }
 
                 foreach (var pat in patterns)
@@ -318,7 +318,7 @@ public partial class RenameTemplatePage : ContentPage
 
                     if (analyze.PatternHits.TryGetValue(pat, out var hits) && hits.Count > 0)
                     {
-                        strHitCountMap.Text = $"{strHitCountMap.Text} {labels[pat]} [{hits.Count} matched]".TrimStart();
+                        HitCountsLabel.Text = $"{HitCountsLabel.Text} {labels[pat]} [{hits.Count} matched]".TrimStart();
                     }
                 }
 
@@ -373,7 +373,7 @@ public partial class RenameTemplatePage : ContentPage
             if (confirm == true)
             {
                 PatternsList.BackgroundColor = Primary;
-                var progressReset = Task.Delay(2000).ContinueWith(_ => PatternsList.BackgroundColor = WithAlphaC(Primary, (float)0.15), TaskScheduler.FromCurrentSynchronizationContext());
+                var highlightReset = Task.Delay(2000).ContinueWith(_ => PatternsList.BackgroundColor = WithAlphaC(Primary, (float)0.15), TaskScheduler.FromCurrentSynchronizationContext());
                 FindEntry.Text = string.Empty;
                 FindRegexSwitch.IsToggled = false;
                 ReplaceEntry.Text = string.Empty;
@@ -431,9 +431,9 @@ public partial class RenameTemplatePage : ContentPage
     private static Color WithAlphaC(Color color, float alpha) => color.WithAlpha(alpha);
 
     /// <summary>True when the Rename screen cannot rename yet (see <see cref="RenameViewModel.CanRename"/>).</summary>
-    private bool hasEmpty() => BindingContext is not RenameViewModel { CanRename: true };
+    private bool CannotRename() => BindingContext is not RenameViewModel { CanRename: true };
 
-    private void UpdateRenameGate() => RenameButton.IsEnabled = !hasEmpty();
+    private void UpdateRenameGate() => RenameButton.IsEnabled = !CannotRename();
 
     private void OnSelectionChanged(object? sender, EventArgs e) => UpdateSelectionUi();
 }
