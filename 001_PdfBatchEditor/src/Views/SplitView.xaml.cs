@@ -76,15 +76,13 @@ public partial class SplitView : ContentView
             layout.Children.Add(removeButton);
 
             // The bottom margin spaces consecutive range cards apart.
-            var card = new Frame
+            return new Frame
             {
                 Style = FindResource("Card") as Style,
                 Margin = new Thickness(0, 0, 0, 6),
                 Padding = new Thickness(10),
                 Content = layout
             };
-
-            return card;
         });
     }
 
