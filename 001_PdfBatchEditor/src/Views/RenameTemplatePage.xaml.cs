@@ -199,7 +199,7 @@ public partial class RenameTemplatePage : ContentPage
                 var path = templateManager.SaveRenamePatternsAs(saveAs, patterns);
 
                 AppAlerts.ToastAsync(saveAs+".json stored as new order template.", Primary, AppAlertKind.Success);
-                AppStatusBar.EmphasizePath($"...{TemplateStorage.LocalScope}/{saveAs}");
+                AppStatusBar.EmphasizePath($"...{TemplateStorage.FolderName}/{saveAs}");
 
                 await ServiceHelper.Get<AppRuntimeManager>().LogEntryAsync(new LogEntry
                 {

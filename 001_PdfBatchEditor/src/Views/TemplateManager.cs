@@ -17,7 +17,7 @@ public class TemplateManager
 
     public TemplateManager(SettingsService settings)
     {
-        _folder = Path.Combine(settings.GetAppDataDirectory(), TemplateStorage.LocalScope);
+        _folder = Path.Combine(settings.GetAppDataDirectory(), TemplateStorage.FolderName);
         _currentPath = Path.Combine(_folder, "RenamePatterns.json");
     }
 
@@ -55,5 +55,5 @@ public class TemplateManager
 public static class TemplateStorage
 {
     /// <summary>The template folder's name under the app data folder.</summary>
-    public const string LocalScope = "Templates";
+    public const string FolderName = "Templates";
 }
