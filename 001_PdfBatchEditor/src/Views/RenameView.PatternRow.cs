@@ -68,7 +68,7 @@ public partial class RenameView
         findEntry.SetBinding(Microsoft.Maui.Controls.Entry.TextProperty, new Binding("FindText"));
         findEntry.SetValue(Microsoft.Maui.Controls.Entry.FontSizeProperty, 12d);
         // The parameter carries two colours separated by "|". Which one is shown depends on
-        // IsRegex and is decided inside the converter. Line 80 uses the same pair, so both entries
+        // IsRegex and is decided inside the converter. replaceEntry uses the same pair, so both entries
         // colour alike.
         findEntry.SetBinding(Microsoft.Maui.Controls.Entry.TextColorProperty, new Binding("IsRegex", converter: (IValueConverter)Resource("BoolToColorConverter"), converterParameter: "#fbbf24|#e5e7eb"));
         findEntry.SetValue(Microsoft.Maui.Controls.View.VerticalOptionsProperty, Microsoft.Maui.Controls.LayoutOptions.Center);
@@ -79,7 +79,7 @@ public partial class RenameView
         regexButton.SetValue(Microsoft.Maui.Controls.Button.PaddingProperty, new Microsoft.Maui.Thickness(4d, 2d));
         regexButton.SetValue(Microsoft.Maui.Controls.Button.FontSizeProperty, 12d);
         // The background pair differs from the entry text pair. A change to one toggle's pair
-        // should be repeated on the $1 button at line 88 to keep the two toggles consistent.
+        // should be repeated on the $1 button (replaceRegexButton) to keep the two toggles consistent.
         regexButton.SetBinding(Microsoft.Maui.Controls.VisualElement.BackgroundColorProperty, new Binding("IsRegex", converter: (IValueConverter)Resource("BoolToColorConverter"), converterParameter: "#3b82f6|#374151"));
         regexButton.SetValue(Microsoft.Maui.Controls.Button.TextColorProperty, Resource("TextColor"));
         regexButton.SetValue(Microsoft.Maui.Controls.Button.CornerRadiusProperty, 4);
