@@ -159,7 +159,7 @@ public partial class RenameTemplatePage : ContentPage
             PatternsList.BackgroundColor = Primary;
             // Restores the highlight to 15 percent alpha after two seconds, posted back to the UI
             // context because the continuation touches a view.
-            var highlightReset = Task.Delay(2000).ContinueWith(_ => PatternsList.BackgroundColor = WithAlphaC(Primary, (float)0.15), TaskScheduler.FromCurrentSynchronizationContext());
+            var highlightReset = Task.Delay(2000).ContinueWith(_ => PatternsList.BackgroundColor = WithAlpha(Primary, (float)0.15), TaskScheduler.FromCurrentSynchronizationContext());
 
             var templateManager = ServiceHelper.Get<TemplateManager>();
             // Falls back to an empty collection so the status message below can report zero rules
@@ -373,7 +373,7 @@ public partial class RenameTemplatePage : ContentPage
             if (confirm == true)
             {
                 PatternsList.BackgroundColor = Primary;
-                var highlightReset = Task.Delay(2000).ContinueWith(_ => PatternsList.BackgroundColor = WithAlphaC(Primary, (float)0.15), TaskScheduler.FromCurrentSynchronizationContext());
+                var highlightReset = Task.Delay(2000).ContinueWith(_ => PatternsList.BackgroundColor = WithAlpha(Primary, (float)0.15), TaskScheduler.FromCurrentSynchronizationContext());
                 FindEntry.Text = string.Empty;
                 FindRegexSwitch.IsToggled = false;
                 ReplaceEntry.Text = string.Empty;
@@ -428,7 +428,7 @@ public partial class RenameTemplatePage : ContentPage
 
     private static Color Primary => (Color)Application.Current!.Resources["AccentColor"];
 
-    private static Color WithAlphaC(Color color, float alpha) => color.WithAlpha(alpha);
+    private static Color WithAlpha(Color color, float alpha) => color.WithAlpha(alpha);
 
     /// <summary>True when the Rename screen cannot rename yet (see <see cref="RenameViewModel.CanRename"/>).</summary>
     private bool CannotRename() => BindingContext is not RenameViewModel { CanRename: true };
